@@ -1,0 +1,301 @@
+using Android.Content;
+using Android.Content.Res;
+using Android.Graphics.Drawables;
+using Android.Media;
+using Android.OS;
+using Android.Preferences;
+using Android.Runtime;
+using Android.Widget;
+using AndroidX.AppCompat.App;
+using Google.Android.Material.FloatingActionButton;
+using Google.Android.Material.Snackbar;
+using Java.Util.Zip;
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+
+
+namespace LantaTec
+{
+    public static class  EmbeddedView
+    {
+
+        static public string firstVersionCode()
+        {
+            return "234";
+        }
+        static string getRemoteEmbeddedVersion ()
+        {
+            return "https://portal.vendor.example/iot/ver.php";
+        }
+
+        static string getRemoteEmbeddedZip(string version)
+        {
+            return "https://portal.vendor.example/iot/ver"+ version + ".zip";
+        }
+
+        static string getEmbeddebPageFolder()
+        {
+            string documentsPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments));
+            string documentationPath = Path.Combine(documentsPath, "embedded");
+
+            if (!Directory.Exists(documentationPath))
+            {
+                Directory.CreateDirectory(documentationPath);
+            }
+            return documentationPath;
+        }
+
+        public static void DefaultEmbed()
+        {
+            var parent = getEmbeddebPageFolder();
+            Directory.Delete(parent, true);
+            System.IO.Stream stream = GlobalValues.mainVC.Assets.Open("ver"+ firstVersionCode () + ".zip", Access.Streaming);
+            UnZipAssets(stream, parent, firstVersionCode());
+            setEmbedVersion(firstVersionCode());
+            setPrevEmbedVersion("0");
+        }
+        static public string getEmbedVersion()
+        {
+            var context = Android.App.Application.Context;
+            var settings = PreferenceManager.GetDefaultSharedPreferences(context);
+            var version = settings.GetString("EmbeddedVersion", null);
+            settings.Dispose();
+            return version;
+        }
+        static public string getPrevEmbedVersion()
+        {
+            var context = Android.App.Application.Context;
+            var settings = PreferenceManager.GetDefaultSharedPreferences(context);
+            var version = settings.GetString("PrevEmbeddedVersion", null);
+            settings.Dispose();
+            return version;
+        }
+        static public void setEmbedVersion(string version)
+        {
+            var prev = getEmbedVersion();
+
+            var prevembedPath = getPrevEmbedVersion();
+            var context = Android.App.Application.Context;
+            var settings = PreferenceManager.GetDefaultSharedPreferences(context);
+
+            var editor = settings.Edit();
+            if (version == null)
+                editor.Remove("EmbeddedVersion");
+            else
+                editor.PutString("EmbeddedVersion", version);
+
+            editor.Commit();
+            settings.Dispose();
+            editor.Dispose();
+            setPrevEmbedVersion(prev);
+            if (Directory.Exists(getCurrentFolder(prevembedPath)) && version != prevembedPath)
+                Directory.Delete(getCurrentFolder(prevembedPath), true);
+
+        }
+        static public void setPrevEmbedVersion(string version)
+        {
+            var context = Android.App.Application.Context;
+            var settings = PreferenceManager.GetDefaultSharedPreferences(context);
+
+            var editor = settings.Edit();
+            if (version == null)
+                editor.Remove("PrevEmbeddedVersion");
+            else
+                editor.PutString("PrevEmbeddedVersion", version);
+
+            editor.Commit();
+
+        }
+
+        static public string getCurrentFolder (string version = null)
+        {
+            return Path.Combine(getEmbeddebPageFolder(), "ver"+ (version!=null? version: getEmbedVersion())); 
+        }
+        static public string getCurrentPath(string version =null)
+        {
+            return Path.Combine(getCurrentFolder(version), "index.html");
+        }
+        static public string getCurrentHelp(string version = null)
+        {
+            return Path.Combine(getCurrentFolder(version), "helpinstaller.html");
+        }
+
+        static public void Sync()
+        {
+            string last_version;
+            string path = "";
+            string filename = "embedded.zip";
+            string version = getEmbedVersion();
+            if (version == null)
+            {
+                version = firstVersionCode();
+            }
+            else
+            {
+                var comp = String.Compare(version, firstVersionCode());
+                if (comp < 0)
+                {
+                    version = firstVersionCode();
+                }
+
+            }
+
+            string documentsPath = getEmbeddebPageFolder();
+
+            System.IO.File.Delete(System.IO.Path.Combine(documentsPath, filename));
+
+            path = Path.Combine(documentsPath, "ver" + version);
+            if (File.Exists(path + "/" + version + ".txt") == false)
+            {
+               DefaultEmbed();
+            }
+            var remoteEmbeddedVersion = new Uri(getRemoteEmbeddedVersion());
+
+            System.Net.WebClient myWebClient = new System.Net.WebClient();
+
+            try
+            {
+                NameValueCollection myNameValueCollection = new NameValueCollection();
+
+                Byte[] responseArray = myWebClient.UploadValues(remoteEmbeddedVersion.ToString(), myNameValueCollection);
+
+            last_version ="";
+                if (GlobalValues.setWebviewVersion == 0)
+                {
+                    last_version = System.Text.Encoding.Default.GetString(responseArray);
+                    if (last_version != null)
+                        last_version = last_version.Trim().TrimEnd('\r', '\n');
+                }
+                else
+                {
+                    last_version = GlobalValues.setWebviewVersion.ToString().PadLeft(3, '0');
+                }
+                if (last_version == getEmbedVersion())
+                    return;
+
+                myWebClient.DownloadDataCompleted += (s, e) =>
+                {
+                    try
+                    {
+                        var data = e.Result;
+
+                        var Sp = Path.Combine(documentsPath, filename);
+                        File.WriteAllBytes(Sp, data);
+
+                        var dd = Path.Combine(documentsPath, "ver" + last_version);
+                        if (Directory.Exists(dd))
+                            Directory.Delete(dd, true);
+
+                        System.IO.Stream assetStream = System.IO.File.OpenRead(Sp);
+
+                        if (UnZipAssets(assetStream, documentsPath, last_version) && File.Exists(dd + "/" + last_version + ".txt"))
+                            setEmbedVersion(last_version);
+                        System.IO.File.Delete(System.IO.Path.Combine(documentsPath, filename));
+                    }
+                    catch (System.Exception er)
+                    {
+                        var err = er.Message;
+                        err = "";
+                    }
+                };
+                var dd1 = new Uri(getRemoteEmbeddedZip(last_version));
+
+                myWebClient.DownloadDataAsync(dd1);
+
+            }
+            catch (Exception a)
+            {
+                string errMessage = a.Message.ToString();
+                errMessage = errMessage + "!";
+            }
+
+        }
+
+
+        private static string resolveEntryPath(string destPath, string entryName)
+        {
+            var root = Path.GetFullPath(destPath);
+            var rootWithSep = root.EndsWith(Path.DirectorySeparatorChar) ? root : root + Path.DirectorySeparatorChar;
+            var full = Path.GetFullPath(Path.Combine(root, entryName));
+            if (!full.StartsWith(rootWithSep, StringComparison.Ordinal) && full != root)
+                return null;
+            return full;
+        }
+
+        static public bool UnZipAssets(System.IO.Stream assetStream, string destPath, string last_version)
+        {
+            byte[] buffer = new byte[1024];
+            int length;
+
+            Java.IO.File destdir = new Java.IO.File(destPath);
+            destdir.Mkdirs();
+            var ww = Path.Combine(destPath, "ver" + last_version);
+
+            try
+            {
+                System.IO.Directory.Delete(Path.Combine(destPath, "ver" + last_version ), true);
+                    }
+            catch (Exception)
+            {
+            }
+            bool validatefile = false;
+
+
+            using (ZipInputStream z = new ZipInputStream(assetStream))
+            {
+                validatefile = true;
+                while (true)
+                {
+                    var f = z.NextEntry;
+                    if (f == null)
+                        break;
+
+                    var entryPath = resolveEntryPath(destPath, f.Name);
+                    if (entryPath == null)
+                    {
+                        Console.WriteLine("ERROR: entry outside destination " + f.Name);
+                        validatefile = false;
+                        f.Dispose();
+                        continue;
+                    }
+
+                    if (f.IsDirectory)
+                    {
+                        Java.IO.File dirs = new Java.IO.File(entryPath);
+                        dirs.Mkdirs();
+                    }
+                    else
+                    {
+                        try
+                        {
+                            using (FileStream fout = new FileStream(entryPath, FileMode.CreateNew))
+                            {
+                                while ((length = z.Read(buffer)) != -1)
+                                {
+                                    fout.Write(buffer, 0, length);
+                                }
+                            }
+                        }
+                        catch (Exception a)
+                        {
+                            Console.WriteLine("ERROR: " + a.Message);
+                            int ss = a.Message.LastIndexOf("__MACOSX");
+                            if (a.Message.LastIndexOf("__MACOSX") < 0)
+                                validatefile = false;
+                        }
+                        f.Dispose();
+                    }
+                }
+                if (validatefile)
+                {
+
+                    destPath = destPath + "/ver" + last_version +"/"+ last_version + ".txt";
+                    File.WriteAllText(destPath, "ok");
+                }
+            }
+            return validatefile;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Android.Runtime;
+using AndroidX.RecyclerView.Widget;
+
+namespace LantaTec
+{
+    /// <summary>
+    /// Only forwards to the base on a full data change.
+    /// </summary>
+    public class MyDataSetWizardObserver : AndroidX.RecyclerView.Widget.RecyclerView.AdapterDataObserver
+    {
+        public override void OnChanged()
+        {
+            base.OnChanged();
+        }
+    }
+}

@@ -1,0 +1,36 @@
+using AndroidX.RecyclerView.Widget;
+using Android.Runtime;
+using Android.Views;
+using Android.Widget;
+using Firebase.Messaging;
+using static Android.Provider.MediaStore;
+using Android.OS;
+using Android.Graphics;
+using Java.Net;
+using static Java.Util.Jar.Attributes;
+using Android.Content;
+using Android.Nfc;
+
+namespace LantaTec
+{
+	/// <summary>
+	/// Row holder for the system list. position is public and is not assigned here, so the adapter
+	/// must set it.
+	/// </summary>
+	public class NuovoImpiantoViewHolder : RecyclerView.ViewHolder
+	{
+		public TextView txtImpianto { get; private set; }
+		public ImageView imgImpianto { get; private set; }
+		public RelativeLayout PanelContainer { get; private set; }
+		public LinearLayout MasterLayout { get; private set; }
+		public int position;
+
+		public NuovoImpiantoViewHolder(View itemView) : base(itemView)
+		{
+			txtImpianto = itemView.FindViewById<TextView>(Resource.Id.nomeimpianto);
+			imgImpianto = ItemView.FindViewById<ImageView>(Resource.Id.impianto);
+			MasterLayout = ItemView.FindViewById<LinearLayout>(Resource.Id.masterLayout);
+			PanelContainer = ItemView.FindViewById<RelativeLayout>(Resource.Id.panelcontainer);
+		}
+	}
+}

@@ -1,0 +1,177 @@
+using System;
+using System.Net.Sockets;
+using System.Net;
+using System.Text;
+using Android.Content.PM;
+using Android.Net.Wifi;
+using AndroidX.Fragment.App;
+using AndroidX.RecyclerView.Widget;
+using Android.Content;
+using SolbeLioNext;
+using Microsoft.Maui.Networking;
+using Android.Views;
+using Android.Widget;
+using AndroidX.AppCompat.App;
+using Android.OS;
+using Android.App;
+using Android.Provider;
+using System.Threading.Tasks;
+using Android.Runtime;
+using LantaTec.ServiceClasses;
+using Android.Preferences;
+using Android.Net;
+using static Android.Telephony.CarrierConfigManager;
+using Android.Text.Method;
+using Android.Text;
+using static Java.Util.Jar.Attributes;
+using Android.Opengl;
+
+namespace LantaTec.ServiceClasses
+{
+	public class WizardIOTSupport
+	{
+
+		public WizardIOTSupport()
+		{
+		}
+
+		/// <summary>
+		/// Each call starts with an empty cookie container, so no earlier session is reused.
+		/// </summary>
+		public static void Connect(string ip_address, Context nav)
+		{
+			ConnectionSupport.doConnectLocale(ip_address, new CookieContainer(), nav);
+		}
+
+		/// <summary>
+		/// The yes button connects to the detected address and clears the back stack on the UI
+		/// thread. The other button completes the task with an empty string.
+		/// </summary>
+		public static Task<string> DisplayDialogConfirmImpianto(UDPReponse impianto, FragmentActivity Activity, Context nav)
+		{
+			var tcs = new TaskCompletionSource<string>();
+
+			var alert = new AndroidX.AppCompat.App.AlertDialog.Builder(GlobalValues.mainVC, Resource.Style.AppCompatAlertDialogStyle);
+			alert.SetTitle(nav.Resources.GetString(Resource.String.ip_new));
+
+			String msg = nav.Resources.GetString(Resource.String.ip_rilevato) +" "+ impianto.nome+" ";
+			msg+= nav.Resources.GetString(Resource.String.ip_avere) +" "+ impianto.ip_address+"\n\n";
+			msg += nav.Resources.GetString(Resource.String.ip_open);
+			alert.SetMessage(msg);
+			alert.SetPositiveButton(nav.Resources.GetString(Resource.String.yes_txt), (senderAlert, args) =>
+			{
+				Activity.RunOnUiThread(() =>
+				{
+					WizardIOTSupport.Connect(impianto.ip_address,nav);
+					GlobalValues.mainVC.ClearBackStack();
+				});
+			});
+
+			alert.SetNegativeButton(nav.Resources.GetString(Resource.String.dontshow_txt), (senderAlert, args) =>
+			{
+				tcs.SetResult("");
+			});
+			Dialog dialog = alert.Create();
+			dialog.Show();
+			return tcs.Task;
+		}
+
+		public static void setIPAddressByType(string ipaddress, Context nav)
+		{
+			// Commit writes synchronously, so the address is stored before this method returns.
+			var prefs = Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(nav);
+			var editor = prefs.Edit();
+			editor.PutString("directConnectionLocaleIp", ipaddress);
+			editor.Commit();
+		}
+
+		/// <summary>
+		/// btn.Tag must already hold 0 or 1. 0 means the text is hidden, so a click shows it and
+		/// sets the tag to 1.
+		/// </summary>
+		public static void EyePasswordClicked(Button btn, EditText txt)
+		{
+			//Torna visibile la password inserita per l'accesso al PW server dell'impianto
+			if ((int)btn.Tag == 0)
+			{
+				btn.Tag = 1;
+				btn.SetBackgroundResource(Resource.Drawable.eye_on);
+				txt.TransformationMethod = new HideReturnsTransformationMethod();
+			}
+			else
+			{
+				btn.Tag = 0;
+				btn.SetBackgroundResource(Resource.Drawable.eye_off);
+				txt.TransformationMethod = new PasswordTransformationMethod();
+			}
+		}
+        /// <summary>
+        /// The error helpers show their toast on Activity's UI thread, so they can be called from
+        /// background threads.
+        /// </summary>
+        public static void ErroreWiFi(FragmentActivity Activity)
+		{
+			Activity.RunOnUiThread(() =>
+			{
+				ConnectionSupport.MakeToast(Resource.String.error_wifiping);
+			});
+		}
+
+		/// <summary>
+		/// Unlike the other error helpers, this one also hides the wait overlay.
+		/// </summary>
+		public static void ErroreRN(FragmentActivity Activity)
+		{
+			Activity.RunOnUiThread(() =>
+			{
+				GlobalValues.HideWait();
+				ConnectionSupport.MakeToast(Resource.String.error_st2);
+			});
+		}
+
+		public static void ErroreWifiNonTrovate(FragmentActivity Activity)
+        {
+			Activity.RunOnUiThread(() =>
+			{
+                ConnectionSupport.MakeToast(Resource.String.erroreonnullwz);
+            });
+		}
+
+		public static void ErrorePermessi(FragmentActivity Activity)
+		{
+			Activity.RunOnUiThread(() =>
+			{
+				ConnectionSupport.MakeToast(Resource.String.erroreonpermissions);
+			});
+		}
+	}
+}
+
+namespace LantaTec
+{
+	public class WizardImpiantoEsistenteViewHolder : RecyclerView.ViewHolder
+	{
+		public TextView SSID { get; private set; }
+		public TextView Info { get; private set; }
+		public LinearLayout Cell { get; private set; }
+
+		public WizardImpiantoEsistenteViewHolder(View itemView) : base(itemView)
+		{
+			SSID = itemView.FindViewById<TextView>(Resource.Id.ssidtxt);
+			Info = itemView.FindViewById<TextView>(Resource.Id.infotxt);
+			Cell = ItemView.FindViewById<LinearLayout>(Resource.Id.list_item_container_iz);
+		}
+	}
+
+	public class WizardImpiantoDialogHolder : RecyclerView.ViewHolder
+	{
+		public TextView Nome { get; private set; }
+		public TextView Info { get; private set; }
+
+		public WizardImpiantoDialogHolder(View itemView) : base(itemView)
+		{
+			Nome = itemView.FindViewById<TextView>(Resource.Id.nometxt);
+			Info = itemView.FindViewById<TextView>(Resource.Id.infotxt);
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace LantaTec
+{
+    public class UDPReponse
+    {
+        public string ip_address;
+        public string mac;
+        public string nome;
+        public bool isRouter;
+
+    }
+}

@@ -1,0 +1,61 @@
+using AndroidX.RecyclerView.Widget;
+using Android.Runtime;
+using Android.Views;
+using Android.Widget;
+using Android.Net.Wifi;
+using AndroidX.AppCompat.Widget;
+using Android.Content.PM;
+using Android.Net;
+using AndroidX.Core.Content;
+using Plugin.CurrentActivity;
+using Android.OS;
+using Android.Webkit;
+using Microsoft.Maui.Networking;
+using AndroidX.Fragment.App;
+using AndroidX.AppCompat.App;
+using Android.Bluetooth;
+using Android.Nfc;
+using Android.Locations;
+using Android.Text;
+using static Android.Icu.Text.ListFormatter;
+using Android.Text.Method;
+using static Android.Provider.MediaStore.Audio;
+using Plugin.Firebase.Core.Platforms.Android;
+using System.Security;
+using SolbeLioNext;
+using LantaTec.ServiceClasses;
+using Android.Database;
+using Xamarin.Android.Net;
+
+namespace LantaTec
+{
+	/// <summary>
+	/// Row holder for the wizard device list. Views are looked up once so that rebinding does not
+	/// search the layout again, and FindViewById returns null for any id the layout lacks.
+	/// </summary>
+	public class WizardViewHolder : RecyclerView.ViewHolder
+	{
+		public TextView Uid {get;private set;}
+		public TextView Mac {get; private set;}
+		public TextView Num {get;private set;}
+		public TextView Mesh {get;private set;}
+		public CheckBox ChkSelected {get;private set;}
+		public LinearLayout Cell {get;private set;}
+
+        public Button Name { get; private set; }
+		public Button Check { get; private set; }
+
+		public WizardViewHolder(View itemView) : base(itemView)
+		{
+			Uid = itemView.FindViewById<TextView>(Resource.Id.txtUID);
+			Mac = itemView.FindViewById<TextView>(Resource.Id.txtMac);
+			Mesh = ItemView.FindViewById<TextView>(Resource.Id.txtMesh);
+			Num = ItemView.FindViewById<TextView>(Resource.Id.txtNum);
+            ChkSelected = ItemView.FindViewById<CheckBox>(Resource.Id.chkSelected);
+			Cell = ItemView.FindViewById<LinearLayout>(Resource.Id.list_item_container_wz);
+
+			Name = ItemView.FindViewById<Button>(Resource.Id.imageName);
+			Check= ItemView.FindViewById<Button>(Resource.Id.imgCheck);
+		}
+	}	
+}

@@ -1,0 +1,5 @@
+namespace LantaTec
+{
+    public delegate void loadFinished();
+
+}

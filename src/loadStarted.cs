@@ -1,0 +1,4 @@
+namespace LantaTec
+{
+    public delegate void loadStarted();
+}
