@@ -17,7 +17,6 @@ using Android.Graphics;
 using Android.Text;
 using Android.Text.Style;
 using Android.Views.InputMethods;
-using Core;
 
 namespace LantaTec
 {
@@ -158,7 +157,7 @@ namespace LantaTec
 
 			btnVaiImpianti.Click += (sender, e) =>
 			{
-				GlobalValues.mainVC.gotoMenu(Resource.Id.action_impianti);
+				GlobalValues.mainVC.gotoMenu(Resource.Id.navigation_logout);
 				
 
 			};

@@ -9,7 +9,6 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
-using Core;
 using LantaTec.Fragments;
 using lantatec_ios.ServiceClasses;
 using static System.Collections.Specialized.BitVector32;

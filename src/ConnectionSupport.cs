@@ -322,7 +322,7 @@ namespace LantaTec
         public static async Task ConnectToIOTDevice(string ip_address, string MACAddress, string impianto)
         {
             var dm = new lantatec_ios.ServiceClasses.EldaDex();
-            dm.OpenIOTCheck(ip_address, MACAddress, impianto);
+            dm.OpenIOTCheck(ip_address, MACAddress, impianto, null);
             
 
         }

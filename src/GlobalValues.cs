@@ -547,7 +547,7 @@ namespace LantaTec
             {
                 if (mainVC != null)
                     mainVC.showLoadingOverlay(true);
-                mainVC.SetOverlayText(message);
+                mainVC.SetOverlayText(message, -1);
                 mainVC.GetCancelButton().Visibility = Android.Views.ViewStates.Gone;
             });
         }
@@ -574,7 +574,7 @@ namespace LantaTec
             {
                 if (mainVC != null)
                     mainVC.showLoadingOverlay(false);
-                mainVC.SetOverlayText("Loading");
+                mainVC.SetOverlayText("Loading", -1);
             });
         }
 

@@ -9,7 +9,7 @@ namespace LantaTec
     /// <summary>
     /// Holds the single text view of a log row.
     /// </summary>
-    public class LogViewHolder : AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder
+    public partial class LogViewHolder : AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder
     {
         public TextView Body;
 

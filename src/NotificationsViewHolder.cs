@@ -8,7 +8,7 @@ namespace LantaTec
     /// <summary>
     /// Holds the views of one notification row.
     /// </summary>
-    public class NotificationsViewHolder : AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder
+    public partial class NotificationsViewHolder : AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder
     {
         public TextView Body;
         public TextView Date;

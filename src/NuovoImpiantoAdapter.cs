@@ -8,7 +8,6 @@ using Android.Widget;
 using LantaTec.ServiceClasses;
 using _Microsoft.Android.Resource.Designer;
 using AndroidX.RecyclerView.Widget;
-using Google.Common.Logging;
 
 namespace LantaTec
 {

@@ -17,7 +17,7 @@ namespace LantaTec
 	/// Row holder for the system list. position is public and is not assigned here, so the adapter
 	/// must set it.
 	/// </summary>
-	public class NuovoImpiantoViewHolder : RecyclerView.ViewHolder
+	public partial class NuovoImpiantoViewHolder : RecyclerView.ViewHolder
 	{
 		public TextView txtImpianto { get; private set; }
 		public ImageView imgImpianto { get; private set; }

@@ -8,7 +8,6 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.AppCompat.Widget;
 using AndroidX.Fragment.App;
-using SolbeLio;
 
 namespace LantaTec
 {

@@ -13,7 +13,6 @@ using Android.Content;
 using Android.Util;
 using AndroidX.AppCompat.Widget;
 using Android.Net;
-using SolbeLio;
 using Android.Content.PM;
 
 namespace LantaTec

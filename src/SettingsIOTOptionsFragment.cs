@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Android.Views;
-using AppConstant;
 using Android.Content;
 using AVEbusSharp;
 using Android.Widget;

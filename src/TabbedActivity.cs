@@ -25,6 +25,7 @@ namespace LantaTec
     /// serves as the address-book callback target and drives the header buttons, loading overlay
     /// and badges.
     /// </summary>
+    [Activity(Label = "TabbedActivity", Exported = false)]
     public class TabbedActivity : FragmentActivity, NavigationBarView.IOnItemSelectedListener, AddressBookInterface
     {
         private string[] PermissionsAll;

@@ -15,7 +15,6 @@ using AndroidX.AppCompat.App;
 using Android.Views;
 using AVEbusSharp;
 using AndroidX.Fragment.App;
-using AppConstant;
 
 using Java.Security;
 
@@ -23,7 +22,6 @@ using System.ComponentModel;
 using System.Reflection;
 using Android.Telephony;
 using Android.Util;
-using AveSharpAndCloudUtils;
 
 using Android.Content.PM;
 using System.Threading.Tasks;

@@ -14,7 +14,6 @@ using LantaTec.ServiceClasses;
 using _Microsoft.Android.Resource.Designer;
 using AndroidX.RecyclerView.Widget;
 using lantatec_ios.ServiceClasses;
-using static AVEbusSharp.aveFunctions;
 
 namespace LantaTec
 {

@@ -13,7 +13,7 @@ namespace LantaTec
     /// Holds the views of one existing-installation row: the SSID, the info line and the cell whose
     /// background is set on bind.
     /// </summary>
-    public class WizardImpiantoEsistenteViewHolder : AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder
+    public partial class WizardImpiantoEsistenteViewHolder : AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder
     {
         public TextView SSID;
         public TextView Info;

@@ -22,7 +22,6 @@ using Android.Text.Method;
 using static Android.Provider.MediaStore.Audio;
 using Plugin.Firebase.Core.Platforms.Android;
 using System.Security;
-using SolbeLioNext;
 using LantaTec.ServiceClasses;
 using Android.Database;
 using Xamarin.Android.Net;
@@ -33,7 +32,7 @@ namespace LantaTec
 	/// Row holder for the wizard device list. Views are looked up once so that rebinding does not
 	/// search the layout again, and FindViewById returns null for any id the layout lacks.
 	/// </summary>
-	public class WizardViewHolder : RecyclerView.ViewHolder
+	public partial class WizardViewHolder : RecyclerView.ViewHolder
 	{
 		public TextView Uid {get;private set;}
 		public TextView Mac {get; private set;}

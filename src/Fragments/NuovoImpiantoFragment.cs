@@ -155,7 +155,7 @@ namespace LantaTec.Fragments
 		public void NuovoImpiantoIOT(string NomeImpianto)
 		{
 			FragmentTransaction fragTrans = this.FragmentManager.BeginTransaction();
-			var fragment = new WizardIOT(ImpiantiFragment: null, NomeImpianto);
+			var fragment = new WizardIOT(device: null, NomeImpianto);
 			fragTrans.Replace(Resource.Id.content_frame, fragment);
 			fragTrans.SetTransition(FragmentTransaction.TransitFragmentFade);
 			fragTrans.AddToBackStack(null);

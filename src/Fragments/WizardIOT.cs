@@ -23,7 +23,7 @@ using LantaTec.ServiceClasses;
 using lantatec_ios.ServiceClasses;
 using NetworkLocation.Utility;
 using Microsoft.Maui.Networking;
-using AVEbusSharp.AVEDominaPlus;
+using static AVEbusSharp.AVEDominaPlus;
 
 namespace LantaTec.Fragments
 {
@@ -509,7 +509,7 @@ namespace LantaTec.Fragments
                         // Behind a router the installation's address is found by searching the
                         // network for the RN MAC. This runs on its own thread, and view changes go
                         // back to the UI thread.
-                        lantatec_ios.ServiceClasses.UDPReponse impianto = EldaDex.findImpianto(ParRNMac);
+                        UDPReponse impianto = EldaDex.findImpianto(ParRNMac);
                         if (impianto != null)
                         {
                             // The address is saved again: SaveImpianto at the final step stored
@@ -2056,7 +2056,7 @@ namespace LantaTec.Fragments
             return tcs.Task;
         }
 
-        private Task<string> DisplayDialogConfirmImpianto(lantatec_ios.ServiceClasses.UDPReponse impianto)
+        private Task<string> DisplayDialogConfirmImpianto(UDPReponse impianto)
         {
             var tcs = new TaskCompletionSource<string>();
             AndroidX.AppCompat.App.AlertDialog.Builder builder;

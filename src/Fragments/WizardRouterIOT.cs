@@ -7,7 +7,7 @@ using Android.Util;
 using System.Linq;
 using lantatec_ios.ServiceClasses;
 using System.Collections.Generic;
-using AVEbusSharp.AVEDominaPlus;
+using static AVEbusSharp.AVEDominaPlus;
 using System.Threading.Tasks;
 using Android.Text;
 using System.Timers;

@@ -24,6 +24,19 @@ namespace LantaTec.ServiceClasses
 			Legacy
         }
 
+        /// <summary>
+        /// Themes compared with Current(); iot follows the four stored ones and is never stored
+        /// by this app.
+        /// </summary>
+        public enum ThemeColor
+        {
+            light,
+            teal,
+            dark,
+            legacy,
+            iot
+        }
+
         public static void Set(int style)
         {
             var context = Application.Context;

@@ -7,7 +7,6 @@ using Android.Net.Wifi;
 using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
 using Android.Content;
-using SolbeLioNext;
 using Microsoft.Maui.Networking;
 using Android.Views;
 using Android.Widget;
@@ -149,18 +148,8 @@ namespace LantaTec.ServiceClasses
 
 namespace LantaTec
 {
-	public class WizardImpiantoEsistenteViewHolder : RecyclerView.ViewHolder
+	public partial class WizardImpiantoEsistenteViewHolder : RecyclerView.ViewHolder
 	{
-		public TextView SSID { get; private set; }
-		public TextView Info { get; private set; }
-		public LinearLayout Cell { get; private set; }
-
-		public WizardImpiantoEsistenteViewHolder(View itemView) : base(itemView)
-		{
-			SSID = itemView.FindViewById<TextView>(Resource.Id.ssidtxt);
-			Info = itemView.FindViewById<TextView>(Resource.Id.infotxt);
-			Cell = ItemView.FindViewById<LinearLayout>(Resource.Id.list_item_container_iz);
-		}
 	}
 
 	public class WizardImpiantoDialogHolder : RecyclerView.ViewHolder
