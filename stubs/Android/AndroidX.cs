@@ -289,10 +289,7 @@ namespace AndroidX.Core.App
         {
             Looper.MainLooper.Post(() =>
             {
-                var results = permissions.Select(p =>
-                {
-                    lock (PackageManager.Granted) { if (PackageManager.Denied.Contains(p)) return Permission.Denied; PackageManager.Granted.Add(p); return Permission.Granted; }
-                }).ToArray();
+                var results = permissions.Select(PackageManager.Grant).ToArray();
                 activity.OnRequestPermissionsResult(requestCode, permissions, results);
             }, 0);
         }

@@ -167,7 +167,8 @@ namespace Android.Content
             lock (values)
             {
                 if (!values.TryGetValue(key, out var v) || v == null) return def;
-                return v is T t ? t : (T)Convert.ChangeType(v, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+                if (v is T t) return t;
+                return (T)Convert.ChangeType(v is bool b && typeof(T) == typeof(string) ? (b ? "true" : "false") : v, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
             }
         }
         public bool GetBoolean(string key, bool defValue) => Read(key, defValue);
@@ -242,6 +243,20 @@ namespace Android.Content.PM
             XNamespace a = "http://schemas.android.com/apk/res/android";
             return new PackageInfo { PackageName = packageName, VersionName = Manifest?.Root?.Attribute(a + "versionName")?.Value ?? "1.0" };
         }
-        public virtual Permission CheckPermission(string permName, string packageName) { lock (Granted) return Granted.Contains(permName) ? Permission.Granted : Permission.Denied; }
+        // Grants last across restarts, as Android keeps them (a file in the data folder); a denied permission stays denied.
+        static string GrantFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ".granted");
+        static bool loaded;
+        static void Load() { if (!loaded && System.IO.File.Exists(GrantFile)) Granted.UnionWith(System.IO.File.ReadAllLines(GrantFile)); loaded = true; }
+        internal static Permission Grant(string p)
+        {
+            lock (Granted)
+            {
+                Load();
+                if (Denied.Contains(p)) return Permission.Denied;
+                if (Granted.Add(p)) System.IO.File.WriteAllLines(GrantFile, Granted);
+                return Permission.Granted;
+            }
+        }
+        public virtual Permission CheckPermission(string permName, string packageName) { lock (Granted) { Load(); return Granted.Contains(permName) && !Denied.Contains(permName) ? Permission.Granted : Permission.Denied; } }
     }
 }

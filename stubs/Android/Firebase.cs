@@ -1,4 +1,6 @@
 // Stands in for Firebase (Xamarin.Firebase.Messaging): app start-up, a push token made once per install, push messages.
+using System.Reflection;
+using System.Text.Json;
 using Android.App;
 using Android.Content;
 
@@ -51,6 +53,49 @@ namespace Firebase.Messaging
             internal Notification(string title, string body) { Title = title; Body = body; }
             public virtual string Title { get; }
             public virtual string Body { get; }
+        }
+    }
+
+    // The phone's Firebase connection: the app's [Service] messaging service gets the install's new token and the pushes
+    // (the host's `push` input, or the cloud stand-in's push channel: "TOKEN t" once, then one JSON {from,title,body,data} a line).
+    internal static class Fcm
+    {
+        internal static FirebaseMessagingService service;
+        internal static void Start(Type[] appTypes)
+        {
+            var st = appTypes.FirstOrDefault(t => typeof(FirebaseMessagingService).IsAssignableFrom(t) && t.GetCustomAttribute<ServiceAttribute>() != null);
+            if (st != null) service = (FirebaseMessagingService)Activator.CreateInstance(st);
+            bool fresh = Application.Context.GetSharedPreferences("com.google.firebase.messaging", FileCreationMode.Private).GetString("token", null) == null;
+            var tok = FirebaseMessaging.Instance.GetToken().Work;
+            if (fresh && service != null) tok.ContinueWith(t => service.OnNewToken(t.Result.ToString()));
+        }
+
+        // Data keys, plus title/body for the notification part and from; the service runs off the UI thread.
+        internal static void Deliver(Dictionary<string, string> d)
+        {
+            string Take(string k) { d.Remove(k, out var v); return v; }
+            string from = Take("from") ?? "cloud", title = Take("title"), body = Take("body");
+            var n = title == null && body == null ? null : new RemoteMessage.Notification(title, body);
+            System.Threading.Tasks.Task.Run(() => service.OnMessageReceived(new RemoteMessage(from, d, n))).Wait();
+        }
+
+        internal static void Channel(string hostPort)
+        {
+            for (var hp = hostPort.Split(':'); ; Thread.Sleep(1000))
+                try
+                {
+                    using var c = new System.Net.Sockets.TcpClient(hp[0], int.Parse(hp[1]));
+                    c.GetStream().Write(System.Text.Encoding.UTF8.GetBytes("TOKEN " + FirebaseMessaging.Instance.GetToken().Work.Result + "\n"));
+                    var r = new StreamReader(c.GetStream());
+                    for (string l; (l = r.ReadLine()) != null;)
+                    {
+                        var j = JsonDocument.Parse(l).RootElement;
+                        var d = j.TryGetProperty("data", out var dd) ? dd.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.ToString()) : new();
+                        foreach (var k in new[] { "from", "title", "body" }) if (j.TryGetProperty(k, out var v)) d[k] = v.GetString();
+                        if (service != null) Deliver(d);
+                    }
+                }
+                catch (Exception e) { Console.Error.WriteLine("push channel: " + e.Message); }
         }
     }
 }

@@ -67,6 +67,6 @@ namespace Google.Android.Material.Snackbar
         Snackbar(string text) { this.text = text; }
         public static Snackbar Make(View view, string text, int duration) => new(text);
         public static Snackbar Make(View view, int resId, int duration) => new(view.Context.Resources.GetString(resId));
-        public virtual void Show() => Overlays.Message(text);
+        public virtual void Show() => Overlays.Message("snackbar", text);
     }
 }

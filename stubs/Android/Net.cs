@@ -36,7 +36,12 @@ namespace Android.Net.Wifi
         internal static readonly List<string> ssids = new();
         List<ScanResult> results = new();
         internal WifiManager() { }
-        public virtual bool StartScan() { lock (ssids) results = enabled ? ssids.Select(s => new ScanResult { Ssid = s }).ToList() : new(); return enabled; }
+        public virtual bool StartScan()
+        {
+            lock (ssids) results = enabled ? ssids.Select(s => new ScanResult { Ssid = s }).ToList() : new();
+            Android.Util.Log.Debug("WifiManager", "scan: " + string.Join(",", results.Select(r => r.Ssid)));
+            return enabled;
+        }
         public virtual IList<ScanResult> ScanResults => results;
     }
 

@@ -39,8 +39,8 @@ namespace Android.OS
         public static void Loop() => mine.Run();
         public void Quit() { lock (queue) { quit = true; Monitor.PulseAll(queue); } }
 
-        // True when no message is due now and none is being handled.
-        internal bool Idle { get { lock (queue) return running == 0 && (queue.Count == 0 || queue[0].due > Environment.TickCount64); } }
+        // True when no message is being handled and none is due within the next ms milliseconds.
+        internal bool Idle(long ms) { lock (queue) return running == 0 && (queue.Count == 0 || queue[0].due > Environment.TickCount64 + ms); }
 
         internal void Post(Action action, long delayMillis)
         {

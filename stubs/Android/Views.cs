@@ -285,7 +285,7 @@ namespace Android.Views
         internal static readonly List<Android.App.Dialog> Dialogs = new();
         internal static readonly List<string> Messages = new();
         internal static readonly List<string> Browsed = new();
-        internal static void Message(string text) { lock (Messages) Messages.Add(text); }
+        internal static void Message(string kind, string text) { lock (Messages) Messages.Add(kind + " \"" + text + "\""); }
     }
 }
 
