@@ -267,6 +267,8 @@ namespace AndroidX.SwipeRefreshLayout.Widget
         public SwipeRefreshLayout(Context context) : base(context) { }
         public virtual bool Refreshing { get; set; }
         public event EventHandler Refresh;
+        // The user's pull-down: the spinner shows and the listener is told, as the widget does.
+        internal void Pull() { Refreshing = true; Refresh?.Invoke(this, EventArgs.Empty); }
     }
 }
 

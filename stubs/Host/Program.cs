@@ -146,6 +146,7 @@ static class Program
             {
                 case "tap": Find(Arg(1)).PerformClick(); break;
                 case "longtap": Find(Arg(1)).PerformLongClick(); break;
+                case "pull": (Find(Arg(1)) as AndroidX.SwipeRefreshLayout.Widget.SwipeRefreshLayout ?? throw new Bad(w[1] + " is not a pull-to-refresh layout")).Pull(); break;
                 case "check": (Find(Arg(1)) as CompoundButton ?? throw new Bad(w[1] + " is not a compound button")).PerformClick(); break;
                 case "type": // a trailing \n presses the keyboard's Done
                     var tv = Find(Arg(1)) as TextView ?? throw new Bad(w[1] + " takes no text");
