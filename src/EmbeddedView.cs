@@ -90,7 +90,7 @@ namespace LantaTec
             settings.Dispose();
             editor.Dispose();
             setPrevEmbedVersion(prev);
-            if (Directory.Exists(getCurrentFolder(prevembedPath)) && version != prevembedPath)
+            if (prevembedPath != null && Directory.Exists(getCurrentFolder(prevembedPath)) && version != prevembedPath)
                 Directory.Delete(getCurrentFolder(prevembedPath), true);
 
         }

@@ -189,6 +189,7 @@ namespace LantaTec
         public static string directConnectionDomoticaIp = "192.168.1.10";
         public static string directConnectionAntifurtoIp = "192.168.100.1";
         public static string directConnectionLocaleIp = "192.168.1.100";
+        public static string directConnectionMulticastIp = "224.0.0.1";
 
         public static ReachabilityHelper rh
         {

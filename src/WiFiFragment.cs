@@ -334,7 +334,7 @@ namespace LantaTec
 
                 try
                 {
-                    impianti = sendUDPMulticastMessageAndWaitResponse("224.0.0.1", 6000, "ALL");
+                    impianti = sendUDPMulticastMessageAndWaitResponse(PreferenceManager.GetDefaultSharedPreferences(Activity).GetString("directConnectionMulticastIp", GlobalValues.directConnectionMulticastIp), 6000, "ALL");
                     // Cancel clears the flag before interrupting, so a search that returns after
                     // cancel shows nothing.
                     if (threadRunning == false) return;

@@ -28,7 +28,7 @@ namespace lantatec_ios.ServiceClasses
         public event EventHandler<EventArgs_SocketMuto> Handler_SocketMuto;
 
         public AVEDominaPlus dominaPlus = new AVEDominaPlus();
-        public string EldaDexAPIPAddress = "192.168.1.100";
+        public string EldaDexAPIPAddress = Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(Android.App.Application.Context).GetString("directConnectionLocaleIp", GlobalValues.directConnectionLocaleIp);
         private int EldaDexAPPort = 7001;  //valore di defauly
         private TcpClient client = new TcpClient();
 
@@ -282,7 +282,7 @@ namespace lantatec_ios.ServiceClasses
             bool loop = true;
             while (loop)
             {
-                impianto = sendUDPMulticastMessageAndWaitResponse("224.0.0.1", 6000, "MAC=" + Mac);
+                impianto = sendUDPMulticastMessageAndWaitResponse(Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(Android.App.Application.Context).GetString("directConnectionMulticastIp", GlobalValues.directConnectionMulticastIp), 6000, "MAC=" + Mac);
                 if (impianto != null || n_Attempts >= Max_Attempts)
                 {
                     loop = false;
