@@ -67,7 +67,8 @@ namespace Firebase.Messaging
             if (st != null) service = (FirebaseMessagingService)Activator.CreateInstance(st);
             bool fresh = Application.Context.GetSharedPreferences("com.google.firebase.messaging", FileCreationMode.Private).GetString("token", null) == null;
             var tok = FirebaseMessaging.Instance.GetToken().Work;
-            if (fresh && service != null) tok.ContinueWith(t => service.OnNewToken(t.Result.ToString()));
+            // As FCM, the new token reaches the service after the app's start work (called after the launcher is started).
+            if (fresh && service != null) Android.OS.Looper.MainLooper.Post(() => tok.ContinueWith(t => service.OnNewToken(t.Result.ToString())), 0);
         }
 
         // Data keys, plus title/body for the notification part and from; the service runs off the UI thread.

@@ -69,8 +69,8 @@ static class Program
         var a = (Application)Activator.CreateInstance(types.First(t => t.GetCustomAttribute<ApplicationAttribute>() != null),
             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer }, null);
         a.OnCreate();
-        Fcm.Start(types);
         a.StartActivity(new Intent(a, types.First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true)));
+        Fcm.Start(types);
     }
 
     static void Crash(Exception e)
