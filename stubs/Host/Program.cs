@@ -176,6 +176,10 @@ static class Program
                     if (!dlg.buttons.ContainsKey((int)which)) throw new Bad("the dialog has no " + Rest(1));
                     dlg.Press(which);
                     break;
+                case "start": // an intent to one of the app's activities, sent from the front activity
+                    var at = Assembly.Load("LantaTec").GetTypes().FirstOrDefault(t => t.Name == Arg(1) && t.IsSubclassOf(typeof(Android.App.Activity))) ?? throw new Bad("no activity " + w[1]);
+                    (top ?? throw new Bad("no activity in front")).StartActivity(new Intent(top, at));
+                    break;
                 case "back": // a dialog in front takes the key
                     if (dlg == null) top?.OnBackPressed(); else if (dlg.cancelable) dlg.Dismiss();
                     break;
@@ -240,6 +244,7 @@ static class Program
             if (v is ImageView iv && iv.image != null) sb.Append(" image=").Append(iv.image);
             if (v is CompoundButton cb && cb.Checked) sb.Append(" [checked]");
             if (v is Android.Webkit.WebView wv) sb.Append(" url=").Append(wv.Url);
+            if (v.background?.ToString() is string bg && bg.StartsWith('#')) sb.Append(" bg=").Append(bg);
             sb.Append(v.Enabled ? "\n" : " [disabled]\n");
         }
         if (v is NavigationView nv) foreach (var i in nv.menu.items) sb.Append(' ', depth * 2).Append($"item {ResTable.Lookup(i.ItemId).name} {Q(i.title)}\n");
