@@ -93,4 +93,108 @@ public class SettingsTests
         Assert.StartsWith("activity TabbedActivity", phone.Do("tap rl_selectThemePortrait"));
         Assert.StartsWith("activity TabbedActivity", phone.Do("tap rl_selectPortraitStyle"));
     }
+
+    [Fact]
+    public void DomoticsOptions_SavedAndSentInTheControllersWebViewQuery_BackReturnsToSettings_BarSwitchHidesItsBar()
+    {
+        using var devices = new Devices("--control", "0", "--controller", "port=0,mac=00:11:22:33:44:55,type=WBS,fw=1,user=admin,password=pw");
+        using var phone = OnSettings();
+        phone.Do("check switchComp_domotica");
+        var s = phone.Do("tap rl_DomoticaStyle");
+        foreach (var t in new[] { "switchComp_shadows SwitchCompat \"Shadows\" [checked]", "textViewThermostat TextView \"Round\"", "textViewDeviceSize TextView \"Adaptive\"", "textViewClickType TextView \"Switch\"" })
+            Assert.Contains(t, s);
+        foreach (var id in new[] { "switchComp_deviceGroup", "switchComp_shadows", "switchComp_showiot", "switchComp_hotelmode" })
+            phone.Do("check " + id);
+        Assert.Contains("checktext TextView \"Square\"", phone.Do("tap rl_OptDomotica_Thermostat"));
+        phone.Do("row list1 2");
+        phone.Do("tap rl_OptDomotica_DeviceSize");
+        phone.Do("row list1 0");
+        phone.Do("tap rl_OptDomotica_ClickType");
+        s = phone.Do("row list1 1");
+        foreach (var t in new[] { "textViewThermostat TextView \"Adaptive\"", "textViewDeviceSize TextView \"Uniform\"", "textViewClickType TextView \"Button\"" })
+            Assert.Contains(t, s);
+        Assert.Equal(new[] { "adaptive", "True", "uniform", "button", "False", "True", "True" }, Options(phone)[15..]);
+        s = phone.Do("back");
+        Assert.DoesNotContain("switchComp_shadows", s);
+        Assert.Contains("rl_DomoticaStyle RelativeLayout", s);
+        phone.Do("tab navigation_wifi");
+        phone.Do("tap button_reset_webview");
+        phone.Do("type - 127.0.0.1:" + devices.Controllers[0]);
+        phone.Do("dialog positive");
+        phone.WaitFor("activity LoginActivity");
+        phone.Do("type edUser admin");
+        phone.Do("type edPassword pw");
+        phone.Do("tap loginButton");
+        s = phone.WaitFor("activity WebViewActivity");
+        Assert.Contains("THERMOSTATSTYLE=adaptive&DEVICEGROUP=1&DEVICESIZE=uniform&CLICKTYPE=button&SHADOWS=0&SHOWIOT=1&HOTELMODE=1", s);
+        Assert.DoesNotContain("bottom_bar", s);
+    }
+
+    [Fact]
+    public void IotOptions_SwitchesAndGroupModeSaved_DebugRefusesAWrongPassword()
+    {
+        var data = Phone.NewData();
+        using (var phone = OnSettings(data))
+        {
+            var s = phone.Do("tap rl_IOTStyle");
+            Assert.Contains("expert SwitchCompat \"Expert mode\" [checked]", s);
+            Assert.DoesNotContain("GroupModeChoose", s);
+            phone.Do("check expert");
+            phone.Do("check discard_webview");
+            s = phone.Do("check group_mode");
+            Assert.Contains("txt_group_mode TextView \"Group by room\"", s);
+            Assert.Contains("checktext TextView \"Group by type\"", phone.Do("tap GroupModeChoose"));
+            s = phone.Do("row list1 1");
+            Assert.Contains("txt_group_mode TextView \"Group by type\"", s);
+            s = phone.Do("check debug");
+            Assert.Contains("dialog \"Debug\"\n  message \"Enter the password to open the debug menu\"", s);
+            phone.Do("type - not-the-password");
+            s = phone.Do("dialog positive");
+            Assert.Contains("snackbar \"Cannot open the debug menu\"", s);
+            Assert.Matches("debug SwitchCompat \"Debug\"\n *lbldebug TextView \"Debug\"\n", s);
+            Assert.Equal(new[] { "False", "True", "0", "2" }, Options(phone)[7..11]);
+            phone.Do("check debug");
+            s = phone.Do("dialog negative");
+            Assert.Matches("debug SwitchCompat \"Debug\"\n", s);
+        }
+        using (var phone = OnSettings(data))
+        {
+            var s = phone.Do("tap rl_IOTStyle");
+            foreach (var t in new[] { "expert SwitchCompat \"Expert mode\"\n", "discard_webview SwitchCompat \"Discard web view on exit\" [checked]", "group_mode SwitchCompat \"Group mode\" [checked]", "txt_group_mode TextView \"Group by type\"" })
+                Assert.Contains(t, s);
+        }
+    }
+
+    [Fact]
+    public void HelpPages_OpenInTheBrowser_OnTheHostTheNewServerSwitchPicks()
+    {
+        using var phone = OnSettings();
+        Assert.Contains("browser: https://api.vendor.example/sinottico2.0/UI/faq.php\n", phone.Do("tap sendfeedback"));
+        Assert.Contains("browser: https://api.vendor.example/sinottico2.0/UI/contacts.php\n", phone.Do("tap contactshelp"));
+        Assert.Contains("browser: https://api.vendor.example/sinottico2.0/UI/privacy-policy.php\n", phone.Do("tap privacypolicy"));
+        phone.Do("check switchComp_newConnection");
+        Assert.Contains("browser: https://legacy.vendor.example/sinottico2.0/UI/faq.php\n", phone.Do("tap sendfeedback"));
+    }
+
+    [Fact]
+    public void LogViewer_StartedByIntent_ListsLogLinesNewestFirst()
+    {
+        var data = Phone.NewData();
+        File.WriteAllText(Path.Combine(data, "log.xml"), "01/02/2024 10:00:00-older entry\n");
+        using var phone = new Phone(data);
+        phone.WaitFor("activity TabbedActivity");
+        var s = phone.Do("start LogViewerActivity");
+        Assert.Matches("activity LogViewerActivity\n(.*\n)*  log RecyclerView\n(.*\n)*? *txtbody TextView \"[0-9/]+ [0-9:]+-Google Play Services is available.\"\n(.*\n)*? *txtbody TextView \"01/02/2024 10:00:00-older entry\"\n==", s);
+        Assert.StartsWith("activity TabbedActivity", phone.Do("back"));
+    }
+
+    [Fact]
+    public void UnreadableOptionsFile_IsDropped_AndTheDefaultsShow()
+    {
+        var data = Phone.NewData();
+        File.WriteAllLines(Path.Combine(data, "settings"), new[] { "True", "False", "False", "False", "it", "True", "yes" });
+        using var phone = OnSettings(data);
+        Assert.False(File.Exists(Path.Combine(data, "settings")));
+        Assert.Contains("switchComp_newConnection SwitchCompat \"Use the new server\" [checked]", phone.Screen);
+    }
 }
