@@ -162,7 +162,7 @@ namespace LantaTec
                     string json = encoded["systemId"];
 
 
-                    Cookie cookie = new Cookie("systemId", json, "/", "remote-portal.example");
+                    Cookie cookie = new Cookie("systemId", json, "/", GlobalValues.connectionHost);
 
                     cookies.Add(cookie);
                 }
@@ -197,7 +197,7 @@ namespace LantaTec
                     string json = encoded["systemId"];
 
 
-                    Cookie cookie = new Cookie("tokenQueryString", json, "/", "remote-portal.example");
+                    Cookie cookie = new Cookie("tokenQueryString", json, "/", GlobalValues.connectionHost);
 
                     cookies.Add(cookie);
                 }

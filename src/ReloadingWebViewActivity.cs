@@ -161,7 +161,7 @@ namespace LantaTec
 
             // Types 1, 2 and 3 hide the bottom bar when their own flag is off. Other types always
             // keep it.
-            int type = Intent.GetIntExtra("type", 0);
+            int type = dev_type = Intent.GetIntExtra("type", 0);
             if (type == 1 && !GlobalValues.mBarDomotico)
             {
                 hideBar();

@@ -220,6 +220,7 @@ namespace Android.App
         internal string tag;
         internal int containerId;
         public Activity Activity { get; internal set; }
+        public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
     }
 
     public class FragmentManager : Java.Lang.Object
@@ -239,7 +240,14 @@ namespace Android.App
         public virtual FragmentTransaction Add(int containerViewId, Fragment fragment, string tag) { fragment.containerId = containerViewId; fragment.tag = tag; ops.Add(fragment); return this; }
         public virtual int Commit()
         {
-            Looper.MainLooper.Post(() => { foreach (var f in ops) { f.Activity = fm.activity; fm.added.Add(f); } }, 0);
+            Looper.MainLooper.Post(() =>
+            {
+                foreach (var f in ops)
+                {
+                    f.Activity = fm.activity; fm.added.Add(f);
+                    if (fm.activity.FindViewById(f.containerId) is ViewGroup c && f.OnCreateView(LayoutInflater.From(fm.activity), c, null) is View v) c.AddView(v);
+                }
+            }, 0);
             return 0;
         }
     }

@@ -73,13 +73,19 @@ namespace Android.Gms.Maps
         public Circle AddCircle(CircleOptions options) { var c = new Circle { options = options }; circles.Add(c); return c; }
         public void AnimateCamera(CameraUpdate update) { camera = update.position; }
         public void Clear() { markers.Clear(); circles.Clear(); }
+        internal IEnumerable<string> Lines() => markers.Select(m => "marker " + m.position).Concat(circles.Select(c => $"circle {c.options.center} {c.options.radius} m"))
+            .Append(camera == null ? "camera -" : $"camera {camera.target} zoom {camera.zoom}");
     }
+
+    // The map's view: the screen lists what the map shows.
+    public class MapView : Android.Widget.FrameLayout { internal GoogleMap map; public MapView(Context context) : base(context) { } }
 
     public class MapFragment : Android.App.Fragment
     {
         internal GoogleMapOptions options;
         internal GoogleMap map;
         public static MapFragment NewInstance(GoogleMapOptions options) => new() { options = options };
+        public override Android.Views.View OnCreateView(Android.Views.LayoutInflater inflater, Android.Views.ViewGroup container, Bundle savedInstanceState) => new MapView(Activity) { map = map ??= new GoogleMap() };
         // The map is ready on the UI thread after the request, as with Play services.
         public virtual void GetMapAsync(IOnMapReadyCallback callback) => Looper.MainLooper.Post(() => callback.OnMapReady(map ??= new GoogleMap()), 0);
     }

@@ -9,15 +9,15 @@ namespace Android.Net
     public class NetworkInfo : Java.Lang.Object
     {
         internal NetworkInfo() { }
-        public virtual ConnectivityType Type => ConnectivityType.Wifi;
+        public virtual ConnectivityType Type => Wifi.WifiManager.enabled ? ConnectivityType.Wifi : ConnectivityType.Mobile;
         public virtual bool IsConnected => true;
     }
 
-    // The phone is on Wi-Fi unless the run turns it off (WifiManager.enabled).
+    // The phone is on Wi-Fi unless the run turns it off (WifiManager.enabled); then it is on mobile data.
     public class ConnectivityManager : Java.Lang.Object
     {
         internal ConnectivityManager() { }
-        public virtual NetworkInfo ActiveNetworkInfo => Wifi.WifiManager.enabled ? new NetworkInfo() : null;
+        public virtual NetworkInfo ActiveNetworkInfo => new NetworkInfo();
     }
 
     public abstract class Uri : Java.Lang.Object

@@ -1,5 +1,6 @@
-// Stands in for Android.Webkit: the WebView (URL, settings, clients and script interfaces kept), its clients and cookies.
+// Stands in for Android.Webkit: the WebView (loads pages, raises its client's events, keeps script interfaces), its clients and cookies.
 using System.Net;
+using System.Text.RegularExpressions;
 using Android.Content;
 using Android.Graphics;
 using Android.OS;
@@ -7,7 +8,7 @@ using Android.Views;
 
 namespace Android.Webkit
 {
-    public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Timeout = -8 }
+    public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Timeout = -8, FileNotFound = -14 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class JavascriptInterfaceAttribute : Attribute { }
@@ -47,22 +48,60 @@ namespace Android.Webkit
         }
     }
 
-    // Keeps what the app asks of it; fetching and showing pages belongs to the running phone.
+    // Loads pages as the phone's WebView: http(s) with a .NET HttpClient (so the run's proxy applies) carrying the
+    // CookieManager's cookies, file pages from disk; the client's events come on the UI thread; Title is the page's <title>.
     public class WebView : ViewGroup
     {
+        static readonly HttpClient http = new(new HttpClientHandler { CookieContainer = CookieManager.Jar }) { Timeout = TimeSpan.FromSeconds(15) };
         internal readonly Dictionary<string, Java.Lang.Object> scripts = new();
         internal WebViewClient client;
         internal WebChromeClient chrome;
         internal string data;
+        int gen;
         public WebView(Context context) : base(context) { }
         public virtual WebSettings Settings { get; } = new();
         public virtual string Url { get; private set; }
+        public virtual string Title { get; private set; }
         public virtual void SetWebViewClient(WebViewClient client) { this.client = client; }
         public virtual void SetWebChromeClient(WebChromeClient client) { chrome = client; }
         public virtual void AddJavascriptInterface(Java.Lang.Object @object, string name) { scripts[name] = @object; }
-        public virtual void LoadUrl(string url) { Url = url; data = null; }
-        public virtual void LoadData(string data, string mimeType, string encoding) { Url = "data:" + mimeType; this.data = data; }
-        public virtual void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) { Url = baseUrl ?? "about:blank"; this.data = data; }
+        public virtual void LoadUrl(string url) => Load(url, null);
+        public virtual void LoadData(string data, string mimeType, string encoding) => Load("data:" + mimeType, data);
+        public virtual void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) => Load(baseUrl ?? "about:blank", data);
+
+        void Load(string url, string body)
+        {
+            (Url, data, Title) = (url, body, null);
+            int g = ++gen;
+            void Ui(Action a) => Looper.MainLooper.Post(() => { if (g == gen) a(); }, 0);
+            Ui(() => client?.OnPageStarted(this, url, null));
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                string page = body ?? "", error = null, final = url;
+                var code = ClientError.Unknown;
+                HttpResponseMessage r = null;
+                try
+                {
+                    var u = body != null || url == "about:blank" ? null : new System.Uri(url);
+                    if (u?.IsFile == true) page = File.ReadAllText(u.LocalPath);
+                    else if (u != null) { r = await http.GetAsync(u); page = await r.Content.ReadAsStringAsync(); final = r.RequestMessage.RequestUri.ToString(); }
+                }
+                catch (HttpRequestException e) { (code, error) = (e.HttpRequestError == HttpRequestError.NameResolutionError ? ClientError.HostLookup : ClientError.Connect, e.Message); }
+                catch (System.Threading.Tasks.TaskCanceledException) { (code, error) = (ClientError.Timeout, "timed out"); }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException or UriFormatException) { (code, error) = (ClientError.FileNotFound, e.Message); }
+                Ui(() =>
+                {
+                    if (error != null) client?.OnReceivedError(this, code, error, url);
+                    else
+                    {
+                        var t = Regex.Match(page, "<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                        (Url, Title) = (final, t.Success ? WebUtility.HtmlDecode(t.Groups[1].Value.Trim()) : final);
+                        if (r?.IsSuccessStatusCode == false) client?.OnReceivedHttpError(this, null, new WebResourceResponse());
+                    }
+                    client?.OnPageFinished(this, url);
+                });
+            });
+        }
         public virtual WebBackForwardList SaveState(Bundle outState) { outState.map["webview.url"] = Url; return new WebBackForwardList(); }
         public virtual WebBackForwardList RestoreState(Bundle inState)
         {

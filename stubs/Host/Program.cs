@@ -239,9 +239,10 @@ static class Program
             if (v is BottomNavigationItemView bi) sb.Append(' ').Append(Q(bi.item.title)).Append(bi.item.IsChecked ? " [checked]" : "");
             if (v is ImageView iv && iv.image != null) sb.Append(" image=").Append(iv.image);
             if (v is CompoundButton cb && cb.Checked) sb.Append(" [checked]");
-            if (v is Android.Webkit.WebView wv) sb.Append(" url=").Append(wv.Url);
+            if (v is Android.Webkit.WebView wv) sb.Append(" url=").Append(wv.Url).Append(wv.Title == null ? "" : " title=" + Q(wv.Title));
             sb.Append(v.Enabled ? "\n" : " [disabled]\n");
         }
+        if (v is Android.Gms.Maps.MapView mv) foreach (var l in mv.map.Lines()) sb.Append(' ', depth * 2).Append(l).Append('\n');
         if (v is NavigationView nv) foreach (var i in nv.menu.items) sb.Append(' ', depth * 2).Append($"item {ResTable.Lookup(i.ItemId).name} {Q(i.title)}\n");
         if (v is ViewGroup g) foreach (var c in g.children.ToArray()) Print(sb, c, depth, v is RecyclerView or AdapterView);
     }
