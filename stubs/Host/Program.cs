@@ -197,7 +197,8 @@ static class Program
     {
         if (v == null || v.Visibility != ViewStates.Visible) yield break;
         yield return v;
-        if (v is ViewGroup g) foreach (var c in g.children.ToArray()) foreach (var x in Visible(c)) yield return x;
+        // A FrameLayout draws its children over each other, the last on top; a touch reaches the front one first.
+        if (v is ViewGroup g) foreach (var c in g is FrameLayout ? g.children.AsEnumerable().Reverse().ToArray() : g.children.ToArray()) foreach (var x in Visible(c)) yield return x;
     }
 
     // The page's script calling a method of the object given to AddJavascriptInterface; the bridge runs off the UI thread.
@@ -245,7 +246,7 @@ static class Program
             if (v is ImageView iv && iv.image != null) sb.Append(" image=").Append(iv.image);
             if (v is CompoundButton cb && cb.Checked) sb.Append(" [checked]");
             if (v is Android.Webkit.WebView wv) sb.Append(" url=").Append(wv.Url).Append(wv.Title == null ? "" : " title=" + Q(wv.Title));
-            if (v.background?.ToString() is string bg && bg.StartsWith('#')) sb.Append(" bg=").Append(bg);
+            if (v.background?.ToString() is string bg) sb.Append(" bg=").Append(bg);
             sb.Append(v.Enabled ? "\n" : " [disabled]\n");
         }
         if (v is Android.Gms.Maps.MapView mv) foreach (var l in mv.map.Lines()) sb.Append(' ', depth * 2).Append(l).Append('\n');
