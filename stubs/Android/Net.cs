@@ -13,11 +13,12 @@ namespace Android.Net
         public virtual bool IsConnected => true;
     }
 
-    // The phone is on Wi-Fi unless the run turns it off (WifiManager.enabled); then it is on mobile data.
+    // The phone is on Wi-Fi unless the run turns it off (WifiManager.enabled); then it is on mobile data; with no network (offline) none.
     public class ConnectivityManager : Java.Lang.Object
     {
+        internal static bool offline;
         internal ConnectivityManager() { }
-        public virtual NetworkInfo ActiveNetworkInfo => new NetworkInfo();
+        public virtual NetworkInfo ActiveNetworkInfo => offline ? null : new NetworkInfo();
     }
 
     public abstract class Uri : Java.Lang.Object

@@ -1,0 +1,185 @@
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace LantaTec.Tests;
+
+// Issues 5 and 6: the Installations tab (cloud list + address book + IoT book) and adding an installation.
+public class InstallationsTests
+{
+    const string Email = "anna@example.org", Garden = "0A:0B:0C:0D:0E:01", Shed = "0A:0B:0C:0D:0E:02";
+    const string Villa = """{"Impianto":"11111111","Nome":"Villa","MAC":"00:11:22:33:44:55","Tipo":"0"}""";
+
+    static Cloud CloudWith(string installations = "") =>
+        new($$"""{"accounts":[{"email":"{{Email}}","password":"secret","installations":[{{installations}}]}]}""");
+
+    // The IoT book as the app keeps it: Ssid and Pwd shifted +1 and base64'd.
+    static string Enc(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s.Select(c => (char)(c + 1)).ToArray()));
+    static string Iot(string name, string mac, bool router, bool send = false) =>
+        $"<deviceInfoIOT><Ssid>{Enc(name + "Net")}</Ssid><Pwd>{Enc("pw" + name)}</Pwd><MeshID>M-{name}</MeshID><RNMac>{mac}</RNMac><IpAddress>127.0.0.1</IpAddress>" +
+        $"<HasRouter>{(router ? "true" : "false")}</HasRouter><mustSendToCloud>{(send ? "true" : "false")}</mustSendToCloud><NomeImpianto>{name}</NomeImpianto></deviceInfoIOT>";
+
+    static string Data(bool login, string addressBook, params string[] iot)
+    {
+        var d = Phone.NewData();
+        if (login) Phone.StoreLogin(d, Email, "secret");
+        if (addressBook != null) File.WriteAllText(Path.Combine(d, "addressbook.xml"), $"<ArrayOfDeviceInfo>{addressBook}</ArrayOfDeviceInfo>");
+        File.WriteAllText(Path.Combine(d, "iotbook.xml"), $"<ArrayOfDeviceInfoIOT>{string.Concat(iot)}</ArrayOfDeviceInfoIOT>");
+        return d;
+    }
+
+    static string[] Names(string screen) => Regex.Matches(screen, "nameText TextView \"([^\"]*)\"").Select(m => m.Groups[1].Value).ToArray();
+    static string Book(string data) => File.ReadAllText(Path.Combine(data, "iotbook.xml"));
+
+    [Fact]
+    public void List_MergesCloudAddressBookAndIotBook_InvitationsAndRefresh()
+    {
+        using var cloud = CloudWith(Villa + """,{"Impianto":"2","Nome":"Invited","MAC":"AA:01","Tipo":"1","Role":"2","UserStatus":"0"},""" +
+            """{"Impianto":"3","Nome":"Refused","MAC":"AA:02","Tipo":"1","Role":"2","UserStatus":"9"}""");
+        var data = Data(true, "<deviceInfo><MACAddress>00:11:22:33:44:55</MACAddress><friendlyDesc>Old name</friendlyDesc><Impianto>11111111</Impianto></deviceInfo>",
+            Iot("Shed", Shed, true), Iot("Garden", Garden, false));
+        using var phone = new Phone(data, cloud);
+        var s = phone.WaitFor("nameText TextView \"Villa\"");
+        Assert.Equal(new[] { "Garden - ACCESS POINT", "Shed - ROUTER", "Villa" }, Names(s));
+        Assert.Contains("impianto ImageView image=impianto_tipo_0_light", s);
+        Assert.Contains("imgTrash ImageButton bg=icontrash_green", s);
+        Assert.Contains("cloud ImageView image=cloud\n", s);
+        Assert.Contains("invitationsPanel TextView \"You have pending invitations\"", s);
+        Assert.Contains("browser: https://api.vendor.example/sinottico2.0/UI/listImpianti.php", phone.Do("tap invitationsPanel"));
+        cloud.Post("/installation?email=" + Email, """{"Nome":"Lake house","MAC":"11:22:33:44:55:66","Tipo":"1"}""");
+        phone.Do("pull refresher");
+        Assert.Contains("Lake house", Names(phone.WaitFor("\"Lake house\"")));
+    }
+
+    [Fact]
+    public void List_EmptyAccountShowsItsText_OfflineShowsTheCodesMessage()
+    {
+        using var cloud = CloudWith();
+        using (var phone = new Phone(Data(true, null), cloud))
+            phone.WaitFor("emptyElement TextView \"No installations yet\"");
+        using (var phone = new Phone(Data(true, null, Iot("Garden", Garden, false)), cloud, "--offline"))
+            Assert.Empty(Names(phone.WaitFor("snackbar \"Remote connection failed\"")));
+    }
+
+    [Fact]
+    public void LoggedOut_ListsOnlyIotBook_AndOnlyIotTypeCanBeAdded()
+    {
+        using var cloud = CloudWith(Villa);
+        using var phone = new Phone(Data(false, "<deviceInfo><MACAddress>00:11:22:33:44:55</MACAddress><friendlyDesc>Villa</friendlyDesc><password>pw1234</password><Impianto>11111111</Impianto></deviceInfo>",
+            Iot("Garden", Garden, false)), cloud);
+        phone.WaitFor("activity TabbedActivity");
+        phone.Do("tab navigation_logout");
+        Assert.Equal(new[] { "Garden - ACCESS POINT" }, Names(phone.WaitFor("Garden")));
+        var s = phone.Do("tap btnNuovoImpianto");
+        Assert.Equal(2, Regex.Matches(s, "panelcontainer RelativeLayout bg=button_grey").Count);
+        Assert.Single(Regex.Matches(s, "panelcontainer RelativeLayout bg=button_main_orange"));
+        Assert.DoesNotContain("Security system", phone.Do("row nuovoimpianto_tipologie_list 0"));
+        Assert.DoesNotContain("nuovoimpianto_password_nome_textview", phone.Do("row nuovoimpianto_tipologie_list 1"));
+        Assert.Contains("btnVerifyAP", phone.Do("row nuovoimpianto_tipologie_list 2"));   // WizardIOT
+    }
+
+    [Fact]
+    public void Favourite_SetShownAfterRestart_Cleared()
+    {
+        using var cloud = CloudWith();
+        var data = Data(true, null, Iot("Garden", Garden, false));
+        using (var phone = new Phone(data, cloud))
+        {
+            phone.WaitFor("Garden");
+            var s = phone.Do("row recyclerView 0 imgFavoritePreferiti");
+            Assert.Contains("snackbar \"Added to favourites\"", s);
+            Assert.Contains("image=favourite_on", s);
+        }
+        Assert.Contains($"<string name=\"FavouriteToken\">{Garden}</string>", File.ReadAllText(Directory.GetFiles(Path.Combine(data, "shared_prefs"), "*_preferences.xml")[0]));
+        using (var phone = new Phone(data, cloud))
+        {
+            phone.WaitFor("image=favourite_on");
+            var s = phone.Do("row recyclerView 0 imgFavoritePreferiti");
+            Assert.Contains("snackbar \"Removed from favourites\"", s);
+            Assert.Contains("image=favourite_off", s);
+        }
+    }
+
+    [Fact]
+    public void DeleteLocalIotPlant_KeepLeavesIt_DeleteRemovesIt()
+    {
+        var data = Data(false, null, Iot("Garden", Garden, false), Iot("Shed", Shed, true));
+        using var phone = new Phone(data);
+        phone.WaitFor("activity TabbedActivity");
+        phone.Do("tab navigation_logout");
+        phone.WaitFor("Garden");
+        var s = phone.Do("row recyclerView 0 imgTrash");
+        Assert.Contains("dialog \"Delete installation\"", s);
+        Assert.Contains("button positive \"Delete\"", s);
+        Assert.Contains("Garden - ACCESS POINT", phone.Do("dialog negative"));
+        phone.Do("row recyclerView 0 imgTrash");
+        phone.Do("dialog positive");
+        Assert.Equal(new[] { "Shed - ROUTER" }, Names(phone.WaitFor(x => !x.Contains("Garden"), what: "Garden gone")));
+        Assert.DoesNotContain(Garden, Book(data));
+        Assert.Contains(Shed, Book(data));
+    }
+
+    [Fact]
+    public void IotBackup_UploadedWhenListLoadsLoggedIn_FlagCleared()
+    {
+        using var cloud = CloudWith();
+        var data = Data(true, null, Iot("Garden", Garden, false, send: true), Iot("Shed", Shed, true));
+        using var phone = new Phone(data, cloud);
+        phone.WaitFor("Shed - ROUTER");
+        phone.WaitFor(_ => !Book(data).Contains("<mustSendToCloud>true"), what: "the flag cleared");
+        var mesh = System.Text.Json.JsonDocument.Parse(cloud.State()).RootElement.GetProperty("mesh");
+        Assert.Equal(1, mesh.GetArrayLength());
+        Assert.Equal("""{"meshid":"M-Garden","ssid":"GardenNet","password":"pwGarden","macaddress":"0A0B0C0D0E01"}""", mesh[0].GetRawText());
+    }
+
+    [Fact]
+    public void NewInstallation_TypeNamePassword_CloudCode_SavedAndListed()
+    {
+        using var cloud = CloudWith();
+        using var phone = new Phone(Data(true, null), cloud);
+        phone.WaitFor("No installations yet");
+        phone.Do("tap btnNuovoImpianto");
+        Assert.Contains("nomeimpianto TextView \"Security system\"", phone.Do("row nuovoimpianto_tipologie_list 0"));
+        phone.Do("row nuovoimpianto_tipologie_list 1");
+        phone.Do("type nuovoimpianto_password_nome_textview Lake");
+        phone.Do("type nuovoimpianto_password_password_textview pass77");
+        phone.Do("type nuovoimpianto_password_confirm_password_textview pass77");
+        phone.Do("tap nuovoimpianto_password_confirm_button");
+        var s = phone.WaitFor("nuovoaccount_conferma_codice_textview");
+        var code = Regex.Match(s, @"Installation code\\n(\d+)").Groups[1].Value;
+        Assert.Contains($"\"Impianto\":\"{code}\",\"Nome\":\"Lake\",\"MAC\":\"\",\"IP\":\"\",\"Tipo\":\"1\"", cloud.State());
+        Assert.Contains("\"Password\":\"pass77\"", cloud.State());
+        Assert.Contains($"nuovoaccount_conferma_accoun_textview TextView \"Account\\n{Email}\"", s);
+        Assert.Contains("nuovoaccount_conferma_tipoimpianto_textview TextView \"Security system\"", s);
+        Assert.DoesNotContain("nomeimpianto", phone.Do("tap conferma_createplant_button"));
+        phone.Do("pull refresher");
+        Assert.Equal(new[] { "Lake" }, Names(phone.WaitFor("\"Lake\"")));
+    }
+
+    [Fact]
+    public void NewInstallation_FormChecksAndCloudRefusal()
+    {
+        using var cloud = CloudWith();
+        using var phone = new Phone(Data(true, null), cloud);
+        phone.WaitFor("No installations yet");
+        phone.Do("tap btnNuovoImpianto");
+        phone.Do("row nuovoimpianto_tipologie_list 1");
+        string Try(string name, string pw, string confirm)
+        {
+            phone.Do("type nuovoimpianto_password_nome_textview " + name);
+            phone.Do("type nuovoimpianto_password_password_textview " + pw);
+            phone.Do("type nuovoimpianto_password_confirm_password_textview " + confirm);
+            phone.Do("tap nuovoimpianto_password_confirm_button");
+            return Regex.Match(phone.WaitFor("snackbar"), "snackbar \"(.*)\"").Groups[1].Value;
+        }
+        const string Rule = "The password needs 6 characters or more, without & or |";
+        Assert.Equal(Rule, Try("Lake", "abcde", "abcde"));
+        Assert.Equal(Rule, Try("Lake", "abc&def", "abc&def"));
+        Assert.Equal(Rule, Try("Lake", "abc|def", "abc|def"));
+        Assert.Equal("The passwords do not match", Try("Lake", "abcdef", "abcdeg"));
+        Assert.Equal("Fill in every field", Try("", "abcdef", "abcdef"));
+        cloud.Post("/account", $$"""{"email":"{{Email}}","password":"changed"}""");
+        Assert.Equal("Request not authorised", Try("Lake", "abcdef", "abcdef"));
+        Assert.DoesNotContain("\"Nome\":\"Lake\"", cloud.State());
+    }
+}
