@@ -34,7 +34,7 @@ public class WifiTests
     public void ConnectToControllerAndAlarmByIp_NoControllerGivesInvalidDevice()
     {
         using var dev = new Devices("--controller", "port=0,mac=00:11:22:33:44:55,type=TS01,fw=517,user=admin,password=pw1",
-            "--controller", "port=0,mac=00:11:22:33:44:66,type=AF927,fw=AF927-[v2.03]");
+            "--controller", "port=0,mac=00:11:22:33:44:66,type=AF927,fw=AF927-[v203.1]");
         using var p = Start();
         p.Do("tab navigation_wifi");
         string ts = "127.0.0.1:" + dev.Controllers[0], af = "127.0.0.1:" + dev.Controllers[1];
