@@ -217,7 +217,7 @@ namespace LantaTec.Fragments
             if (deviceIOT != null)
             {
                 var transaction = FragmentManager.BeginTransaction();
-                WizardIOT nextFrag = new WizardIOT(deviceIOT, "");
+                WizardIOT nextFrag = new WizardIOT(AddressBookManager.GetIOTBook().FirstOrDefault(x => x.RNMac == this.deviceInfo.MACAddress) ?? deviceIOT, "");
 
                 transaction.Replace(Resource.Id.fragment_container, nextFrag);
                 transaction.SetTransition(FragmentTransaction.TransitFragmentFade);
@@ -397,14 +397,14 @@ namespace LantaTec.Fragments
                 {
 
                     EldaDexDisconnect();
-                    ShowAlert(Resource.String.iot_configurazione_errore, Resource.String.dlg_title_error);
+                    ShowAlert(Resource.String.dlg_title_error, Resource.String.iot_configurazione_errore);
                     return;
                 }
 
 
             }
             EldaDexDisconnect();
-            ShowAlert(Resource.String.iot_configurazione_ok, Resource.String.iot_configurazione_errore);
+            ShowAlert(Resource.String.renamePlant, Resource.String.iot_configurazione_ok);
         }
 
         protected void timerConfigurazione_Enlapsed_Owner(object sender, ElapsedEventArgs e)

@@ -24,7 +24,8 @@ namespace Microsoft.Maui.Networking
 
     public static class Connectivity
     {
-        public static IEnumerable<ConnectionProfile> ConnectionProfiles => Android.Net.Wifi.WifiManager.enabled ? new[] { ConnectionProfile.WiFi } : Array.Empty<ConnectionProfile>();
+        public static IEnumerable<ConnectionProfile> ConnectionProfiles => Android.Net.Wifi.WifiManager.enabled ? new[] { ConnectionProfile.WiFi }
+            : Android.Net.ConnectivityManager.mobileData ? new[] { ConnectionProfile.Cellular } : Array.Empty<ConnectionProfile>();
     }
 }
 

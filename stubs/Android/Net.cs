@@ -9,15 +9,16 @@ namespace Android.Net
     public class NetworkInfo : Java.Lang.Object
     {
         internal NetworkInfo() { }
-        public virtual ConnectivityType Type => ConnectivityType.Wifi;
+        public virtual ConnectivityType Type => Wifi.WifiManager.enabled ? ConnectivityType.Wifi : ConnectivityType.Mobile;
         public virtual bool IsConnected => true;
     }
 
-    // The phone is on Wi-Fi unless the run turns it off (WifiManager.enabled).
+    // The phone is on Wi-Fi unless the run turns it off (WifiManager.enabled); then it is on mobile data if the run says so.
     public class ConnectivityManager : Java.Lang.Object
     {
+        public static bool mobileData;
         internal ConnectivityManager() { }
-        public virtual NetworkInfo ActiveNetworkInfo => Wifi.WifiManager.enabled ? new NetworkInfo() : null;
+        public virtual NetworkInfo ActiveNetworkInfo => Wifi.WifiManager.enabled || mobileData ? new NetworkInfo() : null;
     }
 
     public abstract class Uri : Java.Lang.Object

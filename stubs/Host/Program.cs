@@ -30,6 +30,7 @@ static class Program
                 case "--data": data = args[++i]; break;
                 case "--pref": prefs.Add(args[++i]); break;
                 case "--wifi-off": Android.Net.Wifi.WifiManager.enabled = false; break;
+                case "--mobile-data": Android.Net.Wifi.WifiManager.enabled = false; Android.Net.ConnectivityManager.mobileData = true; break;
                 case "--ssid": Android.Net.Wifi.WifiManager.ssids.Add(args[++i]); break;
                 case "--deny": PackageManager.Denied.Add(args[++i].Contains('.') ? args[i] : "android.permission." + args[i]); break;
                 case "--location":
