@@ -13,11 +13,12 @@ namespace Android.Net
         public virtual bool IsConnected => true;
     }
 
-    // The phone is on Wi-Fi unless the run turns it off (WifiManager.enabled); then it is on mobile data.
+    // The phone is on Wi-Fi unless the run turns it off (WifiManager.enabled); then it is on mobile data if the run says so.
     public class ConnectivityManager : Java.Lang.Object
     {
+        public static bool mobileData;
         internal ConnectivityManager() { }
-        public virtual NetworkInfo ActiveNetworkInfo => new NetworkInfo();
+        public virtual NetworkInfo ActiveNetworkInfo => Wifi.WifiManager.enabled || mobileData ? new NetworkInfo() : null;
     }
 
     public abstract class Uri : Java.Lang.Object

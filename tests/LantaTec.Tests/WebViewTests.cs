@@ -72,7 +72,7 @@ public class WebViewTests
     [Fact]
     public void OpenRemotely_GoesThroughTheCloudAccess()
     {
-        using var r = new Rig(new[] { Wbs }, Home, opts: new[] { "--wifi-off" });
+        using var r = new Rig(new[] { Wbs }, Home, opts: new[] { "--mobile-data" });
         r.Tap("Home");
         var s = r.P.WaitFor(Title(A, "/main.php"));
         Assert.Contains("url=https://api.vendor.example/access/main.php?GUI=akomi", s);
