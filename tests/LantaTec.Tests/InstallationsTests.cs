@@ -57,7 +57,7 @@ public class InstallationsTests
         using var cloud = CloudWith();
         using (var phone = new Phone(Data(true, null), cloud))
             phone.WaitFor("emptyElement TextView \"No installations yet\"");
-        using (var phone = new Phone(Data(true, null, Iot("Garden", Garden, false)), cloud, "--offline"))
+        using (var phone = new Phone(Data(true, null, Iot("Garden", Garden, false)), cloud, "--wifi-off"))
             Assert.Empty(Names(phone.WaitFor("snackbar \"Remote connection failed\"")));
     }
 
