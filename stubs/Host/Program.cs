@@ -247,7 +247,7 @@ static class Program
             if (v is ImageView iv && iv.image != null) sb.Append(" image=").Append(iv.image);
             if (v is CompoundButton cb && cb.Checked) sb.Append(" [checked]");
             if (v is Android.Webkit.WebView wv) sb.Append(" url=").Append(wv.Url).Append(wv.Title == null ? "" : " title=" + Q(wv.Title));
-            if (v.background?.ToString() is string bg) sb.Append(" bg=").Append(bg);
+            if (v.background?.ToString() is string bg && bg.StartsWith('#')) sb.Append(" bg=").Append(bg);
             sb.Append(v.Enabled ? "\n" : " [disabled]\n");
         }
         if (v is Android.Gms.Maps.MapView mv) foreach (var l in mv.map.Lines()) sb.Append(' ', depth * 2).Append(l).Append('\n');

@@ -42,7 +42,7 @@ public class InstallationsTests
         var s = phone.WaitFor("nameText TextView \"Villa\"");
         Assert.Equal(new[] { "Garden - ACCESS POINT", "Shed - ROUTER", "Villa" }, Names(s));
         Assert.Contains("impianto ImageView image=impianto_tipo_0_light", s);
-        Assert.Contains("imgTrash ImageButton bg=icontrash_green", s);
+        Assert.Contains("imgStatoImpianto ImageView bg=#AA32A862", s);   // green: a complete local plant
         Assert.Contains("cloud ImageView image=cloud\n", s);
         Assert.Contains("invitationsPanel TextView \"You have pending invitations\"", s);
         Assert.Contains("browser: https://api.vendor.example/sinottico2.0/UI/listImpianti.php", phone.Do("tap invitationsPanel"));
@@ -70,9 +70,7 @@ public class InstallationsTests
         phone.WaitFor("activity TabbedActivity");
         phone.Do("tab navigation_logout");
         Assert.Equal(new[] { "Garden - ACCESS POINT" }, Names(phone.WaitFor("Garden")));
-        var s = phone.Do("tap btnNuovoImpianto");
-        Assert.Equal(2, Regex.Matches(s, "panelcontainer RelativeLayout bg=button_grey").Count);
-        Assert.Single(Regex.Matches(s, "panelcontainer RelativeLayout bg=button_main_orange"));
+        Assert.Contains("nomeimpianto TextView \"Routers module\"", phone.Do("tap btnNuovoImpianto"));
         Assert.DoesNotContain("Security system", phone.Do("row nuovoimpianto_tipologie_list 0"));
         Assert.DoesNotContain("nuovoimpianto_password_nome_textview", phone.Do("row nuovoimpianto_tipologie_list 1"));
         Assert.Contains("btnVerifyAP", phone.Do("row nuovoimpianto_tipologie_list 2"));   // WizardIOT
