@@ -558,7 +558,7 @@ namespace LantaTec
         }
         public override void OnBackPressed()
         {
-            AndroidX.Fragment.App.Fragment frag = framentVisibileTag();
+            AndroidX.Fragment.App.Fragment frag = SupportFragmentManager.FindFragmentById(Resource.Id.content_frame) ?? SupportFragmentManager.FindFragmentById(Resource.Id.fragment_container) ?? framentVisibileTag();
 
             // Wizards step back one page until canClose allows leaving them.
             if (frag is WizardIOT)

@@ -1832,7 +1832,7 @@ namespace LantaTec.Fragments
                 // earlier list left. If End never comes, timerListaDispositivi closes the wait
                 // after 20 s.
                 case DeviceListStatus.First:
-                    ParDeviceList.Clear();
+                    Activity.RunOnUiThread(() => ParDeviceList.Clear());
                     GlobalValues.ShowWait(Resources.GetString(Resource.String.waiting_device_list));
                     this.ReloadData();
                     break;
@@ -1864,12 +1864,12 @@ namespace LantaTec.Fragments
                         // kept. Their MACs are compared after trimming.
                         if (ParCercaDispositivi==true)
                         {
-                            ParDeviceList.Add(d);
+                            Activity.RunOnUiThread(() => ParDeviceList.Add(d));
                         } else
                         {
                             if (e.macAddr.TrimEnd() == ParAPID || e.macAddr.TrimEnd() == ParRNID)
                             {
-                                ParDeviceList.Add(d);
+                                Activity.RunOnUiThread(() => ParDeviceList.Add(d));
                             }
                         }
 

@@ -48,7 +48,7 @@ class Gateway : Dev
                     commands.Add(new { cmd = "UDP", args = new[] { text } });
                     var r = Router;
                     var d = text == "ALL" ? r ?? this : text.StartsWith("MAC=") ? All.FirstOrDefault(x => Eq(x.mac, text[4..]) && (x == this || x.role == "router")) : null;
-                    reply = d == null ? null : AVEDominaPlus.UdpReply(r != null ? IotPlant.ROUTER : IotPlant.GATEWAY, d.mac, plantName);
+                    reply = d == null ? null : AVEDominaPlus.UdpReply(r != null ? IotPlant.ROUTER : IotPlant.GATEWAY, d.mac, plantName != "" ? plantName : d.name);   // a new plant has only device names
                 }
                 if (reply != null) { var b = Encoding.UTF8.GetBytes(reply); udp.Send(b, b.Length, ep); }
             }
@@ -150,7 +150,7 @@ class Gateway : Dev
             case "IDENTIFY":
             {
                 var t = Find(S(1));
-                if (t != null) { t.identify++; Console.WriteLine("identify " + t.mac); }
+                if (t != null) { t.identify++; Console.WriteLine($"identify {t.mac}: {t.name} blinks"); }
                 break;
             }
             case "NAME": plantName = S(1); break;
