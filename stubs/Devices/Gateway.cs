@@ -137,7 +137,7 @@ class Gateway : Dev
                 var t = S(2) != "" ? Find(S(2)) : role == MeshDevice.RN ? Root : this;
                 if (t?.silent == true) break;
                 bool ok = t != null && t.alive && !t.failing;
-                if (ok) { (t.ssid, t.password) = (S(3), S(4)); if (t.role == "gateway") t.role = "router"; }
+                if (ok) { (t.ssid, t.password) = (S(3), S(4)); if (t.role == "gateway" && Router == null) t.role = "router"; }   // the mesh keeps one root
                 Add("ROUTER", role, ok, t?.mac ?? S(2));
                 break;
             }
