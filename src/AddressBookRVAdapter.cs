@@ -191,8 +191,8 @@ namespace LantaTec
 				{
 					DisplayCustomDialog(GlobalValues.mainVC.Resources.GetString(Resource.String.ConfirmDelete),
 																		GlobalValues.mainVC.Resources.GetString(Resource.String.ConfirmDeleteMessage),
-																		GlobalValues.mainVC.Resources.GetString(Resource.String.ConfirmDeletePositiveBtn),
 																		GlobalValues.mainVC.Resources.GetString(Resource.String.ConfirmDeleteNegativeBtn),
+																		GlobalValues.mainVC.Resources.GetString(Resource.String.ConfirmDeletePositiveBtn),
 																		devices[vh.LayoutPosition]);
 				};
 
