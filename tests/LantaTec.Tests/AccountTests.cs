@@ -14,11 +14,7 @@ public class AccountTests
         JsonDocument.Parse(c.State()).RootElement.GetProperty("accounts").EnumerateArray().First(a => a.GetProperty("email").GetString() == email);
     internal static string[] Tokens(Cloud c, string email = "anna@example.org") => Account(c, email).GetProperty("tokens").EnumerateArray().Select(t => t.GetString()).ToArray();
     // The phone's install token, as the push channel registered it.
-    internal static string PhoneToken(Cloud c) { Until(() => JsonDocument.Parse(c.State()).RootElement.GetProperty("connected").GetArrayLength() > 0); return JsonDocument.Parse(c.State()).RootElement.GetProperty("connected")[0].GetString(); }
-    internal static void Until(Func<bool> ok, string what = "the cloud")
-    {
-        for (var end = DateTime.Now.AddSeconds(15); !ok(); Thread.Sleep(100)) if (DateTime.Now > end) throw new Xunit.Sdk.XunitException("timed out waiting for " + what);
-    }
+    internal static string PhoneToken(Cloud c) { Child.Until(() => JsonDocument.Parse(c.State()).RootElement.GetProperty("connected").GetArrayLength() > 0, "the phone on the push channel"); return JsonDocument.Parse(c.State()).RootElement.GetProperty("connected")[0].GetString(); }
     internal static Phone LoggedIn(Cloud c, string data = null)
     {
         data ??= Phone.NewData();
@@ -43,7 +39,7 @@ public class AccountTests
         Assert.Contains("<username>anna@example.org</username>", cred);
         Assert.Contains(Phone.Sha256("anna@example.orgsecret1"), cred);
         var token = PhoneToken(cloud);
-        Until(() => Tokens(cloud).Contains(token), "the token");
+        Child.Until(() => Tokens(cloud).Contains(token), "the token");
     }
 
     [Fact]
@@ -75,13 +71,13 @@ public class AccountTests
         using (var w = new StreamWriter(Path.Combine(data, "addressbook.xml"))) new XmlSerializer(book.GetType()).Serialize(w, book);
         using var phone = LoggedIn(cloud, data);
         var token = PhoneToken(cloud);
-        Until(() => Tokens(cloud).Contains(token), "the token");
+        Child.Until(() => Tokens(cloud).Contains(token), "the token");
         phone.Do("tab navigation_account");
         var s = phone.Do("tap btnLogout");
         Assert.Contains("image=halfdot_red_nero", s);
         Assert.Contains("txtUsername EditText", s);
         Assert.DoesNotContain("<username>", File.ReadAllText(Path.Combine(data, "credentials.xml")));
-        Until(() => Tokens(cloud).Length == 0, "the token to go");
+        Child.Until(() => Tokens(cloud).Length == 0, "the token to go");
         var kept = (List<deviceInfo>)new XmlSerializer(book.GetType()).Deserialize(new StringReader(File.ReadAllText(Path.Combine(data, "addressbook.xml"))));
         Assert.Equal("11", Assert.Single(kept).Impianto);
         Assert.False(kept[0].canRemoteConnect);

@@ -57,6 +57,10 @@ public static class Child
     }
 
     public static int Port(string line, string key) => int.Parse(Regex.Match(line, key + @"=(\d+)").Groups[1].Value);
+    public static void Until(Func<bool> ok, string what)
+    {
+        for (var end = DateTime.Now.AddSeconds(15); !ok(); Thread.Sleep(100)) if (DateTime.Now > end) throw new Xunit.Sdk.XunitException("timed out waiting for " + what);
+    }
     public static string Tail(StringBuilder log) { lock (log) return log.Length > 4000 ? log.ToString()[^4000..] : log.ToString(); }
     public static readonly HttpClient Http = new(new HttpClientHandler { UseProxy = false });
     public static string Get(int port, string path) => Http.GetStringAsync($"http://127.0.0.1:{port}{path}").Result;
@@ -112,6 +116,14 @@ public sealed class Devices : IDisposable
 
     public string State() => Child.Get(Control, "/state");
     public void Dispose() => Child.Kill(p);
+
+    // The IoT gateway stand-in set up from its JSON config (see stubs/Devices/Gateway.cs).
+    public static Devices Gateway(string json)
+    {
+        var f = Path.Combine(Child.Folder("gw"), "gw.json");
+        File.WriteAllText(f, json);
+        return new Devices("--gateway", f);
+    }
 }
 
 // The app on the phone stand-in: Do sends a command and returns the screen that follows (text up to "==").
@@ -124,6 +136,11 @@ public sealed class Phone : IDisposable
     public string Screen { get; private set; }
 
     public static string NewData() => Child.Folder("phone");
+    // Points the app's fixed device addresses (access point, discovery) at the stand-ins on 127.0.0.1.
+    public static readonly string[] IotPrefs = { "--pref", "directConnectionLocaleIp=127.0.0.1", "--pref", "directConnectionMulticastIp=127.0.0.1" };
+    // A text as the IoT book stores credentials: each character shifted +1, then base64.
+    public static string Enc(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s.Select(c => (char)(c + 1)).ToArray()));
+    public string IotBook { get { var f = Path.Combine(Data, "iotbook.xml"); return File.Exists(f) ? File.ReadAllText(f) : ""; } }
     public static string Sha256(string s) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(s)));
 
     // A stored login, as AddressBookManager.SaveAuthinfo writes it (the hash is sha256(email + password)).

@@ -14,9 +14,8 @@ public class InstallationsTests
         new($$"""{"accounts":[{"email":"{{Email}}","password":"secret","installations":[{{installations}}]}]}""");
 
     // The IoT book as the app keeps it: Ssid and Pwd shifted +1 and base64'd.
-    static string Enc(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s.Select(c => (char)(c + 1)).ToArray()));
     static string Iot(string name, string mac, bool router, bool send = false) =>
-        $"<deviceInfoIOT><Ssid>{Enc(name + "Net")}</Ssid><Pwd>{Enc("pw" + name)}</Pwd><MeshID>M-{name}</MeshID><RNMac>{mac}</RNMac><IpAddress>127.0.0.1</IpAddress>" +
+        $"<deviceInfoIOT><Ssid>{Phone.Enc(name + "Net")}</Ssid><Pwd>{Phone.Enc("pw" + name)}</Pwd><MeshID>M-{name}</MeshID><RNMac>{mac}</RNMac><IpAddress>127.0.0.1</IpAddress>" +
         $"<HasRouter>{(router ? "true" : "false")}</HasRouter><mustSendToCloud>{(send ? "true" : "false")}</mustSendToCloud><NomeImpianto>{name}</NomeImpianto></deviceInfoIOT>";
 
     static string Data(bool login, string addressBook, params string[] iot)
@@ -29,7 +28,6 @@ public class InstallationsTests
     }
 
     static string[] Names(string screen) => Regex.Matches(screen, "nameText TextView \"([^\"]*)\"").Select(m => m.Groups[1].Value).ToArray();
-    static string Book(string data) => File.ReadAllText(Path.Combine(data, "iotbook.xml"));
 
     [Fact]
     public void List_MergesCloudAddressBookAndIotBook_InvitationsAndRefresh()
@@ -113,8 +111,8 @@ public class InstallationsTests
         phone.Do("row recyclerView 0 imgTrash");
         phone.Do("dialog positive");
         Assert.Equal(new[] { "Shed - ROUTER" }, Names(phone.WaitFor(x => !x.Contains("Garden"), what: "Garden gone")));
-        Assert.DoesNotContain(Garden, Book(data));
-        Assert.Contains(Shed, Book(data));
+        Assert.DoesNotContain(Garden, phone.IotBook);
+        Assert.Contains(Shed, phone.IotBook);
     }
 
     [Fact]
@@ -124,7 +122,7 @@ public class InstallationsTests
         var data = Data(true, null, Iot("Garden", Garden, false, send: true), Iot("Shed", Shed, true));
         using var phone = new Phone(data, cloud);
         phone.WaitFor("Shed - ROUTER");
-        phone.WaitFor(_ => !Book(data).Contains("<mustSendToCloud>true"), what: "the flag cleared");
+        phone.WaitFor(_ => !phone.IotBook.Contains("<mustSendToCloud>true"), what: "the flag cleared");
         var mesh = System.Text.Json.JsonDocument.Parse(cloud.State()).RootElement.GetProperty("mesh");
         Assert.Equal(1, mesh.GetArrayLength());
         Assert.Equal("""{"meshid":"M-Garden","ssid":"GardenNet","password":"pwGarden","macaddress":"0A0B0C0D0E01"}""", mesh[0].GetRawText());

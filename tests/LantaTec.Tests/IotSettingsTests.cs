@@ -8,33 +8,25 @@ namespace LantaTec.Tests;
 public class IotSettingsTests
 {
     const string Mac = "24:0A:C4:00:00:01", Mac2 = "24:0A:C4:00:00:02", Mesh = "a1:b2:c3:d4:e5:f6";
-    static readonly string[] Prefs = { "--pref", "directConnectionLocaleIp=127.0.0.1", "--pref", "directConnectionMulticastIp=127.0.0.1" };
 
-    static string Enc(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s.Select(c => (char)(c + 1)).ToArray()));
     // An IoT book record; full: with the mesh credentials (a plant set up from this phone), else saved from a search.
     static string Rec(string mac, string ip, bool router, string name, bool full = false) =>
-        $"<deviceInfoIOT>{(full ? $"<Ssid>{Enc("MeshNet")}</Ssid><Pwd>{Enc("meshpw123")}</Pwd><MeshID>{Mesh}</MeshID>" : "")}<RNMac>{mac}</RNMac><IpAddress>{ip}</IpAddress><HasRouter>{(router ? "true" : "false")}</HasRouter><NomeImpianto>{name}</NomeImpianto></deviceInfoIOT>";
+        $"<deviceInfoIOT>{(full ? $"<Ssid>{Phone.Enc("MeshNet")}</Ssid><Pwd>{Phone.Enc("meshpw123")}</Pwd><MeshID>{Mesh}</MeshID>" : "")}<RNMac>{mac}</RNMac><IpAddress>{ip}</IpAddress><HasRouter>{(router ? "true" : "false")}</HasRouter><NomeImpianto>{name}</NomeImpianto></deviceInfoIOT>";
     static string Data(params string[] recs)
     {
         var d = Phone.NewData();
         File.WriteAllText(Path.Combine(d, "iotbook.xml"), "<?xml version=\"1.0\"?><ArrayOfDeviceInfoIOT>" + string.Concat(recs) + "</ArrayOfDeviceInfoIOT>");
         return d;
     }
-    static string Book(Phone p) => File.ReadAllText(Path.Combine(p.Data, "iotbook.xml"));
     static string Inst(string code, string name, string mac) => $"{{\"Impianto\":\"{code}\",\"Nome\":\"{name}\",\"MAC\":\"{mac}\",\"IP\":\"127.0.0.1\",\"Tipo\":\"3\"}}";
     static string Account(string insts, string more = "") => $"{{\"accounts\":[{{\"email\":\"anna@example.org\",\"password\":\"secret\",\"installations\":[{insts}]}}]{more}}}";
 
-    static Devices Gateway(string role = "gateway")
-    {
-        var f = Path.Combine(Child.Folder("gw"), "gw.json");
-        File.WriteAllText(f, $"{{\"mac\":\"{Mac}\",\"plantName\":\"Casa\",\"meshId\":\"{Mesh}\",\"ssid\":\"MeshNet\",\"password\":\"meshpw123\",\"role\":\"{role}\"}}");
-        return new Devices("--gateway", f);
-    }
+    static Devices Gateway(string role = "gateway") => Devices.Gateway($"{{\"mac\":\"{Mac}\",\"plantName\":\"Casa\",\"meshId\":\"{Mesh}\",\"ssid\":\"MeshNet\",\"password\":\"meshpw123\",\"role\":\"{role}\"}}");
 
     static Phone Start(string data, Cloud cloud = null, params string[] more)
     {
         if (cloud != null) Phone.StoreLogin(data, "anna@example.org", "secret");
-        var p = new Phone(data, cloud, Prefs.Concat(more).ToArray());
+        var p = new Phone(data, cloud, Phone.IotPrefs.Concat(more).ToArray());
         p.WaitFor("activity TabbedActivity");
         p.Do("tab navigation_logout");
         p.WaitFor("imgSettings");
@@ -84,7 +76,7 @@ public class IotSettingsTests
             Rename("Orto Blu");   // the old IP has no gateway: located by UDP, as OpenIOTCheck does
             Assert.Contains("message \"Configuration done\"", p.WaitFor("dialog \"Rename installation\""));
             Assert.Contains("\"plantName\":\"Orto Blu\"", gw.State());
-            Assert.Matches(@"<IpAddress>127.0.0.1</IpAddress>\s*<HasRouter>true</HasRouter>\s*<mustSendToCloud>false</mustSendToCloud>\s*<NomeImpianto>Orto Blu<", Book(p));
+            Assert.Matches(@"<IpAddress>127.0.0.1</IpAddress>\s*<HasRouter>true</HasRouter>\s*<mustSendToCloud>false</mustSendToCloud>\s*<NomeImpianto>Orto Blu<", p.IotBook);
             p.Do("dialog positive"); p.Do("back");
             Open(p, "B Villa");
             Rename("Villa Nuova");
@@ -120,7 +112,7 @@ public class IotSettingsTests
         var s = p.WaitFor("message \"The owner has been changed\"");
         Assert.DoesNotContain("button_proprietario", s);
         Assert.Contains("btnWizard Button \"Configure devices\"\n", s);
-        Assert.Matches($@"<Ssid>{Enc("MeshNet")}</Ssid>\s*<Pwd>{Enc("meshpw123")}</Pwd>\s*<MeshID>{Mesh}</MeshID>", Book(p));
+        Assert.Matches($@"<Ssid>{Phone.Enc("MeshNet")}</Ssid>\s*<Pwd>{Phone.Enc("meshpw123")}</Pwd>\s*<MeshID>{Mesh}</MeshID>", p.IotBook);
         p.Do("dialog positive");
         // The wizard gets the stored record: its confirm carries the mesh id and SSID just stored.
         p.Do("tap btnWizard"); p.Do("tap btnVerifyAP");
@@ -143,7 +135,7 @@ public class IotSettingsTests
         p.Do("tap button_nomeimpianto"); p.Do("type - 127.0.0.9");
         Assert.Contains("Set the IP address to 127.0.0.9?", p.Do("dialog positive"));
         Assert.Contains("The IP address is now 127.0.0.9", p.Do("dialog positive"));
-        Assert.Equal(2, Regex.Matches(Book(p), "<IpAddress>127.0.0.9</IpAddress>").Count);   // every record of that MAC
+        Assert.Equal(2, Regex.Matches(p.IotBook, "<IpAddress>127.0.0.9</IpAddress>").Count);   // every record of that MAC
     }
 
     [Fact]

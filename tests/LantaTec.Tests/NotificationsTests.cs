@@ -38,7 +38,7 @@ public class NotificationsTests
         phone.WaitFor(Badge + "\"2\"");
         phone.Do("tab navigation_notifications");
         phone.Do("tab navigation_wifi");
-        Until(() => Flags(cloud).All(f => f == "1"), "the notifications to be read");
+        Child.Until(() => Flags(cloud).All(f => f == "1"), "the notifications to be read");
         phone.WaitFor(s => !s.Contains(Badge), what: "the badge to go");
         Assert.DoesNotContain("imgRead", phone.Do("tab navigation_notifications"));
     }
@@ -63,7 +63,7 @@ public class NotificationsTests
         using var phone = LoggedIn(cloud);
         phone.WaitFor(Badge + "\"2\"");
         phone.Do("tab navigation_notifications");
-        Until(() => Tokens(cloud).Length > 0, "the token");
+        Child.Until(() => Tokens(cloud).Length > 0, "the token");
         Assert.Contains("\"pushed\":1", cloud.Post("/notify?email=anna%40example.org&text=Window%20left%20open"));
         var s = phone.WaitFor(Badge + "\"3\"");
         Assert.Contains("txtBody TextView \"Window left open\"", Rows(s)[0]);
@@ -78,7 +78,7 @@ public class NotificationsTests
         using (LoggedIn(cloud))
         {
             var token = PhoneToken(cloud);
-            Until(() => Sent(cloud) == 2, "the start's and OnNewToken's setToken"); // a fresh install with a restored login
+            Child.Until(() => Sent(cloud) == 2, "the start's and OnNewToken's setToken"); // a fresh install with a restored login
             Assert.Equal(new[] { token }, Tokens(cloud));
         }
         using (var cloud = new Cloud(Data))
@@ -87,7 +87,7 @@ public class NotificationsTests
             File.WriteAllText(Path.Combine(data, "settings"), "False\nFalse\nFalse\n"); // the options file: notifications off
             using var phone = LoggedIn(cloud, data);
             PhoneToken(cloud);
-            Until(() => Child.Tail(cloud.Log).Contains("listext3"), "the installations list");
+            Child.Until(() => Child.Tail(cloud.Log).Contains("listext3"), "the installations list");
             Thread.Sleep(1000);
             Assert.Equal(0, Sent(cloud));
         }

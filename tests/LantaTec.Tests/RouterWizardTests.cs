@@ -10,22 +10,16 @@ public class RouterWizardTests
 {
     const string Ap = "24:0A:C4:00:00:01", Rn = "24:0A:C4:00:00:02", N1 = "24:0A:C4:00:00:11", N2 = "24:0A:C4:00:00:12";
 
-    static string Enc(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s.Select(c => (char)(c + 1)).ToArray()));
 
-    static Devices Gateway(params object[] nodes)
-    {
-        var f = Path.Combine(Child.Folder("gw"), "gw.json");
-        File.WriteAllText(f, JsonSerializer.Serialize(new { mac = Ap, plantName = "Casa", meshId = "a1:b2:c3:d4:e5:f6", ssid = "OldNet", password = "oldpw1234",
+    static Devices Gateway(params object[] nodes) => Devices.Gateway(JsonSerializer.Serialize(new { mac = Ap, plantName = "Casa", meshId = "a1:b2:c3:d4:e5:f6", ssid = "OldNet", password = "oldpw1234",
             routers = new Dictionary<string, string> { ["NewNet"] = "newpw1234", ["Guest"] = null }, nodes }));
-        return new Devices("--gateway", f);
-    }
 
     // The plant in the IoT book, found under its root node's MAC (with a router) or the access point's, at an old IP.
     static Phone Start(bool router)
     {
         var d = Phone.NewData();
-        File.WriteAllText(Path.Combine(d, "iotbook.xml"), $"<?xml version=\"1.0\"?><ArrayOfDeviceInfoIOT><deviceInfoIOT><Ssid>{Enc("OldNet")}</Ssid><Pwd>{Enc("oldpw1234")}</Pwd><MeshID>a1:b2:c3:d4:e5:f6</MeshID><RNMac>{(router ? Rn : Ap)}</RNMac><IpAddress>127.0.0.5</IpAddress><HasRouter>{(router ? "true" : "false")}</HasRouter><NomeImpianto>Casa</NomeImpianto></deviceInfoIOT></ArrayOfDeviceInfoIOT>");
-        var p = new Phone(d, null, "--pref", "directConnectionLocaleIp=127.0.0.1", "--pref", "directConnectionMulticastIp=127.0.0.1", "--ssid", "Other", "--ssid", "NewNet");
+        File.WriteAllText(Path.Combine(d, "iotbook.xml"), $"<?xml version=\"1.0\"?><ArrayOfDeviceInfoIOT><deviceInfoIOT><Ssid>{Phone.Enc("OldNet")}</Ssid><Pwd>{Phone.Enc("oldpw1234")}</Pwd><MeshID>a1:b2:c3:d4:e5:f6</MeshID><RNMac>{(router ? Rn : Ap)}</RNMac><IpAddress>127.0.0.5</IpAddress><HasRouter>{(router ? "true" : "false")}</HasRouter><NomeImpianto>Casa</NomeImpianto></deviceInfoIOT></ArrayOfDeviceInfoIOT>");
+        var p = new Phone(d, null, Phone.IotPrefs.Concat(new[] { "--ssid", "Other", "--ssid", "NewNet" }).ToArray());
         p.WaitFor("activity TabbedActivity");
         p.Do("tab navigation_logout");
         p.WaitFor("nameText TextView \"Casa");
@@ -50,7 +44,6 @@ public class RouterWizardTests
         return p.Do("tap btnViewSSIDContinua");
     }
 
-    static string Book(Phone p) => File.ReadAllText(Path.Combine(p.Data, "iotbook.xml"));
 
     // The frames of one command the gateway received, their fields joined by commas.
     static List<string> Sent(Devices gw, string cmd) => JsonDocument.Parse(gw.State()).RootElement.GetProperty("gateway").GetProperty("commands")
@@ -70,11 +63,11 @@ public class RouterWizardTests
         var s = p.WaitFor("layoutViewFinal", 20000);
         Assert.Contains($"connected to \"NewNet\".\\nThese devices could not be updated:{N1}\"", s);
         Assert.Equal(new[] { $"0,{N1},NewNet,newpw1234", "2,,NewNet,newpw1234", "3,,NewNet,newpw1234" }, Sent(gw, "ROUTER"));
-        Assert.Matches($@"<Ssid>{Enc("NewNet")}</Ssid>\s*<Pwd>{Enc("newpw1234")}</Pwd>\s*<MeshID>a1:b2:c3:d4:e5:f6</MeshID>\s*<RNMac>{Rn}</RNMac>\s*<IpAddress>127.0.0.5</IpAddress>\s*<HasRouter>true</HasRouter>", Book(p));
+        Assert.Matches($@"<Ssid>{Phone.Enc("NewNet")}</Ssid>\s*<Pwd>{Phone.Enc("newpw1234")}</Pwd>\s*<MeshID>a1:b2:c3:d4:e5:f6</MeshID>\s*<RNMac>{Rn}</RNMac>\s*<IpAddress>127.0.0.5</IpAddress>\s*<HasRouter>true</HasRouter>", p.IotBook);
         p.Do("tap btnViewFinalVerifica");
         Assert.Contains("It now has the address 127.0.0.1", p.WaitFor("dialog \"New IP address\""));
         Assert.Contains("MAC=" + Rn, Sent(gw, "UDP"));
-        Assert.Contains("<IpAddress>127.0.0.1</IpAddress>", Book(p));
+        Assert.Contains("<IpAddress>127.0.0.1</IpAddress>", p.IotBook);
         p.Do("dialog positive");
         p.WaitFor("url=file://" + p.Data + "/embedded/ver234/index.html?127.0.0.1&");
     }

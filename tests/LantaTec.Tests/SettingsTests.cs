@@ -16,11 +16,6 @@ public class SettingsTests
 
     static string[] Options(Phone phone) => File.ReadAllLines(Path.Combine(phone.Data, "settings"));
 
-    static void Until(Func<bool> ok, string what)
-    {
-        for (var sw = System.Diagnostics.Stopwatch.StartNew(); !ok(); Thread.Sleep(100))
-            if (sw.ElapsedMilliseconds > 15000) throw new Xunit.Sdk.XunitException("timed out waiting for " + what);
-    }
 
     [Fact]
     public void SettingsPage_ShowsState_SwitchesSaveAndLast_NotificationsSwitchMovesPushToken()
@@ -35,12 +30,12 @@ public class SettingsTests
             foreach (var t in new[] { "appVersion TextView \"1.0 - 234\"", "languageSelect TextView \"English\"", "curTheme TextView \"Light\"",
                 "curThemeAmbient TextView \"Images\"", "curThemePortrait TextView \"None\"", "permisison TextView \"KO\"" })
                 Assert.Contains(t, s);
-            Until(() => Tokens() == 1, "the token sent at start");
+            Child.Until(() => Tokens() == 1, "the token sent at start");
             phone.Do("check switchComp_notif");
-            Until(() => Tokens() == 0, "the token removed");
+            Child.Until(() => Tokens() == 0, "the token removed");
             Assert.Equal("False", Options(phone)[2]);
             phone.Do("check switchComp_notif");
-            Until(() => Tokens() == 1, "the token sent again");
+            Child.Until(() => Tokens() == 1, "the token sent again");
             foreach (var id in new[] { "switchComp_rotation", "switchComp_antifurto", "switchComp_domotica", "switchComp_iot", "switchComp_newConnection" })
                 phone.Do("check " + id);
             var o = Options(phone);

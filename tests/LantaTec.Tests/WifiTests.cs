@@ -6,23 +6,16 @@ namespace LantaTec.Tests;
 public class WifiTests
 {
     const string Mac = "24:0A:C4:00:00:01";
-    static readonly string[] Prefs = { "--pref", "directConnectionLocaleIp=127.0.0.1", "--pref", "directConnectionMulticastIp=127.0.0.1" };
 
-    static Devices Gateway(string json = null)
-    {
-        var f = Path.Combine(Child.Folder("gw"), "gw.json");
-        File.WriteAllText(f, json ?? $"{{\"mac\":\"{Mac}\",\"plantName\":\"Casa Rossi\",\"meshId\":\"24:0a:c4:aa:bb:cc\",\"nodes\":[{{\"mac\":\"24:0A:C4:00:00:02\"}}]}}");
-        return new Devices("--gateway", f);
-    }
+    static Devices Gateway(string json = null) => Devices.Gateway(json ?? $"{{\"mac\":\"{Mac}\",\"plantName\":\"Casa Rossi\",\"meshId\":\"24:0a:c4:aa:bb:cc\",\"nodes\":[{{\"mac\":\"24:0A:C4:00:00:02\"}}]}}");
 
     static Phone Start(string data = null, Cloud cloud = null, params string[] more)
     {
-        var p = new Phone(data, cloud, Prefs.Concat(more).ToArray());
+        var p = new Phone(data, cloud, Phone.IotPrefs.Concat(more).ToArray());
         p.WaitFor("activity TabbedActivity");
         return p;
     }
 
-    static string Book(Phone p) { var f = Path.Combine(p.Data, "iotbook.xml"); return File.Exists(f) ? File.ReadAllText(f) : ""; }
 
     static string Opened(Phone p, string query) => p.WaitFor($"/embedded/ver234/index.html?{query}&", 20000);
 
@@ -63,7 +56,7 @@ public class WifiTests
             p.WaitFor("dialog \"New installation found\"");
             p.Do("dialog positive");
             Opened(p, "127.0.0.1");
-            Assert.Contains($"<RNMac>{Mac}</RNMac>", Book(p));
+            Assert.Contains($"<RNMac>{Mac}</RNMac>", p.IotBook);
             Assert.Contains("\"cmd\":\"VERIFY\"", gw.State());
             p.Do("back"); p.Do("tap button_locale"); p.Do("dialog positive");   // now known: opens without asking
             Assert.DoesNotContain("New installation found", Opened(p, "127.0.0.1"));
@@ -87,7 +80,7 @@ public class WifiTests
             p.Do("row RecyclerViewImpianti 0");
             p.WaitFor("dialog \"New installation found\""); p.Do("dialog positive");
             Opened(p, "127.0.0.1");
-            Assert.Contains("<NomeImpianto>Casa Rossi</NomeImpianto>", Book(p));
+            Assert.Contains("<NomeImpianto>Casa Rossi</NomeImpianto>", p.IotBook);
         }
         using (var p = Start())
         {
@@ -113,7 +106,7 @@ public class WifiTests
             p.Do("back");
             p.Do("row recyclerView 1");
             Opened(p, "127.0.0.1");                     // the old IP has no gateway: found by UDP MAC=..., new IP saved
-            Assert.Contains("<IpAddress>127.0.0.1</IpAddress>", Book(p));
+            Assert.Contains("<IpAddress>127.0.0.1</IpAddress>", p.IotBook);
             Assert.Contains($"MAC={Mac}", gw.State());
             p.Do("back");
             p.Do("row recyclerView 1");

@@ -11,22 +11,14 @@ public class WizardTests
     static string Mesh(bool silentNode = false) => $"{{\"mac\":\"{Ap}\",\"uid\":\"1001\",\"name\":\"Luce\",\"routers\":{{\"CasaNet\":\"wifipass1\"}},\"nodes\":[" +
         $"{{\"mac\":\"{Rn}\",\"uid\":\"1002\",\"name\":\"Presa\",\"role\":\"router\"}},{{\"mac\":\"{Node}\",\"uid\":\"1003\",\"name\":\"Tenda\",\"silent\":{(silentNode ? "true" : "false")}}}]}}";
 
-    static Devices Gateway(string json)
-    {
-        var f = Path.Combine(Child.Folder("gw"), "gw.json");
-        File.WriteAllText(f, json);
-        return new Devices("--gateway", f);
-    }
 
     static Phone Start(string data = null, params string[] more)
     {
-        var p = new Phone(data, null, new[] { "--pref", "directConnectionLocaleIp=127.0.0.1", "--pref", "directConnectionMulticastIp=127.0.0.1" }.Concat(more).ToArray());
+        var p = new Phone(data, null, Phone.IotPrefs.Concat(more).ToArray());
         p.WaitFor("activity TabbedActivity");
         return p;
     }
 
-    static string Book(Phone p) => File.ReadAllText(Path.Combine(p.Data, "iotbook.xml"));
-    static string Enc(string s) => Convert.ToBase64String(s.Select(c => (byte)(c + 1)).ToArray());
     static int Count(string s, string what) => Regex.Matches(s, Regex.Escape(what)).Count;
 
     // Installations tab → New → IoT, then the access point is verified.
@@ -52,7 +44,7 @@ public class WizardTests
     [Fact]
     public void NewPlantAloneWithoutRouter_SsidRules_ConfiguredSavedAndOpened()
     {
-        using var gw = Gateway(Alone);
+        using var gw = Devices.Gateway(Alone);
         using var p = Start();
         NewPlant(p);
         p.Do("tap btnOtherDevice2");
@@ -69,8 +61,8 @@ public class WizardTests
         p.WaitFor("Confirming the device list...");
         p.WaitFor("Confirming AP - Luce");
         Assert.Contains("Configuration finished. The devices are now connected to the network \"AVE_0001\"", p.WaitFor("lblFinalok", 25000));
-        Assert.Contains($"<RNMac>{Ap}</RNMac>", Book(p));
-        Assert.Contains("<HasRouter>false</HasRouter>", Book(p));
+        Assert.Contains($"<RNMac>{Ap}</RNMac>", p.IotBook);
+        Assert.Contains("<HasRouter>false</HasRouter>", p.IotBook);
         Assert.Contains("\"ssid\":\"AVE_0001\",\"password\":\"password1\"", gw.State());
         p.Do("tap btnFinalAddAP");
         p.WaitFor("/embedded/ver234/index.html?127.0.0.1&", 20000);
@@ -79,7 +71,7 @@ public class WizardTests
     [Fact]
     public void NewPlantWithRouterAndOtherDevices_CredentialCheck_FoundByRootNodeMac()
     {
-        using var gw = Gateway(Mesh());
+        using var gw = Devices.Gateway(Mesh());
         using var p = Start(null, "--ssid", "Altro", "--ssid", "CasaNet");
         NewPlant(p);
         var s = AllDevices(p);
@@ -104,15 +96,15 @@ public class WizardTests
         Assert.Contains("Installation Presa was found at 127.0.0.1", p.WaitFor("dialog \"Confirm\"", 15000));
         p.Do("dialog positive");
         p.WaitFor("/embedded/ver234/index.html?127.0.0.1&", 20000);
-        Assert.Contains($"<RNMac>{Rn}</RNMac>", Book(p));
-        Assert.Contains("<HasRouter>true</HasRouter>", Book(p));
+        Assert.Contains($"<RNMac>{Rn}</RNMac>", p.IotBook);
+        Assert.Contains("<HasRouter>true</HasRouter>", p.IotBook);
         Assert.Contains($"MAC={Rn}", gw.State());
     }
 
     [Fact]
     public void IdentifyDevice_DeviceBlinks_ButtonDisabledFor4s_BackStepsUntilClosable()
     {
-        using var gw = Gateway(Alone);
+        using var gw = Devices.Gateway(Alone);
         using var p = Start();
         NewPlant(p);
         p.Do("tap btnOtherDevice2");
@@ -134,7 +126,7 @@ public class WizardTests
         p.Do("tab navigation_logout"); p.Do("tap btnNuovoImpianto"); p.Do("row nuovoimpianto_tipologie_list 2");
         p.Do("tap btnVerifyAP");
         p.WaitFor("txtStatus1 TextView \"Access point not found\"");
-        using var gw = Gateway($"{{\"mac\":\"{Ap}\",\"role\":\"router\"}}");   // a device already joined to a router
+        using var gw = Devices.Gateway($"{{\"mac\":\"{Ap}\",\"role\":\"router\"}}");   // a device already joined to a router
         p.Do("tap btnVerifyAP");
         Assert.Contains("txtStatus2 TextView \"(127.0.0.1)\"", p.WaitFor("The device belongs to another IoT network"));
         Assert.Contains("viewWIFI", p.Do("tap btnWIFINext"));
@@ -143,7 +135,7 @@ public class WizardTests
     [Fact]
     public void RenameAndSelectDevices_NameSentInConfirm()
     {
-        using var gw = Gateway(Mesh());
+        using var gw = Devices.Gateway(Mesh());
         using var p = Start();
         NewPlant(p);
         var s = AllDevices(p);
@@ -170,9 +162,9 @@ public class WizardTests
     public void AddDevicesToExistingPlant_FromIotSettings_JoinsItsMesh()
     {
         var data = Phone.NewData();
-        File.WriteAllText(Path.Combine(data, "iotbook.xml"), $"<?xml version=\"1.0\"?><ArrayOfDeviceInfoIOT><deviceInfoIOT><Ssid>{Enc("CasaNet")}</Ssid><Pwd>{Enc("wifipass1")}</Pwd>" +
+        File.WriteAllText(Path.Combine(data, "iotbook.xml"), $"<?xml version=\"1.0\"?><ArrayOfDeviceInfoIOT><deviceInfoIOT><Ssid>{Phone.Enc("CasaNet")}</Ssid><Pwd>{Phone.Enc("wifipass1")}</Pwd>" +
             "<MeshID>0a:0b:0c:00:00:09</MeshID><RNMac>24:0A:C4:00:00:09</RNMac><IpAddress>127.0.0.1</IpAddress><HasRouter>true</HasRouter><NomeImpianto>Casa</NomeImpianto></deviceInfoIOT></ArrayOfDeviceInfoIOT>");
-        using var gw = Gateway(Alone);
+        using var gw = Devices.Gateway(Alone);
         using var p = Start(data);
         p.Do("tab navigation_logout");
         p.WaitFor("Casa - ROUTER");
@@ -186,13 +178,13 @@ public class WizardTests
         var st = gw.State();
         Assert.Contains("\"meshId\":\"0a:0b:0c:00:00:09\",\"ssid\":\"CasaNet\",\"password\":\"wifipass1\"", st);
         Assert.Contains("\"role\":\"node\"", st);
-        Assert.Equal(1, Count(Book(p), "<deviceInfoIOT>"));
+        Assert.Equal(1, Count(p.IotBook, "<deviceInfoIOT>"));
     }
 
     [Fact]
     public void SilentDevice_CommandSentAgain5Times_ThenRestartsAtFirstStep()
     {
-        using var gw = Gateway(Mesh(silentNode: true));
+        using var gw = Devices.Gateway(Mesh(silentNode: true));
         using var p = Start();
         NewPlant(p);
         AllDevices(p);
