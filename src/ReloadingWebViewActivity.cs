@@ -258,7 +258,12 @@ namespace LantaTec
                 cookieManager.RemoveSessionCookie();
                 foreach (var cookie in cookiesdict)
                 {
-                    cookieManager.SetCookie("https://rds3.cloudvendor.example", cookie.Value.Key + "=" + cookie.Value.Value + "; Domain=cloudvendor.example; SameSite=None; Secure");
+                    // Pages on the connection host get cookies on its https origin; any other url
+                    // gets cookies scoped to that url.
+                    if (url.Contains(GlobalValues.connectionHost))
+                        cookieManager.SetCookie("https://" + GlobalValues.connectionHost, cookie.Value.Key + "=" + cookie.Value.Value + "; Domain=vendor.example; SameSite=None; Secure");
+                    else
+                        cookieManager.SetCookie(url, cookie.Value.Key + "=" + cookie.Value.Value);
                 }
 
                 CookieSyncManager.Instance.Sync();

@@ -83,6 +83,19 @@ public class WebViewTests
     }
 
     [Fact]
+    public void ReloadingView_LocallyAndRemotely_PagesCarryTheSession()
+    {
+        foreach (var opts in new[] { new string[0], new[] { "--mobile-data" } })
+        {
+            using var r = new Rig(new[] { Wbs }, Home, settings: "True\n", opts: opts);
+            r.Tap("Home");
+            Assert.StartsWith("activity ReloadingWebViewActivity", r.P.WaitFor(Title(A, "/main.php")));
+            Assert.Contains("GET /main.php (session)", r.D.State());
+            Assert.Equal(opts.Length > 0, r.C.Log.ToString().Contains("GET api.vendor.example/access/main.php -> 200"));
+        }
+    }
+
+    [Fact]
     public void ControllerLogin_FieldsByType_WrongPasswordStays_RightOneSavesAndOpens()
     {
         using var r = new Rig(new[] { Wbs, "mac=" + B + ",type=AF927,fw=1.0[v210.1]" }, new[] { ("Home", 1, A, 0), ("Alarm", 2, B, 1) }, saved: false);
