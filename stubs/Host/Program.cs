@@ -143,12 +143,14 @@ static class Program
                 int id = ResTable.Id("id", name);
                 return id == 0 ? throw new Bad("unknown id " + name) : Visible(r ?? root).FirstOrDefault(v => v.Id == id) ?? throw new Bad("no visible " + name);
             }
+            // A finger on a disabled view does nothing.
+            View Touch(string name, View r = null) { var v = Find(name, r); return v.Enabled ? v : throw new Bad("disabled " + name); }
             switch (w[0])
             {
-                case "tap": Find(Arg(1)).PerformClick(); break;
-                case "longtap": Find(Arg(1)).PerformLongClick(); break;
+                case "tap": Touch(Arg(1)).PerformClick(); break;
+                case "longtap": Touch(Arg(1)).PerformLongClick(); break;
                 case "pull": (Find(Arg(1)) as AndroidX.SwipeRefreshLayout.Widget.SwipeRefreshLayout ?? throw new Bad(w[1] + " is not a pull-to-refresh layout")).Pull(); break;
-                case "check": (Find(Arg(1)) as CompoundButton ?? throw new Bad(w[1] + " is not a compound button")).PerformClick(); break;
+                case "check": (Touch(Arg(1)) as CompoundButton ?? throw new Bad(w[1] + " is not a compound button")).PerformClick(); break;
                 case "type": // a trailing \n presses the keyboard's Done
                     var tv = Find(Arg(1)) as TextView ?? throw new Bad(w[1] + " takes no text");
                     var text = Rest(2);
@@ -168,7 +170,7 @@ static class Program
                     var list = Find(Arg(1)) as ViewGroup ?? throw new Bad(w[1] + " is not a list");
                     int n = Int(Arg(2));
                     var row = list.GetChildAt(n) ?? throw new Bad("no row " + n);
-                    if (w.Length > 3) Find(w[3], row).PerformClick();
+                    if (w.Length > 3) Touch(w[3], row).PerformClick();
                     else if (row.HasOnClickListeners || list is not AdapterView av) row.PerformClick(); // a clickable row takes the touch
                     else av.PerformItemClick(row, n, n);
                     break;
