@@ -141,6 +141,8 @@ public sealed class Phone : IDisposable
     // A text as the IoT book stores credentials: each character shifted +1, then base64.
     public static string Enc(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s.Select(c => (char)(c + 1)).ToArray()));
     public string IotBook { get { var f = Path.Combine(Data, "iotbook.xml"); return File.Exists(f) ? File.ReadAllText(f) : ""; } }
+    // The app's default shared preferences file as written.
+    public static string DefaultPrefs(string data) => File.ReadAllText(Directory.GetFiles(Path.Combine(data, "shared_prefs"), "*_preferences.xml")[0]);
     public static string Sha256(string s) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(s)));
 
     // A stored login, as AddressBookManager.SaveAuthinfo writes it (the hash is sha256(email + password)).

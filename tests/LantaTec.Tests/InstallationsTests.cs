@@ -86,7 +86,7 @@ public class InstallationsTests
             Assert.Contains("snackbar \"Added to favourites\"", s);
             Assert.Contains("image=favourite_on", s);
         }
-        Assert.Contains($"<string name=\"FavouriteToken\">{Garden}</string>", File.ReadAllText(Directory.GetFiles(Path.Combine(data, "shared_prefs"), "*_preferences.xml")[0]));
+        Assert.Contains($"<string name=\"FavouriteToken\">{Garden}</string>", Phone.DefaultPrefs(data));
         using (var phone = new Phone(data, cloud))
         {
             phone.WaitFor("image=favourite_on");

@@ -77,7 +77,7 @@ public class SettingsTests
         s = phone.Do("row list1 2");
         foreach (var t in new[] { "curTheme TextView \"Dark\"", "curThemeAmbient TextView \"Minimal\"", "curThemePortrait TextView \"Double\"" })
             Assert.Contains(t, s);
-        var prefs = File.ReadAllText(Directory.GetFiles(Path.Combine(phone.Data, "shared_prefs"), "*_preferences.xml")[0]);
+        var prefs = Phone.DefaultPrefs(phone.Data);
         Assert.Contains("<string name=\"ThemeAmbient\">minimal</string>", prefs);
         Assert.Contains("<string name=\"ThemePortrait\">double</string>", prefs);
         phone.Do("tap themeSelect");

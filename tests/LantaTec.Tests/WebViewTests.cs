@@ -153,7 +153,7 @@ public class WebViewTests
             Assert.Equal(button == "positive", s.Contains("browser: https://support.vendor.example/"));
             r.P.Do("tap exitbtn");
         }
-        Assert.Contains($"\"DisableMessageVersion-{A}\" value=\"true\"", File.ReadAllText(Directory.GetFiles(Path.Combine(r.P.Data, "shared_prefs"), "*_preferences.xml")[0]));
+        Assert.Contains($"\"DisableMessageVersion-{A}\" value=\"true\"", Phone.DefaultPrefs(r.P.Data));
         r.Tap("Home");
         r.P.WaitFor(Title(A, "/main.php"));
         Assert.DoesNotContain("dialog", r.P.Do("wait 300"));
