@@ -229,11 +229,13 @@ namespace LantaTec
 
 						{
 
-								// The reply must carry a "login" key. "result" is read only on KO,
-								// and any unrecognised result keeps the generic
-								// authentication-failure message.
-								Dictionary<string, string> dictionaryRet = JsonConvert.DeserializeObject<Dictionary<string, string>>(strRet);
-								if (dictionaryRet["login"] == "OK")
+								// A reply that is not JSON or has no "login" key is a server connection
+								// failure. "result" is read only on KO, and any unrecognised result keeps
+								// the generic authentication-failure message.
+								Dictionary<string, string> dictionaryRet;
+								try { dictionaryRet = JsonConvert.DeserializeObject<Dictionary<string, string>>(strRet) ?? new Dictionary<string, string>(); }
+								catch (JsonException) { dictionaryRet = new Dictionary<string, string>(); }
+								if (dictionaryRet.GetValueOrDefault("login") == "OK")
 								{
 									GlobalValues.loggedIn = true;
 									GlobalValues.username = txtUsername.Text;
@@ -264,14 +266,14 @@ namespace LantaTec
 									}
 
 								}
-								else if (dictionaryRet["login"] == "KO")
+								else if (dictionaryRet.GetValueOrDefault("login") == "KO")
 								{
 									int result=Resource.String.authentification_fail;
-									if(dictionaryRet["result"]=="UserNotExists")
+									if(dictionaryRet.GetValueOrDefault("result")=="UserNotExists")
 										result = Resource.String.user_not_exists;
-									else if(dictionaryRet["result"]=="Inactive")
+									else if(dictionaryRet.GetValueOrDefault("result")=="Inactive")
 										result = Resource.String.user_inactive;
-									else if(dictionaryRet["result"]=="AuthFail")
+									else if(dictionaryRet.GetValueOrDefault("result")=="AuthFail")
 										result = Resource.String.authentification_fail;
 									ConnectionSupport.MakeToast(result);
 								}

@@ -445,7 +445,7 @@ namespace LantaTec
 
             Task<HttpResponseMessage> t = wi.MakePostRequest(remoteServerUrl,data,datetime);
 
-            return (t.Result).Content.ToString();
+            return (t.Result).Content.ReadAsStringAsync().Result;
         }
 
 
@@ -470,7 +470,7 @@ namespace LantaTec
 
             foreach (var d in data)
             {
-                finalurl = finalurl + d.Key + "=" + d.Value + "&";
+                finalurl = finalurl + d.Key + "=" + Uri.EscapeDataString(d.Value ?? "") + "&";
             }
             DateTime datetime = DateTime.Now;
             if (tmpHash == null)
@@ -501,9 +501,13 @@ namespace LantaTec
             data.Add("tokenType", "0");
             if (curToken == null)
             {
-                var ci = await FirebaseMessaging.Instance.GetToken().AsAsync<Java.Lang.String>();
-                if (ci != null)
-                    curToken = ci.ToString();
+                try
+                {
+                    var ci = await FirebaseMessaging.Instance.GetToken().AsAsync<Java.Lang.String>();
+                    if (ci != null)
+                        curToken = ci.ToString();
+                }
+                catch (Exception) { }
             }
             if (curToken == null) return;
             data.Add("tokenValue", curToken);
@@ -589,8 +593,10 @@ namespace LantaTec
                 builder.SetTitle(dialogTitle);
                 builder.SetMessage(dialogMessage);
                 builder.SetNeutralButton(mainVC.Resources.GetString(Resource.String.ignoreString), (senderAlert, args) => {
+                    taskCompletionSource.TrySetResult(mainVC.Resources.GetString(Resource.String.ignoreString));
                 });
                 builder.SetPositiveButton(mainVC.Resources.GetString(Resource.String.installString), (senderAlert, args) => {
+                    taskCompletionSource.TrySetResult(mainVC.Resources.GetString(Resource.String.installString));
 
                     OpenBrowser(new Uri("https://support.vendor.example"));
                 });
@@ -598,6 +604,7 @@ namespace LantaTec
                 builder.SetNegativeButton(mainVC.Resources.GetString(Resource.String.remindlaterstring), (senderAlert, args) => {
 
                     ConnectionSupport.setDisableMessageVersion(MAC);
+                    taskCompletionSource.TrySetResult(mainVC.Resources.GetString(Resource.String.remindlaterstring));
                 });
                 Dialog dialog = builder.Create();
                 dialog.Show();

@@ -13,6 +13,9 @@ namespace LantaTec
 
 		protected override WebResponse GetWebResponse(WebRequest request)
 		{
+			// The body is buffered so that it can be read here and again by the caller.
+			if (request is HttpWebRequest h)
+				h.AllowReadStreamBuffering = true;
 			WebResponse response = base.GetWebResponse(request);
 
 			// Body, status and cookies are captured only for HTTP responses. Otherwise the
@@ -22,12 +25,13 @@ namespace LantaTec
 				ResponseCode = r.StatusCode;
 				ResponseCookies = r.Cookies;
 
-				using (Stream stream = r.GetResponseStream())
+				Stream stream = r.GetResponseStream();
 				using (MemoryStream memoryStream = new MemoryStream())
 				{
 					stream.CopyTo(memoryStream);
 					Response = memoryStream.ToArray();
 				}
+				stream.Position = 0;
 			}
 
 			return response;

@@ -81,8 +81,8 @@ namespace LantaTec
 				baseUrl = _client.BaseAddress;
 
 				// connTimeout is in seconds.
-				_client.Timeout = TimeSpan.FromSeconds(connTimeout);
-				var response = await _client.SendAsync(request);
+				using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(connTimeout));
+				var response = await _client.SendAsync(request, cts.Token);
 
 				return response;
 			}

@@ -48,7 +48,7 @@ namespace LantaTec.Fragments
             return view;
         }
 
-		public void doCreaUtente()
+		public async void doCreaUtente()
 		{
             GlobalValues.mainVC.DismissKeyboard();
 
@@ -89,13 +89,13 @@ namespace LantaTec.Fragments
 
 			string connetUrl = GlobalValues.remoteUtentiuUrl + "?";
 			connetUrl += "IDUtente=-1&";
-			connetUrl += "Nome=" + username + "&";
-			connetUrl += "data=" + EncodeFromString(email + "|" + password) + "&";
+			connetUrl += "Nome=" + Uri.EscapeDataString(username) + "&";
+			connetUrl += "data=" + Uri.EscapeDataString(EncodeFromString(email + "|" + password)) + "&";
 
-			WebClient conn = new WebClient();
+			using WebClient conn = new WebClient();
 			try
 			{
-				var encryptedString = conn.DownloadString(connetUrl);
+				var encryptedString = await conn.DownloadStringTaskAsync(connetUrl);
 
 				if (encryptedString != null)
 				{
@@ -174,7 +174,7 @@ namespace LantaTec.Fragments
 
 		public bool isValidEmail(string email)
 		{
-            if (Regex.Match(email, @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$").Success)
+            if (Regex.Match(email, @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$").Success)
 			{
                 return true;
 			}

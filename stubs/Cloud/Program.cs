@@ -157,7 +157,7 @@ static Dictionary<string, string> Q(string qs)
 {
     var d = new Dictionary<string, string>();
     foreach (var p in (qs ?? "").TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
-    { int i = p.IndexOf('='); d[i < 0 ? p : p[..i]] = i < 0 ? "" : Uri.UnescapeDataString(p[(i + 1)..]); }
+    { int i = p.IndexOf('='); d[i < 0 ? p : p[..i]] = i < 0 ? "" : Uri.UnescapeDataString(p[(i + 1)..].Replace('+', ' ')); }
     return d;
 }
 static string G(Dictionary<string, string> q, string k) => q.GetValueOrDefault(k, "");

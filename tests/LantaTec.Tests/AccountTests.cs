@@ -8,7 +8,7 @@ namespace LantaTec.Tests;
 public class AccountTests
 {
     const string Anna = "{\"email\":\"anna@example.org\",\"name\":\"Anna\",\"password\":\"secret1\"}";
-    static readonly string Data = "{\"accounts\":[" + Anna + ",{\"email\":\"ina@example.org\",\"password\":\"secret1\",\"active\":false}]}";
+    static readonly string Data = "{\"accounts\":[" + Anna + ",{\"email\":\"ina@example.org\",\"password\":\"secret1\",\"active\":false},{\"email\":\"anna+home@example.org\",\"password\":\"secret1\"}]}";
 
     internal static JsonElement Account(Cloud c, string email = "anna@example.org") =>
         JsonDocument.Parse(c.State()).RootElement.GetProperty("accounts").EnumerateArray().First(a => a.GetProperty("email").GetString() == email);
@@ -30,16 +30,16 @@ public class AccountTests
         using var cloud = new Cloud(Data);
         using var phone = new Phone(null, cloud);
         phone.WaitFor("activity TabbedActivity");
-        phone.Do("type txtUsername anna@example.org");
+        phone.Do("type txtUsername anna+home@example.org"); // reserved characters reach the cloud as typed
         var s = phone.Do("type txtPassword secret1\\n"); // Done on the password field
-        Assert.Contains("txtLoggedInName EditText \"anna@example.org\"", s);
+        Assert.Contains("txtLoggedInName EditText \"anna+home@example.org\"", s);
         Assert.Contains("image=halfdot_green_nero", s);
         Assert.DoesNotContain("pnlLogin", s);
         var cred = File.ReadAllText(Path.Combine(phone.Data, "credentials.xml"));
-        Assert.Contains("<username>anna@example.org</username>", cred);
-        Assert.Contains(Phone.Sha256("anna@example.orgsecret1"), cred);
+        Assert.Contains("<username>anna+home@example.org</username>", cred);
+        Assert.Contains(Phone.Sha256("anna+home@example.orgsecret1"), cred);
         var token = PhoneToken(cloud);
-        Child.Until(() => Tokens(cloud).Contains(token), "the token");
+        Child.Until(() => Tokens(cloud, "anna+home@example.org").Contains(token), "the token");
     }
 
     [Fact]
@@ -99,16 +99,19 @@ public class AccountTests
             phone.Do("type nuovoaccount_conferma_confirmpassword_textview " + pw);
             return phone.Do("tap createaccount_button");
         }
-        Assert.Contains("message \"Account created. Check your e-mail to confirm it.\"", Create("Bob", "bob@example.org", "bobpass"));
+        // Query characters in the name and password, and a long top-level domain, reach the cloud as typed.
+        Create("Bob & Co", "bob@example.info", "bob%pass\"");
+        Assert.Contains("message \"Account created. Check your e-mail to confirm it.\"", phone.WaitFor("Account created"));
         var s = phone.Do("dialog positive");
         Assert.DoesNotContain("createaccount_button", s);
         Assert.DoesNotContain("account_nuovo_webview", s);
-        Assert.Equal("Bob", Account(cloud, "bob@example.org").GetProperty("name").GetString());
-        Assert.Contains("snackbar \"Email already registered\"", Create("Ann", "anna@example.org", "other12"));
+        Assert.Equal("Bob & Co", Account(cloud, "bob@example.info").GetProperty("name").GetString());
+        Create("Ann", "anna@example.org", "other12");
+        Assert.Contains("snackbar \"Email already registered\"", phone.WaitFor("Email already registered"));
         phone.Do("back");
-        phone.Do("type txtUsername bob@example.org");
-        phone.Do("type txtPassword bobpass");
-        Assert.Contains("txtLoggedInName EditText \"bob@example.org\"", phone.Do("tap btnLogin"));
+        phone.Do("type txtUsername bob@example.info");
+        phone.Do("type txtPassword bob%pass\"");
+        Assert.Contains("txtLoggedInName EditText \"bob@example.info\"", phone.Do("tap btnLogin"));
     }
 
     [Fact]
