@@ -118,6 +118,7 @@ namespace LantaTec
 					if (ContextCompat.CheckSelfPermission(GlobalValues.mainVC, Manifest.Permission.ReadMediaImages) != Android.Content.PM.Permission.Granted || ContextCompat.CheckSelfPermission(GlobalValues.mainVC, Manifest.Permission.ReadMediaVideo) != Android.Content.PM.Permission.Granted)
 					{
 						ErrorePermessi();
+						return;
 					}
 				}
 				else

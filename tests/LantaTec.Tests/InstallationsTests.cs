@@ -116,6 +116,18 @@ public class InstallationsTests
     }
 
     [Fact]
+    public void IotPlantTap_MediaPermissionDenied_ShowsErrorAndDoesNotConnect()
+    {
+        using var phone = new Phone(Data(false, null, Iot("Garden", Garden, false)), null, "--deny", "READ_MEDIA_IMAGES");
+        phone.WaitFor("activity TabbedActivity");
+        phone.Do("tab navigation_logout");
+        phone.WaitFor("Garden");
+        var s = phone.Do("row recyclerView 0");
+        Assert.Contains("snackbar \"Permission denied\"", s);
+        Assert.StartsWith("activity TabbedActivity", s);
+    }
+
+    [Fact]
     public void IotBackup_UploadedWhenListLoadsLoggedIn_FlagCleared()
     {
         using var cloud = CloudWith();
