@@ -58,6 +58,7 @@ namespace LantaTec
 
 			vh.Impianto.SetImageResource(id_img);
 			//Setea la funcion al hacer long click en la vista
+			holder.ItemView.Tag = vh;
 			holder.ItemView.SetOnLongClickListener(this);
 
 			// Selectable background
@@ -179,8 +180,8 @@ namespace LantaTec
 				vh.Settings.Visibility = ViewStates.Gone;
 
 			// The click handler is attached only once per recycled view, so the tag supplies the
-			// current position.
-			vh.Settings.Tag = position;
+			// row's holder, whose position is read at click time.
+			vh.Settings.Tag = vh;
 			if (!vh.Settings.HasOnClickListeners)
 				vh.Settings.Click += SettingClickActionHandler;
 
@@ -271,8 +272,8 @@ namespace LantaTec
 
 		void SettingClickActionHandler(object s, EventArgs e)
 		{
-			// The tag holds the int set in OnBindViewHolder, read back through its string form.
-			int pos = int.Parse(((ImageButton)s).Tag.ToString());
+			// The tag holds the holder set in OnBindViewHolder; its position stays right after rows shift.
+			int pos = ((AddressBookViewHolder)((ImageButton)s).Tag).LayoutPosition;
 			this._mIOTListener.OnOpenSettingIOT(devices[pos]);
 		}
 
@@ -301,7 +302,7 @@ namespace LantaTec
 
 		public bool OnLongClick(View v)
 		{
-			this._mDragStartListener.OnStartDrag(_reOrderViewHolder);
+			this._mDragStartListener.OnStartDrag((AddressBookViewHolder)v.Tag);
 			return true;
 		}
 
