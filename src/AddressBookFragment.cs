@@ -35,6 +35,11 @@ namespace LantaTec
 		private List<deviceInfo> locAB;
 
 		/// <summary>
+		/// Held by each background update, so a pull-to-refresh waits for the update running.
+		/// </summary>
+		private readonly object locABLock = new object();
+
+		/// <summary>
 		/// The same instance is handed to the adapter and refilled in place by UpdateAdapter, so
 		/// the adapter keeps its reference.
 		/// </summary>
@@ -87,19 +92,22 @@ namespace LantaTec
 				{
 					//Aggiornamento table
 					 Task.Factory.StartNew(() => {
-						locAB = AddressBookManager.GetAddressBook();
-					   var r = new ReachabilityHelper().isOnline;
+						lock (locABLock)
+						{
+							locAB = AddressBookManager.GetAddressBook();
+						   var r = new ReachabilityHelper().isOnline;
 
 
-					   if (r == true)
-					   {
-						   updateTableSource();
-					   }
-					   else
-                       {
-						   ConnectionSupport.MakeToast(Resource.String.connection_remote_fail);
-					   }
-					   Activity.RunOnUiThread(() => refresher.Refreshing = false);
+						   if (r == true)
+						   {
+							   updateTableSource();
+						   }
+						   else
+	                       {
+							   ConnectionSupport.MakeToast(Resource.String.connection_remote_fail);
+						   }
+						   Activity.RunOnUiThread(() => refresher.Refreshing = false);
+						}
 
 
 
@@ -114,20 +122,23 @@ namespace LantaTec
 			// Initial load, following the same path as pull-to-refresh but without the spinner.
 			Task.Factory.StartNew(() =>
 			{
+				lock (locABLock)
+				{
                       
-                       locAB = AddressBookManager.GetAddressBook();
-	                   var r = new ReachabilityHelper().isOnline; //questo tramite NET
-	                   if (r == true)
-	                   {
-		                  updateTableSource();
-	                   }
-	                   else
-	                   {
-		                   ConnectionSupport.MakeToast(Resource.String.connection_remote_fail);
+	                       locAB = AddressBookManager.GetAddressBook();
+		                   var r = new ReachabilityHelper().isOnline; //questo tramite NET
+		                   if (r == true)
+		                   {
+			                  updateTableSource();
+		                   }
+		                   else
+		                   {
+			                   ConnectionSupport.MakeToast(Resource.String.connection_remote_fail);
 
-	                   }
+		                   }
 
 
+				}
                }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default
 			   );
 		
@@ -327,10 +338,11 @@ namespace LantaTec
                   GlobalValues.ramDevices.Add(dev);
              }
 
+            var list = locAB;
             Activity.RunOnUiThread(() => {
-	            var result = locAB.Where(x => x.isPending == false).ToList();
+	            var result = list.Where(x => x.isPending == false).ToList();
 	            UpdateAdapter(result);
-	            if (locAB.Any(x => x.isPending == true))
+	            if (list.Any(x => x.isPending == true))
 		            invitationsPanel.Visibility = ViewStates.Visible;
 	            else
 		            invitationsPanel.Visibility = ViewStates.Gone;
