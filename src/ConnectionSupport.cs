@@ -425,7 +425,7 @@ namespace LantaTec
                     {
                         if (di.password != null)
                         {
-                            doLogin(nav, di, remote, container, only_logged);
+                            await doLogin(nav, di, remote, container, only_logged);
                         }
                         else {
                             if (!only_logged)
@@ -491,6 +491,10 @@ namespace LantaTec
             }
             catch (Exception)
             {
+                if (!only_logged)
+                {
+                    MakeToast(Resource.String.error_generic);
+                }
             }
             finally
             {
@@ -923,7 +927,7 @@ namespace LantaTec
             }
         }
 
-        public async static void doLogin(Context nav, deviceInfo addev, bool remote, CookieContainer container, bool only_logged = false)
+        public async static Task doLogin(Context nav, deviceInfo addev, bool remote, CookieContainer container, bool only_logged = false)
         {
             string ipToUse = remote ? addev.remoteUrl : addev.LocalIpAddress;
 
