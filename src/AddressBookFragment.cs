@@ -274,7 +274,7 @@ namespace LantaTec
 						}
 						catch (Exception ex)
 						{
-
+							ConnectionSupport.MakeToast(Resource.String.error_generic);
 						}
 					}
 
@@ -446,6 +446,11 @@ namespace LantaTec
 
 
 	 /// <summary>
+	 /// Held while an upload reads, edits and saves the IoT book, so uploads ending together keep each other's change.
+	 /// </summary>
+	 static readonly object iotBookLock = new object();
+
+	 /// <summary>
 	 /// Fire-and-forget. The IoT book is re-read from storage before the flag is cleared by MeshID,
 	 /// so the save starts from the current stored state.
 	 /// </summary>
@@ -456,12 +461,15 @@ namespace LantaTec
 			if (EldaDex.SaveIOTCloudData(iot))
 
 			{
-				var allIot=AddressBookManager.GetIOTBook();
-				deviceInfoIOT iotToEdit = allIot.Find(x=>x.MeshID==iot.MeshID);
-				if (iotToEdit != null)
+				lock (iotBookLock)
 				{
-				  iotToEdit.mustSendToCloud = false;
-				  AddressBookManager.SaveIOTBook(allIot);
+					var allIot=AddressBookManager.GetIOTBook();
+					deviceInfoIOT iotToEdit = allIot.Find(x=>x.MeshID==iot.MeshID);
+					if (iotToEdit != null)
+					{
+					  iotToEdit.mustSendToCloud = false;
+					  AddressBookManager.SaveIOTBook(allIot);
+					}
 				}
 
 			}
