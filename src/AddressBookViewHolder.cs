@@ -143,6 +143,7 @@ namespace LantaTec
 				if (!pst.canRemoteConnect)
 				{
 					ConnectionSupport.doConnectLocale(pst.LocalIpAddress, new CookieContainer(), GlobalValues.mainVC);
+					GlobalValues.HideWait();
 				}
 				else
 				{

@@ -128,6 +128,18 @@ public class InstallationsTests
     }
 
     [Fact]
+    public void IotPlantTap_WithoutAddress_ShowsErrorAndHidesTheWait()
+    {
+        using var phone = new Phone(Data(false, null, Iot("Garden", Garden, false).Replace("127.0.0.1", "")));
+        phone.WaitFor("activity TabbedActivity");
+        phone.Do("tab navigation_logout");
+        phone.WaitFor("noaddressip");
+        var s = phone.Do("row recyclerView 0");
+        Assert.Contains("snackbar \"The address is empty\"", s);
+        Assert.DoesNotContain("loadingOverlay", s);
+    }
+
+    [Fact]
     public void IotBackup_UploadedWhenListLoadsLoggedIn_FlagCleared()
     {
         using var cloud = CloudWith();
