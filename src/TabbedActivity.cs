@@ -100,8 +100,8 @@ namespace LantaTec
             }
 
             // Until a permission result has been recorded, the whole set is requested whenever any
-            // one of it is missing. Once recorded, startup never asks again and goes straight to
-            // the Wi-Fi scan.
+            // one of it is missing; with none missing the scan starts and the result is recorded
+            // at once. Once recorded, startup never asks again and goes straight to the Wi-Fi scan.
             if (!checkPermissionFirstTime())
             {
                 bool b = true;
@@ -117,6 +117,11 @@ namespace LantaTec
                     // The request code must match the check in OnRequestPermissionsResult, which
                     // then starts the Wi-Fi scan.
                     ActivityCompat.RequestPermissions(this, PermissionsAll, PERMISSION_DETECT);
+                }
+                else
+                {
+                    wifi_ssid.GetWifiNetworks();
+                    setPermissionFirstTime();
                 }
             }
             else

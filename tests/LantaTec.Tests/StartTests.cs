@@ -26,4 +26,15 @@ public class StartTests
             Assert.Contains("image=halfdot_green_nero", s);
         }
     }
+
+    [Fact]
+    public void FirstLaunch_PermissionsAlreadyGranted_ScansWifiAndStoresTheFlag()
+    {
+        var data = Phone.NewData();
+        File.WriteAllLines(Path.Combine(data, ".granted"), new[] { "ACCESS_COARSE_LOCATION", "ACCESS_FINE_LOCATION", "POST_NOTIFICATIONS", "READ_MEDIA_IMAGES", "READ_MEDIA_VIDEO" }.Select(p => "android.permission." + p));
+        using var phone = new Phone(data, null, "--ssid", "CasaNet");
+        phone.WaitFor("activity TabbedActivity");
+        Assert.Contains("scan: CasaNet", phone.Log.ToString());
+        Assert.Contains("\"IsRequestPermissionFirstTime\" value=\"true\"", File.ReadAllText(Path.Combine(data, "shared_prefs", "MyAppPermission.xml")));
+    }
 }
