@@ -475,11 +475,11 @@ namespace LantaTec
                 case Resource.Id.navigation_notifications:
                     if (GlobalValues.notificationsFragment == null) GlobalValues.notificationsFragment = new NotificationsFragment();
                     fragment = GlobalValues.notificationsFragment;
-                    btnSearchImpianto.Visibility= ViewStates.Visible;
                     break;
                 case Resource.Id.navigation_wifi:
                     if (GlobalValues.wififragment == null) GlobalValues.wififragment = new WiFiFragment();
                     fragment = GlobalValues.wififragment;
+                    btnSearchImpianto.Visibility= ViewStates.Visible;
                     break;
                 case Resource.Id.navigation_account:
                     if (GlobalValues.accountfragment == null) GlobalValues.accountfragment = new AccountFragment();
