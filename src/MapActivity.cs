@@ -116,7 +116,7 @@ namespace LantaTec
             builder.Tilt(0);
             CameraPosition cameraPosition = builder.Build();
 
-            _map.AnimateCamera(CameraUpdateFactory.NewCameraPosition(cameraPosition));
+            _map?.AnimateCamera(CameraUpdateFactory.NewCameraPosition(cameraPosition));
         }
 
         private void drawCircle(LatLng point)
