@@ -97,9 +97,9 @@ namespace LantaTec
         protected override void OnResume()
         {
             base.OnResume();
-            // Loads on the first resume, and on every resume when discardWebview is set. An
-            // instance created from saved state never loads here, because OnRestoreInstanceState
-            // restores the WebView's own state.
+            // Loads on the first resume, and on every resume when discardWebview is set. Otherwise
+            // an instance created from saved state never loads here, because
+            // OnRestoreInstanceState restores the WebView's own state.
             if ((first_start) || (GlobalValues.discardWebview))
             {
                 if (localSavedInstanceState == null)
@@ -136,8 +136,9 @@ namespace LantaTec
         {
             APPTheme.Load(this);
             base.OnCreate(savedInstanceState);
-            // Kept so OnResume can tell a fresh start from a restored one.
-            localSavedInstanceState = savedInstanceState;
+            // Kept so OnResume can tell a fresh start from a restored one; with discardWebview
+            // every resume loads anew.
+            localSavedInstanceState = GlobalValues.discardWebview ? null : savedInstanceState;
             // Create your application here
             SetContentView(Resource.Layout.activity_webview);
             url = Intent.GetStringExtra("url");

@@ -101,8 +101,9 @@ namespace LantaTec
 			// pick it up.
 			APPTheme.Load(this);
 			base.OnCreate(savedInstanceState);
-			// Kept so OnResume can tell a fresh start from a recreation that carries saved state.
-			localSavedInstanceState = savedInstanceState;
+			// Kept so OnResume can tell a fresh start from a recreation that carries saved WebView
+			// state; reloadOnRotate saves none, and with discardWebview every resume loads anew.
+			localSavedInstanceState = GlobalValues.reloadOnRotate || GlobalValues.discardWebview ? null : savedInstanceState;
 			SetContentView(Resource.Layout.activity_webview);
 			Window.SetFlags(WindowManagerFlags.KeepScreenOn, WindowManagerFlags.KeepScreenOn);
 			url = this.Intent.GetStringExtra("url");
