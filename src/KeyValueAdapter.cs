@@ -193,6 +193,7 @@ namespace LantaTec
                         {
                             // cambia tema AMBIENT
                             APPTheme.SetAmbient(value);
+                            curItem = value;
                             NotifyDataSetChanged();
                         }
                         else
@@ -200,6 +201,7 @@ namespace LantaTec
                         {
                             // cambia tema PORTRAIT
                             APPTheme.SetPortrait(value);
+                            curItem = value;
                             NotifyDataSetChanged();
                         }
                         else
