@@ -134,7 +134,7 @@ namespace LantaTec
             }
             else
             {
-                var comp = String.Compare(version, firstVersionCode());
+                var comp = version.Length != firstVersionCode().Length ? version.Length - firstVersionCode().Length : String.Compare(version, firstVersionCode());
                 if (comp < 0)
                 {
                     version = firstVersionCode();

@@ -83,6 +83,7 @@ namespace LantaTec
 
 			return (IEnumerable<Cookie>)policy.Execute(() =>
 			{
+				cookies.Clear();
 				foreach (DictionaryEntry pathDictEntry in domains)
 				{
 					SortedList pathList = (SortedList)pathDictEntry.Value.GetType().GetField("m_list", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pathDictEntry.Value);

@@ -40,7 +40,7 @@ namespace LantaTec
 
             //set handle to input
             table = rootView.FindViewById<RecyclerView>(Resource.Id.recyclerView);
-			table.AddItemDecoration(new DividerItemDecoration(Activity, DividerItemDecoration.Horizontal));
+			table.AddItemDecoration(new DividerItemDecoration(Activity, DividerItemDecoration.Vertical));
 
             Button btnReset = rootView.FindViewById<Button>(Resource.Id.btnReset);
             mLayoutManager = new LinearLayoutManager(Activity);
