@@ -522,11 +522,11 @@ namespace LantaTec.Fragments
 
             }
 
-            // A device linked to a plant, or one with no router yet, gets a read-only info dialog
-            // instead of the IP editor.
+            // A device linked to a plant, or one with no IOT record or no router yet, gets a
+            // read-only info dialog instead of the IP editor.
             if (this.deviceInfo.Impianto != null) { doReq = false; }
             else
-            if (!(deviceIOT.HasRouter))
+            if ((deviceIOT == null) || (!(deviceIOT.HasRouter)))
             {
                 doReq = false;
             }
@@ -545,7 +545,7 @@ namespace LantaTec.Fragments
                 }
                 
             }
-            string fullDesc = "SSID: " + (deviceIOT.Ssid != null  ? deviceIOT.Ssid : "-") + "\nMeshID: " + (deviceIOT.MeshID != null ? deviceIOT.MeshID : "-");
+            string fullDesc = "SSID: " + (deviceIOT?.Ssid != null  ? deviceIOT.Ssid : "-") + "\nMeshID: " + (deviceIOT?.MeshID != null ? deviceIOT.MeshID : "-");
             if (!(doReq))
             {
                 var alert = new AlertDialog.Builder(GlobalValues.mainVC, Resource.Style.LantaTec_AlertDialog_Theme);

@@ -44,7 +44,12 @@ public class IotSettingsTests
     {
         var backup = $",\"mesh\":[{{\"meshid\":\"{Mesh}\",\"ssid\":\"MeshNet\",\"password\":\"meshpw123\",\"macaddress\":\"240AC4000002\"}}]";
         using var cloud = new Cloud(Account(Inst("41000001", "B Villa", Mac2) + "," + Inst("41000002", "C Orto", "24:0A:C4:00:00:03"), backup));
-        using var p = Start(Data(Rec(Mac, "127.0.0.1", false, "A Casa")), cloud);
+        var data = Data(Rec(Mac, "127.0.0.1", false, "A Casa"));
+        File.WriteAllText(Path.Combine(data, "addressbook.xml"), "<ArrayOfDeviceInfo><deviceInfo><type>3</type><MACAddress>24:0A:C4:00:00:09</MACAddress><friendlyDesc>D Serra</friendlyDesc></deviceInfo></ArrayOfDeviceInfo>");
+        using var p = Start(data, cloud);
+        Open(p, "D Serra");          // a local entry with no plant and no IoT record
+        Assert.Contains("message \"SSID: -\\nMeshID: -\\nMACAddress: 24:0A:C4:00:00:09", p.Do("tap button_nomeimpianto"));
+        p.Do("dialog positive"); p.Do("back");
         var s = Open(p, "A Casa");   // saved from a search: no code, no owner yet
         Assert.Contains("btnCreateCodeyDomains Button \"Register installation\" [disabled]", s);
         Assert.Contains("btnWizard Button \"Configure devices\" [disabled]", s);
