@@ -160,8 +160,9 @@ namespace LantaTec
                     dialog.SetView(layout);
                     dialog.SetButton(Activity.GetString(Resource.String.ok), (se, ev) =>
                     {
-                        // Any other text resets both the switch and the stored version to 0.
-                        if (input.Text != "DEBUG_PASSWORD_PLACEHOLDER")
+                        // A wrong password, or a version that is not a number, resets both the
+                        // switch and the stored version to 0.
+                        if ((input.Text != "DEBUG_PASSWORD_PLACEHOLDER") || (!int.TryParse(input2.Text, out int version)))
                         {
                             debug.Checked = false;
                             setDebugWebviewTitle(lbldebug, 0);
@@ -172,7 +173,7 @@ namespace LantaTec
                             debug.Checked = true;
                             // The version typed in the second field becomes the stored debug
                             // version and the label suffix.
-                            setDebugWebviewTitle(lbldebug, int.Parse(input2.Text));
+                            setDebugWebviewTitle(lbldebug, version);
                             ConnectionSupport.MakeToast(Resource.String.Adesso_hai_accesso_al_debug);
                         }
                     });

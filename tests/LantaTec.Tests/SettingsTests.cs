@@ -151,6 +151,9 @@ public class SettingsTests
             phone.Do("check debug");
             s = phone.Do("dialog negative");
             Assert.Matches("debug SwitchCompat \"Debug\"\n", s);
+            phone.Do("check debug");
+            phone.Do("type - DEBUG_PASSWORD_PLACEHOLDER");   // and no version
+            Assert.Contains("snackbar \"Cannot open the debug menu\"", phone.Do("dialog positive"));
         }
         using (var phone = OnSettings(data))
         {
