@@ -434,11 +434,10 @@ namespace LantaTec
                     }
                     catch (SocketException e)
                     {
-                        // Only a timeout ends the loop. Other socket errors are swallowed, and the
-                        // loop goes on to the next Receive.
+                        // Any socket error ends the loop; a timeout means no further answers.
+                        udpRXTimeoutStatus = true;
                         if (e.SocketErrorCode == SocketError.TimedOut)
                         {
-                            udpRXTimeoutStatus = true;
                             if (listening == false)
                             {
                                 Console.WriteLine("UDP RX Timeout Exceed with no answer.");

@@ -369,10 +369,10 @@ namespace lantatec_ios.ServiceClasses
                     catch (SocketException socketExc)
                     {
                         // an exception is thrown (and caught here) if no answer is 
-                        // received within the timeframe specified
+                        // received within the timeframe specified, or on any other socket error
+                        Timeout_Uscito = true;
                         if (socketExc.SocketErrorCode == SocketError.TimedOut)
                         {
-                            Timeout_Uscito = true;
 
                             if (response_arrivata == false)
                             {
