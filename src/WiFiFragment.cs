@@ -66,6 +66,10 @@ namespace LantaTec
         /// Cleared by the cancel button. The search thread checks it before showing any result.
         /// </summary>
         bool threadRunning = true;
+        /// <summary>
+        /// The cancel button's handler of the last search, removed before the next one is added.
+        /// </summary>
+        EventHandler? cancelSearch;
 
         #region network devices
 
@@ -315,7 +319,8 @@ namespace LantaTec
                 if (a != null)
                 {
                     a.Visibility = ViewStates.Visible;
-                    a.Click += (a, b) =>
+                    a.Click -= cancelSearch;
+                    a.Click += cancelSearch = (a, b) =>
                     {
                         threadRunning = false;
                         threadSearch.Interrupt();
@@ -617,7 +622,7 @@ namespace LantaTec
                     o.mac = e.macAddr;
                     // An empty address in the reply falls back to the default local address.
                     o.ip_address = e.ipAddr.Length>0 ? e.ipAddr: GlobalValues.directConnectionLocaleIp;
-                    o.isRouter = true;
+                    o.isRouter = (e.dest == AVEDominaPlus.MeshDevice.DOMINA_PLUS_ROUTER);
                     o.nome = "EldaDex Plant";
                     var AddressBook = AddressBookManager.GetIOTBook();
                     // The saved IoT book is matched by MAC. Only unknown MACs get the save prompt.

@@ -264,10 +264,10 @@ namespace LantaTec.Fragments
             {
                 string NomeImpianto = et.Text.Trim();
                 // Allowed characters are letters, digits, space, underscore and hyphen. The
-                // entered text is limited to 1–14 characters.
+                // trimmed text is limited to 1–14 characters.
                 bool OK = NomeImpianto.All(c => char.IsLetterOrDigit(c) || c == ' ' || c == '_' || c == '-');
 
-                if ((et.Text.Length <= 0) || (!(OK)) || (et.Text.Length > 14))
+                if ((NomeImpianto.Length <= 0) || (!(OK)) || (NomeImpianto.Length > 14))
                 {
                     ConnectionSupport.MakeToast(Resource.String.iot_error_plant_name);
                 }

@@ -72,9 +72,11 @@ namespace lantatec_ios.ServiceClasses
             try
             {
                 client = new TcpClient();
+                pendingBuffer = null;
 
                 if (!client.ConnectAsync(ip_address != null ? ip_address : EldaDexAPIPAddress, EldaDexAPPort).Wait(timeout))
                 {
+                    client.Close();
                     return false;
                 }
                 return true;
@@ -477,7 +479,7 @@ namespace lantatec_ios.ServiceClasses
                     {
                         GlobalValues.HideWait();
 
-                        string data = decipherData(response["data" ]).Replace("\"", "'");
+                        string data = decipherData(response["data" ]);
 
                         Dictionary<string, string> result_data = JsonConvert.DeserializeObject<Dictionary<string, string>>(data);
 
