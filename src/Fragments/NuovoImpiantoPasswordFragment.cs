@@ -111,7 +111,7 @@ namespace LantaTec.Fragments
             handler.PostDelayed(action, 500);
         }
 
-        public void CreateCode(string email, string nome, string password)
+        public async void CreateCode(string email, string nome, string password)
         {
             Dictionary<String, String> content = new Dictionary<string, string>();
             content.Add("command", "setNewPlantCode");
@@ -124,7 +124,7 @@ namespace LantaTec.Fragments
             try
             {
                 // 1000 millisecond : 1 second :: 5000 : 5 seconds
-                var response = GlobalValues.sendGetMessageToServer(content, null, (String)GlobalValues.remoteImpiantiAddUrl, 10000);
+                var response = await System.Threading.Tasks.Task.Run(() => GlobalValues.sendGetMessageToServer(content, null, (String)GlobalValues.remoteImpiantiAddUrl, 10000));
 
                 if (response != null)
                 {

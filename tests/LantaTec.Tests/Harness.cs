@@ -95,6 +95,8 @@ public sealed class Cloud : IDisposable
     };
     public string State() => Child.Get(Control, "/state");
     public string Post(string pathAndQuery, string body = "") => Child.Post(Control, pathAndQuery, body);
+    // Stops the cloud's process without closing its ports: requests then go unanswered.
+    public void Pause() => Process.Start("kill", $"-STOP {p.Id}").WaitForExit();
     public void Dispose() => Child.Kill(p);
 }
 

@@ -177,6 +177,23 @@ public class InstallationsTests
     }
 
     [Fact]
+    public void NewInstallation_CloudNotAnswering_WaitShownThenError()
+    {
+        using var cloud = CloudWith();
+        using var phone = new Phone(Data(true, null), cloud);
+        phone.WaitFor("No installations yet");
+        phone.Do("tap btnNuovoImpianto");
+        phone.Do("row nuovoimpianto_tipologie_list 1");
+        phone.Do("type nuovoimpianto_password_nome_textview Lake");
+        phone.Do("type nuovoimpianto_password_password_textview pass77");
+        phone.Do("type nuovoimpianto_password_confirm_password_textview pass77");
+        cloud.Pause();
+        phone.Do("tap nuovoimpianto_password_confirm_button");
+        Assert.Contains("loadingMessage TextView \"Please wait...\"", phone.Do("wait 1500"));   // the screen answers meanwhile
+        phone.WaitFor("snackbar \"The installation could not be created\"", 15000);
+    }
+
+    [Fact]
     public void NewInstallation_FormChecksAndCloudRefusal()
     {
         using var cloud = CloudWith();
