@@ -1141,11 +1141,11 @@ namespace LantaTec.Fragments
 
                         canClose = true;
                         TextView lblFinalInfo = viewFinal.FindViewById<TextView>(Resource.Id.lblFinalok);
-                        // Placeholders are replaced by hand before string.Format, which is then
-                        // called with no arguments.
-                        var Format = Resources.GetString(Resource.String.configuration_terminated).Replace("%1$s", "\"" + ParSSID + "\"");
+                        // string.Format is called with no arguments on the resource text, and the
+                        // placeholder is replaced by hand afterwards, so the SSID may hold braces.
+                        var Format = Resources.GetString(Resource.String.configuration_terminated);
 
-                        var str = string.Format(Format);
+                        var str = string.Format(Format).Replace("%1$s", "\"" + ParSSID + "\"");
                         if (errLastDevice)
                         {
                             str += "<br/><br/>" + Resources.GetString(Resource.String.end_progress_problem).Replace("%1$s", lastDeviceName) + "\n";
@@ -1796,10 +1796,7 @@ namespace LantaTec.Fragments
                     case MeshDevice.N:
                         try
                         {
-                            ((Android.App.Activity)GlobalValues.mainVC).RunOnUiThread(() =>
-                            {
-                                System.Threading.Thread.Sleep(5000);
-                            });
+                            System.Threading.Thread.Sleep(5000);
                         }
                         catch (System.Exception)
                         {

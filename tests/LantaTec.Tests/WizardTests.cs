@@ -68,6 +68,27 @@ public class WizardTests
         p.WaitFor("/embedded/ver234/index.html?127.0.0.1&", 20000);
     }
 
+    // A brace in the network name reaches the final text; the screen answers while the device takes its role.
+    [Fact]
+    public void NetworkNameWithBraces_FinalViewShown_ScreenAnswersAfterTheRoleFix()
+    {
+        using var gw = Devices.Gateway(Alone);
+        using var p = Start();
+        NewPlant(p);
+        p.Do("tap btnOtherDevice2");
+        p.WaitFor($"Mac:{Ap}");
+        p.Do("tap btnListConfirm"); p.Do("tap btnRouter2");
+        p.Do("type txtSSID Casa{1}"); Passwords(p, "password1");
+        p.Do("tap btnNextPWD");
+        p.WaitFor("Confirming AP - Luce", 15000);
+        Child.Until(() => gw.State().Contains("\"cmd\":\"FIX\""), "the role fix");   // no screen meanwhile
+        Thread.Sleep(300);
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        p.Do("screen");
+        Assert.True(sw.ElapsedMilliseconds < 2500, $"the screen took {sw.ElapsedMilliseconds} ms");
+        Assert.Contains("network \"Casa{1}\"", p.WaitFor("lblFinalok"));
+    }
+
     [Fact]
     public void NewPlantWithRouterAndOtherDevices_CredentialCheck_FoundByRootNodeMac()
     {
