@@ -152,11 +152,17 @@ namespace LantaTec.Fragments
             base.OnCreate(savedInstanceState);
         }
         /// <summary>
-        /// The socket is closed on a pool thread, so closing cannot hold up the UI.
+        /// The timers stop with the view, so none fires after the wizard is left. The socket is
+        /// closed on a pool thread, so closing cannot hold up the UI.
         /// </summary>
         public override void OnDestroyView()
         {
             base.OnDestroyView();
+            timerTentativo.Stop();
+            timerConfigurazione.Stop();
+            timerListaDispositivi.Stop();
+            timerCheckCredentials.Stop();
+            timerRN.Stop();
             Task.Run(() =>
             {
                 Disconnetti();

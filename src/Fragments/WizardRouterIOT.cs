@@ -121,6 +121,11 @@ namespace LantaTec.Fragments
         public override void OnDestroyView()
         {
             base.OnDestroyView();
+            // The timers stop with the view, so none fires after the wizard is left.
+            timerTentativo.Stop();
+            timerConfigurazione.Stop();
+            timerListaDispositivi.Stop();
+            timerCheckCredentials.Stop();
             // Disconnecting runs off the UI thread.
             Task.Run(() =>
             {

@@ -97,6 +97,18 @@ public class RouterWizardTests
     }
 
     [Fact]
+    public void LeavingDuringTheAccessPointCheck_NothingIsSent()
+    {
+        using var gw = Gateway();
+        using var p = Start(true);
+        p.Do("row recyclerView 0 imgSettings"); p.Do("tap button_router"); p.Do("tap btnViewBeginNo"); p.Do("tap btnViewProgrammazioneNo");
+        p.Do("tap btnViewProgrammazioneVerifica");
+        Assert.DoesNotContain("layoutAPEnd", p.Do("tab navigation_wifi"));
+        p.Do("wait 3000");
+        Assert.Empty(Sent(gw, "VERIFY"));
+    }
+
+    [Fact]
     public void SilentSocket_ErrorDialogResetsTheDevicesStillQueuedAndCloses()
     {
         using var gw = Gateway(new { mac = N1, name = "Luce", uid = "11", silent = true }, new { mac = N2, name = "Presa", uid = "12" });

@@ -90,6 +90,18 @@ public class WizardTests
     }
 
     [Fact]
+    public void LeavingDuringTheAccessPointCheck_NothingIsSent()
+    {
+        using var gw = Devices.Gateway(Alone);
+        using var p = Start();
+        p.Do("tab navigation_logout"); p.Do("tap btnNuovoImpianto"); p.Do("row nuovoimpianto_tipologie_list 2");
+        p.Do("tap btnVerifyAP");
+        Assert.DoesNotContain("viewWIFI", p.Do("tab navigation_wifi"));
+        p.Do("wait 3000");
+        Assert.DoesNotContain("\"cmd\":\"VERIFY\"", gw.State());
+    }
+
+    [Fact]
     public void NewPlantWithRouterAndOtherDevices_CredentialCheck_FoundByRootNodeMac()
     {
         using var gw = Devices.Gateway(Mesh());
