@@ -1566,7 +1566,7 @@ namespace LantaTec.Fragments
                         eldadex.EnableCheckMuto(false);
                         timerCheckCredentials.Start();
                         GlobalValues.ShowWait(Resources.GetString(Resource.String.waiting_credential_check));
-                        eldadex.CallEvent(eldadex.dominaPlus.CreateMessage_IOT_CredentialsCheck(txtSSID.Text,txtPWD.Text));
+                        eldadex.CallEvent(eldadex.dominaPlus.CreateMessage_IOT_CredentialsCheck(ParSSID,ParPWD));
                         break;
                 }
             }   

@@ -508,8 +508,8 @@ namespace LantaTec.Fragments
 
 					GlobalValues.ShowWait(Resources.GetString(Resource.String.iot_credenziali_attesarisposta));
 
-					string SSID = txtSSID.Text;
-					string PWD = txtPWD.Text;
+					string SSID = ParSSID;
+					string PWD = ParPWD;
 
 					eldadex.CallEvent(eldadex.dominaPlus.CreateMessage_IOT_CredentialsCheck(SSID, PWD));
 					break;

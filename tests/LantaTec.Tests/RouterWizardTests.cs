@@ -88,8 +88,9 @@ public class RouterWizardTests
         p.WaitFor("snackbar \"Wi-Fi network not found\"");
         Network(p, "Guest", "newpw1234");
         p.WaitFor("snackbar \"Error while sending the credentials\"");
-        Network(p, "NewNet", "newpw1234");
+        Network(p, " NewNet", " newpw1234");                       // checked as trimmed, as it is programmed
         p.WaitFor("message \"1 of 2 devices could not be updated\"");
+        Assert.Equal("NewNet,newpw1234", Sent(gw, "CREDCHECK").Last());
         Assert.Empty(Sent(gw, "ROUTER"));
         Assert.DoesNotContain("includeTitolo", p.Do("dialog positive"));
         p.WaitFor(_ => Sent(gw, "RESET").Count == 2, 5000, "the resets");
