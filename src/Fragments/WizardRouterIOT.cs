@@ -1107,6 +1107,7 @@ namespace LantaTec.Fragments
 				}));
 
 				num_tentativo_corrente = 0;
+				lastIOTCommand = IOTCommand.VerifyRN;
 
 				// Retries for VerifyRN count from zero here.
 				Comandi(IOTCommand.VerifyRN);

@@ -97,6 +97,20 @@ public class RouterWizardTests
         Assert.Equal(new[] { N1, Ap }, Sent(gw, "RESET"));
     }
 
+    // The device goes away on the network view; two keep-alives (20 s apart) find the socket dead, then the root-node
+    // check fails to connect twice and says so.
+    [Fact]
+    public void RootNodeCheckRetried_ThenTheRootNodeErrorShown()
+    {
+        var gw = Gateway(new { mac = Rn, name = "Root", uid = "2", role = "router" });
+        using var p = Start(true);
+        ToNetwork(p, true, "Change router", "Change router");
+        gw.Dispose();
+        Thread.Sleep(42000);
+        Network(p, "NewNet", "newpw1234");
+        p.WaitFor("snackbar \"The device answered with an error\"", 10000);
+    }
+
     [Fact]
     public void LeavingDuringTheAccessPointCheck_NothingIsSent()
     {
