@@ -151,10 +151,9 @@ namespace LantaTec
             {
                 string alert = (et.Text.Trim());
                 var result = alert.All(c => char.IsLetterOrDigit(c) || c==' ' || c=='_' || c=='-');
-                // The length is checked on the untrimmed text (1 to 14) and the characters on the
-                // trimmed text. For example, " ab-1 " has length 6, passes, and is stored as
-                // "ab-1".
-                if (et.Text.Length <= 0 || et.Text.Length > 14 || result == false)
+                // The length (1 to 14) and the characters are checked on the trimmed text. For
+                // example, " ab-1 " is stored as "ab-1", and only spaces are refused.
+                if (alert.Length <= 0 || alert.Length > 14 || result == false)
                 {
                     ConnectionSupport.MakeToast(Resource.String.informazioninonvalidestring);
                     return;

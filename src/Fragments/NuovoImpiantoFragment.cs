@@ -100,7 +100,7 @@ namespace LantaTec.Fragments
 			table.SetAdapter(resourceAdapter);
 
 
-			Task.Factory.StartNew(() =>
+			Activity.RunOnUiThread(() =>
 			{
 				resourceAdapter.NotifyDataSetChanged();
 			});

@@ -448,8 +448,8 @@ namespace LantaTec.Fragments
                     return;
                 }
 
-                // The name is rejected in any letter case. It is compared on the untrimmed text.
-                if(txtSSID.Text.ToLower() == "eldadex")
+                // The name is rejected in any letter case. It is compared on the trimmed text.
+                if(ParSSID.ToLower() == "eldadex")
                 {
                     ConnectionSupport.MakeToast(Resource.String.msg_recommended_name);
                     return;
@@ -916,8 +916,8 @@ namespace LantaTec.Fragments
             });
         }
         /// <summary>
-        /// For a new installation one device, two devices, and any other count each get their own
-        /// text. An existing installation always gets the same one.
+        /// For a new installation no device, one device, two devices, and any other count each get
+        /// their own text. An existing installation gets one text, or the no-device one.
         /// </summary>
         private void LabelConfirm()
         {
@@ -930,7 +930,7 @@ namespace LantaTec.Fragments
            
                 if (ParNuovoImpianto)
                 {  
-                    if(ParDeviceList.Count < 0)
+                    if(ParDeviceList.Count == 0)
                     {
                         lblConfirm.Text = Resources.GetString(Resource.String.confirm_first1_no);
                     }
@@ -948,7 +948,7 @@ namespace LantaTec.Fragments
                     }
                 } else
                 {
-                    if (ParDeviceList.Count < 0)
+                    if (ParDeviceList.Count == 0)
                     {
                         lblConfirm.Text = Resources.GetString(Resource.String.confirm_first1_no);
                     }
@@ -2079,6 +2079,7 @@ namespace LantaTec.Fragments
                     Connect(impianto.ip_address);
                     GlobalValues.mainVC.ClearBackStack();
                 });
+                tcs.SetResult(impianto.ip_address);
             });
             builder.SetNegativeButton(Resources.GetString(Resource.String.No), (senderAlert, args) =>
             {

@@ -265,8 +265,8 @@ namespace LantaTec.Fragments
 					ConnectionSupport.MakeToast(Resource.String.iot_credenziali_formatopwd);
 					return;
 				}
-				// The reserved-name check compares the untrimmed text, lowercased.
-				if (txtSSID.Text.ToLower() == "eldadex")
+				// The reserved-name check compares the trimmed text, lowercased.
+				if (ParSSID.ToLower() == "eldadex")
 				{
 					ConnectionSupport.MakeToast(Resource.String.iot_credenziali_nomeriservato);
 					return;

@@ -44,7 +44,8 @@ namespace LantaTec.ServiceClasses
 
 		/// <summary>
 		/// The yes button connects to the detected address and clears the back stack on the UI
-		/// thread. The other button completes the task with an empty string.
+		/// thread, and completes the task with that address. The other button completes it with an
+		/// empty string.
 		/// </summary>
 		public static Task<string> DisplayDialogConfirmImpianto(UDPReponse impianto, FragmentActivity Activity, Context nav)
 		{
@@ -64,6 +65,7 @@ namespace LantaTec.ServiceClasses
 					WizardIOTSupport.Connect(impianto.ip_address,nav);
 					GlobalValues.mainVC.ClearBackStack();
 				});
+				tcs.SetResult(impianto.ip_address);
 			});
 
 			alert.SetNegativeButton(nav.Resources.GetString(Resource.String.dontshow_txt), (senderAlert, args) =>
