@@ -136,4 +136,17 @@ public class RouterWizardTests
         p.WaitFor(_ => Sent(gw, "RESET").Count == 2, 5000, "the resets");
         Assert.Equal(new[] { N2, Ap }, Sent(gw, "RESET"));
     }
+
+    // The device goes away on the network view: Continue again writes to the dropped connection without a crash.
+    [Fact]
+    public void DeviceGoneOnTheNetworkView_ContinueAgain_NoCrash()
+    {
+        var gw = Gateway(new { mac = Rn, name = "Root", uid = "2", role = "router" });
+        using var p = Start(true);
+        ToNetwork(p, true, "Change router", "Change router");
+        gw.Dispose();
+        Network(p, "NewNet", "newpw1234");
+        p.Do("wait 1000");
+        Assert.Contains("layoutViewSSID", Network(p, "NewNet", "newpw1234"));
+    }
 }

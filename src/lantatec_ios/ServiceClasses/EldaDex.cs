@@ -93,9 +93,13 @@ namespace lantatec_ios.ServiceClasses
         {
             if (client.Connected)
             {
-                client.GetStream().Write(ABtxdata, 0, ABtxdata.Length);
-                client.GetStream().Flush();
-                return true;
+                try
+                {
+                    client.GetStream().Write(ABtxdata, 0, ABtxdata.Length);
+                    client.GetStream().Flush();
+                    return true;
+                }
+                catch (System.IO.IOException) { }
             }
             return false;
         }
