@@ -22,7 +22,6 @@ namespace LantaTec
 		public List<deviceInfo> devices;
 		readonly IOnStartDragListener _mDragStartListener;
 		readonly IOnDeviceIOTItemListener _mIOTListener;
-		AddressBookViewHolder _reOrderViewHolder;
 
 		public string[] types = { "TS01", "WEBSERVER", "BURGLAR_ALARM", "IOT_Wireless" };
 
@@ -49,8 +48,6 @@ namespace LantaTec
 			deviceInfo device = devices[position];
 			//casteamos el viewHolder
 			var vh = holder as AddressBookViewHolder;
-			//se asigna un valor ABV a la varibale interna del ABALista
-			this._reOrderViewHolder = vh;
 			// Each device type needs a drawable named "impianto_tipo_" plus the type, as mapped by
 			// APPTheme.ImageThemed; a missing name makes GetField return null.
 			int id_img = (int)typeof(global::_Microsoft.Android.Resource.Designer.ResourceConstant.Drawable).GetField(APPTheme.ImageThemed("impianto_tipo_" + devices[position].type)).GetValue(null);
