@@ -96,14 +96,21 @@ public class InstallationsTests
         }
     }
 
+    // The installations tab once it lists the given text.
+    static Phone OnList(string data, string listed, params string[] opts)
+    {
+        var phone = new Phone(data, null, opts);
+        phone.WaitFor("activity TabbedActivity");
+        phone.Do("tab navigation_logout");
+        phone.WaitFor(listed);
+        return phone;
+    }
+
     [Fact]
     public void DeleteLocalIotPlant_KeepLeavesIt_DeleteRemovesIt()
     {
         var data = Data(false, null, Iot("Garden", Garden, false), Iot("Shed", Shed, true));
-        using var phone = new Phone(data);
-        phone.WaitFor("activity TabbedActivity");
-        phone.Do("tab navigation_logout");
-        phone.WaitFor("Garden");
+        using var phone = OnList(data, "Garden");
         var s = phone.Do("row recyclerView 0 imgTrash");
         Assert.Contains("dialog \"Delete installation\"", s);
         Assert.Contains("button positive \"Delete\"", s);
@@ -118,10 +125,7 @@ public class InstallationsTests
     [Fact]
     public void IotPlantTap_MediaPermissionDenied_ShowsErrorAndDoesNotConnect()
     {
-        using var phone = new Phone(Data(false, null, Iot("Garden", Garden, false)), null, "--deny", "READ_MEDIA_IMAGES");
-        phone.WaitFor("activity TabbedActivity");
-        phone.Do("tab navigation_logout");
-        phone.WaitFor("Garden");
+        using var phone = OnList(Data(false, null, Iot("Garden", Garden, false)), "Garden", "--deny", "READ_MEDIA_IMAGES");
         var s = phone.Do("row recyclerView 0");
         Assert.Contains("snackbar \"Permission denied\"", s);
         Assert.StartsWith("activity TabbedActivity", s);
@@ -130,10 +134,7 @@ public class InstallationsTests
     [Fact]
     public void IotPlantTap_WithoutAddress_ShowsErrorAndHidesTheWait()
     {
-        using var phone = new Phone(Data(false, null, Iot("Garden", Garden, false).Replace("127.0.0.1", "")));
-        phone.WaitFor("activity TabbedActivity");
-        phone.Do("tab navigation_logout");
-        phone.WaitFor("noaddressip");
+        using var phone = OnList(Data(false, null, Iot("Garden", Garden, false).Replace("127.0.0.1", "")), "noaddressip");
         var s = phone.Do("row recyclerView 0");
         Assert.Contains("snackbar \"The address is empty\"", s);
         Assert.DoesNotContain("loadingOverlay", s);
@@ -152,6 +153,14 @@ public class InstallationsTests
         Assert.Equal("""{"meshid":"M-Garden","ssid":"GardenNet","password":"pwGarden","macaddress":"0A0B0C0D0E01"}""", mesh[0].GetRawText());
     }
 
+    // The new-installation form's name, password and confirmation.
+    static void Fill(Phone phone, string name, string pw, string confirm)
+    {
+        phone.Do("type nuovoimpianto_password_nome_textview " + name);
+        phone.Do("type nuovoimpianto_password_password_textview " + pw);
+        phone.Do("type nuovoimpianto_password_confirm_password_textview " + confirm);
+    }
+
     [Fact]
     public void NewInstallation_TypeNamePassword_CloudCode_SavedAndListed()
     {
@@ -161,9 +170,7 @@ public class InstallationsTests
         phone.Do("tap btnNuovoImpianto");
         Assert.Contains("nomeimpianto TextView \"Security system\"", phone.Do("row nuovoimpianto_tipologie_list 0"));
         phone.Do("row nuovoimpianto_tipologie_list 1");
-        phone.Do("type nuovoimpianto_password_nome_textview Lake");
-        phone.Do("type nuovoimpianto_password_password_textview pass77");
-        phone.Do("type nuovoimpianto_password_confirm_password_textview pass77");
+        Fill(phone, "Lake", "pass77", "pass77");
         phone.Do("tap nuovoimpianto_password_confirm_button");
         var s = phone.WaitFor("nuovoaccount_conferma_codice_textview");
         var code = Regex.Match(s, @"Installation code\\n(\d+)").Groups[1].Value;
@@ -184,9 +191,7 @@ public class InstallationsTests
         phone.WaitFor("No installations yet");
         phone.Do("tap btnNuovoImpianto");
         phone.Do("row nuovoimpianto_tipologie_list 1");
-        phone.Do("type nuovoimpianto_password_nome_textview Lake");
-        phone.Do("type nuovoimpianto_password_password_textview pass77");
-        phone.Do("type nuovoimpianto_password_confirm_password_textview pass77");
+        Fill(phone, "Lake", "pass77", "pass77");
         cloud.Pause();
         phone.Do("tap nuovoimpianto_password_confirm_button");
         Assert.Contains("loadingMessage TextView \"Please wait...\"", phone.Do("wait 1500"));   // the screen answers meanwhile
@@ -203,9 +208,7 @@ public class InstallationsTests
         phone.Do("row nuovoimpianto_tipologie_list 1");
         string Try(string name, string pw, string confirm)
         {
-            phone.Do("type nuovoimpianto_password_nome_textview " + name);
-            phone.Do("type nuovoimpianto_password_password_textview " + pw);
-            phone.Do("type nuovoimpianto_password_confirm_password_textview " + confirm);
+            Fill(phone, name, pw, confirm);
             phone.Do("tap nuovoimpianto_password_confirm_button");
             return Regex.Match(phone.WaitFor("snackbar"), "snackbar \"(.*)\"").Groups[1].Value;
         }

@@ -38,6 +38,16 @@ public class RouterWizardTests
         Assert.Contains("layoutViewSSID", p.Do("tap btnWIFINext"));
     }
 
+    // The plant's root node answers up to the network view, then goes away.
+    static Phone GoneOnTheNetworkView()
+    {
+        var gw = Gateway(new { mac = Rn, name = "Root", uid = "2", role = "router" });
+        var p = Start(true);
+        ToNetwork(p, true, "Change router", "Change router");
+        gw.Dispose();
+        return p;
+    }
+
     static string Network(Phone p, string ssid, string pwd, string confirm = null)
     {
         p.Do("type txtSSID " + ssid); p.Do("type txtPWD " + pwd); p.Do("type txtPWDConfirm " + (confirm ?? pwd));
@@ -102,10 +112,7 @@ public class RouterWizardTests
     [Fact]
     public void RootNodeCheckRetried_ThenTheRootNodeErrorShown()
     {
-        var gw = Gateway(new { mac = Rn, name = "Root", uid = "2", role = "router" });
-        using var p = Start(true);
-        ToNetwork(p, true, "Change router", "Change router");
-        gw.Dispose();
+        using var p = GoneOnTheNetworkView();
         Thread.Sleep(42000);
         Network(p, "NewNet", "newpw1234");
         p.WaitFor("snackbar \"The device answered with an error\"", 10000);
@@ -141,10 +148,7 @@ public class RouterWizardTests
     [Fact]
     public void DeviceGoneOnTheNetworkView_ContinueAgain_NoCrash()
     {
-        var gw = Gateway(new { mac = Rn, name = "Root", uid = "2", role = "router" });
-        using var p = Start(true);
-        ToNetwork(p, true, "Change router", "Change router");
-        gw.Dispose();
+        using var p = GoneOnTheNetworkView();
         Network(p, "NewNet", "newpw1234");
         p.Do("wait 1000");
         Assert.Contains("layoutViewSSID", Network(p, "NewNet", "newpw1234"));

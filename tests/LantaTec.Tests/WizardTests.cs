@@ -31,6 +31,14 @@ public class WizardTests
     }
 
     // Other devices: the root node is verified, then every device is listed.
+    // A new plant with only its access point: the device list showing it.
+    static string ApListed(Phone p)
+    {
+        NewPlant(p);
+        p.Do("tap btnOtherDevice2");
+        return p.WaitFor($"Mac:{Ap}");
+    }
+
     static string AllDevices(Phone p)
     {
         p.Do("tap btnOtherDevice1"); p.Do("tap btnVerifyRN");
@@ -46,9 +54,7 @@ public class WizardTests
     {
         using var gw = Devices.Gateway(Alone);
         using var p = Start();
-        NewPlant(p);
-        p.Do("tap btnOtherDevice2");
-        var s = p.WaitFor($"Mac:{Ap}");
+        var s = ApListed(p);
         Assert.Contains("txtMesh TextView \"AP\"", s);
         p.Do("tap btnListConfirm"); p.Do("tap btnRouter2");
         Assert.Contains("txtSSID EditText \"AVE_0001\"", p.Screen);
@@ -74,9 +80,7 @@ public class WizardTests
     {
         using var gw = Devices.Gateway(Alone);
         using var p = Start();
-        NewPlant(p);
-        p.Do("tap btnOtherDevice2");
-        p.WaitFor($"Mac:{Ap}");
+        ApListed(p);
         p.Do("tap btnListConfirm"); p.Do("tap btnRouter2");
         p.Do("type txtSSID Casa{1}"); Passwords(p, "password1");
         p.Do("tap btnNextPWD");
@@ -139,9 +143,7 @@ public class WizardTests
     {
         using var gw = Devices.Gateway(Alone);
         using var p = Start();
-        NewPlant(p);
-        p.Do("tap btnOtherDevice2");
-        p.WaitFor($"Mac:{Ap}");
+        ApListed(p);
         Assert.Contains("imgCheck Button \"Identify\" [disabled]", p.Do("row recycler_view02_2X 0 imgCheck"));
         p.WaitFor(_ => gw.Log.ToString().Contains($"identify {Ap}: Luce blinks"), 5000, "the blink");
         Assert.Contains("\"identify\":1", gw.State());
