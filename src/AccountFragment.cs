@@ -64,27 +64,27 @@ namespace LantaTec
 		[Obsolete]
 		public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
 		{
-			var View = inflater.Inflate(Resource.Layout.fragment_account, container, false);
+			var view = inflater.Inflate(Resource.Layout.fragment_account, container, false);
 
-			LinearLayout pnlLoggedin = View.FindViewById<LinearLayout>(Resource.Id.pnlLoggedIn);
-			LinearLayout pnlLogin = View.FindViewById<LinearLayout>(Resource.Id.pnlLogin);
-			EditText txtLoggedInName = View.FindViewById<EditText>(Resource.Id.txtLoggedInName);
-			Button btnLogin = View.FindViewById<Button>(Resource.Id.btnLogin);
-			Button btnLogout = View.FindViewById<Button>(Resource.Id.btnLogout);
-			Button btnRegister = View.FindViewById<Button>(Resource.Id.btnRegister);
-			Button btnVaiImpianti = View.FindViewById<Button>(Resource.Id.btnVaiImpianti);
+			LinearLayout pnlLoggedin = view.FindViewById<LinearLayout>(Resource.Id.pnlLoggedIn);
+			LinearLayout pnlLogin = view.FindViewById<LinearLayout>(Resource.Id.pnlLogin);
+			EditText txtLoggedInName = view.FindViewById<EditText>(Resource.Id.txtLoggedInName);
+			Button btnLogin = view.FindViewById<Button>(Resource.Id.btnLogin);
+			Button btnLogout = view.FindViewById<Button>(Resource.Id.btnLogout);
+			Button btnRegister = view.FindViewById<Button>(Resource.Id.btnRegister);
+			Button btnVaiImpianti = view.FindViewById<Button>(Resource.Id.btnVaiImpianti);
 
-			TextView txtUsername = View.FindViewById<TextView>(Resource.Id.txtUsername);
+			TextView txtUsername = view.FindViewById<TextView>(Resource.Id.txtUsername);
 			txtUsername.SetHint(Resource.String.username);
 
-			TextView txtPassword = View.FindViewById<TextView>(Resource.Id.txtPassword);
+			TextView txtPassword = view.FindViewById<TextView>(Resource.Id.txtPassword);
 			txtPassword.SetHint(Resource.String.password);
 
-			TextView txtConnectedLabel = View.FindViewById<TextView>(Resource.Id.txtConnectedLabel);
+			TextView txtConnectedLabel = view.FindViewById<TextView>(Resource.Id.txtConnectedLabel);
 
-			TextView btnPasswordReset=View.FindViewById<TextView>(Resource.Id.btnPasswordReset);
-			TextView btnPasswordCambio = View.FindViewById<TextView>(Resource.Id.btnLostPasswordLink);
-			TextView btnElencoImpianti = View.FindViewById<TextView>(Resource.Id.btnElencoImpianti);
+			TextView btnPasswordReset=view.FindViewById<TextView>(Resource.Id.btnPasswordReset);
+			TextView btnPasswordCambio = view.FindViewById<TextView>(Resource.Id.btnLostPasswordLink);
+			TextView btnElencoImpianti = view.FindViewById<TextView>(Resource.Id.btnElencoImpianti);
 		
 			// Pressing Done on the password keyboard runs the same path as the login button, then
 			// hides the soft keyboard. Other actions are left unhandled so default processing
@@ -133,26 +133,26 @@ namespace LantaTec
 			btnPasswordReset.Click += (sender, e) =>
 			{
 
-				Android.Content.Intent it;
+				Android.Content.Intent intent;
 				var uri = Android.Net.Uri.Parse("https://" + GlobalValues.connectionHost + "/sinottico2.0/UI/recoverPassword.php");
-				it = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
-				Activity.StartActivity(it);
+				intent = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
+				Activity.StartActivity(intent);
 			};
 
 			btnPasswordCambio.Click += (sender, e) =>
 			{
-				Android.Content.Intent it;
+				Android.Content.Intent intent;
 				var uri = Android.Net.Uri.Parse("https://" + GlobalValues.connectionHost + "/sinottico2.0/UI/cambioPassword.php");
-				it = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
-				Activity.StartActivity(it);
+				intent = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
+				Activity.StartActivity(intent);
 			};
 
 			btnElencoImpianti.Click += (sender, e) =>
 			{
-				Android.Content.Intent it;
+				Android.Content.Intent intent;
 				var uri = Android.Net.Uri.Parse("https://" + GlobalValues.connectionHost + "/sinottico2.0/UI/listImpianti.php");
-				it = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
-				Activity.StartActivity(it);
+				intent = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
+				Activity.StartActivity(intent);
 			};
 
 			btnVaiImpianti.Click += (sender, e) =>
@@ -169,21 +169,21 @@ namespace LantaTec
 				
 				if (GlobalValues.loggedIn==true)
 					{ 
-						Android.Content.Intent it;
+						Android.Content.Intent intent;
 						var uri = Android.Net.Uri.Parse("https://" + GlobalValues.connectionHost + "/sinottico2.0/UI/listImpianti.php");
-						it = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
-						Activity.StartActivity(it);
+						intent = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
+						Activity.StartActivity(intent);
 					
 					}
 					else
 					{
 
-						AndroidX.Fragment.App.FragmentTransaction transaction3 = FragmentManager.BeginTransaction();
-						AccountNuovoFragment fragment3 = new AccountNuovoFragment();
-						transaction3.Replace(Resource.Id.fragment_container, fragment3);
-						transaction3.SetTransition(AndroidX.Fragment.App.FragmentTransaction.TransitFragmentFade);
-						transaction3.AddToBackStack(null);
-						transaction3.Commit();
+						AndroidX.Fragment.App.FragmentTransaction transaction = FragmentManager.BeginTransaction();
+						AccountNuovoFragment fragment = new AccountNuovoFragment();
+						transaction.Replace(Resource.Id.fragment_container, fragment);
+						transaction.SetTransition(AndroidX.Fragment.App.FragmentTransaction.TransitFragmentFade);
+						transaction.AddToBackStack(null);
+						transaction.Commit();
 
 					}
 
@@ -221,31 +221,31 @@ namespace LantaTec
 						// username and password.
 						cmd.Add("email",  txtUsername.Text);
 						var hashedPwd = extensions.sha256(txtUsername.Text.Trim() + txtPassword.Text.Trim()); //esattamente come in PHP
-						string strRet = GlobalValues.sendGetMessageToServer(cmd, hashedPwd);
-						Console.WriteLine(strRet);
+						string reply = GlobalValues.sendGetMessageToServer(cmd, hashedPwd);
+						Console.WriteLine(reply);
 						// An empty reply is treated as a server connection failure, the same as an
 						// unknown "login" value.
-						if (strRet != "")
+						if (reply != "")
 
 						{
 
 								// A reply that is not JSON or has no "login" key is a server connection
 								// failure. "result" is read only on KO, and any unrecognised result keeps
 								// the generic authentication-failure message.
-								Dictionary<string, string> dictionaryRet;
-								try { dictionaryRet = JsonConvert.DeserializeObject<Dictionary<string, string>>(strRet) ?? new Dictionary<string, string>(); }
-								catch (JsonException) { dictionaryRet = new Dictionary<string, string>(); }
-								if (dictionaryRet.GetValueOrDefault("login") == "OK")
+								Dictionary<string, string> replyValues;
+								try { replyValues = JsonConvert.DeserializeObject<Dictionary<string, string>>(reply) ?? new Dictionary<string, string>(); }
+								catch (JsonException) { replyValues = new Dictionary<string, string>(); }
+								if (replyValues.GetValueOrDefault("login") == "OK")
 								{
 									GlobalValues.loggedIn = true;
 									GlobalValues.username = txtUsername.Text;
 									// The hash is kept in memory and persisted with the username
 									// through SaveAuthinfo.
 									GlobalValues.unpwdHash = hashedPwd;
-									authInfo val=new authInfo();
-									val.hash=hashedPwd;
-									val.username=txtUsername.Text;
-									AddressBookManager.SaveAuthinfo(val);
+									authInfo savedAuth=new authInfo();
+									savedAuth.hash=hashedPwd;
+									savedAuth.username=txtUsername.Text;
+									AddressBookManager.SaveAuthinfo(savedAuth);
 
 										
 
@@ -266,16 +266,16 @@ namespace LantaTec
 									}
 
 								}
-								else if (dictionaryRet.GetValueOrDefault("login") == "KO")
+								else if (replyValues.GetValueOrDefault("login") == "KO")
 								{
-									int result=Resource.String.authentification_fail;
-									if(dictionaryRet.GetValueOrDefault("result")=="UserNotExists")
-										result = Resource.String.user_not_exists;
-									else if(dictionaryRet.GetValueOrDefault("result")=="Inactive")
-										result = Resource.String.user_inactive;
-									else if(dictionaryRet.GetValueOrDefault("result")=="AuthFail")
-										result = Resource.String.authentification_fail;
-									ConnectionSupport.MakeToast(result);
+									int messageId=Resource.String.authentification_fail;
+									if(replyValues.GetValueOrDefault("result")=="UserNotExists")
+										messageId = Resource.String.user_not_exists;
+									else if(replyValues.GetValueOrDefault("result")=="Inactive")
+										messageId = Resource.String.user_inactive;
+									else if(replyValues.GetValueOrDefault("result")=="AuthFail")
+										messageId = Resource.String.authentification_fail;
+									ConnectionSupport.MakeToast(messageId);
 								}
 								else
 								{
@@ -298,7 +298,7 @@ namespace LantaTec
 					}
 				};
 
-				return View;
+				return view;
 		}
 
 		
