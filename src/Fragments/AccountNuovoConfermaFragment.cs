@@ -95,21 +95,20 @@ namespace LantaTec.Fragments
 			using WebClient conn = new WebClient();
 			try
 			{
-				var encryptedString = await conn.DownloadStringTaskAsync(connetUrl);
+				var reply = await conn.DownloadStringTaskAsync(connetUrl);
 
-				if (encryptedString != null)
+				if (reply != null)
 				{
-					//vi: variabile di input
-					string[] vi_arr = encryptedString.Split(",");
+					string[] replyParts = reply.Split(",");
 
-					if (vi_arr[0] == "OK" && vi_arr.Length == 1)
+					if (replyParts[0] == "OK" && replyParts.Length == 1)
 					{
                         var message = GlobalValues.mainVC.Resources.GetString(Resource.String.NUOVOACCOUNT_CONFERMA_SUCCESS);
 
 						DisplayCustomDialog("Operazione Completata", message, "OK", "");
-					}else if (vi_arr[0] == "KO" && vi_arr.Length > 1)
+					}else if (replyParts[0] == "KO" && replyParts.Length > 1)
 					{
-                        ConnectionSupport.MakeToast(vi_arr[1]);
+                        ConnectionSupport.MakeToast(replyParts[1]);
 					}
 					else
 					{
@@ -150,17 +149,17 @@ namespace LantaTec.Fragments
 
 		public static String EncodeFromString(String plainText)
 		{
-			char[] cbstring = plainText.ToCharArray();
-			String crstring = "";
-			for (int i = 0; i < cbstring.Length; i++)
+			char[] chars = plainText.ToCharArray();
+			String encoded = "";
+			for (int i = 0; i < chars.Length; i++)
 			{
-				char c = cbstring[i];
-				int conv = (int)c;
-				conv++;
-				char cnew = (char)conv;
-				crstring += cnew;
+				char c = chars[i];
+				int code = c;
+				code++;
+				char shifted = (char)code;
+				encoded += shifted;
 			}
-			return crstring;
+			return encoded;
 		}
 
 		public bool isValidPassword(string password)
