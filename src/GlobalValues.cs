@@ -69,11 +69,11 @@ namespace LantaTec
 
         public bool isLocaleSalvatodaRicerca()
         {
-            return this.type == 3 && this.password == null;
+            return this.type == (int)TypeDevices.IOT && this.password == null;
         }
         public bool isLocaleCompleto()
         {
-            return this.type == 3 && this.password != null;
+            return this.type == (int)TypeDevices.IOT && this.password != null;
         }
 
         public List<deviceInfoIdDesc> slaves = new List<deviceInfoIdDesc>();
@@ -370,11 +370,11 @@ namespace LantaTec
             {
                 System.Console.WriteLine("Unable to remove token for push notifications.");
             }
-            authInfo ai = new authInfo();
-            ai.hash = null;
-            ai.username = null;
+            authInfo clearedAuth = new authInfo();
+            clearedAuth.hash = null;
+            clearedAuth.username = null;
 
-            AddressBookManager.SaveAuthinfo(ai);
+            AddressBookManager.SaveAuthinfo(clearedAuth);
             loggedIn = false;
             username = null;
             unpwdHash = null;
@@ -443,9 +443,9 @@ namespace LantaTec
 
             data.Add("hash", GlobalValues.getAuthToken(datetime));
 
-            Task<HttpResponseMessage> t = wi.MakePostRequest(remoteServerUrl,data,datetime);
+            Task<HttpResponseMessage> request = wi.MakePostRequest(remoteServerUrl,data,datetime);
 
-            return (t.Result).Content.ReadAsStringAsync().Result;
+            return (request.Result).Content.ReadAsStringAsync().Result;
         }
 
 
@@ -453,24 +453,24 @@ namespace LantaTec
 
        public static string sendGetMessageToServer(Dictionary<string, string> data,string tmpHash=null,string api = null,int timeout = 0)
        {
-            System.Net.WebClient w = null;
+            System.Net.WebClient client = null;
 
             if (timeout>0)
             {
-                w = new ConnectionSupport.WebClientWithTimeout();
-                ((ConnectionSupport.WebClientWithTimeout)w).Timeout = timeout;
+                client = new ConnectionSupport.WebClientWithTimeout();
+                ((ConnectionSupport.WebClientWithTimeout)client).Timeout = timeout;
             }
             else
             {
-                w = new WebClientEx(new CookieContainer());
+                client = new WebClientEx(new CookieContainer());
             }
 
 
             string finalurl = (api!=null? api: remoteServerUrl) + "?";
 
-            foreach (var d in data)
+            foreach (var parameter in data)
             {
-                finalurl = finalurl + d.Key + "=" + Uri.EscapeDataString(d.Value ?? "") + "&";
+                finalurl = finalurl + parameter.Key + "=" + Uri.EscapeDataString(parameter.Value ?? "") + "&";
             }
             DateTime datetime = DateTime.Now;
             if (tmpHash == null)
@@ -482,14 +482,12 @@ namespace LantaTec
 
             try
             {
-                string response = w.DownloadString(finalurl);
-
-                return response;
+                return client.DownloadString(finalurl);
             }
-            catch (Exception a)
+            catch (Exception ex)
             {
 
-                System.Console.WriteLine("error: " + a.Message);
+                System.Console.WriteLine("error: " + ex.Message);
                 return "";
             }
         }
@@ -503,9 +501,9 @@ namespace LantaTec
             {
                 try
                 {
-                    var ci = await FirebaseMessaging.Instance.GetToken().AsAsync<Java.Lang.String>();
-                    if (ci != null)
-                        curToken = ci.ToString();
+                    var token = await FirebaseMessaging.Instance.GetToken().AsAsync<Java.Lang.String>();
+                    if (token != null)
+                        curToken = token.ToString();
                 }
                 catch (Exception) { }
             }
