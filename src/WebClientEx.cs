@@ -37,17 +37,17 @@ namespace LantaTec
 		/// <param name="address"></param>
 		protected override WebRequest GetWebRequest(Uri address)
 		{
-			WebRequest r = base.GetWebRequest(address);
+			WebRequest webRequest = base.GetWebRequest(address);
 			// Every request made by this client times out after 3000 ms.
-			r.Timeout = 3000; //milliseconds   
-			var request = r as HttpWebRequest;
-			if (request != null)
+			webRequest.Timeout = 3000; //milliseconds   
+			var httpRequest = webRequest as HttpWebRequest;
+			if (httpRequest != null)
 			{
 				// Only HTTP requests get the cookie container. Other request types keep only the
 				// timeout.
-				request.CookieContainer = container;
+				httpRequest.CookieContainer = container;
 			}
-			return r;
+			return webRequest;
 		}
 
 		/// <summary>
@@ -78,12 +78,12 @@ namespace LantaTec
 		/// <summary>
 		///  Legge i cookies dalla response      
 		/// </summary>
-		private void ReadCookies(WebResponse r)
+		private void ReadCookies(WebResponse webResponse)
 		{
-			var response = r as HttpWebResponse;
-			if (response != null)
+			var httpResponse = webResponse as HttpWebResponse;
+			if (httpResponse != null)
 			{
-				CookieCollection cookies = response.Cookies;
+				CookieCollection cookies = httpResponse.Cookies;
 				container.Add(cookies);
 			}
 		}

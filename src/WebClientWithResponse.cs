@@ -14,18 +14,18 @@ namespace LantaTec
 		protected override WebResponse GetWebResponse(WebRequest request)
 		{
 			// The body is buffered so that it can be read here and again by the caller.
-			if (request is HttpWebRequest h)
-				h.AllowReadStreamBuffering = true;
+			if (request is HttpWebRequest httpRequest)
+				httpRequest.AllowReadStreamBuffering = true;
 			WebResponse response = base.GetWebResponse(request);
 
 			// Body, status and cookies are captured only for HTTP responses. Otherwise the
 			// properties keep the previous request's values.
-			if (response is HttpWebResponse r)
+			if (response is HttpWebResponse httpResponse)
 			{
-				ResponseCode = r.StatusCode;
-				ResponseCookies = r.Cookies;
+				ResponseCode = httpResponse.StatusCode;
+				ResponseCookies = httpResponse.Cookies;
 
-				Stream stream = r.GetResponseStream();
+				Stream stream = httpResponse.GetResponseStream();
 				using (MemoryStream memoryStream = new MemoryStream())
 				{
 					stream.CopyTo(memoryStream);
