@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using Xamarin.Android.Net;
 using System.Threading.Tasks;
 using System.Threading;
-using Android.Webkit;
-using Android.Content;
-using Android.Graphics;
 using System.Net;
 
 namespace LantaTec
@@ -55,7 +52,7 @@ namespace LantaTec
 				baseUrl = _client.BaseAddress;
 				return response;
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 				return null;
 			}
