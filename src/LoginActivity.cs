@@ -6,18 +6,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Android.Content;
 using LantaTec.ServiceClasses;
-using Android.Content.Res;
-using static Android.Provider.SyncStateContract;
-using Android.Graphics;
 using System.Net;
-using AndroidX.RecyclerView.Widget;
 using Android.Views;
-using Javax.Crypto;
-using Javax.Crypto.Spec;
-using System.Security.Cryptography;
 using Android.Views.InputMethods;
-using Android.Webkit;
-using _Microsoft.Android.Resource.Designer;
 
 namespace LantaTec
 {
@@ -39,20 +30,20 @@ namespace LantaTec
             base.OnCreate(savedInstanceState);
             SetContentView(Resource.Layout.activity_login);
             deviceInfo device = GlobalValues.deviceInfoCurrent;
-            bool remLog = Intent.GetBooleanExtra("remoteLogin", false);
+            bool remoteLogin = Intent.GetBooleanExtra("remoteLogin", false);
             EditText user = FindViewById<EditText>(Resource.Id.edUser);
             EditText pwd = FindViewById<EditText>(Resource.Id.edPassword);
             EditText name = FindViewById<EditText>(Resource.Id.edName);
             Switch swSave = FindViewById<Switch>(Resource.Id.swSave);
             TextView title = FindViewById<TextView>(Resource.Id.titolo);
             TextView titleLogin = FindViewById<TextView>(Resource.Id.titleLogin);
-            ImageView logoredtd = (ImageView)FindViewById<ImageView>(Resource.Id.logoredid);
-            logoredtd.SetImageDrawable(this.Resources.GetDrawable(Resource.Drawable.logo_ave));
+            ImageView logo = FindViewById<ImageView>(Resource.Id.logoredid);
+            logo.SetImageDrawable(this.Resources.GetDrawable(Resource.Drawable.logo_ave));
             ImageView immagine = FindViewById<ImageView>(Resource.Id.impiantoTipo);
             // The drawable name follows the device type, e.g. type 2 gives "impianto_tipo_2"
             // before APPTheme.ImageThemed maps it. Every type needs a matching Resource.Drawable
             // field, otherwise GetField returns null and GetValue throws.
-            string nomeImmagineDrawable = "impianto_tipo_" + ((int)device.type).ToString();
+            string nomeImmagineDrawable = "impianto_tipo_" + device.type.ToString();
             int resourceId = (int)typeof(Resource.Drawable).GetField(APPTheme.ImageThemed(nomeImmagineDrawable)).GetValue(null);
             immagine.SetImageResource(resourceId);
 
@@ -64,17 +55,17 @@ namespace LantaTec
             // the layout's own visibility and title.
             switch (device.type)
             {
-                case 0:
+                case (int)TypeDevices.TS01:
                     user.Visibility = ViewStates.Visible;
                     pwd.Visibility = ViewStates.Visible;
                     titleLogin.Text = this.Resources.GetString(Resource.String.LoginTitleKnx);
                     break;
-                case 1:
+                case (int)TypeDevices.BRARERIO:
                     user.Visibility = ViewStates.Visible;
                     pwd.Visibility = ViewStates.Visible;
                     titleLogin.Text = this.Resources.GetString(Resource.String.LoginTitleKnx);
                     break;
-                case 2:
+                case (int)TypeDevices.AF927:
                     user.Visibility = ViewStates.Gone;
                     pwd.Visibility = ViewStates.Gone;
                     titleLogin.Text = this.Resources.GetString(Resource.String.LoginTitleRoutersModule);
@@ -91,7 +82,7 @@ namespace LantaTec
                 {
                     login.PerformClick();
                     InputMethodManager imm = (InputMethodManager)this.GetSystemService(Android.Content.Context.InputMethodService);
-                    imm.HideSoftInputFromWindow(pwd.WindowToken, 0);
+                    imm.HideSoftInputFromWindow(pwd.WindowToken, HideSoftInputFlags.None);
                 }
                 else
                 {
@@ -146,11 +137,11 @@ namespace LantaTec
                 // device.Impianto. Every other login starts with an empty container.
                 if (GlobalValues.useNewServer && device.canRemoteConnect)
                 {
-                    ConnectionSupport.doLogin(this, device, remLog, ConnectionSupport.GetCookieContainer(device.Impianto), false);
+                    ConnectionSupport.doLogin(this, device, remoteLogin, ConnectionSupport.GetCookieContainer(device.Impianto), false);
                 }
                 else
                 {
-                    ConnectionSupport.doLogin(this, device, remLog, new CookieContainer(), false);
+                    ConnectionSupport.doLogin(this, device, remoteLogin, new CookieContainer(), false);
                 }
             };
         }
