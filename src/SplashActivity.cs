@@ -1,21 +1,12 @@
 using System;
 using Android.App;
-using Android.Widget;
 using Android.OS;
-using Android.Runtime;
 using Android.Content;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq;
 using LantaTec.ServiceClasses;
-using Android.Content.Res;
-using Android.Hardware.Fingerprints;
-using Java.Util;
-using Plugin.CurrentActivity;
 using System.Threading;
-using Android.Media;
-using AVEbusSharp;
-using Plugin.Firebase.Auth;
 using Android.Gms.Common;
 
 namespace LantaTec
@@ -137,7 +128,7 @@ namespace LantaTec
         /// </summary>
         public void writeLog(string logMsg)
         {
-            DateTime Date = DateTime.Now;
+            DateTime now = DateTime.Now;
             logSem.Wait();
             try
             {
@@ -146,7 +137,7 @@ namespace LantaTec
                 {
                     logLines.RemoveAt(99);
                 }
-                logLines.Insert(0, Date.ToString("dd/MM/yyyy HH:mm:ss") + "-" + logMsg);
+                logLines.Insert(0, now.ToString("dd/MM/yyyy HH:mm:ss") + "-" + logMsg);
                 AddressBookManager.SaveGeoFencingLog(logLines);
             }
             catch
