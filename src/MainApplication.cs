@@ -9,8 +9,8 @@ namespace LantaTec;
 [Application(UsesCleartextTraffic = true)]
 public class MainApplication : Application, Application.IActivityLifecycleCallbacks
 {
-    public MainApplication(IntPtr handle, JniHandleOwnership transer)
-        : base(handle, transer)
+    public MainApplication(IntPtr handle, JniHandleOwnership transfer)
+        : base(handle, transfer)
     {
     }
 
