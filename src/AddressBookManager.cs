@@ -36,27 +36,27 @@ namespace LantaTec
             }
             else
             {
-                authInfo addts;
+                authInfo info;
                 using (StreamReader reader = new StreamReader(credpath))
                 {
                     string data = reader.ReadToEnd();
-                    addts = AddressBookManager.Deserialize<authInfo>(data);
+                    info = AddressBookManager.Deserialize<authInfo>(data);
                 }
 
-                if (addts != null)
-                    return addts;
+                if (info != null)
+                    return info;
                 else
                     return null;
             }
         }
 
-        public static void SaveAuthinfo(authInfo inf)
+        public static void SaveAuthinfo(authInfo info)
         {
 
             // false truncates the file, so each save replaces the whole content.
             using (StreamWriter file = new StreamWriter(credpath, false))
             {
-                string xml = AddressBookManager.Serialize(inf).ToString();
+                string xml = AddressBookManager.Serialize(info);
                 file.WriteLine(xml);
                 xml = null;
                 file.Close();
@@ -75,20 +75,20 @@ namespace LantaTec
             }
             else
             {
-                List<string> addts = new List<string>();
+                List<string> entries = new List<string>();
                 using (StreamReader reader = new StreamReader(logpath))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
                     {
-                        addts.Add(line); // Add to list.
+                        entries.Add(line); // Add to list.
 
                     }
 
                 }
 
-                if (addts != null)
-                    return addts;
+                if (entries != null)
+                    return entries;
                 else
                     return null;
             }
@@ -109,13 +109,13 @@ namespace LantaTec
                 }
                 else
                 {
-                    List<deviceInfo> addts;
+                    List<deviceInfo> devices;
                     using (StreamReader reader = new StreamReader(addpath))
                     {
                         string data = reader.ReadToEnd();
                         try
                         {
-                            addts = AddressBookManager.Deserialize<List<deviceInfo>>(data);
+                            devices = AddressBookManager.Deserialize<List<deviceInfo>>(data);
                         }
                         catch
                         {
@@ -125,8 +125,8 @@ namespace LantaTec
                         }
                     }
 
-                    if (addts != null)
-                        return addts;
+                    if (devices != null)
+                        return devices;
                     else
                         return null;
                 }
@@ -152,7 +152,7 @@ namespace LantaTec
             {
                 using (StreamWriter file = new StreamWriter(addpath, false))
                 {
-                    string xml = AddressBookManager.Serialize(devs).ToString();
+                    string xml = AddressBookManager.Serialize(devs);
                     file.WriteLine(xml);
                     xml = null;
                     file.Close();
@@ -184,13 +184,13 @@ namespace LantaTec
                 }
                 else
                 {
-                    List<deviceInfoIOT> addts;
+                    List<deviceInfoIOT> devices;
                     using (StreamReader reader = new StreamReader(iotpath))
                     {
                         try
                         {
                             string data = reader.ReadToEnd();
-                            addts = AddressBookManager.Deserialize<List<deviceInfoIOT>>(data);
+                            devices = AddressBookManager.Deserialize<List<deviceInfoIOT>>(data);
                         }
                         catch
                         {
@@ -198,12 +198,12 @@ namespace LantaTec
                         }
                     }
 
-                    if (addts != null)
+                    if (devices != null)
                     {
 
                      // Ssid and Pwd are decrypted in place, so callers get plaintext. An entry
                      // whose decryption throws keeps its stored value and the loop goes on.
-                     foreach (deviceInfoIOT devi in addts)
+                     foreach (deviceInfoIOT devi in devices)
                      {
                         try
                         {
@@ -221,7 +221,7 @@ namespace LantaTec
                         }
                      }
 
-                     return addts;
+                     return devices;
                     }
                     else
                         return null;
@@ -263,7 +263,7 @@ namespace LantaTec
             {
                 using (StreamWriter file = new StreamWriter(iotpath, false))
                 {
-                    string xml = AddressBookManager.Serialize(devs).ToString();
+                    string xml = AddressBookManager.Serialize(devs);
                     file.WriteLine(xml);
                     xml = null;
                     file.Close();
@@ -291,15 +291,15 @@ namespace LantaTec
             }
             else
             {
-                List<GFEvent> addts;
+                List<GFEvent> events;
                 using (StreamReader reader = new StreamReader(eventspath))
                 {
                     string data = reader.ReadToEnd();
-                    addts = AddressBookManager.Deserialize<List<GFEvent>>(data);
+                    events = AddressBookManager.Deserialize<List<GFEvent>>(data);
                 }
 
-                if (addts != null)
-                    return addts;
+                if (events != null)
+                    return events;
                 else
                     return null;
             }
@@ -309,7 +309,7 @@ namespace LantaTec
         {
             using (StreamWriter file = new StreamWriter(eventspath, false))
             {
-                string xml = AddressBookManager.Serialize(evs).ToString();
+                string xml = AddressBookManager.Serialize(evs);
                 file.WriteLine(xml);
                 xml = null;
                 file.Close();
@@ -354,10 +354,10 @@ namespace LantaTec
             try
             {
                 string xml;
-                using (System.IO.StringWriter UML = new System.IO.StringWriter())
+                using (System.IO.StringWriter writer = new System.IO.StringWriter())
                 {
-                    serializer.Serialize(UML, o);
-                    xml = UML.ToString();
+                    serializer.Serialize(writer, o);
+                    xml = writer.ToString();
                 }
 
                 GC.Collect();
