@@ -72,7 +72,7 @@ namespace LantaTec
 
 			};
 
-			vh.pst = device;
+			vh.device = device;
 			// A null or empty MAC means no installation: grey status and the noimp background.
 			if (devices[position].MACAddress == null || devices[position].MACAddress == "")
 			{

@@ -1,32 +1,14 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using AndroidX.RecyclerView.Widget;
 using Android.OS;
-using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using AndroidX.AppCompat.Widget;
-using Android.Graphics;
 using System.Threading;
-using Android.Text.Method;
-using Android.Net.Wifi;
-using Android.Graphics.Drawables;
-using Android.Content;
-using Android.Provider;
-using Android.Content.PM;
 using AndroidX.Core.Content;
-using Android.Content.Res;
-using AndroidX.Core.App;
 using Android;
-using Android.Webkit;
 using Microsoft.Maui.Networking;
-using AndroidX.Core.Widget;
-using AndroidX.AppCompat.App;
-using AndroidX.SwipeRefreshLayout.Widget;
-using LantaTec.ServiceClasses;
 
 namespace LantaTec
 {
@@ -48,7 +30,7 @@ namespace LantaTec
 		public LinearLayout MasterLayout { get; private set; }
 		public LinearLayout Cell { get; private set; }
 
-        public deviceInfo pst;
+        public deviceInfo device;
 		public deviceInfo deviceSelected;
         /// <summary>
         /// Row of the address book list. It holds the device shown and starts its connection when
@@ -81,11 +63,11 @@ namespace LantaTec
 
 		public void OnClick(View view)
 		{
-			// pst must be set before a click. A device without a MAC address cannot be reached,
+			// The device must be set before a click. A device without a MAC address cannot be reached,
 			// and type 2 gets a different message from the other types.
-			if (pst.MACAddress == null || pst.MACAddress == "")
+			if (device.MACAddress == null || device.MACAddress == "")
 			{
-				if (pst.type == 2)
+				if (device.type == (int)TypeDevices.AF927)
 				{
 					ErroreDevice(Resource.String.noAVEid_txt);
 				}
@@ -99,13 +81,12 @@ namespace LantaTec
 			/**
 			 *  Connessione WIFI Device
 			 */
-			if (pst.type == 3)
+			if (device.type == (int)TypeDevices.IOT)
 			{
 				// A type 3 device without an Impianto needs an active Wi-Fi connection.
-				if (pst.Impianto == null)
+				if (device.Impianto == null)
 				{
-					var current = Connectivity.ConnectionProfiles;
-					if (!current.Contains(ConnectionProfile.WiFi))
+					if (!Connectivity.ConnectionProfiles.Contains(ConnectionProfile.WiFi))
 					{
 						ErroreWifiNonTrovate();
 						return;
@@ -136,28 +117,28 @@ namespace LantaTec
              */
             GlobalValues.mainVC.RunOnUiThread(() => { GlobalValues.ShowWait("Loading"); });
 
-			if (pst.type == 3)
+			if (device.type == (int)TypeDevices.IOT)
 			{
 				// Devices that cannot connect remotely use a local connection with a fresh cookie
 				// container. Remote ones connect on a background thread.
-				if (!pst.canRemoteConnect)
+				if (!device.canRemoteConnect)
 				{
-					ConnectionSupport.doConnectLocale(pst.LocalIpAddress, new CookieContainer(), GlobalValues.mainVC);
+					ConnectionSupport.doConnectLocale(device.LocalIpAddress, new CookieContainer(), GlobalValues.mainVC);
 					GlobalValues.HideWait();
 				}
 				else
 				{
 					new Thread(new ThreadStart(() =>
 					{
-						ConnectionSupport.ConnectToIOTDevice(pst.LocalIpAddress,pst.MACAddress,pst.Impianto);
+						ConnectionSupport.ConnectToIOTDevice(device.LocalIpAddress,device.MACAddress,device.Impianto);
 					})) .Start();
 				}
 			}
 			else
 			{
-				// Other device types reuse the cookies saved for pst.
-				var container = ConnectionSupport.getCookie(pst);
-				ConnectionSupport.doSavedConnect(GlobalValues.mainVC.loadingOverlay, pst, GlobalValues.mainVC, container, !GlobalValues.rh.isWifi, false);
+				// Other device types reuse the cookies saved for the device.
+				var container = ConnectionSupport.getCookie(device);
+				ConnectionSupport.doSavedConnect(GlobalValues.mainVC.loadingOverlay, device, GlobalValues.mainVC, container, !GlobalValues.rh.isWifi, false);
 			}
 		}
 
