@@ -38,8 +38,7 @@ namespace LantaTec
 			//inflamos la vista con nuestro Layout.xml y se creael viewHolder y se retorna
 			//el viewHolder se completa con el metodo OnBindViewHolder
 			View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.cell_addressbook, parent, false);
-			RecyclerView.ViewHolder vh = new AddressBookViewHolder(itemView);
-			return vh;
+			return new AddressBookViewHolder(itemView);
 		}
 
 
@@ -50,10 +49,10 @@ namespace LantaTec
 			var vh = holder as AddressBookViewHolder;
 			// Each device type needs a drawable named "impianto_tipo_" plus the type, as mapped by
 			// APPTheme.ImageThemed; a missing name makes GetField return null.
-			int id_img = (int)typeof(global::_Microsoft.Android.Resource.Designer.ResourceConstant.Drawable).GetField(APPTheme.ImageThemed("impianto_tipo_" + devices[position].type)).GetValue(null);
+			int imageId = (int)typeof(global::_Microsoft.Android.Resource.Designer.ResourceConstant.Drawable).GetField(APPTheme.ImageThemed("impianto_tipo_" + devices[position].type)).GetValue(null);
 
 
-			vh.Impianto.SetImageResource(id_img);
+			vh.Impianto.SetImageResource(imageId);
 			//Setea la funcion al hacer long click en la vista
 			holder.ItemView.Tag = vh;
 			holder.ItemView.SetOnLongClickListener(this);
@@ -94,7 +93,7 @@ namespace LantaTec
 
 			// IOT entries with no Impianto always show the bell off. This must follow the
 			// Notifications check to override it.
-			if (devices[position].type == 3 && devices[position].Impianto == null)
+			if (devices[position].type == (int)TypeDevices.IOT && devices[position].Impianto == null)
 			{
 				vh.Notifications.SetImageDrawable(GlobalValues.mainVC.Resources.GetDrawable(Resource.Drawable.bell_off));
 			}
@@ -106,7 +105,7 @@ namespace LantaTec
 
 
 			// Types 2 and 3 always show geolocation off, whatever the flag says.
-			if (devices[position].type == 2 || devices[position].type == 3)
+			if (devices[position].type == (int)TypeDevices.AF927 || devices[position].type == (int)TypeDevices.IOT)
 				vh.Geoloc.SetImageDrawable(GlobalValues.mainVC.Resources.GetDrawable(Resource.Drawable.corners_off));
 
 			if (GlobalValues.showadvancedoption)
@@ -127,7 +126,7 @@ namespace LantaTec
 			vh.Trash.Visibility = ViewStates.Gone;
 			vh.Trash.Enabled = false;
 
-			if (devices[position].type == 3)
+			if (devices[position].type == (int)TypeDevices.IOT)
 			{
 				vh.Settings.Visibility = ViewStates.Visible;
 
@@ -185,7 +184,7 @@ namespace LantaTec
 			// The position is read at click time through LayoutPosition, not captured at bind, so
 			// it stays right after recycling.
 			if (!vh.Trash.HasOnClickListeners)
-				vh.Trash.Click += (a, b) =>
+				vh.Trash.Click += (sender, e) =>
 				{
 					DisplayCustomDialog(GlobalValues.mainVC.Resources.GetString(Resource.String.ConfirmDelete),
 																		GlobalValues.mainVC.Resources.GetString(Resource.String.ConfirmDeleteMessage),
@@ -197,7 +196,7 @@ namespace LantaTec
 			bool isFavourite = ConnectionSupport.isFavourite(devices[position].MACAddress);
 			// Non-IOT devices without a password, or any device while logged out, can't be
 			// favourite, and an existing favourite on such a row is cleared.
-			if ((devices[position].password == null && devices[position].type != 3) || !GlobalValues.loggedIn)
+			if ((devices[position].password == null && devices[position].type != (int)TypeDevices.IOT) || !GlobalValues.loggedIn)
 			{
 				vh.Favourite.SetImageDrawable(GlobalValues.mainVC.Resources.GetDrawable(Resource.Drawable.favourite_off));
 				if (isFavourite)
@@ -215,7 +214,7 @@ namespace LantaTec
 			if (!vh.Favourite.HasOnClickListeners)
 				vh.Favourite.Click += (object sender, EventArgs e) =>
 				{
-					if (devices[vh.LayoutPosition].type != 3 && devices[vh.LayoutPosition].password == null)
+					if (devices[vh.LayoutPosition].type != (int)TypeDevices.IOT && devices[vh.LayoutPosition].password == null)
 						return;
 					if (ConnectionSupport.isFavourite(devices[vh.LayoutPosition].MACAddress))
 					{
@@ -239,9 +238,9 @@ namespace LantaTec
 			{
 				// Example: "Casa - Garage" shows "Garage"; any other number of " - " parts shows
 				// the whole description.
-				string[] xx = devices[position].slaves[0].description.Split(" - ");
-				if (xx.Length == 2)
-					vh.Master.Text = xx[1].Trim();
+				string[] descriptionParts = devices[position].slaves[0].description.Split(" - ");
+				if (descriptionParts.Length == 2)
+					vh.Master.Text = descriptionParts[1].Trim();
 				else
 					vh.Master.Text = devices[position].slaves[0].description;
 				vh.MasterLayout.Visibility = ViewStates.Visible;
@@ -267,10 +266,10 @@ namespace LantaTec
 		}
 
 
-		void SettingClickActionHandler(object s, EventArgs e)
+		void SettingClickActionHandler(object sender, EventArgs e)
 		{
 			// The tag holds the holder set in OnBindViewHolder; its position stays right after rows shift.
-			int pos = ((AddressBookViewHolder)((ImageButton)s).Tag).LayoutPosition;
+			int pos = ((AddressBookViewHolder)((ImageButton)sender).Tag).LayoutPosition;
 			this._mIOTListener.OnOpenSettingIOT(devices[pos]);
 		}
 
@@ -288,18 +287,18 @@ namespace LantaTec
 		public bool OnItemMove(int oldIndex, int newIndex)
 		{
 			// Example: [A,B,C] moving 0 to 2 gives [B,C,A].
-			deviceInfo temp = this.devices[oldIndex];
+			deviceInfo movedDevice = this.devices[oldIndex];
 			this.devices.RemoveAt(oldIndex);
-			this.devices.Insert(newIndex, temp);
+			this.devices.Insert(newIndex, movedDevice);
 			this.NotifyItemMoved(oldIndex, newIndex);
 			this.NotifyItemChanged(oldIndex);
 			this.NotifyItemChanged(newIndex);
 			return true;
 		}
 
-		public bool OnLongClick(View v)
+		public bool OnLongClick(View view)
 		{
-			this._mDragStartListener.OnStartDrag((AddressBookViewHolder)v.Tag);
+			this._mDragStartListener.OnStartDrag((AddressBookViewHolder)view.Tag);
 			return true;
 		}
 
@@ -316,11 +315,11 @@ namespace LantaTec
 			{
 				GlobalValues.mainVC.RunOnUiThread(new Action(() =>
 				{
-					List<deviceInfoIOT> iot_book = AddressBookManager.GetIOTBook();
-					if (iot_book.Exists(x => x.RNMac == dev.MACAddress))
-						iot_book.RemoveAll(x => x.RNMac == dev.MACAddress);
+					List<deviceInfoIOT> iotBook = AddressBookManager.GetIOTBook();
+					if (iotBook.Exists(x => x.RNMac == dev.MACAddress))
+						iotBook.RemoveAll(x => x.RNMac == dev.MACAddress);
 					// The book is saved and reloaded even when no entry matched.
-					AddressBookManager.SaveIOTBook(iot_book);
+					AddressBookManager.SaveIOTBook(iotBook);
 					this._mIOTListener.OnReloadData();
 				}));
 			});
