@@ -11,7 +11,6 @@ using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
 using LantaTec.Fragments;
 using lantatec_ios.ServiceClasses;
-using static System.Collections.Specialized.BitVector32;
 
 namespace LantaTec
 {
@@ -95,10 +94,10 @@ namespace LantaTec
 						lock (locABLock)
 						{
 							locAB = AddressBookManager.GetAddressBook();
-						   var r = new ReachabilityHelper().isOnline;
+						   var online = new ReachabilityHelper().isOnline;
 
 
-						   if (r == true)
+						   if (online == true)
 						   {
 							   updateTableSource();
 						   }
@@ -126,8 +125,8 @@ namespace LantaTec
 				{
                       
 	                       locAB = AddressBookManager.GetAddressBook();
-		                   var r = new ReachabilityHelper().isOnline; //questo tramite NET
-		                   if (r == true)
+		                   var online = new ReachabilityHelper().isOnline; //questo tramite NET
+		                   if (online == true)
 		                   {
 			                  updateTableSource();
 		                   }
@@ -148,10 +147,10 @@ namespace LantaTec
 			e) =>
 			{
 				
-					Android.Content.Intent it;
+					Android.Content.Intent intent;
 					var uri = Android.Net.Uri.Parse("https://" + GlobalValues.connectionHost + "/sinottico2.0/UI/listImpianti.php");
-					it = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
-					Activity.StartActivity(it);
+					intent = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
+					Activity.StartActivity(intent);
 				
 
 			};
@@ -218,14 +217,13 @@ namespace LantaTec
 									locDevice.isMaster=dev.isMaster;
 									locDevice.slaves=dev.slaves;
 									locDevice.masters=dev.masters;
-									if(dev.type==3 && dev.MACAddress!=null && dev.MACAddress!="")
+									if(dev.type==(int)TypeDevices.IOT && dev.MACAddress!=null && dev.MACAddress!="")
 									  locDevice.MACAddress = dev.MACAddress;
 
 								}
 								else
 								{
 									
-										dev.friendlyDesc = dev.friendlyDesc;
 										dev.canRemoteConnect = true;
 										dev.originallyLocal = false;
 										locAB.Add(dev);
@@ -392,36 +390,36 @@ namespace LantaTec
 				if (locAB.Any(x => (x.MACAddress == iot.RNMac)))
 				{
 					var orig=locAB.Any(x => (x.MACAddress == iot.RNMac && x.Impianto == null));
-					deviceInfo loc = locAB.First(x => (x.MACAddress == iot.RNMac));
+					deviceInfo localDevice = locAB.First(x => (x.MACAddress == iot.RNMac));
 
-					if (loc.Impianto != null)
+					if (localDevice.Impianto != null)
 					{
-						 loc.originallyLocal = true;
+						 localDevice.originallyLocal = true;
 					}
-					loc.password = iot.Pwd;
+					localDevice.password = iot.Pwd;
 
-					if (loc.friendlyDesc != iot.NomeImpianto)
+					if (localDevice.friendlyDesc != iot.NomeImpianto)
 					{
-						iot.NomeImpianto = loc.friendlyDesc;
+						iot.NomeImpianto = localDevice.friendlyDesc;
 						changeIOT = true;
 					}
-					loc.existFileIOTLocal = true;
+					localDevice.existFileIOTLocal = true;
 				}
 				else
 				{
-					deviceInfo d=new deviceInfo();
-					d.LocalIpAddress = iot.IpAddress;
+					deviceInfo iotDevice=new deviceInfo();
+					iotDevice.LocalIpAddress = iot.IpAddress;
 					if(iot.NomeImpianto!=null)
-						d.friendlyDesc=iot.NomeImpianto;
+						iotDevice.friendlyDesc=iot.NomeImpianto;
 					else
-						d.friendlyDesc = iot.Ssid;
-					d.originallyLocal = false;
-					d.existFileIOTLocal = true;
-					d.type = 3;
-					d.MACAddress = iot.RNMac;
-					d.password = iot.Pwd;
-					d.canRemoteConnect = iot.HasRouter;
-					locAB.Add(d);
+						iotDevice.friendlyDesc = iot.Ssid;
+					iotDevice.originallyLocal = false;
+					iotDevice.existFileIOTLocal = true;
+					iotDevice.type = (int)TypeDevices.IOT;
+					iotDevice.MACAddress = iot.RNMac;
+					iotDevice.password = iot.Pwd;
+					iotDevice.canRemoteConnect = iot.HasRouter;
+					locAB.Add(iotDevice);
 					iotToRemove.Add(iot);
 
 				}
@@ -478,12 +476,12 @@ namespace LantaTec
 
 	public void NuovoImpianto()
 	{
-		FragmentTransaction transaction3 = FragmentManager.BeginTransaction();
-		NuovoImpiantoFragment fragment3 = new NuovoImpiantoFragment();
-		transaction3.Replace(Resource.Id.fragment_container, fragment3);
-		transaction3.SetTransition(FragmentTransaction.TransitFragmentFade);
-		transaction3.AddToBackStack(null);
-		transaction3.Commit();
+		FragmentTransaction transaction = FragmentManager.BeginTransaction();
+		NuovoImpiantoFragment fragment = new NuovoImpiantoFragment();
+		transaction.Replace(Resource.Id.fragment_container, fragment);
+		transaction.SetTransition(FragmentTransaction.TransitFragmentFade);
+		transaction.AddToBackStack(null);
+		transaction.Commit();
 	}
 
 
@@ -491,7 +489,7 @@ namespace LantaTec
 		/// setAddressBookCallback must have been called first, since hasItem is invoked without a
 		/// null check. Items are shown sorted by friendlyDesc.
 		/// </summary>
-		public void UpdateAdapter(List<deviceInfo> new_devices)
+		public void UpdateAdapter(List<deviceInfo> newDevices)
 		{
 			if (Activity == null)
 				return;
@@ -499,10 +497,10 @@ namespace LantaTec
 			Activity.RunOnUiThread(() =>
 			{
 
-				_adBookCallback.hasItem(new_devices.Count);
+				_adBookCallback.hasItem(newDevices.Count);
 
 				locAdapter.Clear();
-				locAdapter.AddRange(new_devices.OrderBy(x => x.friendlyDesc).ToList<deviceInfo>());
+				locAdapter.AddRange(newDevices.OrderBy(x => x.friendlyDesc).ToList<deviceInfo>());
 				resourceAdapter.NotifyDataSetChanged();
 				table.SetLayoutManager(mLayoutManager);
 
@@ -565,12 +563,12 @@ namespace LantaTec
 
 		public void OnOpenSettingIOT(deviceInfo deviceInfo)
 		{
-		   FragmentTransaction transaction3 = FragmentManager.BeginTransaction();
-		   SettingsIOTFragment fragment3 = new SettingsIOTFragment(deviceInfo);
-		   transaction3.Replace(Resource.Id.fragment_container, fragment3);
-		   transaction3.SetTransition(FragmentTransaction.TransitFragmentFade);
-		   transaction3.AddToBackStack(null);
-		   transaction3.Commit();
+		   FragmentTransaction transaction = FragmentManager.BeginTransaction();
+		   SettingsIOTFragment fragment = new SettingsIOTFragment(deviceInfo);
+		   transaction.Replace(Resource.Id.fragment_container, fragment);
+		   transaction.SetTransition(FragmentTransaction.TransitFragmentFade);
+		   transaction.AddToBackStack(null);
+		   transaction.Commit();
 
 
 		}
