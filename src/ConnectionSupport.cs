@@ -65,9 +65,9 @@ namespace LantaTec
             public int Timeout { get; set; }
             protected override WebRequest GetWebRequest(Uri address)
             {
-                WebRequest wr = base.GetWebRequest(address);
-                wr.Timeout = Timeout > 0 ? Timeout : 4000;
-                return wr;
+                WebRequest request = base.GetWebRequest(address);
+                request.Timeout = Timeout > 0 ? Timeout : 4000;
+                return request;
             }
         }
 
@@ -77,11 +77,11 @@ namespace LantaTec
 
             try
             {
-                System.Collections.Generic.Dictionary<string, string> dic = new System.Collections.Generic.Dictionary<string, string>();
-                dic.Add("email", GlobalValues.username);
-                dic.Add("command", "MarkNotificationsRead");
+                System.Collections.Generic.Dictionary<string, string> parameters = new System.Collections.Generic.Dictionary<string, string>();
+                parameters.Add("email", GlobalValues.username);
+                parameters.Add("command", "MarkNotificationsRead");
 
-                string remoteNotRead = GlobalValues.sendGetMessageToServer(dic, null, null);
+                string remoteNotRead = GlobalValues.sendGetMessageToServer(parameters, null, null);
 
                 if(GlobalValues.mainVC != null)
                 {
@@ -103,11 +103,11 @@ namespace LantaTec
 
             try
             {
-                System.Collections.Generic.Dictionary<string, string> dic = new System.Collections.Generic.Dictionary<string, string>();
-                dic.Add("email", GlobalValues.username);
-                dic.Add("command", "GetNotifications");
+                System.Collections.Generic.Dictionary<string, string> parameters = new System.Collections.Generic.Dictionary<string, string>();
+                parameters.Add("email", GlobalValues.username);
+                parameters.Add("command", "GetNotifications");
 
-                string contentResult = "[" + GlobalValues.sendGetMessageToServer(dic, null, null) + "]";
+                string contentResult = "[" + GlobalValues.sendGetMessageToServer(parameters, null, null) + "]";
 
                 notifications = JsonConvert.DeserializeObject<System.Collections.Generic.List<remoteNotification>>(contentResult);
             }
@@ -127,11 +127,11 @@ namespace LantaTec
 
             try
             {
-                System.Collections.Generic.Dictionary<string, string> dic = new System.Collections.Generic.Dictionary<string, string>();
-                dic.Add("email", GlobalValues.username);
-                dic.Add("command", "DeleteAllNotifications");
+                System.Collections.Generic.Dictionary<string, string> parameters = new System.Collections.Generic.Dictionary<string, string>();
+                parameters.Add("email", GlobalValues.username);
+                parameters.Add("command", "DeleteAllNotifications");
 
-                GlobalValues.sendGetMessageToServer(dic, null, null);
+                GlobalValues.sendGetMessageToServer(parameters, null, null);
             }
             catch (System.Net.WebException e)
             {
@@ -157,12 +157,12 @@ namespace LantaTec
                     byte[] bytes = wc.UploadValues("https://" + GlobalValues.connectionHost + "/Main", values);
                     string responseText = Encoding.Default.GetString(bytes);
 
-                    var encoded = JsonConvert.DeserializeObject<dynamic>(responseText);
+                    var response = JsonConvert.DeserializeObject<dynamic>(responseText);
 
-                    string json = encoded["systemId"];
+                    string systemId = response["systemId"];
 
 
-                    Cookie cookie = new Cookie("systemId", json, "/", GlobalValues.connectionHost);
+                    Cookie cookie = new Cookie("systemId", systemId, "/", GlobalValues.connectionHost);
 
                     cookies.Add(cookie);
                 }
@@ -192,12 +192,12 @@ namespace LantaTec
                     byte[] bytes = wc.UploadValues("https://" + GlobalValues.connectionHost + "/Main", values);
                     string responseText = Encoding.Default.GetString(bytes);
 
-                    var encoded = JsonConvert.DeserializeObject<dynamic>(responseText);
+                    var response = JsonConvert.DeserializeObject<dynamic>(responseText);
 
-                    string json = encoded["systemId"];
+                    string systemId = response["systemId"];
 
 
-                    Cookie cookie = new Cookie("tokenQueryString", json, "/", GlobalValues.connectionHost);
+                    Cookie cookie = new Cookie("tokenQueryString", systemId, "/", GlobalValues.connectionHost);
 
                     cookies.Add(cookie);
                 }
@@ -269,9 +269,9 @@ namespace LantaTec
                 bool found = false;
                 if (GlobalValues.loggedIn)
                 {
-                    var abook = AddressBookManager.GetAddressBook();
+                    var addressBook = AddressBookManager.GetAddressBook();
 
-                    foreach (var dev in abook)
+                    foreach (var dev in addressBook)
                     {
 
                         if (dev.MACAddress == MAC)
@@ -279,7 +279,7 @@ namespace LantaTec
                             System.Net.CookieContainer container = getCookie(dev);
                             GlobalValues.mainVC.loadingOverlay2.Visibility = ViewStates.Visible;
 
-                            if (dev.type == 3)
+                            if (dev.type == (int)TypeDevices.IOT)
                             {
                                 await ConnectToIOTDevice(dev.LocalIpAddress, dev.MACAddress, dev.Impianto);
                             }
@@ -299,8 +299,8 @@ namespace LantaTec
 
                 if (!found)
                 {
-                    var abook_iot = AddressBookManager.GetIOTBook();
-                    foreach (var dev in abook_iot)
+                    var iotBook = AddressBookManager.GetIOTBook();
+                    foreach (var dev in iotBook)
                     {
                         if (dev.RNMac == MAC)
                         {
@@ -321,15 +321,15 @@ namespace LantaTec
 
         public static async Task ConnectToIOTDevice(string ip_address, string MACAddress, string impianto)
         {
-            var dm = new lantatec_ios.ServiceClasses.EldaDex();
-            dm.OpenIOTCheck(ip_address, MACAddress, impianto, null);
+            var eldaDex = new lantatec_ios.ServiceClasses.EldaDex();
+            eldaDex.OpenIOTCheck(ip_address, MACAddress, impianto, null);
             
 
         }
 
-        public static CookieContainer getCookie(deviceInfo pst, bool force_remote = false)
+        public static CookieContainer getCookie(deviceInfo device, bool force_remote = false)
         {
-            if (pst == null)
+            if (device == null)
             {
                 return new CookieContainer();
             }
@@ -342,26 +342,26 @@ namespace LantaTec
                 if (!GlobalValues.useNewServer)
                 {
 
-                    if (string.IsNullOrEmpty(pst.remoteUrl))
+                    if (string.IsNullOrEmpty(device.remoteUrl))
                     {
-                        pst.remoteUrl = GetRemoteUrl(pst.MACAddress);
+                        device.remoteUrl = GetRemoteUrl(device.MACAddress);
                     }
 
                     cookies = new CookieContainer();
                 }
                 else
                 {
-                    if (pst.type == 3)
+                    if (device.type == (int)TypeDevices.IOT)
                     {
-                        cookies = GetCookieContainerIOT(pst.Impianto);
+                        cookies = GetCookieContainerIOT(device.Impianto);
                     }
                     else
                     {
-                        cookies = GetCookieContainer(pst.Impianto);
+                        cookies = GetCookieContainer(device.Impianto);
                     }
 
 
-                    pst.remoteUrl = "https://" + GlobalValues.connectionHost + "/access";
+                    device.remoteUrl = "https://" + GlobalValues.connectionHost + "/access";
                 }
 
 
@@ -375,13 +375,13 @@ namespace LantaTec
                 }
                 else
                 {
-                    if (pst.type == 3)
+                    if (device.type == (int)TypeDevices.IOT)
                     {
-                        cookies = GetCookieContainerIOT(pst.Impianto);
+                        cookies = GetCookieContainerIOT(device.Impianto);
                     }
                     else
                     {
-                        cookies = GetCookieContainer(pst.Impianto);
+                        cookies = GetCookieContainer(device.Impianto);
                     }
                 }
             }
@@ -430,10 +430,10 @@ namespace LantaTec
                         else {
                             if (!only_logged)
                             {
-                                var i = new Intent(nav, typeof(LoginActivity));
+                                var intent = new Intent(nav, typeof(LoginActivity));
                                 GlobalValues.deviceInfoCurrent = di;
-                                i.PutExtra("remoteLogin", remote);
-                                nav.StartActivity(i);
+                                intent.PutExtra("remoteLogin", remote);
+                                nav.StartActivity(intent);
                             }
                         }
 
@@ -443,8 +443,8 @@ namespace LantaTec
 
                         if (!remote && di.canRemoteConnect)
                         {
-                            var container2 = getCookie(di, true);
-                            await doSavedConnect(loadingView, di, nav, container2, true, only_logged);
+                            var remoteContainer = getCookie(di, true);
+                            await doSavedConnect(loadingView, di, nav, remoteContainer, true, only_logged);
                         }
                         else {
                             if (!only_logged)
@@ -467,10 +467,10 @@ namespace LantaTec
                 {
                     if (!remote && di.canRemoteConnect && new ReachabilityHelper().isOnline)
                     {
-                        var container2 = getCookie(di, true);
+                        var remoteContainer = getCookie(di, true);
                         if (di.remoteUrl != null)
                         {
-                            await doSavedConnect(loadingView, di, nav, container2, true, only_logged);
+                            await doSavedConnect(loadingView, di, nav, remoteContainer, true, only_logged);
                         }
                         else {
                             if (!only_logged)
@@ -504,7 +504,7 @@ namespace LantaTec
 
         public static bool isTypeOk(int dbtype, int remotetype)
         {
-            if (dbtype == 1 && remotetype != 2)
+            if (dbtype == (int)TypeDevices.BRARERIO && remotetype != (int)TypeDevices.AF927)
             {
                 return true;
             }
@@ -518,13 +518,13 @@ namespace LantaTec
 
             try
             {
-                string[] info_ext = new string[3];
+                string[] probeInfo = new string[3];
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(xml);
 
                 XmlElement root = doc.DocumentElement;
 
-                info_ext[0] = root.SelectSingleNode("macaddress").InnerText;
+                probeInfo[0] = root.SelectSingleNode("macaddress").InnerText;
 
                 int type;
                 string devtype = root.SelectSingleNode("devtype").InnerText;
@@ -549,8 +549,8 @@ namespace LantaTec
                 //Controllo versione minima supportata
                 string software_version = root.SelectSingleNode("version").InnerText;
 
-                info_ext[1] = type.ToString();
-                info_ext[2] = software_version.ToString();
+                probeInfo[1] = type.ToString();
+                probeInfo[2] = software_version;
 
                 if (!getDisableMessageVersion(software_version[0].ToString()))
                 {
@@ -562,11 +562,11 @@ namespace LantaTec
                         {
                             int version = 0;
 
-                            string[] info = software_version.Split("-");
+                            string[] versionParts = software_version.Split("-");
 
-                            if (info.Length > 0)
+                            if (versionParts.Length > 0)
                             {
-                                version = int.Parse(info[0].ToString());
+                                version = int.Parse(versionParts[0]);
 
                                 if (version < 517)
                                 {
@@ -576,18 +576,18 @@ namespace LantaTec
                         }
                         else if (type == (int)TypeDevices.AF927)
                         {
-                            string version0 = "";
-                            string[] info = software_version.Split("[");
+                            string versionAfterBracket = "";
+                            string[] versionParts = software_version.Split("[");
 
-                            if (info.Length > 1)
+                            if (versionParts.Length > 1)
                             {
-                                version0 = info[1].ToString();
+                                versionAfterBracket = versionParts[1];
 
-                                info = version0.Split(".");
+                                versionParts = versionAfterBracket.Split(".");
 
-                                if (info.Length > 0)
+                                if (versionParts.Length > 0)
                                 {
-                                    int version = int.Parse(info[0].ToString().ToLower().Replace("v", "").ToString());
+                                    int version = int.Parse(versionParts[0].ToLower().Replace("v", ""));
 
                                     if (version < 203)
                                     {
@@ -610,7 +610,7 @@ namespace LantaTec
 
 
 
-                return info_ext;
+                return probeInfo;
             }
             catch (Exception ex)
             {
@@ -664,12 +664,12 @@ namespace LantaTec
 
             try
             {
-                System.Collections.Generic.Dictionary<string, string> dic = new System.Collections.Generic.Dictionary<string, string>();
-                dic.Add("command", "url");
-                dic.Add("mac", mac);
-                dic.Add("email", GlobalValues.username);
+                System.Collections.Generic.Dictionary<string, string> parameters = new System.Collections.Generic.Dictionary<string, string>();
+                parameters.Add("command", "url");
+                parameters.Add("mac", mac);
+                parameters.Add("email", GlobalValues.username);
 
-                string contentResult = GlobalValues.sendGetMessageToServer(dic, null, null);
+                string contentResult = GlobalValues.sendGetMessageToServer(parameters, null, null);
 
                 remoteUrl result;
 
@@ -695,11 +695,11 @@ namespace LantaTec
 
             try
             {
-                System.Collections.Generic.Dictionary<string, string> dic = new System.Collections.Generic.Dictionary<string, string>();
-                dic.Add("email", GlobalValues.username);
-                dic.Add("command", "listext3");
+                System.Collections.Generic.Dictionary<string, string> parameters = new System.Collections.Generic.Dictionary<string, string>();
+                parameters.Add("email", GlobalValues.username);
+                parameters.Add("command", "listext3");
 
-                string contentResult = GlobalValues.sendGetMessageToServer(dic, null, null);
+                string contentResult = GlobalValues.sendGetMessageToServer(parameters, null, null);
                 if (contentResult == "")
                 {
                     return devices;
@@ -756,9 +756,9 @@ namespace LantaTec
                     {
                         for (int i = 0; i < idslaves.Length; i++)
                         {
-                            deviceInfoIdDesc el = new deviceInfoIdDesc{ id = idslaves[i], description = idslavesDescription[i] };
+                            deviceInfoIdDesc slave = new deviceInfoIdDesc{ id = idslaves[i], description = idslavesDescription[i] };
 
-                            di.slaves.Add(el);
+                            di.slaves.Add(slave);
                         }
                     }
 
@@ -766,9 +766,9 @@ namespace LantaTec
                     {
                         for (int i = 0; i < idmasters.Length; i++)
                         {
-                            deviceInfoIdDesc el = new deviceInfoIdDesc { id = idmasters[i], description = idmastersDescription[i] };
+                            deviceInfoIdDesc master = new deviceInfoIdDesc { id = idmasters[i], description = idmastersDescription[i] };
 
-                            di.masters.Add(el);
+                            di.masters.Add(master);
                         }
                     }
                     devices.Add(di);
@@ -826,9 +826,9 @@ namespace LantaTec
             return false;
         }
 
-        public static async Task doConnect(Android.Views.View LoadingView, string ipadd, Android.Content.Context nav, int type_device, bool savedConnection = false)
+        public static async Task doConnect(Android.Views.View loadingView, string ipadd, Android.Content.Context nav, int type_device, bool savedConnection = false)
         {
-            LoadingView.Visibility = ViewStates.Visible;
+            loadingView.Visibility = ViewStates.Visible;
 
             try
             {
@@ -863,14 +863,14 @@ namespace LantaTec
 
                         if (((dev.type == (int)TypeDevices.TS01 || dev.type == (int)TypeDevices.BRARERIO) && type_device == 1) || (dev.type == (int)TypeDevices.AF927 && type_device == 2))
                         {
-                            var abook = AddressBookManager.GetAddressBook();
-                            if (abook.Any(x => x.MACAddress == dev.MACAddress))
+                            var addressBook = AddressBookManager.GetAddressBook();
+                            if (addressBook.Any(x => x.MACAddress == dev.MACAddress))
                             {
-                                deviceInfo di = abook.First(x => x.MACAddress == dev.MACAddress);
+                                deviceInfo di = addressBook.First(x => x.MACAddress == dev.MACAddress);
                                 if (di.LocalIpAddress != dev.LocalIpAddress)
                                 {
                                     di.LocalIpAddress = dev.LocalIpAddress;
-                                    AddressBookManager.SaveAddressBook(abook);
+                                    AddressBookManager.SaveAddressBook(addressBook);
                                 }
 
                                 if (di.password != null)
@@ -879,10 +879,10 @@ namespace LantaTec
                                 }
                                 else
                                 {
-                                    var i = new Intent(nav, typeof(LoginActivity));
+                                    var intent = new Intent(nav, typeof(LoginActivity));
                                     GlobalValues.deviceInfoCurrent = di;
-                                    i.PutExtra("remoteLogin", false);
-                                    nav.StartActivity(i);
+                                    intent.PutExtra("remoteLogin", false);
+                                    nav.StartActivity(intent);
                                 }
                             }
                             else
@@ -895,10 +895,10 @@ namespace LantaTec
                                 di.type = dev.type;
                                 di.LocalIpAddress = dev.LocalIpAddress;
 
-                                var i = new Intent(nav, typeof(LoginActivity));
+                                var intent = new Intent(nav, typeof(LoginActivity));
                                 GlobalValues.deviceInfoCurrent = di;
-                                i.PutExtra("remoteLogin", false);
-                                nav.StartActivity(i);
+                                intent.PutExtra("remoteLogin", false);
+                                nav.StartActivity(intent);
                             }
                         }
                         else
@@ -923,15 +923,15 @@ namespace LantaTec
             }
             finally
             {
-                LoadingView.Visibility = ViewStates.Gone;
+                loadingView.Visibility = ViewStates.Gone;
             }
         }
 
-        public async static Task doLogin(Context nav, deviceInfo addev, bool remote, CookieContainer container, bool only_logged = false)
+        public async static Task doLogin(Context nav, deviceInfo device, bool remote, CookieContainer container, bool only_logged = false)
         {
-            string ipToUse = remote ? addev.remoteUrl : addev.LocalIpAddress;
+            string ipToUse = remote ? device.remoteUrl : device.LocalIpAddress;
 
-            if (addev.type == (int)TypeDevices.AF927)
+            if (device.type == (int)TypeDevices.AF927)
             {
                 var cookies = "";
 
@@ -960,13 +960,13 @@ namespace LantaTec
 
                 intent.PutExtra("cookies", cookies);
                 GlobalValues.cookiesdictCurrent = cookiesdict;
-                intent.PutExtra("url", getHomeUrl(ipToUse, addev.type));
+                intent.PutExtra("url", getHomeUrl(ipToUse, device.type));
                 
-                intent.PutExtra("lat", addev.Latitude);
-                intent.PutExtra("lon", addev.Longitude);
-                intent.PutExtra("map", addev.type == (int)TypeDevices.IOT);
-                intent.PutExtra("type", addev.type);
-                intent.PutExtra("mac", addev.MACAddress);
+                intent.PutExtra("lat", device.Latitude);
+                intent.PutExtra("lon", device.Longitude);
+                intent.PutExtra("map", device.type == (int)TypeDevices.IOT);
+                intent.PutExtra("type", device.type);
+                intent.PutExtra("mac", device.MACAddress);
 
                 nav.StartActivity(intent);
 
@@ -979,12 +979,12 @@ namespace LantaTec
             }
 
             System.Collections.Generic.Dictionary<string, string> fields = new System.Collections.Generic.Dictionary<string, string>();
-            if (addev.username != null)
+            if (device.username != null)
             {
-                fields.Add("user", addev.username);
+                fields.Add("user", device.username);
             }
             fields.Add("Lingua", GlobalValues.selectedLanguage);
-            fields.Add("password", addev.password);
+            fields.Add("password", device.password);
 
             WebInterface wi = new WebInterface(container);
 
@@ -1018,14 +1018,14 @@ namespace LantaTec
                     intent = new Intent(nav, typeof(WebViewActivity));
                 }
 
-                intent.PutExtra("url", getHomeUrl(ipToUse, addev.type));
+                intent.PutExtra("url", getHomeUrl(ipToUse, device.type));
                 intent.PutExtra("cookies", cookies);
                 GlobalValues.cookiesdictCurrent = cookiesdict;
-                intent.PutExtra("lat", addev.Latitude);
-                intent.PutExtra("lon", addev.Longitude);
-                intent.PutExtra("map", addev.type == (int)TypeDevices.IOT);
-                intent.PutExtra("type", addev.type);
-                intent.PutExtra("mac", addev.MACAddress);
+                intent.PutExtra("lat", device.Latitude);
+                intent.PutExtra("lon", device.Longitude);
+                intent.PutExtra("map", device.type == (int)TypeDevices.IOT);
+                intent.PutExtra("type", device.type);
+                intent.PutExtra("mac", device.MACAddress);
 
                 nav.StartActivity(intent);
 
@@ -1038,26 +1038,26 @@ namespace LantaTec
             }
             else
             {
-                var abook = AddressBookManager.GetAddressBook();
-                if (abook.Any(x => x.MACAddress == addev.MACAddress))
+                var addressBook = AddressBookManager.GetAddressBook();
+                if (addressBook.Any(x => x.MACAddress == device.MACAddress))
                 {
-                    abook.Remove(abook.First(x => x.MACAddress == addev.MACAddress));
+                    addressBook.Remove(addressBook.First(x => x.MACAddress == device.MACAddress));
                 }
 
-                addev.password = null;
-                abook.Add(addev);
-                AddressBookManager.SaveAddressBook(abook);
+                device.password = null;
+                addressBook.Add(device);
+                AddressBookManager.SaveAddressBook(addressBook);
                 if (!only_logged)
                 {
                     MakeToast(Resource.String.invalid_credentials);
 
                     if (!(nav is LoginActivity))
                     {
-                        var i = new Intent(nav, typeof(LoginActivity));
-                        GlobalValues.deviceInfoCurrent = addev;
-                        i.PutExtra("remoteLogin", remote);
+                        var intent = new Intent(nav, typeof(LoginActivity));
+                        GlobalValues.deviceInfoCurrent = device;
+                        intent.PutExtra("remoteLogin", remote);
 
-                        nav.StartActivity(i);
+                        nav.StartActivity(intent);
                     }
 
                 }
@@ -1067,16 +1067,16 @@ namespace LantaTec
 
         }
 
-        public static bool isValidHost(string val)
+        public static bool isValidHost(string host)
         {
             bool result = false;
-            result = Uri.TryCreate(val, UriKind.Absolute, out System.Uri uriResult)
+            result = Uri.TryCreate(host, UriKind.Absolute, out System.Uri uriResult)
                 && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
 
-            result |= Uri.TryCreate("http://" + val, UriKind.Absolute, out uriResult)
+            result |= Uri.TryCreate("http://" + host, UriKind.Absolute, out uriResult)
             && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
 
-            result |= System.Net.IPAddress.TryParse(val, out IPAddress ipv4);
+            result |= System.Net.IPAddress.TryParse(host, out IPAddress ipv4);
 
             return result;
         }
