@@ -111,10 +111,10 @@ namespace LantaTec.ServiceClasses
             }
         }
 
-		public static Android.Util.TypedValue GetProperty(Android.App.Activity activity, int Resource_id)
+		public static Android.Util.TypedValue GetProperty(Android.App.Activity activity, int attributeId)
 		{
             Android.Util.TypedValue outValue = new Android.Util.TypedValue();
-            activity.Theme.ResolveAttribute(Resource_id, outValue, true);
+            activity.Theme.ResolveAttribute(attributeId, outValue, true);
 
 			return outValue;
         }
@@ -125,9 +125,9 @@ namespace LantaTec.ServiceClasses
 		/// </summary>
 		public static string ImageThemed(string img)
 		{
-			var testValue = GetProperty(GlobalValues.mainVC, Resource.Attribute.modeori);
+			var mode = GetProperty(GlobalValues.mainVC, Resource.Attribute.modeori);
 
-            return img + "_" + testValue.String;
+            return img + "_" + mode.String;
         }
 
         public static string urlTheme()
