@@ -1,6 +1,5 @@
 using Android.Graphics;
 using AndroidX.RecyclerView.Widget;
-using Microsoft.Maui.Animations;
 
 namespace LantaTec
 {
