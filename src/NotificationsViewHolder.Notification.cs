@@ -12,6 +12,6 @@ namespace LantaTec
         /// <summary>
         /// Assigned by the adapter when it binds the row; the constructor leaves it null.
         /// </summary>
-        public remoteNotification pst;
+        public remoteNotification notification;
 	}
 }
