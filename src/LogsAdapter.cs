@@ -29,8 +29,7 @@ namespace LantaTec
         public override AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
         {
             View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.logsitem, parent, false);
-            AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder viewHolder = new LogViewHolder(itemView);
-            return viewHolder;
+            return new LogViewHolder(itemView);
         }
 
         public override void OnBindViewHolder(AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder holder, int position)

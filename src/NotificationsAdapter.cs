@@ -28,21 +28,20 @@ namespace LantaTec
         public override AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
         {
             View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.notificheitem, parent, false);
-            AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder viewHolder = new NotificationsViewHolder(itemView);
-            return viewHolder;
+            return new NotificationsViewHolder(itemView);
         }
 
         public override void OnBindViewHolder(AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder holder, int position)
         {
-            var potobj = notifications[position];
-            NotificationsViewHolder potObject = holder as NotificationsViewHolder;
+            var notification = notifications[position];
+            NotificationsViewHolder notificationHolder = holder as NotificationsViewHolder;
             // Letto equal to "1" marks the notification as read and hides the unread mark.
             // Invisible keeps its space, so the rows stay aligned.
-            potObject.ImgRead.Visibility = potobj.Letto == "1" ? ViewStates.Invisible : ViewStates.Visible;
-            potObject.Body.Text = potobj.TestoNotifica;
+            notificationHolder.ImgRead.Visibility = notification.Letto == "1" ? ViewStates.Invisible : ViewStates.Visible;
+            notificationHolder.Body.Text = notification.TestoNotifica;
 
             // Uses the default ToString format of NotifDate.
-            potObject.Date.Text = potobj.NotifDate.ToString();
+            notificationHolder.Date.Text = notification.NotifDate.ToString();
 
         }
 
