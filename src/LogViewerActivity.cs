@@ -24,10 +24,10 @@ namespace LantaTec
             RecyclerView logView = FindViewById<RecyclerView>(Resource.Id.log);
             // SplashActivity.writeLog inserts newest first and keeps at most 100 lines, so the top
             // row is the latest entry.
-            List<string> mListLog = AddressBookManager.GetGeoFencingLog();
+            List<string> logLines = AddressBookManager.GetGeoFencingLog();
             mLayoutManager = new LinearLayoutManager(this);
             logView.SetLayoutManager(mLayoutManager);
-            logView.SetAdapter(new LogsAdapter(mListLog));
+            logView.SetAdapter(new LogsAdapter(logLines));
         }
     }
 }

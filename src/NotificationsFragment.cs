@@ -72,21 +72,21 @@ namespace LantaTec
         /// </summary>
         public void setSource()
         {
-            NotificationsAdapter mAdapter;
+            NotificationsAdapter adapter;
 
             if (GlobalValues.RemNotifications != null)
             {
 
-                mAdapter = new NotificationsAdapter(GlobalValues.RemNotifications);
+                adapter = new NotificationsAdapter(GlobalValues.RemNotifications);
 
                 if (Activity == null)
                     return;
 
                 Activity.RunOnUiThread(() =>
                 {
-                    mAdapter.RegisterAdapterDataObserver(new MyDataSetObserver());
+                    adapter.RegisterAdapterDataObserver(new MyDataSetObserver());
 
-                    table.SetAdapter(mAdapter);
+                    table.SetAdapter(adapter);
                     table.SetLayoutManager(mLayoutManager);
 
                 });
