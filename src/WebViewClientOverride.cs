@@ -53,8 +53,7 @@ namespace LantaTec
 		public override void OnReceivedError(Android.Webkit.WebView view, ClientError errorCode, string description, string failingUrl)
 		{
 			error = true;
-			string content = "<html></html>";
-			view.LoadData(content, "text/html", null);
+			view.LoadData("<html></html>", "text/html", null);
 			PageLoadError?.Invoke(description);
 		}
 	}
