@@ -5,14 +5,11 @@ using Android.Content;
 using Android.Graphics;
 using Android.Views;
 using Android.Widget;
-using static Android.Icu.Text.CaseMap;
-using System.Runtime;
 using LantaTec.ServiceClasses;
 using _Microsoft.Android.Resource.Designer;
 using Android.OS;
 using AndroidX.Fragment.App;
 using Android.Util;
-using static Android.Icu.Text.ListFormatter;
 using Android.App;
 namespace LantaTec
 {
@@ -32,10 +29,10 @@ namespace LantaTec
         /// The type decides both the source dictionary and the key shown as checked, so a type
         /// outside 0 to 7 leaves items and curItem unset.
         /// </summary>
-        public KeyValueAdapter(int _type, Context context, FrameLayout waiting)
+        public KeyValueAdapter(int type, Context context, FrameLayout waiting)
         {
             this.waiting = waiting;
-            type = _type;
+            this.type = type;
             if (type == 0)
             {
                 // lingua disponibili
@@ -60,26 +57,26 @@ namespace LantaTec
             if (type == 3)
             {
                 // tema ambient
-                Dictionary<string, string> temp = new Dictionary<string, string>();
+                Dictionary<string, string> ambientNames = new Dictionary<string, string>();
                 // Ambient and portrait names are turned from resource ids into text once here, so
                 // GetView shows them as they are.
                 foreach (var item in APPTheme.themeAmbient)
                 {
-                    temp[item.Key] = ((Context)GlobalValues.mainVC).Resources.GetString(item.Value);
+                    ambientNames[item.Key] = GlobalValues.mainVC.Resources.GetString(item.Value);
                 }
-                items = temp;
+                items = ambientNames;
                 curItem = APPTheme.CurrentAmbient();
             }
             else
             if (type == 4)
             {
                 // tema portrait
-                Dictionary<string, string> temp = new Dictionary<string, string>();
+                Dictionary<string, string> portraitNames = new Dictionary<string, string>();
                 foreach (var item in APPTheme.themePortrait)
                 {
-                    temp[item.Key] = ((Context)GlobalValues.mainVC).Resources.GetString(item.Value);
+                    portraitNames[item.Key] = GlobalValues.mainVC.Resources.GetString(item.Value);
                 }
-                items = temp;
+                items = portraitNames;
                 curItem = APPTheme.CurrentPortrait();
 
             }
@@ -154,7 +151,7 @@ namespace LantaTec
                             curItem = value;
                             NotifyDataSetChanged();
                             // nasconde tivu
-                            ((Activity)GlobalValues.mainVC).RunOnUiThread(() =>
+                            GlobalValues.mainVC.RunOnUiThread(() =>
                             {
                                 waiting.Visibility = ViewStates.Visible;
                             });
@@ -180,7 +177,7 @@ namespace LantaTec
                             curItem = value;
                             NotifyDataSetChanged();
                             // nasconde tivu
-                            ((Activity)GlobalValues.mainVC).RunOnUiThread(() =>
+                            GlobalValues.mainVC.RunOnUiThread(() =>
                             {
                                 waiting.Visibility = ViewStates.Visible;
                             });
@@ -243,14 +240,14 @@ namespace LantaTec
                 // the previous item.
                 TextView txtView = row.FindViewById<TextView>(Resource.Id.checktext);
                 row.Tag = position;
-                ImageView imgCheca = row.FindViewById<ImageView>(Resource.Id.imageCheck);
+                ImageView imgCheck = row.FindViewById<ImageView>(Resource.Id.imageCheck);
                 txtView.Text = items.ElementAt(position).Value;
-                imgCheca.Visibility = items.ElementAt(position).Key == curItem ? ViewStates.Visible : ViewStates.Gone;
+                imgCheck.Visibility = items.ElementAt(position).Key == curItem ? ViewStates.Visible : ViewStates.Gone;
                 // These types keep resource ids as values, so the text is replaced with the
                 // localized string, and the value must parse as an int.
                 if (type == 1 || type == 5 || type == 6 || type == 7)
                 {
-                    txtView.Text = ((Context)GlobalValues.mainVC).Resources.GetString(int.Parse(items.ElementAt(position).Value));
+                    txtView.Text = GlobalValues.mainVC.Resources.GetString(int.Parse(items.ElementAt(position).Value));
                 }
 
             }
