@@ -3,34 +3,9 @@ using System.Text;
 using System.Collections;
 using System.Reflection;
 using System.Collections.Generic;
-using System.Net.Sockets;
 using System.Net;
 using Polly;
-using Xamarin.Android.Net;
-using AVEbusSharp;
-using System.Net.Http;
-using AndroidX.RecyclerView.Widget;
-using Android.Views;
-using AndroidX.Core.App;
-using Android.Widget;
-using AndroidX.AppCompat.App;
-using Android.Content;
-using Android.Webkit;
-using Android.Graphics;
-using Microsoft.Maui.Networking;
-using static Android.Preferences.PreferenceActivity;
-using Plugin.CurrentActivity;
 using System.Security.Cryptography;
-using AndroidX.Fragment.App;
-using Android.App;
-using Android.OS;
-using Android.Content.PM;
-using Android.Text.Method;
-using Android.Text;
-using Android.Content.Res;
-using Android.Preferences;
-using Java.Interop;
-using Microsoft.Maui.Storage;
 
 namespace LantaTec
 {
@@ -43,14 +18,14 @@ namespace LantaTec
 		/// <summary>
 		/// Calcola il valore hash sha256 di una stringa
 		/// </summary>
-		/// <param name="randomString">La stringa da elaborare</param>
-		public static string sha256(this string randomString)
+		/// <param name="text">La stringa da elaborare</param>
+		public static string sha256(this string text)
 		{
-			var crypt = new SHA256Managed();
+			var hasher = new SHA256Managed();
 			var hash = new StringBuilder();
 			// The input is encoded as UTF-8 first, so the same text always gives the same hash.
-			byte[] crypto = crypt.ComputeHash(Encoding.UTF8.GetBytes(randomString));
-			foreach (byte theByte in crypto)
+			byte[] digest = hasher.ComputeHash(Encoding.UTF8.GetBytes(text));
+			foreach (byte theByte in digest)
 			{
 				// Each byte becomes two lowercase hex digits, e.g. 0x0A gives "0a", so the result
 				// is always 64 characters long.
@@ -81,7 +56,7 @@ namespace LantaTec
 									 }
 		                         );
 
-			return (IEnumerable<Cookie>)policy.Execute(() =>
+			return policy.Execute(() =>
 			{
 				cookies.Clear();
 				foreach (DictionaryEntry pathDictEntry in domains)
