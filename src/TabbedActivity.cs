@@ -72,7 +72,7 @@ namespace LantaTec
 
             Window.SetFlags(WindowManagerFlags.KeepScreenOn, WindowManagerFlags.KeepScreenOn); // cartello impostato sempre acceso
 
-            wifi_ssid = new NetworkLocation.Utility.Wifi(this);
+            wifi = new NetworkLocation.Utility.Wifi(this);
 
             bool force_restart = false;
             // restartActivity sets this extra, so a restarted instance skips the channel setup
@@ -104,15 +104,15 @@ namespace LantaTec
             // at once. Once recorded, startup never asks again and goes straight to the Wi-Fi scan.
             if (!checkPermissionFirstTime())
             {
-                bool b = true;
-                foreach (string p in PermissionsAll)
+                bool allGranted = true;
+                foreach (string permission in PermissionsAll)
                 {
-                    if (ContextCompat.CheckSelfPermission(this, p) != (int)Android.Content.PM.Permission.Granted)
+                    if (ContextCompat.CheckSelfPermission(this, permission) != Android.Content.PM.Permission.Granted)
                     {
-                        b = false;
+                        allGranted = false;
                     }
                 }
-                if (!b)
+                if (!allGranted)
                 {
                     // The request code must match the check in OnRequestPermissionsResult, which
                     // then starts the Wi-Fi scan.
@@ -120,14 +120,14 @@ namespace LantaTec
                 }
                 else
                 {
-                    wifi_ssid.GetWifiNetworks();
+                    wifi.GetWifiNetworks();
                     setPermissionFirstTime();
                 }
             }
             else
             {
                 //The user has already seen the permission dialog and response has been sent.  Time to move on
-                wifi_ssid.GetWifiNetworks();
+                wifi.GetWifiNetworks();
             }
 
             // primo schermo (carica splash)
@@ -165,7 +165,7 @@ namespace LantaTec
             back.Visibility = ViewStates.Gone;
 
 
-            back.Click += (a, b) =>
+            back.Click += (sender, e) =>
             {
 
                 OnBackPressed();
@@ -173,7 +173,7 @@ namespace LantaTec
             };
             btnOrdina = FindViewById<Button>(Resource.Id.btnOrdina);
             btnOrdina.Visibility = ViewStates.Gone;
-            btnOrdina.Click += (a, b) =>
+            btnOrdina.Click += (sender, e) =>
             {
                 // The first press enters reorder mode and relabels the button "Salva". The next
                 // press leaves it and restores "Ordina".
@@ -190,7 +190,7 @@ namespace LantaTec
 
             btnNuovoImpianto = FindViewById<Button>(Resource.Id.btnNuovoImpianto);
             btnNuovoImpianto.Visibility = ViewStates.Gone;
-            btnNuovoImpianto.Click += (a, b) =>
+            btnNuovoImpianto.Click += (sender, e) =>
             {
                 if (fragment is AddressBookFragment)
                 {
@@ -200,7 +200,7 @@ namespace LantaTec
 
             btnSearchImpianto = FindViewById<Button>(Resource.Id.btnSearchImpianto);
             btnSearchImpianto.Visibility = ViewStates.Gone;
-            btnSearchImpianto.Click += (a, b) =>
+            btnSearchImpianto.Click += (sender, e) =>
             {
                 if (fragment is WiFiFragment)
                 {
@@ -210,7 +210,6 @@ namespace LantaTec
 
             // carica overlay "loading"
             GlobalValues.mainVC = this;
-            FrameLayout frameLayout1 = FindViewById<FrameLayout>(Resource.Id.maincontent);
             loadingOverlay = FindViewById<FrameLayout>(Resource.Id.loadingOverlay);
             loadingOverlay2 = FindViewById<FrameLayout>(Resource.Id.loadingOverlay2);
             loadingMessage = FindViewById<TextView>(Resource.Id.loadingMessage);
@@ -286,11 +285,11 @@ namespace LantaTec
         protected void setPermissionFirstTime()
         {
             ISharedPreferences settings = Android.App.Application.Context.GetSharedPreferences("MyAppPermission", FileCreationMode.Private);
-            ISharedPreferencesEditor edt = settings.Edit();
-            edt.PutBoolean("IsRequestPermissionFirstTime", true);
+            ISharedPreferencesEditor editor = settings.Edit();
+            editor.PutBoolean("IsRequestPermissionFirstTime", true);
             // Commit writes synchronously, so the flag survives even if the process ends right
             // after.
-            edt.Commit();
+            editor.Commit();
         }
 
         public void setLoggedinBadge()
@@ -349,7 +348,7 @@ namespace LantaTec
                 // delivers empty arrays, which leaves permessoOK true.
                 foreach (string permission in permissions)
                 {
-                    if ((int)grantResults[i] == (int)Android.Content.PM.Permission.Granted)
+                    if (grantResults[i] == Android.Content.PM.Permission.Granted)
                     {
                         Console.WriteLine("permission granted");//permission response
                     }
@@ -365,7 +364,7 @@ namespace LantaTec
 
             // Runs whatever the outcome, and the flag is then stored so startup will not prompt
             // again.
-            wifi_ssid.GetWifiNetworks();
+            wifi.GetWifiNetworks();
             setPermissionFirstTime();
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
         }
@@ -396,10 +395,10 @@ namespace LantaTec
             {
                 // Any Letto other than "1", null included, counts as unread, e.g. "1", "0", null
                 // gives 2.
-                int c = GlobalValues.RemNotifications.Count(x => x.Letto != "1");
-                if (c == 0)
+                int unread = GlobalValues.RemNotifications.Count(x => x.Letto != "1");
+                if (unread == 0)
                     setBadge(3, 0);
-                else setBadge(3, c);
+                else setBadge(3, unread);
             }
             else
                 setBadge(3, 0);
@@ -502,7 +501,7 @@ namespace LantaTec
             SupportFragmentManager
                 .BeginTransaction()
                 .Replace(Resource.Id.maincontent, fragment)
-                .SetTransition((int)AndroidX.Fragment.App.FragmentTransaction.TransitFragmentFade)
+                .SetTransition(AndroidX.Fragment.App.FragmentTransaction.TransitFragmentFade)
                 .Commit();
             // Skipped on the first load. Afterwards it refreshes the address book only when it is
             // the tab just selected.
@@ -546,10 +545,10 @@ namespace LantaTec
             btnSearchImpianto.Visibility = ViewStates.Gone;
             // Decides from the fragment actually in maincontent, so a pushed screen hides both
             // buttons.
-            AndroidX.Fragment.App.Fragment f = framentVisibileTag();
-            if (f is AddressBookFragment)
+            AndroidX.Fragment.App.Fragment visible = getVisibleFragment();
+            if (visible is AddressBookFragment)
                 btnNuovoImpianto.Visibility = ViewStates.Visible;
-            if (f is WiFiFragment)
+            if (visible is WiFiFragment)
                 btnSearchImpianto.Visibility= ViewStates.Visible;
         }
 
@@ -557,13 +556,13 @@ namespace LantaTec
         {
             // The count is read once because PopBackStack is asynchronous and the count does not
             // drop during the loop.
-            var c = SupportFragmentManager.BackStackEntryCount;
-            for (int i = 0; i < c; ++i)
+            var count = SupportFragmentManager.BackStackEntryCount;
+            for (int i = 0; i < count; ++i)
                 SupportFragmentManager.PopBackStack();
         }
         public override void OnBackPressed()
         {
-            AndroidX.Fragment.App.Fragment frag = SupportFragmentManager.FindFragmentById(Resource.Id.content_frame) ?? SupportFragmentManager.FindFragmentById(Resource.Id.fragment_container) ?? framentVisibileTag();
+            AndroidX.Fragment.App.Fragment frag = SupportFragmentManager.FindFragmentById(Resource.Id.content_frame) ?? SupportFragmentManager.FindFragmentById(Resource.Id.fragment_container) ?? getVisibleFragment();
 
             // Wizards step back one page until canClose allows leaving them.
             if (frag is WizardIOT)
@@ -597,7 +596,7 @@ namespace LantaTec
             else
                 base.OnBackPressed();
         }
-        private AndroidX.Fragment.App.Fragment framentVisibileTag()
+        private AndroidX.Fragment.App.Fragment getVisibleFragment()
         {
             // This may be a pushed screen rather than the tab fragment held in fragment.
             return SupportFragmentManager.FindFragmentById(Resource.Id.maincontent);
@@ -613,6 +612,6 @@ namespace LantaTec
             }
         }
 
-        private NetworkLocation.Utility.Wifi wifi_ssid = null;
+        private NetworkLocation.Utility.Wifi wifi = null;
     }
 }
