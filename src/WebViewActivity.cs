@@ -30,7 +30,7 @@ namespace LantaTec
 	[Activity(ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.ScreenSize, Label = "WebViewActivity", Exported = false)]
 	public class WebViewActivity : Activity
 	{
-		WebView wv;
+		WebView webView;
 		string url;
 		TextView txtbar;
 		Button esci;
@@ -51,7 +51,7 @@ namespace LantaTec
 			base.OnPause();
 			// With discardWebview set, the page is blanked on pause; OnResume then reloads it
 			// because the same flag forces its load branch.
-			if (GlobalValues.discardWebview) wv.LoadUrl(@"about:blank");
+			if (GlobalValues.discardWebview) webView.LoadUrl(@"about:blank");
 		}
 		protected override void OnResume()
 		{
@@ -69,7 +69,7 @@ namespace LantaTec
 						// Example: "a?b=1" becomes "a?b=1&" plus the theme parameters, and "a"
 						// becomes "a?" plus them.
 						final_url = (final_url + (final_url.Contains("?") ? "&" : "?")) + APPTheme.urlTheme();
-						wv.LoadUrl(final_url);
+						webView.LoadUrl(final_url);
 					}
 					else
 					{
@@ -85,10 +85,10 @@ namespace LantaTec
 
 						// This replaces the client set in OnCreate, so the load-finished and
 						// load-error handlers are not raised for the embedded page.
-						wv.SetWebViewClient(new WebViewClient());
+						webView.SetWebViewClient(new WebViewClient());
 						// Here url follows "?" and is used as a query string, which is why
 						// getURL(false) joins the token with "&" without looking for "?".
-						wv.LoadUrl(@"file://" + embeddedView + "?" + this.getURL(false) + "&expert_gui=" + (GlobalValues.expertMode ? "1" : "0") + "&lang=" + GlobalValues.selectedLanguage + order + "&" + APPTheme.urlTheme());
+						webView.LoadUrl(@"file://" + embeddedView + "?" + this.getURL(false) + "&expert_gui=" + (GlobalValues.expertMode ? "1" : "0") + "&lang=" + GlobalValues.selectedLanguage + order + "&" + APPTheme.urlTheme());
 					}
 				}
 			}
@@ -108,11 +108,11 @@ namespace LantaTec
 			Window.SetFlags(WindowManagerFlags.KeepScreenOn, WindowManagerFlags.KeepScreenOn);
 			url = this.Intent.GetStringExtra("url");
 
-			embeddedView = this.Intent.GetStringExtra("embeddedView") ?? null;
+			embeddedView = this.Intent.GetStringExtra("embeddedView");
 			float lat = this.Intent.GetFloatExtra("lat", 0);
 			float lon = this.Intent.GetFloatExtra("lon", 0);
 			bool map = this.Intent.GetBooleanExtra("map", false);
-			wv = FindViewById<WebView>(Resource.Id.webView1);
+			webView = FindViewById<WebView>(Resource.Id.webView1);
 			this.esci = FindViewById<Button>(Resource.Id.exitbtn);
 			this.txtbar = FindViewById<TextView>(Resource.Id.txtbar);
 			this.txtbar.Text = DateTime.Now.ToString("dddd, dd MMMM yyyy | HH:mm");
@@ -140,25 +140,24 @@ namespace LantaTec
 			drawerLayout.SetDrawerLockMode(DrawerLayout.LockModeLockedClosed);
 			var navigationView = (NavigationView)FindViewById(Resource.Id.nav_view);
 			if (map) navigationView.Menu.RemoveItem(Resource.Id.toggle_map);
-			wv.SetBackgroundColor(Color.Rgb(16, 19, 38));
+			webView.SetBackgroundColor(Color.Rgb(16, 19, 38));
 			WebViewClientOverride client = new WebViewClientOverride();
-			client.PageLoadError += delegate (string s) {
+			client.PageLoadError += delegate (string message) {
 				loader.Visibility = ViewStates.Visible;
-				wv.Enabled = false;
+				webView.Enabled = false;
 				closeWebView();
 				showToast(GetString(Resource.String.error_page_load));
 			};
 			client.PageLoadStarted += loadStarted;
 			client.PageLoadFinished += loadFinished;
-			wv.SetWebViewClient(client);
-			wv.Settings.AllowContentAccess = true;
-			wv.Settings.AllowFileAccess = true;
+			webView.SetWebViewClient(client);
+			webView.Settings.AllowContentAccess = true;
+			webView.Settings.AllowFileAccess = true;
 
 			// Exposes the [JavascriptInterface] methods to page script as BridgeToJavaScript.
 			// Those calls arrive off the UI thread, so the bridge methods post their UI work.
-			wv.AddJavascriptInterface(this, "BridgeToJavaScript");
+			webView.AddJavascriptInterface(this, "BridgeToJavaScript");
 			string cookies = this.Intent.GetStringExtra("cookies");
-			Dictionary<string, string> Cookie = null;
 			if (!string.IsNullOrEmpty(cookies))
 			{
 				// The cookie values come from cookiesdictCurrent; the intent extra only decides
@@ -167,7 +166,7 @@ namespace LantaTec
 
 				CookieManager.SetAcceptFileSchemeCookies(true);
 				CookieManager cookieManager = CookieManager.Instance;
-				cookieManager.SetAcceptThirdPartyCookies(wv, true);
+				cookieManager.SetAcceptThirdPartyCookies(webView, true);
 				cookieManager.SetAcceptCookie(true);
 				CookieSyncManager.CreateInstance(this);
 
@@ -187,16 +186,16 @@ namespace LantaTec
 				CookieSyncManager.Instance.Sync();
 			}
 
-			wv.Settings.JavaScriptEnabled = true;
-			wv.SetWebChromeClient(new FileChooserWebChromeClient((uploadMsg, acceptType, capture) =>
+			webView.Settings.JavaScriptEnabled = true;
+			webView.SetWebChromeClient(new FileChooserWebChromeClient((uploadMsg, acceptType, capture) =>
 			{
 				// The callback is held until OnActivityResult answers it and clears it.
 				this._mUploadMessage = uploadMsg;
 
-				Intent i = new Intent(Intent.ActionGetContent);
-				i.AddCategory(Intent.CategoryOpenable);
+				Intent fileIntent = new Intent(Intent.ActionGetContent);
+				fileIntent.AddCategory(Intent.CategoryOpenable);
 
-				StartActivityForResult(Intent.CreateChooser(i, "File Chooser"), FILE_CHOOSER_RESULT_CODE);
+				StartActivityForResult(Intent.CreateChooser(fileIntent, "File Chooser"), FILE_CHOOSER_RESULT_CODE);
 			}, this));
 
 			navigationView.NavigationItemSelected += (sender, e) =>
@@ -205,7 +204,7 @@ namespace LantaTec
 				{
 					case Resource.Id.close_webview:
 						{
-							wv.LoadUrl(@"about:blank");
+							webView.LoadUrl(@"about:blank");
 							Finish();
 						}
 						break;
@@ -221,7 +220,7 @@ namespace LantaTec
 			};
 			esci.Click += delegate
 			{
-				wv.LoadUrl(@"about:blank");
+				webView.LoadUrl(@"about:blank");
 				Finish();
 			};
 
@@ -234,7 +233,7 @@ namespace LantaTec
 		/// </summary>
 		public string getURL(bool check_par)
 		{
-			string token = this.Intent.GetStringExtra("tokenQueryString") ?? null;
+			string token = this.Intent.GetStringExtra("tokenQueryString");
 			if (token == null)
 				return url;
 			if (!check_par)
@@ -262,13 +261,13 @@ namespace LantaTec
 		{
 			base.OnSaveInstanceState(outState);
 			// WebView history survives recreation only while reloadOnRotate is off.
-			if (wv != null && !GlobalValues.reloadOnRotate) wv.SaveState(outState);
+			if (webView != null && !GlobalValues.reloadOnRotate) webView.SaveState(outState);
 		}
 
 		protected override void OnRestoreInstanceState(Bundle savedInstanceState)
 		{
 			base.OnRestoreInstanceState(savedInstanceState);
-			if (wv != null && !GlobalValues.reloadOnRotate) wv.RestoreState(savedInstanceState);
+			if (webView != null && !GlobalValues.reloadOnRotate) webView.RestoreState(savedInstanceState);
 		}
 
 		protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent intent)
@@ -286,7 +285,7 @@ namespace LantaTec
 					return;
 				// Null is passed on cancel or when no data comes back, so the pending callback is
 				// always answered exactly once.
-				var result = intent == null || (int)resultCode != (int)Result.Ok ? null : intent.Data;
+				var result = intent == null || resultCode != Result.Ok ? null : intent.Data;
 				_mUploadMessage.OnReceiveValue(result);
 				_mUploadMessage = null;
 			}
@@ -333,7 +332,7 @@ namespace LantaTec
 		{
 			GlobalValues.mainVC.RunOnUiThread(new Action(() =>
 			{
-				wv.LoadUrl(@"about:blank");
+				webView.LoadUrl(@"about:blank");
 				Finish();
 			}));
 		}
@@ -346,10 +345,10 @@ namespace LantaTec
 			GlobalValues.mainVC.RunOnUiThread(new Action(() =>
 			{
 				this.bottomBar.Visibility = ViewStates.Gone;
-				ViewGroup.MarginLayoutParams toolbarLayoutParams = (ViewGroup.MarginLayoutParams)wv.LayoutParameters;
+				ViewGroup.MarginLayoutParams webViewLayoutParams = (ViewGroup.MarginLayoutParams)webView.LayoutParameters;
 				// A zero bottom margin lets the WebView fill the space left by the hidden bar.
-				toolbarLayoutParams.BottomMargin = 0;
-				wv.LayoutParameters = toolbarLayoutParams;
+				webViewLayoutParams.BottomMargin = 0;
+				webView.LayoutParameters = webViewLayoutParams;
 				this.shadow.Visibility = ViewStates.Gone;
 			}));
 		}
