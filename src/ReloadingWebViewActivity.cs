@@ -3,26 +3,12 @@ using Android.App;
 using Android.Widget;
 using Android.OS;
 using System.Collections.Generic;
-using System.Linq;
 using Android.Content;
 using LantaTec.ServiceClasses;
-using Android.Content.Res;
-using System.IO;
-using static Android.Provider.SyncStateContract;
 using Android.Graphics;
-using AndroidX.RecyclerView.Widget;
 using AndroidX.DrawerLayout.Widget;
 using Android.Views;
-using Javax.Crypto;
-using Javax.Crypto.Spec;
-using System.Security.Cryptography;
 using Android.Webkit;
-using AndroidX.Core.Content;
-using Android;
-using AndroidX.Core.App;
-using static Google.Android.Material.Navigation.NavigationView;
-using Android.Media;
-using AVEbusSharp;
 
 namespace LantaTec
 {
@@ -33,7 +19,7 @@ namespace LantaTec
     [Activity(Label = "ReloadingWebViewActivity", ConfigurationChanges = Android.Content.PM.ConfigChanges.ScreenSize | Android.Content.PM.ConfigChanges.Orientation, Exported = false)]
     public class ReloadingWebViewActivity : Activity
     {
-        private WebView wv;
+        private WebView webView;
 
         private bool firstLoad = true;
         private bool first_start = true;
@@ -89,7 +75,7 @@ namespace LantaTec
         {
             if (GlobalValues.discardWebview)
             {
-                wv.LoadUrl("about:blank");
+                webView.LoadUrl("about:blank");
             }
             base.OnPause();
         }
@@ -106,9 +92,9 @@ namespace LantaTec
                 {
                     if (embeddedView == null)
                     {
-                        string urlToopen = getURL(true);
-                        urlToopen += (urlToopen.Contains("?") ? "&" : "?") + APPTheme.urlTheme();
-                        wv.LoadUrl(urlToopen);
+                        string urlToOpen = getURL(true);
+                        urlToOpen += (urlToOpen.Contains("?") ? "&" : "?") + APPTheme.urlTheme();
+                        webView.LoadUrl(urlToOpen);
                     }
                     else
                     {
@@ -124,7 +110,7 @@ namespace LantaTec
                         }
                         // The embedded view is a local file. The remote URL with its token, then
                         // the options, all travel in its query string.
-                        wv.LoadUrl(@"file://" + embeddedView + "?" + getURL(false) + "&expert_gui=" + (GlobalValues.expertMode ? "1" : "0") + "&lang=" + GlobalValues.selectedLanguage + groupMode + "&" + APPTheme.urlTheme());
+                        webView.LoadUrl(@"file://" + embeddedView + "?" + getURL(false) + "&expert_gui=" + (GlobalValues.expertMode ? "1" : "0") + "&lang=" + GlobalValues.selectedLanguage + groupMode + "&" + APPTheme.urlTheme());
                     }
                 }
             }
@@ -152,7 +138,7 @@ namespace LantaTec
 
             string cookies = Intent.GetStringExtra("cookies");
 
-            wv = FindViewById<WebView>(Resource.Id.webView);
+            webView = FindViewById<WebView>(Resource.Id.webView);
             esci = FindViewById<Button>(Resource.Id.closeButton);
             txtbar = FindViewById<TextView>(Resource.Id.timebar);
             loader = FindViewById<LinearLayout>(Resource.Id.loader);
@@ -188,32 +174,32 @@ namespace LantaTec
                 navigationView.Menu.RemoveItem(Resource.Id.mappa_id);
             }
 
-            wv.Settings.AllowContentAccess = true;
-            wv.Settings.AllowFileAccess = true;
-            wv.SetBackgroundColor(Color.Rgb(16, 19, 38));
-            WebViewClientOverride test = new WebViewClientOverride();
+            webView.Settings.AllowContentAccess = true;
+            webView.Settings.AllowFileAccess = true;
+            webView.SetBackgroundColor(Color.Rgb(16, 19, 38));
+            WebViewClientOverride client = new WebViewClientOverride();
             // A failed load hides the spinner and disables the WebView.
-            test.PageLoadError += delegate (string s) {
+            client.PageLoadError += delegate (string message) {
                 loader.Visibility = ViewStates.Gone;
-                wv.Enabled = false;
+                webView.Enabled = false;
             };
-            test.PageLoadStarted += new loadStarted(loadStarted);
-            test.PageLoadFinished += new loadFinished(loadFinished);
-            wv.SetWebViewClient(test);
+            client.PageLoadStarted += new loadStarted(loadStarted);
+            client.PageLoadFinished += new loadFinished(loadFinished);
+            webView.SetWebViewClient(client);
             // Page JavaScript can call showToast, closeWebView and hideBar through this name.
-            wv.AddJavascriptInterface(this, "BridgeToJavaScript");
+            webView.AddJavascriptInterface(this, "BridgeToJavaScript");
             // The upload callback is held until OnActivityResult answers with
             // FILE_CHOOSER_RESULT_CODE.
-            FileUpload.FileChooserWebChromeClient wc = new FileUpload.FileChooserWebChromeClient((uploadMsg, acceptType, capture) => {
+            FileUpload.FileChooserWebChromeClient chromeClient = new FileUpload.FileChooserWebChromeClient((uploadMsg, acceptType, capture) => {
                 // Update message
                 _mUploadMessage = uploadMsg;
 
-                Intent i = new Intent(Intent.ActionGetContent);
-                i.AddCategory(Intent.CategoryOpenable);
-                this.StartActivityForResult(Intent.CreateChooser(i, "File Chooser"), FILE_CHOOSER_RESULT_CODE);
+                Intent fileIntent = new Intent(Intent.ActionGetContent);
+                fileIntent.AddCategory(Intent.CategoryOpenable);
+                this.StartActivityForResult(Intent.CreateChooser(fileIntent, "File Chooser"), FILE_CHOOSER_RESULT_CODE);
             }, this);
-            wv.SetWebChromeClient(wc);
-            wv.Settings.JavaScriptEnabled = true;
+            webView.SetWebChromeClient(chromeClient);
+            webView.Settings.JavaScriptEnabled = true;
             // Navigation logic
             navigationView.NavigationItemSelected += (sender, e) => {
                 switch (e.MenuItem.ItemId)
@@ -221,7 +207,7 @@ namespace LantaTec
                     case Resource.Id.esci_id:
                         {
                             // Blanking the page before Finish unloads the panel first.
-                            wv.LoadUrl("about:blank");
+                            webView.LoadUrl("about:blank");
                             Finish();
                             break;
                         }
@@ -236,9 +222,9 @@ namespace LantaTec
                 }
             };
 
-            esci.Click += (a, b) =>
+            esci.Click += (sender, e) =>
             {
-                wv.LoadUrl("about:blank");
+                webView.LoadUrl("about:blank");
                 Finish();
             };
 
@@ -250,7 +236,7 @@ namespace LantaTec
                 Dictionary<KeyValuePair<string, string>, KeyValuePair<string, string>> cookiesdict = GlobalValues.cookiesdictCurrent;
                 Android.Webkit.CookieManager.SetAcceptFileSchemeCookies(true);
                 CookieManager cookieManager = CookieManager.Instance;
-                cookieManager.SetAcceptThirdPartyCookies(wv, true);
+                cookieManager.SetAcceptThirdPartyCookies(webView, true);
                 cookieManager.SetAcceptCookie(true);
                 CookieSyncManager.CreateInstance(this);
 
@@ -295,7 +281,7 @@ namespace LantaTec
         public override void OnBackPressed()
         {
             base.OnBackPressed();
-            wv.LoadUrl("about:blank");
+            webView.LoadUrl("about:blank");
         }
 
         /// <summary>
@@ -304,18 +290,18 @@ namespace LantaTec
         protected override void OnSaveInstanceState(Bundle outState)
         {
             base.OnSaveInstanceState(outState);
-            if (wv != null)
+            if (webView != null)
             {
-                wv.SaveState(outState);
+                webView.SaveState(outState);
             }
         }
 
         protected override void OnRestoreInstanceState(Bundle savedInstanceState)
         {
             base.OnRestoreInstanceState(savedInstanceState);
-            if (wv != null)
+            if (webView != null)
             {
-                wv.RestoreState(savedInstanceState);
+                webView.RestoreState(savedInstanceState);
             }
         }
 
@@ -382,7 +368,7 @@ namespace LantaTec
             // the UI thread.
             GlobalValues.mainVC.RunOnUiThread(() =>
             {
-                wv.LoadUrl("about:blank");
+                webView.LoadUrl("about:blank");
                 Finish();
             });
         }
@@ -396,9 +382,9 @@ namespace LantaTec
             GlobalValues.mainVC.RunOnUiThread(() =>
             {
                 bottomBar.Visibility = ViewStates.Gone;
-                ViewGroup.MarginLayoutParams pars = (ViewGroup.MarginLayoutParams)wv.LayoutParameters;
-                pars.BottomMargin = 0;
-                wv.LayoutParameters = pars;
+                ViewGroup.MarginLayoutParams webViewLayoutParams = (ViewGroup.MarginLayoutParams)webView.LayoutParameters;
+                webViewLayoutParams.BottomMargin = 0;
+                webView.LayoutParameters = webViewLayoutParams;
                 shadow.Visibility = ViewStates.Gone;
             });
         }
