@@ -1,14 +1,8 @@
 using Android.Content;
 using Android.Content.Res;
-using Android.Graphics.Drawables;
-using Android.Media;
 using Android.OS;
 using Android.Preferences;
 using Android.Runtime;
-using Android.Widget;
-using AndroidX.AppCompat.App;
-using Google.Android.Material.FloatingActionButton;
-using Google.Android.Material.Snackbar;
 using Java.Util.Zip;
 using System;
 using System.Collections.Generic;
@@ -35,21 +29,21 @@ namespace LantaTec
             return "https://portal.vendor.example/iot/ver"+ version + ".zip";
         }
 
-        static string getEmbeddebPageFolder()
+        static string getEmbeddedPageFolder()
         {
             string documentsPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments));
-            string documentationPath = Path.Combine(documentsPath, "embedded");
+            string embeddedPath = Path.Combine(documentsPath, "embedded");
 
-            if (!Directory.Exists(documentationPath))
+            if (!Directory.Exists(embeddedPath))
             {
-                Directory.CreateDirectory(documentationPath);
+                Directory.CreateDirectory(embeddedPath);
             }
-            return documentationPath;
+            return embeddedPath;
         }
 
         public static void DefaultEmbed()
         {
-            var parent = getEmbeddebPageFolder();
+            var parent = getEmbeddedPageFolder();
             Directory.Delete(parent, true);
             System.IO.Stream stream = GlobalValues.mainVC.Assets.Open("ver"+ firstVersionCode () + ".zip", Access.Streaming);
             UnZipAssets(stream, parent, firstVersionCode());
@@ -76,7 +70,7 @@ namespace LantaTec
         {
             var prev = getEmbedVersion();
 
-            var prevembedPath = getPrevEmbedVersion();
+            var prevVersion = getPrevEmbedVersion();
             var context = Android.App.Application.Context;
             var settings = PreferenceManager.GetDefaultSharedPreferences(context);
 
@@ -90,8 +84,8 @@ namespace LantaTec
             settings.Dispose();
             editor.Dispose();
             setPrevEmbedVersion(prev);
-            if (prevembedPath != null && Directory.Exists(getCurrentFolder(prevembedPath)) && version != prevembedPath)
-                Directory.Delete(getCurrentFolder(prevembedPath), true);
+            if (prevVersion != null && Directory.Exists(getCurrentFolder(prevVersion)) && version != prevVersion)
+                Directory.Delete(getCurrentFolder(prevVersion), true);
 
         }
         static public void setPrevEmbedVersion(string version)
@@ -111,7 +105,7 @@ namespace LantaTec
 
         static public string getCurrentFolder (string version = null)
         {
-            return Path.Combine(getEmbeddebPageFolder(), "ver"+ (version!=null? version: getEmbedVersion())); 
+            return Path.Combine(getEmbeddedPageFolder(), "ver"+ (version!=null? version: getEmbedVersion())); 
         }
         static public string getCurrentPath(string version =null)
         {
@@ -142,7 +136,7 @@ namespace LantaTec
 
             }
 
-            string documentsPath = getEmbeddebPageFolder();
+            string documentsPath = getEmbeddedPageFolder();
 
             System.IO.File.Delete(System.IO.Path.Combine(documentsPath, filename));
 
@@ -181,16 +175,16 @@ namespace LantaTec
                     {
                         var data = e.Result;
 
-                        var Sp = Path.Combine(documentsPath, filename);
-                        File.WriteAllBytes(Sp, data);
+                        var zipPath = Path.Combine(documentsPath, filename);
+                        File.WriteAllBytes(zipPath, data);
 
-                        var dd = Path.Combine(documentsPath, "ver" + last_version);
-                        if (Directory.Exists(dd))
-                            Directory.Delete(dd, true);
+                        var versionFolder = Path.Combine(documentsPath, "ver" + last_version);
+                        if (Directory.Exists(versionFolder))
+                            Directory.Delete(versionFolder, true);
 
-                        System.IO.Stream assetStream = System.IO.File.OpenRead(Sp);
+                        System.IO.Stream assetStream = System.IO.File.OpenRead(zipPath);
 
-                        if (UnZipAssets(assetStream, documentsPath, last_version) && File.Exists(dd + "/" + last_version + ".txt"))
+                        if (UnZipAssets(assetStream, documentsPath, last_version) && File.Exists(versionFolder + "/" + last_version + ".txt"))
                             setEmbedVersion(last_version);
                         System.IO.File.Delete(System.IO.Path.Combine(documentsPath, filename));
                     }
@@ -200,14 +194,14 @@ namespace LantaTec
                         err = "";
                     }
                 };
-                var dd1 = new Uri(getRemoteEmbeddedZip(last_version));
+                var zipUri = new Uri(getRemoteEmbeddedZip(last_version));
 
-                myWebClient.DownloadDataAsync(dd1);
+                myWebClient.DownloadDataAsync(zipUri);
 
             }
-            catch (Exception a)
+            catch (Exception ex)
             {
-                string errMessage = a.Message.ToString();
+                string errMessage = ex.Message.ToString();
                 errMessage = errMessage + "!";
             }
 
@@ -231,7 +225,6 @@ namespace LantaTec
 
             Java.IO.File destdir = new Java.IO.File(destPath);
             destdir.Mkdirs();
-            var ww = Path.Combine(destPath, "ver" + last_version);
 
             try
             {
@@ -243,25 +236,25 @@ namespace LantaTec
             bool validatefile = false;
 
 
-            using (ZipInputStream z = new ZipInputStream(assetStream))
+            using (ZipInputStream zip = new ZipInputStream(assetStream))
             {
                 validatefile = true;
                 while (true)
                 {
-                    var f = z.NextEntry;
-                    if (f == null)
+                    var entry = zip.NextEntry;
+                    if (entry == null)
                         break;
 
-                    var entryPath = resolveEntryPath(destPath, f.Name);
+                    var entryPath = resolveEntryPath(destPath, entry.Name);
                     if (entryPath == null)
                     {
-                        Console.WriteLine("ERROR: entry outside destination " + f.Name);
+                        Console.WriteLine("ERROR: entry outside destination " + entry.Name);
                         validatefile = false;
-                        f.Dispose();
+                        entry.Dispose();
                         continue;
                     }
 
-                    if (f.IsDirectory)
+                    if (entry.IsDirectory)
                     {
                         Java.IO.File dirs = new Java.IO.File(entryPath);
                         dirs.Mkdirs();
@@ -272,20 +265,19 @@ namespace LantaTec
                         {
                             using (FileStream fout = new FileStream(entryPath, FileMode.CreateNew))
                             {
-                                while ((length = z.Read(buffer)) != -1)
+                                while ((length = zip.Read(buffer)) != -1)
                                 {
                                     fout.Write(buffer, 0, length);
                                 }
                             }
                         }
-                        catch (Exception a)
+                        catch (Exception ex)
                         {
-                            Console.WriteLine("ERROR: " + a.Message);
-                            int ss = a.Message.LastIndexOf("__MACOSX");
-                            if (a.Message.LastIndexOf("__MACOSX") < 0)
+                            Console.WriteLine("ERROR: " + ex.Message);
+                            if (ex.Message.LastIndexOf("__MACOSX") < 0)
                                 validatefile = false;
                         }
-                        f.Dispose();
+                        entry.Dispose();
                     }
                 }
                 if (validatefile)
