@@ -28,10 +28,10 @@ namespace LantaTec
 
             // A missing extra defaults to 0, which places the installation at latitude 0,
             // longitude 0.
-            float latflt = Intent.GetFloatExtra("lat", 0);
-            float lonflt = Intent.GetFloatExtra("lon", 0);
+            float lat = Intent.GetFloatExtra("lat", 0);
+            float lon = Intent.GetFloatExtra("lon", 0);
 
-            plantPosition = new LatLng(latflt, lonflt);
+            plantPosition = new LatLng(lat, lon);
 
             InitMapFragment();
             SetupPlantPosButton();
@@ -75,13 +75,13 @@ namespace LantaTec
                 // Uses the last cached fix of the best enabled provider rather than asking for a
                 // new one. If there is no provider or no fix, the exception lands in the catch
                 // below before the camera moves.
-                String best = locationManager.GetBestProvider(criteria, true);
-                Location cLoc = locationManager.GetLastKnownLocation(best);
+                String bestProvider = locationManager.GetBestProvider(criteria, true);
+                Location lastLocation = locationManager.GetLastKnownLocation(bestProvider);
 
 
                 // Center on the user position using anim
                 CameraPosition.Builder builder = CameraPosition.InvokeBuilder();
-                builder.Target(new LatLng(cLoc.Latitude, cLoc.Longitude));
+                builder.Target(new LatLng(lastLocation.Latitude, lastLocation.Longitude));
                 builder.Zoom(defaultzoom);
                 builder.Bearing(0);
                 builder.Tilt(0);
@@ -91,7 +91,7 @@ namespace LantaTec
 
                 //Add the marker where the user is
                 MarkerOptions options = new MarkerOptions();// Creates a new Marker Option using the builder design pattern
-                options.SetPosition(new LatLng(cLoc.Latitude, cLoc.Longitude));
+                options.SetPosition(new LatLng(lastLocation.Latitude, lastLocation.Longitude));
                 // Clear removes every marker and circle, so the installation circle is drawn again
                 // after the user marker.
                 _map.Clear();
