@@ -103,7 +103,7 @@ namespace LantaTec
             // From API level 33 the platform has the PostNotifications, ReadMediaImages and
             // ReadMediaVideo permissions. Below it, storage access is checked with the external
             // storage permissions instead.
-            if ((int)Build.VERSION.SdkInt >= Convert.ToInt32("33", 10))
+            if ((int)Build.VERSION.SdkInt >= 33)
             {
                 if ( 
                     ContextCompat.CheckSelfPermission(GlobalValues.mainVC, Manifest.Permission.AccessCoarseLocation) != Permission.Granted ||
@@ -275,7 +275,7 @@ namespace LantaTec
                 GlobalValues.saveOptions();
                 if (geoloc.Checked)
                 {
-                    List<deviceInfo> plinDevicesList = AddressBookManager.GetAddressBook();
+                    List<deviceInfo> addressBook = AddressBookManager.GetAddressBook();
                 }
             };
             sendfeedback.Click += delegate
