@@ -8,7 +8,6 @@ using LantaTec.ServiceClasses;
 using _Microsoft.Android.Resource.Designer;
 using AndroidX.RecyclerView.Widget;
 using Android.App;
-using static Android.Content.ClipboardManager;
 using Android.Content;
 
 namespace LantaTec

@@ -1,7 +1,4 @@
 using System;
-using System.Net.Sockets;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using System.Globalization;
 
