@@ -2,14 +2,6 @@ using AndroidX.RecyclerView.Widget;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using Firebase.Messaging;
-using static Android.Provider.MediaStore;
-using Android.OS;
-using Android.Graphics;
-using Java.Net;
-using static Java.Util.Jar.Attributes;
-using Android.Content;
-using Android.Nfc;
 
 namespace LantaTec
 {

@@ -2,29 +2,6 @@ using AndroidX.RecyclerView.Widget;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using Android.Net.Wifi;
-using AndroidX.AppCompat.Widget;
-using Android.Content.PM;
-using Android.Net;
-using AndroidX.Core.Content;
-using Plugin.CurrentActivity;
-using Android.OS;
-using Android.Webkit;
-using Microsoft.Maui.Networking;
-using AndroidX.Fragment.App;
-using AndroidX.AppCompat.App;
-using Android.Bluetooth;
-using Android.Nfc;
-using Android.Locations;
-using Android.Text;
-using static Android.Icu.Text.ListFormatter;
-using Android.Text.Method;
-using static Android.Provider.MediaStore.Audio;
-using Plugin.Firebase.Core.Platforms.Android;
-using System.Security;
-using LantaTec.ServiceClasses;
-using Android.Database;
-using Xamarin.Android.Net;
 
 namespace LantaTec
 {

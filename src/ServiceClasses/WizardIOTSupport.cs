@@ -1,29 +1,15 @@
 using System;
-using System.Net.Sockets;
 using System.Net;
-using System.Text;
-using Android.Content.PM;
-using Android.Net.Wifi;
 using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
 using Android.Content;
-using Microsoft.Maui.Networking;
 using Android.Views;
 using Android.Widget;
 using AndroidX.AppCompat.App;
-using Android.OS;
 using Android.App;
-using Android.Provider;
 using System.Threading.Tasks;
-using Android.Runtime;
 using LantaTec.ServiceClasses;
-using Android.Preferences;
-using Android.Net;
-using static Android.Telephony.CarrierConfigManager;
 using Android.Text.Method;
-using Android.Text;
-using static Java.Util.Jar.Attributes;
-using Android.Opengl;
 
 namespace LantaTec.ServiceClasses
 {
