@@ -45,50 +45,49 @@ namespace LantaTec
         public override AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
         {
             View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.wizard, parent, false);
-            AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder viewHolder = new WizardViewHolder(itemView);
-            return viewHolder;
+            return new WizardViewHolder(itemView);
         }
 
         public override void OnBindViewHolder(AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder holder, int position)
         {
             // Every element must be an IoTDevice, or this cast throws.
             IoTDevice? item = (IoTDevice)devices[position];
-            WizardViewHolder postitle = holder as WizardViewHolder;
-            postitle.ItemView.Tag = position;
-            postitle.Uid.Text = "Uid:" + item.Uid;
-            postitle.Name.Text = item.Name;
-            int numb = (position + 1);
+            WizardViewHolder viewHolder = holder as WizardViewHolder;
+            viewHolder.ItemView.Tag = position;
+            viewHolder.Uid.Text = "Uid:" + item.Uid;
+            viewHolder.Name.Text = item.Name;
+            int rowNumber = (position + 1);
             // Pads to two digits, so position 6 shows "07" and position 11 shows "12".
-            postitle.Num.Text = ((numb<=9)?"0"+ numb:""+ numb);
-            postitle.Name.Tag = position;
+            viewHolder.Num.Text = ((rowNumber<=9)?"0"+ rowNumber:""+ rowNumber);
+            viewHolder.Name.Tag = position;
             // Click += sets a listener, so this guard stops a rebound row from gaining a second
             // handler. The handlers read the position from the Tag set just above.
-            if (!postitle.Name.HasOnClickListeners)
+            if (!viewHolder.Name.HasOnClickListeners)
             {
-                postitle.Name.Click += EditDialogName;
+                viewHolder.Name.Click += EditDialogName;
             }
-            postitle.Check.Tag = position;
-            if (!postitle.Check.HasOnClickListeners)
+            viewHolder.Check.Tag = position;
+            if (!viewHolder.Check.HasOnClickListeners)
             {
-                postitle.Check.Click += IdentityDialog;
+                viewHolder.Check.Click += IdentifyDevice;
             }
             Paint paint = new Paint();
             paint.Color = Color.Black;
             paint.Flags = PaintFlags.UnderlineText;
             // Only the underline flag is taken from the paint; its color is not applied.
-            postitle.Name.PaintFlags = paint.Flags;
-            postitle.Mac.Text = "Mac:" + item.Mac;
-            postitle.Mesh.Text = item.Mesh;
-            postitle.ChkSelected.Checked = item.Selected;
-            postitle.ChkSelected.Tag = position;
-            if (!postitle.ChkSelected.HasOnClickListeners)
+            viewHolder.Name.PaintFlags = paint.Flags;
+            viewHolder.Mac.Text = "Mac:" + item.Mac;
+            viewHolder.Mesh.Text = item.Mesh;
+            viewHolder.ChkSelected.Checked = item.Selected;
+            viewHolder.ChkSelected.Tag = position;
+            if (!viewHolder.ChkSelected.HasOnClickListeners)
             {
-                postitle.ChkSelected.Click += ChkSelectedDevice;
+                viewHolder.ChkSelected.Click += ChkSelectedDevice;
             }
             // Only devices whose Mesh is "N" can be selected; for the others the box is hidden but
             // keeps its space.
-            postitle.ChkSelected.Enabled = item.Mesh == "N" ? true : false;
-            postitle.ChkSelected.Visibility = item.Mesh == "N" ? ViewStates.Visible : ViewStates.Invisible;
+            viewHolder.ChkSelected.Enabled = item.Mesh == "N" ? true : false;
+            viewHolder.ChkSelected.Visibility = item.Mesh == "N" ? ViewStates.Visible : ViewStates.Invisible;
         }
 
         public override int ItemCount => devices.Count;
@@ -97,7 +96,7 @@ namespace LantaTec
         /// Asks the listener to identify the device, then disables the button for 4 seconds to
         /// block repeated requests.
         /// </summary>
-        private void IdentityDialog(object s, EventArgs e)
+        private void IdentifyDevice(object s, EventArgs e)
         {
             Button btn = (Button)s;
             int pos = int.Parse(btn.Tag.ToString());
@@ -109,7 +108,7 @@ namespace LantaTec
             Task.Factory.StartNew(() =>
             {
                 Thread.Sleep(4000);
-                ((Android.App.Activity)(Android.Content.Context)GlobalValues.mainVC).RunOnUiThread(() =>
+                GlobalValues.mainVC.RunOnUiThread(() =>
                 {
                     btn.SetBackgroundResource(Resource.Drawable.bg_identify_device);
                     btn.Enabled = true;
@@ -136,30 +135,30 @@ namespace LantaTec
         {
             var customColor = APPTheme.GetProperty(GlobalValues.mainVC, Resource.Attribute.subtextcolor);
 
-            EditText et = new EditText(activity);
-            et.SetText(item.Name, TextView.BufferType.Editable);
+            EditText nameEdit = new EditText(activity);
+            nameEdit.SetText(item.Name, TextView.BufferType.Editable);
 
             // The subtextcolor attribute must be a color string that Color.ParseColor accepts,
             // such as "#RRGGBB".
-            et.SetTextColor(Color.ParseColor(customColor.String.ToString()));
-            et.SetHintTextColor(Color.ParseColor(customColor.String.ToString()));
+            nameEdit.SetTextColor(Color.ParseColor(customColor.String.ToString()));
+            nameEdit.SetHintTextColor(Color.ParseColor(customColor.String.ToString()));
             // populate the Dialog
             Android.App.AlertDialog.Builder alert = new Android.App.AlertDialog.Builder(activity, Resource.Style.MyTransparentBackground);
-            alert.SetTitle(((Context)GlobalValues.mainVC).Resources.GetString(Resource.String.dataeora));
-            alert.SetView(et);
+            alert.SetTitle(GlobalValues.mainVC.Resources.GetString(Resource.String.dataeora));
+            alert.SetView(nameEdit);
             alert.SetPositiveButton(activity.Resources.GetString(Resource.String.yestext), (senderAlert, args) =>
             {
-                string alert = (et.Text.Trim());
-                var result = alert.All(c => char.IsLetterOrDigit(c) || c==' ' || c=='_' || c=='-');
+                string newName = nameEdit.Text.Trim();
+                var validChars = newName.All(c => char.IsLetterOrDigit(c) || c==' ' || c=='_' || c=='-');
                 // The length (1 to 14) and the characters are checked on the trimmed text. For
                 // example, " ab-1 " is stored as "ab-1", and only spaces are refused.
-                if (alert.Length <= 0 || alert.Length > 14 || result == false)
+                if (newName.Length <= 0 || newName.Length > 14 || validChars == false)
                 {
                     ConnectionSupport.MakeToast(Resource.String.informazioninonvalidestring);
                     return;
                 }
                 // Renames the device in place and redraws so the new name shows.
-                item.Name = alert;
+                item.Name = newName;
                 NotifyDataSetChanged();
             });
             alert.SetNegativeButton(activity.Resources.GetString(Resource.String.notext), (senderAlert, args) =>
@@ -168,7 +167,7 @@ namespace LantaTec
             });
             alert.Show();
             // Focus is requested after Show so the text field is ready for typing.
-            et.RequestFocus();
+            nameEdit.RequestFocus();
         }
     }
 }
