@@ -40,24 +40,23 @@ namespace LantaTec
         public override AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
         {
             View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.wizard_impianto_esistente, parent, false);
-            AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder viewHolder = new WizardImpiantoEsistenteViewHolder(itemView);
-            return viewHolder;
+            return new WizardImpiantoEsistenteViewHolder(itemView);
         }
 
         public override void OnBindViewHolder(AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder holder, int position)
         {
             var item = impianti[position];
-            WizardImpiantoEsistenteViewHolder postitle = holder as WizardImpiantoEsistenteViewHolder;
+            WizardImpiantoEsistenteViewHolder viewHolder = holder as WizardImpiantoEsistenteViewHolder;
 
-            postitle.SSID.Text = item.Ssid;
+            viewHolder.SSID.Text = item.Ssid;
             // Builds one info line from the router flag, the mesh id and the IP address.
-            postitle.Info.Text = (item.HasRouter ? "Router SI" : "Router NO") + " - MeshID: " + item.MeshID + " + IP: " + item.IpAddress;
-            postitle.Cell.SetBackgroundDrawable(((Context)GlobalValues.mainVC).Resources.GetDrawable(Resource.Drawable.bg_list_impiantowizard));
+            viewHolder.Info.Text = (item.HasRouter ? "Router SI" : "Router NO") + " - MeshID: " + item.MeshID + " + IP: " + item.IpAddress;
+            viewHolder.Cell.SetBackgroundDrawable(GlobalValues.mainVC.Resources.GetDrawable(Resource.Drawable.bg_list_impiantowizard));
             // Set onclick
-            postitle.ItemView.SetOnClickListener(this);
-            postitle.ItemView.SetOnLongClickListener(this);
+            viewHolder.ItemView.SetOnClickListener(this);
+            viewHolder.ItemView.SetOnLongClickListener(this);
             // The position is stored here so the click handlers can find the item.
-            postitle.ItemView.Tag = position;
+            viewHolder.ItemView.Tag = position;
         }
 
         public override int ItemCount => impianti.Count;
