@@ -29,46 +29,45 @@ namespace LantaTec
         public override AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
         {
             View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.nuovoimpiantoitem, parent, false);
-            AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder viewHolder = new NuovoImpiantoViewHolder(itemView);
-            return viewHolder;
+            return new NuovoImpiantoViewHolder(itemView);
         }
-        NuovoImpiantoViewHolder? _reOrderViewHolder;
+        NuovoImpiantoViewHolder? _lastBoundViewHolder;
         public override void OnBindViewHolder(AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder holder, int position)
         {
-            var potobj = items[position];
+            var item = items[position];
             // The themed image name must match a field of Resource.Drawable, because the icon id
             // is found by reflection.
-            int iconId = (int)typeof(Resource.Drawable).GetField(APPTheme.ImageThemed(potobj["immagine"])).GetValue(null); ;
-            NuovoImpiantoViewHolder potObject = holder as NuovoImpiantoViewHolder;
-            _reOrderViewHolder = potObject;
-            var view = potObject.ItemView;
+            int iconId = (int)typeof(Resource.Drawable).GetField(APPTheme.ImageThemed(item["immagine"])).GetValue(null);
+            NuovoImpiantoViewHolder viewHolder = holder as NuovoImpiantoViewHolder;
+            _lastBoundViewHolder = viewHolder;
+            var view = viewHolder.ItemView;
             // Copies the existing layout params and sets the margins in pixels on every bind, so
             // recycled rows get the same spacing.
-            LinearLayout.LayoutParams reflayout = new LinearLayout.LayoutParams(potObject.ItemView.LayoutParameters);
-            reflayout.TopMargin = 40;
-            reflayout.LeftMargin = 10;
-            reflayout.RightMargin = 10;
-            view.LayoutParameters = reflayout;
-            potObject.txtImpianto.Text = potobj["nome"];
-            potObject.imgImpianto.SetImageResource(iconId);
-            potObject.ItemView.SetOnClickListener(this);
+            LinearLayout.LayoutParams layoutParams = new LinearLayout.LayoutParams(viewHolder.ItemView.LayoutParameters);
+            layoutParams.TopMargin = 40;
+            layoutParams.LeftMargin = 10;
+            layoutParams.RightMargin = 10;
+            view.LayoutParameters = layoutParams;
+            viewHolder.txtImpianto.Text = item["nome"];
+            viewHolder.imgImpianto.SetImageResource(iconId);
+            viewHolder.ItemView.SetOnClickListener(this);
             // The position is stored here and read back in OnClick.
-            potObject.ItemView.Tag = position;
+            viewHolder.ItemView.Tag = position;
             // Disabled rows still receive clicks; they only differ in background, and OnClick
             // drops their clicks.
-            if (DisableItemd(potobj["id"]))
+            if (IsItemDisabled(item["id"]))
             {
                 var prop = APPTheme.GetProperty(GlobalValues.mainVC, Resource.Attribute.panelselecteddisabled);
-                potObject.PanelContainer.SetBackgroundResource(prop.ResourceId);
+                viewHolder.PanelContainer.SetBackgroundResource(prop.ResourceId);
             }
             else
             {
                 var prop = APPTheme.GetProperty(GlobalValues.mainVC, Resource.Attribute.panelselected);
-                potObject.PanelContainer.SetBackgroundResource(prop.ResourceId);
+                viewHolder.PanelContainer.SetBackgroundResource(prop.ResourceId);
 
             }
         }
-        public bool DisableItemd(string type)
+        public bool IsItemDisabled(string type)
         {
             // When logged out, only the entry with id "3" can be chosen.
             return !GlobalValues.loggedIn && type != "3";
@@ -79,8 +78,8 @@ namespace LantaTec
         {
             // The Tag holds the position from the last bind, and the check is repeated here so a
             // disabled entry never reaches the listener.
-            var potobj = items[(int)v.Tag];
-            if (!DisableItemd(potobj["id"]))
+            var item = items[(int)v.Tag];
+            if (!IsItemDisabled(item["id"]))
             {
                 listener.OnClickItem((int)v.Tag);
             }
