@@ -23,9 +23,9 @@ namespace LantaTec.ServiceClasses
 		/// <summary>
 		/// Each call starts with an empty cookie container, so no earlier session is reused.
 		/// </summary>
-		public static void Connect(string ip_address, Context nav)
+		public static void Connect(string ip_address, Context context)
 		{
-			ConnectionSupport.doConnectLocale(ip_address, new CookieContainer(), nav);
+			ConnectionSupport.doConnectLocale(ip_address, new CookieContainer(), context);
 		}
 
 		/// <summary>
@@ -33,28 +33,28 @@ namespace LantaTec.ServiceClasses
 		/// thread, and completes the task with that address. The other button completes it with an
 		/// empty string.
 		/// </summary>
-		public static Task<string> DisplayDialogConfirmImpianto(UDPReponse impianto, FragmentActivity Activity, Context nav)
+		public static Task<string> DisplayDialogConfirmImpianto(UDPReponse impianto, FragmentActivity activity, Context context)
 		{
 			var tcs = new TaskCompletionSource<string>();
 
 			var alert = new AndroidX.AppCompat.App.AlertDialog.Builder(GlobalValues.mainVC, Resource.Style.AppCompatAlertDialogStyle);
-			alert.SetTitle(nav.Resources.GetString(Resource.String.ip_new));
+			alert.SetTitle(context.Resources.GetString(Resource.String.ip_new));
 
-			String msg = nav.Resources.GetString(Resource.String.ip_rilevato) +" "+ impianto.nome+" ";
-			msg+= nav.Resources.GetString(Resource.String.ip_avere) +" "+ impianto.ip_address+"\n\n";
-			msg += nav.Resources.GetString(Resource.String.ip_open);
+			String msg = context.Resources.GetString(Resource.String.ip_rilevato) +" "+ impianto.nome+" ";
+			msg+= context.Resources.GetString(Resource.String.ip_avere) +" "+ impianto.ip_address+"\n\n";
+			msg += context.Resources.GetString(Resource.String.ip_open);
 			alert.SetMessage(msg);
-			alert.SetPositiveButton(nav.Resources.GetString(Resource.String.yes_txt), (senderAlert, args) =>
+			alert.SetPositiveButton(context.Resources.GetString(Resource.String.yes_txt), (senderAlert, args) =>
 			{
-				Activity.RunOnUiThread(() =>
+				activity.RunOnUiThread(() =>
 				{
-					WizardIOTSupport.Connect(impianto.ip_address,nav);
+					WizardIOTSupport.Connect(impianto.ip_address,context);
 					GlobalValues.mainVC.ClearBackStack();
 				});
 				tcs.SetResult(impianto.ip_address);
 			});
 
-			alert.SetNegativeButton(nav.Resources.GetString(Resource.String.dontshow_txt), (senderAlert, args) =>
+			alert.SetNegativeButton(context.Resources.GetString(Resource.String.dontshow_txt), (senderAlert, args) =>
 			{
 				tcs.SetResult("");
 			});
@@ -63,10 +63,10 @@ namespace LantaTec.ServiceClasses
 			return tcs.Task;
 		}
 
-		public static void setIPAddressByType(string ipaddress, Context nav)
+		public static void setIPAddressByType(string ipaddress, Context context)
 		{
 			// Commit writes synchronously, so the address is stored before this method returns.
-			var prefs = Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(nav);
+			var prefs = Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(context);
 			var editor = prefs.Edit();
 			editor.PutString("directConnectionLocaleIp", ipaddress);
 			editor.Commit();
@@ -93,12 +93,12 @@ namespace LantaTec.ServiceClasses
 			}
 		}
         /// <summary>
-        /// The error helpers show their toast on Activity's UI thread, so they can be called from
+        /// The error helpers show their toast on activity's UI thread, so they can be called from
         /// background threads.
         /// </summary>
-        public static void ErroreWiFi(FragmentActivity Activity)
+        public static void ErroreWiFi(FragmentActivity activity)
 		{
-			Activity.RunOnUiThread(() =>
+			activity.RunOnUiThread(() =>
 			{
 				ConnectionSupport.MakeToast(Resource.String.error_wifiping);
 			});
@@ -107,26 +107,26 @@ namespace LantaTec.ServiceClasses
 		/// <summary>
 		/// Unlike the other error helpers, this one also hides the wait overlay.
 		/// </summary>
-		public static void ErroreRN(FragmentActivity Activity)
+		public static void ErroreRN(FragmentActivity activity)
 		{
-			Activity.RunOnUiThread(() =>
+			activity.RunOnUiThread(() =>
 			{
 				GlobalValues.HideWait();
 				ConnectionSupport.MakeToast(Resource.String.error_st2);
 			});
 		}
 
-		public static void ErroreWifiNonTrovate(FragmentActivity Activity)
+		public static void ErroreWifiNonTrovate(FragmentActivity activity)
         {
-			Activity.RunOnUiThread(() =>
+			activity.RunOnUiThread(() =>
 			{
                 ConnectionSupport.MakeToast(Resource.String.erroreonnullwz);
             });
 		}
 
-		public static void ErrorePermessi(FragmentActivity Activity)
+		public static void ErrorePermessi(FragmentActivity activity)
 		{
-			Activity.RunOnUiThread(() =>
+			activity.RunOnUiThread(() =>
 			{
 				ConnectionSupport.MakeToast(Resource.String.erroreonpermissions);
 			});
