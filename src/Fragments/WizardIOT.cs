@@ -116,7 +116,7 @@ namespace LantaTec.Fragments
 
         private int MAX_TENTATIVI_CONNECT = 2;
         private int MAX_TENTATIVI_VERIFY = 2;
-        private int MAX_TENTATIVI_TIMER = 2000;
+        private int INTERVALLO_TENTATIVI = 2000;
 
         public System.Timers.Timer timerTentativo;
         public System.Timers.Timer timerConfigurazione;
@@ -246,7 +246,7 @@ namespace LantaTec.Fragments
                     num_tentativo_corrente = 0;
                     num_tentativo_massimo = MAX_TENTATIVI_VERIFY;
                     lastIOTCommand = IOTCommand.VerifyAP;
-                    // The first request goes out when the timer fires, MAX_TENTATIVI_TIMER ms
+                    // The first request goes out when the timer fires, INTERVALLO_TENTATIVI ms
                     // later, not at once.
                     timerTentativo.Start();
                 }).ConfigureAwait(false);
@@ -545,8 +545,8 @@ namespace LantaTec.Fragments
             // System.Timers.Timer raises Elapsed on a pool thread, so handlers that touch views go
             // through RunOnUiThread.
             timerTentativo = new System.Timers.Timer();
-            // Despite the name, this is the delay in milliseconds between retries, not a count.
-            timerTentativo.Interval = MAX_TENTATIVI_TIMER;
+            // Delay in milliseconds between retries.
+            timerTentativo.Interval = INTERVALLO_TENTATIVI;
             timerTentativo.Elapsed += tentativo_Enlapsed;
 
             timerConfigurazione = new System.Timers.Timer();
@@ -1645,7 +1645,7 @@ namespace LantaTec.Fragments
 
         /// <summary>
         /// Counts one failed attempt. With a limit of 2 this gives two tries: the first failure
-        /// schedules a resend after MAX_TENTATIVI_TIMER ms, the second gives up and reports not
+        /// schedules a resend after INTERVALLO_TENTATIVI ms, the second gives up and reports not
         /// found. Returns true only when a resend is scheduled. The timer resends only VerifyAP and
         /// VerifyRN, picked by lastIOTCommand.
         /// </summary>
