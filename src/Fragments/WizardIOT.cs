@@ -185,10 +185,10 @@ namespace LantaTec.Fragments
             ParIPAddress = eldadex.EldaDexAPIPAddress.TrimEnd();
             
 
-            View v = inflater.Inflate(Resource.Layout.wizardiot, container, false);
+            View view = inflater.Inflate(Resource.Layout.wizardiot, container, false);
 
-            lblTitolo = v.FindViewById<TextView>(Resource.Id.lblTitolo);
-            refresher = v.FindViewById<SwipeRefreshLayout>(Resource.Id.refresher);
+            lblTitolo = view.FindViewById<TextView>(Resource.Id.lblTitolo);
+            refresher = view.FindViewById<SwipeRefreshLayout>(Resource.Id.refresher);
             // The spinner is cleared right away, because the device list shows its own wait
             // dialog.
             refresher.Refresh += (object sender, EventArgs e) =>
@@ -203,9 +203,9 @@ namespace LantaTec.Fragments
                 });
             };
 
-            viewAP = v.FindViewById<RelativeLayout>(Resource.Id.viewAP);
-            Button btnNuovoImapinto = viewAP.FindViewById<Button>(Resource.Id.btnAP1);
-            btnNuovoImapinto.Click += delegate {
+            viewAP = view.FindViewById<RelativeLayout>(Resource.Id.viewAP);
+            Button btnNuovoImpianto = viewAP.FindViewById<Button>(Resource.Id.btnAP1);
+            btnNuovoImpianto.Click += delegate {
                 ParNuovoImpianto = true;
                 GoToNextStep();
             };
@@ -215,8 +215,8 @@ namespace LantaTec.Fragments
                 GoToNextStep();
             };
 
-            viewWIFI = v.FindViewById<RelativeLayout>(Resource.Id.viewWIFI);
-            Button btnHelpAP = (Button)viewWIFI.FindViewById<Button>(Resource.Id.btnHelpAP);
+            viewWIFI = view.FindViewById<RelativeLayout>(Resource.Id.viewWIFI);
+            Button btnHelpAP = viewWIFI.FindViewById<Button>(Resource.Id.btnHelpAP);
             if(MOSTRA_HELP)
             {
                 btnHelpAP.Visibility = ViewStates.Visible;
@@ -270,7 +270,7 @@ namespace LantaTec.Fragments
                 }
             };
 
-            viewOtherDevice = v.FindViewById<RelativeLayout>(Resource.Id.viewOtherDevice);
+            viewOtherDevice = view.FindViewById<RelativeLayout>(Resource.Id.viewOtherDevice);
             var btnAltroDevice = viewOtherDevice.FindViewById<Button>(Resource.Id.btnOtherDevice1);
             btnAltroDevice.Click += delegate {
                 ParAltroDispositivo = true;
@@ -282,7 +282,7 @@ namespace LantaTec.Fragments
                 GoToNextStep();
             };
 
-            viewRN = v.FindViewById<RelativeLayout>(Resource.Id.viewRN);
+            viewRN = view.FindViewById<RelativeLayout>(Resource.Id.viewRN);
 
             lblRN = viewRN.FindViewById<TextView>(Resource.Id.lblRN);
 
@@ -306,7 +306,7 @@ namespace LantaTec.Fragments
 
 
 
-            viewListDevice = v.FindViewById<RelativeLayout>(Resource.Id.viewListDevice);
+            viewListDevice = view.FindViewById<RelativeLayout>(Resource.Id.viewListDevice);
             var btnCercaDispositivi = viewListDevice.FindViewById<Button>(Resource.Id.btnListDevice1);
             btnCercaDispositivi.Click += delegate {
                 ParCercaDispositivi = true;
@@ -318,7 +318,7 @@ namespace LantaTec.Fragments
                 GoToNextStep();
             };
 
-            viewListConfirm = v.FindViewById<RelativeLayout>(Resource.Id.viewListConfirm);
+            viewListConfirm = view.FindViewById<RelativeLayout>(Resource.Id.viewListConfirm);
             var btnListConfirm = viewListConfirm.FindViewById<Button>(Resource.Id.btnListConfirm);
             // With other devices at least one must be selected. Search mode with exactly two
             // selected asks for confirmation first; its OK button also moves on.
@@ -361,7 +361,7 @@ namespace LantaTec.Fragments
 
 
             mLayoutImpiantoEsistenteManager = new LinearLayoutManager(Activity);
-            viewImpiantiEsistenti = v.FindViewById<RelativeLayout>(Resource.Id.viewImpiantiEsistenti);
+            viewImpiantiEsistenti = view.FindViewById<RelativeLayout>(Resource.Id.viewImpiantiEsistenti);
             var recyclerImpiantiView = viewImpiantiEsistenti.FindViewById<AndroidX.RecyclerView.Widget.RecyclerView>(Resource.Id.recycler_view03_2X);
             wizardImpiantoEsistenteAdapter = new WizardImpiantoEsistenteAdapter(ParImpiantoEsistenteList,this,this);
             wizardImpiantoEsistenteAdapter.RegisterAdapterDataObserver(new MyDataSetWizardObserver());
@@ -369,7 +369,7 @@ namespace LantaTec.Fragments
             recyclerImpiantiView.SetLayoutManager(mLayoutImpiantoEsistenteManager);
             wizardImpiantoEsistenteAdapter.notify(this.Activity, ParImpiantoEsistenteList);
 
-            viewRouter = v.FindViewById<RelativeLayout>(Resource.Id.viewRoouter);
+            viewRouter = view.FindViewById<RelativeLayout>(Resource.Id.viewRoouter);
             var btnConRouter = viewRouter.FindViewById<Button>(Resource.Id.btnRouter1);
             btnConRouter.Click += delegate {
                 ParHasRouter = true;
@@ -381,7 +381,7 @@ namespace LantaTec.Fragments
                 GoToNextStep();
             };
 
-            viewPiuDispositivi = v.FindViewById<RelativeLayout>(Resource.Id.viewPiuDispositivi);
+            viewPiuDispositivi = view.FindViewById<RelativeLayout>(Resource.Id.viewPiuDispositivi);
             var btnPiuDispositivi = viewPiuDispositivi.FindViewById<Button>(Resource.Id.btnPiuDispositivi1);
             btnPiuDispositivi.Click += delegate {
                 ParEsistentePiuDispositivi = true;
@@ -393,7 +393,7 @@ namespace LantaTec.Fragments
                 GoToNextStep();
             };
 
-            viewSSID = v.FindViewById<RelativeLayout>(Resource.Id.viewSSID);
+            viewSSID = view.FindViewById<RelativeLayout>(Resource.Id.viewSSID);
             txtSSID = viewSSID.FindViewById<EditText>(Resource.Id.txtSSID);
             txtPWD = viewSSID.FindViewById<EditText>(Resource.Id.txtPWD);
             txtPWDConfirm = viewSSID.FindViewById<EditText>(Resource.Id.txtPWDConfirm);
@@ -477,7 +477,7 @@ namespace LantaTec.Fragments
 
 
 
-            viewFinal = v.FindViewById<RelativeLayout>(Resource.Id.viewFinal);
+            viewFinal = view.FindViewById<RelativeLayout>(Resource.Id.viewFinal);
             Button btnFinalSetting= viewFinal.FindViewById<Button>(Resource.Id.btnFinalSetting);
             btnFinalSetting.Click += delegate {
                 Intent intent = new Intent(Android.Provider.Settings.ActionWifiSettings);
@@ -575,7 +575,7 @@ namespace LantaTec.Fragments
             GoToNextStep();
 
 
-            return v;
+            return view;
         }
 
         /// <summary>
@@ -611,10 +611,9 @@ namespace LantaTec.Fragments
                 lastDeviceName = ParArrayConfirmCommand[0].Item5;
                 bool retry = ParArrayConfirmCommand[0].Item1;
 
-                var tmp = ParArrayConfirmCommand.ToList<Tuple<bool, string, int, byte[], string>>();
                 // The command just sent is kept so a silent socket can put it back at the head of
                 // the queue.
-                RetryLastCommand = tmp[0];
+                RetryLastCommand = ParArrayConfirmCommand[0];
 
                 ParArrayConfirmCommand.RemoveAt(0);
                 if (retry)
@@ -889,9 +888,9 @@ namespace LantaTec.Fragments
             Activity.RunOnUiThread(() => {
                 ParImpiantoEsistenteList.Clear();
                 List<deviceInfoIOT> impianti = AddressBookManager.GetIOTBook();
-                foreach (deviceInfoIOT ir in impianti)
+                foreach (deviceInfoIOT impianto in impianti)
                 {
-                    ParImpiantoEsistenteList.Add(ir);
+                    ParImpiantoEsistenteList.Add(impianto);
                 }
 
                 wizardImpiantoEsistenteAdapter.notify(Activity, ParImpiantoEsistenteList);
@@ -1149,15 +1148,15 @@ namespace LantaTec.Fragments
                         TextView lblFinalInfo = viewFinal.FindViewById<TextView>(Resource.Id.lblFinalok);
                         // string.Format is called with no arguments on the resource text, and the
                         // placeholder is replaced by hand afterwards, so the SSID may hold braces.
-                        var Format = Resources.GetString(Resource.String.configuration_terminated);
+                        var format = Resources.GetString(Resource.String.configuration_terminated);
 
-                        var str = string.Format(Format).Replace("%1$s", "\"" + ParSSID + "\"");
+                        var finalText = string.Format(format).Replace("%1$s", "\"" + ParSSID + "\"");
                         if (errLastDevice)
                         {
-                            str += "<br/><br/>" + Resources.GetString(Resource.String.end_progress_problem).Replace("%1$s", lastDeviceName) + "\n";
+                            finalText += "<br/><br/>" + Resources.GetString(Resource.String.end_progress_problem).Replace("%1$s", lastDeviceName) + "\n";
                         }
 
-                        lblFinalInfo.SetText(Html.FromHtml(str), TextView.BufferType.Spannable);
+                        lblFinalInfo.SetText(Html.FromHtml(finalText), TextView.BufferType.Spannable);
 
                         
 
@@ -1414,41 +1413,41 @@ namespace LantaTec.Fragments
                         // moves the wizard on to the final view.
                         for (int m = 1; m <= 3; m++)
                         { 
-                            string msh = "N";
-                            MeshDevice meshd = MeshDevice.N;
+                            string meshRole = "N";
+                            MeshDevice meshDevice = MeshDevice.N;
                             if (m == 2)
                             {
-                                msh = "RN";
-                                meshd = MeshDevice.RN;
+                                meshRole = "RN";
+                                meshDevice = MeshDevice.RN;
                             }
                             else if (m == 3)
                             {
-                                msh = "AP";
-                                meshd = MeshDevice.AP;
+                                meshRole = "AP";
+                                meshDevice = MeshDevice.AP;
                             }
 
                             for (int i = 0; i < ParDeviceList.Count; i++)
                             {                 
                                 IoTDevice d = (IoTDevice)ParDeviceList[i];
-                                if (d.Mesh == msh && d.Selected)
+                                if (d.Mesh == meshRole && d.Selected)
                                 {
                                     num_current++;
-                                    var MAC = "";
+                                    var mac = "";
                                     // Only plain nodes are addressed by MAC. RN and AP confirms go
                                     // out with an empty MAC.
-                                    if (msh == "N")
+                                    if (meshRole == "N")
                                     {
-                                        MAC = d.Mac.TrimEnd();
+                                        mac = d.Mac.TrimEnd();
                                     }
 
-                                    System.Console.WriteLine("Confirm "+msh);
+                                    System.Console.WriteLine("Confirm "+meshRole);
                                     // A mesh ID loaded from an existing installation wins over the
                                     // one built by createMeshId when the AP was found. This keeps
                                     // devices joining the mesh they already belong to.
-                                    var ml = ParMeshID;
+                                    var meshId = ParMeshID;
                                     if (ParMeshIDEsistente.Length > 0)
                                     {
-                                        ml = ParMeshIDEsistente;
+                                        meshId = ParMeshIDEsistente;
                                     }
 
                                     // Share of the queue done once this device's confirm has been
@@ -1456,11 +1455,11 @@ namespace LantaTec.Fragments
                                     // FixDeviceAs command at 100 is the final step. Example: two N
                                     // and one AP selected gives num_total 4, so the confirms show
                                     // 25, 50 and 75.
-                                    int prog = (num_current*100)/num_total;
+                                    int progress = (num_current*100)/num_total;
 
                                     bool retry = false;
-                                    string str2 = "\n" + prog.ToString() + "%";
-                                    ParArrayConfirmCommand.Add(new Tuple<bool, string, int, byte[], string>(retry, Resources.GetString(Resource.String.waiting_confirm_device)+ msh + " - " + d.Name  + " - "+ str2, prog, eldadex.dominaPlus.CreateMessage_IOT_ConfirmDevice(meshd, MAC, ParSSID, ParPWD, ml, d.Name, d.Addr, d.Uid),d.Name));
+                                    string progressText = "\n" + progress.ToString() + "%";
+                                    ParArrayConfirmCommand.Add(new Tuple<bool, string, int, byte[], string>(retry, Resources.GetString(Resource.String.waiting_confirm_device)+ meshRole + " - " + d.Name  + " - "+ progressText, progress, eldadex.dominaPlus.CreateMessage_IOT_ConfirmDevice(meshDevice, mac, ParSSID, ParPWD, meshId, d.Name, d.Addr, d.Uid),d.Name));
 
                                     // Role the AP ends with. New installation with other devices:
                                     // with a router it becomes a node, since a separate RN exists;
@@ -1636,8 +1635,7 @@ namespace LantaTec.Fragments
             string h = dt.Hour.ToString("x02");
             string m = dt.Minute.ToString("x02");
             string s = dt.Second.ToString("x02");
-            string id = s+":"+m+":"+h+macAddr.Substring(8);
-            return id;
+            return s+":"+m+":"+h+macAddr.Substring(8);
         }
 
 
@@ -1699,11 +1697,11 @@ namespace LantaTec.Fragments
             }
         }
 
-        public void ErroreSSIDPassword(FragmentActivity Activity, int str)
+        public void ErroreSSIDPassword(FragmentActivity activity, int resource)
         {
-            Activity.RunOnUiThread(() => {
+            activity.RunOnUiThread(() => {
                 GlobalValues.HideWait();
-                var errore = string.Format(Resources.GetString(str));
+                var errore = string.Format(Resources.GetString(resource));
                 ConnectionSupport.MakeToast(errore);
             });
         }
@@ -1934,30 +1932,30 @@ namespace LantaTec.Fragments
         private void SaveImpianto()
         {
             List<deviceInfoIOT> impianti = AddressBookManager.GetIOTBook();
-            deviceInfoIOT newimport = new deviceInfoIOT();
-            newimport.Ssid = ParSSID;
-            newimport.Pwd = ParPWD;
-            newimport.MeshID = ParNuovoImpianto ? ParMeshID : ParMeshIDEsistente;
-            newimport.RNMac = ParRNMac.Length == 0 ? newimport.MeshID : ParRNMac;
-            newimport.IpAddress = ParHasRouter ? ParIPAddress : eldadex.EldaDexAPIPAddress.TrimEnd();
-            newimport.HasRouter = ParHasRouter;
+            deviceInfoIOT newImpianto = new deviceInfoIOT();
+            newImpianto.Ssid = ParSSID;
+            newImpianto.Pwd = ParPWD;
+            newImpianto.MeshID = ParNuovoImpianto ? ParMeshID : ParMeshIDEsistente;
+            newImpianto.RNMac = ParRNMac.Length == 0 ? newImpianto.MeshID : ParRNMac;
+            newImpianto.IpAddress = ParHasRouter ? ParIPAddress : eldadex.EldaDexAPIPAddress.TrimEnd();
+            newImpianto.HasRouter = ParHasRouter;
             // Only a new installation behind a router is flagged for sending to the cloud.
-            newimport.mustSendToCloud = ParNuovoImpianto && newimport.HasRouter ? true : false;
+            newImpianto.mustSendToCloud = ParNuovoImpianto && newImpianto.HasRouter ? true : false;
 
-            newimport.NomeImpianto = ParNomeImpianto;
+            newImpianto.NomeImpianto = ParNomeImpianto;
 
 
-            if (impianti.Any(x => x.MeshID == newimport.MeshID))
+            if (impianti.Any(x => x.MeshID == newImpianto.MeshID))
             {
-                impianti.Remove(impianti.First(x => x.MeshID == newimport.MeshID));
+                impianti.Remove(impianti.First(x => x.MeshID == newImpianto.MeshID));
             }
             // Checked after the mesh-ID removal, so an entry matching both keys is removed only
             // once.
-            if (impianti.Any(x => x.RNMac == newimport.RNMac))
+            if (impianti.Any(x => x.RNMac == newImpianto.RNMac))
             {
-                impianti.Remove(impianti.First(x => x.RNMac == newimport.RNMac));
+                impianti.Remove(impianti.First(x => x.RNMac == newImpianto.RNMac));
             }
-            impianti.Add(newimport);
+            impianti.Add(newImpianto);
             AddressBookManager.SaveIOTBook(impianti);
 
         }
@@ -1969,7 +1967,7 @@ namespace LantaTec.Fragments
         public void OnClickItem(int Tag)
         {
             List<deviceInfoIOT> impianti = AddressBookManager.GetIOTBook();
-            deviceInfoIOT impianto = impianti[Tag] as deviceInfoIOT;
+            deviceInfoIOT impianto = impianti[Tag];
             SelectImpianto(impianto);
         }
 
@@ -2054,8 +2052,8 @@ namespace LantaTec.Fragments
             {
                 tcs.SetResult(dialogNegativeBtnLabel);
             });
-            var Dlg = builder.Create();      
-            Dlg.Show();
+            var dialog = builder.Create();      
+            dialog.Show();
             return tcs.Task;
         }
 
@@ -2085,8 +2083,8 @@ namespace LantaTec.Fragments
             {
                 tcs.SetResult("");
             });
-            var Dlg = builder.Create();
-            Dlg.Show();
+            var dialog = builder.Create();
+            dialog.Show();
             return tcs.Task;
         }
 
@@ -2123,8 +2121,7 @@ namespace LantaTec.Fragments
         /// </summary>
         private void Listview_ItemClick(object sender, AdapterView.ItemClickEventArgs e)
         {
-            int pos = e.Position;
-            txtSSID.Text = Wifi.WiFiNetworks[pos];
+            txtSSID.Text = Wifi.WiFiNetworks[e.Position];
             e.View.Selected = true;
 
 
