@@ -74,7 +74,7 @@ namespace LantaTec.Fragments
         //
         private int MAX_TENTATIVI_CONNECT = 2;
         private int MAX_TENTATIVI_VERIFY = 2;
-        private int MAX_TENTATIVI_TIMER = 2000;				// 2 sec
+        private int INTERVALLO_TENTATIVI = 2000;				// 2 sec
 
 		private bool ParCambioRouter = true;
 		private bool ParPiuDispositivi;
@@ -333,7 +333,7 @@ namespace LantaTec.Fragments
              ///// TIMER
             timerTentativo = new System.Timers.Timer();
 			// Delay before each verify attempt, in milliseconds.
-			timerTentativo.Interval = MAX_TENTATIVI_TIMER;
+			timerTentativo.Interval = INTERVALLO_TENTATIVI;
 			timerTentativo.Elapsed += tentativo_Enlapsed;
 
 			timerConfigurazione = new System.Timers.Timer();
