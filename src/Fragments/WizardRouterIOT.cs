@@ -508,10 +508,7 @@ namespace LantaTec.Fragments
 
 					GlobalValues.ShowWait(Resources.GetString(Resource.String.iot_credenziali_attesarisposta));
 
-					string SSID = ParSSID;
-					string PWD = ParPWD;
-
-					eldadex.CallEvent(eldadex.dominaPlus.CreateMessage_IOT_CredentialsCheck(SSID, PWD));
+					eldadex.CallEvent(eldadex.dominaPlus.CreateMessage_IOT_CredentialsCheck(ParSSID, ParPWD));
 					break;
 			} 
 		}
@@ -886,7 +883,7 @@ namespace LantaTec.Fragments
 				case DeviceListStatus.Partial:
 
 					string mac = "";
-					string dev = "";
+					string ruolo = "";
 					MeshDevice meshType = e.meshType;
 
 					// The WiFi entry is programmed as RcTemp with an empty MAC. Its tuple keeps
@@ -896,31 +893,31 @@ namespace LantaTec.Fragments
 					if (e.meshType == MeshDevice.WiFi)
 					{
 						meshType = MeshDevice.RcTemp;
-						dev = "RC";
+						ruolo = "RC";
 						ParFwAP = int.Parse(e.fwVer, NumberStyles.HexNumber);
 					}
 					else if (e.meshType == MeshDevice.Node)
 					{
 						mac = e.macAddr;
-						dev = "N";
+						ruolo = "N";
 					}
 					else if (e.meshType == MeshDevice.RcTemp)
 					{
-						dev = "AP";
+						ruolo = "AP";
 					}
 					else if (e.meshType == MeshDevice.Rn)
 					{
-						dev = "RN";
+						ruolo = "RN";
 					}
 
 					Console.WriteLine("PREPARO STRINGA PER " + (meshType));
 
-					lantatec_ios.ServiceClasses.IoTDevice device = new lantatec_ios.ServiceClasses.IoTDevice(dev, "LUCE", e.name, e.address, e.macAddr, e.devType, e.uabc, e.uid, e.alive ? "1" : "0", e.fwVer);
+					lantatec_ios.ServiceClasses.IoTDevice device = new lantatec_ios.ServiceClasses.IoTDevice(ruolo, "LUCE", e.name, e.address, e.macAddr, e.devType, e.uabc, e.uid, e.alive ? "1" : "0", e.fwVer);
 					
 					// The router-change message is encoded now from ParSSID and ParPWD, so both
 					// must be set before the list is requested. Configura is reached only after
 					// the SSID view has validated them. Item2 is always false here.
-					ParArrCommand.Add(new Tuple<MeshDevice, bool, string, int, byte[], lantatec_ios.ServiceClasses.IoTDevice>(e.meshType, false, Resources.GetString(Resource.String.iot_modificadevice) + dev, 0, eldadex.dominaPlus.CreateMessage_IOT_SetRouterChangeParameters(meshType, mac, ParSSID, ParPWD), device));
+					ParArrCommand.Add(new Tuple<MeshDevice, bool, string, int, byte[], lantatec_ios.ServiceClasses.IoTDevice>(e.meshType, false, Resources.GetString(Resource.String.iot_modificadevice) + ruolo, 0, eldadex.dominaPlus.CreateMessage_IOT_SetRouterChangeParameters(meshType, mac, ParSSID, ParPWD), device));
 
 					break;
 
@@ -1220,22 +1217,22 @@ namespace LantaTec.Fragments
 			}));
 		}
 
-		public void ErroreSSIDPassword(AndroidX.Fragment.App.FragmentActivity Activity, int str)
+		public void ErroreSSIDPassword(AndroidX.Fragment.App.FragmentActivity activity, int resource)
 		{
 			eldadex.EnableCheckMuto(false);
 
 			// Also called from timer threads, so the UI work goes through RunOnUiThread.
-			Activity.RunOnUiThread(new Action(() =>
+			activity.RunOnUiThread(new Action(() =>
 			{
 				GlobalValues.HideWait();
-				string messaggio = string.Format(Resources.GetString(str));
+				string messaggio = string.Format(Resources.GetString(resource));
 				ConnectionSupport.MakeToast(messaggio);
 			}));
 		}
 
-		public void ErroreWiFi(AndroidX.Fragment.App.FragmentActivity Activity)
+		public void ErroreWiFi(AndroidX.Fragment.App.FragmentActivity activity)
 		{
-			Activity.RunOnUiThread(new Action(() =>
+			activity.RunOnUiThread(new Action(() =>
 			{
 				string messaggiowifierror = string.Format(Resources.GetString(Resource.String.iot_connectwifierror));
 				if (deviceEsistente.Ssid != null && deviceEsistente.Ssid.Length > 0)
@@ -1285,7 +1282,7 @@ namespace LantaTec.Fragments
 		{
 			// Runs on entering the final view and again after a successful final verification. It
 			// changes deviceEsistente in place and marks it for upload to the cloud.
-			List<deviceInfoIOT> ListWifiDevice = AddressBookManager.GetIOTBook();
+			List<deviceInfoIOT> impianti = AddressBookManager.GetIOTBook();
 			deviceInfoIOT device = deviceEsistente;
 			device.Ssid = ParSSID;
 			device.Pwd = ParPWD;
@@ -1294,18 +1291,18 @@ namespace LantaTec.Fragments
 
 			// Each First removes a single match, so if the book already held two entries with the
 			// same MeshID or RNMac, one of them remains.
-			if (ListWifiDevice.Any(x => x.MeshID == device.MeshID))
+			if (impianti.Any(x => x.MeshID == device.MeshID))
 			{
-				ListWifiDevice.Remove(ListWifiDevice.First(x => x.MeshID == device.MeshID));
+				impianti.Remove(impianti.First(x => x.MeshID == device.MeshID));
 			}
 
-			if (ListWifiDevice.Any(x => x.RNMac == device.RNMac))
+			if (impianti.Any(x => x.RNMac == device.RNMac))
 			{
-				ListWifiDevice.Remove(ListWifiDevice.First(x => x.RNMac == device.RNMac));
+				impianti.Remove(impianti.First(x => x.RNMac == device.RNMac));
 			}
 
-			ListWifiDevice.Add(device);
-			AddressBookManager.SaveIOTBook(ListWifiDevice);
+			impianti.Add(device);
+			AddressBookManager.SaveIOTBook(impianti);
 		}
 		#endregion
 	}
