@@ -69,8 +69,7 @@ public class NuovoImpiantoConfermaFragment : Fragment, iOnIOTIpAddressListener
         }
         else if (tipo_impianto == "3")//Configurazione Iot
         {
-            string Msg = Resources.GetString(Resource.String.NUOVOIMPIANTO_TIPO_3).Replace("%1$s", codice_impianto).Replace("%2$s", nome_impianto);
-            txtTipo.Text = Msg;
+            txtTipo.Text = Resources.GetString(Resource.String.NUOVOIMPIANTO_TIPO_3).Replace("%1$s", codice_impianto).Replace("%2$s", nome_impianto);
         }
 
 
@@ -167,8 +166,7 @@ public class NuovoImpiantoConfermaFragment : Fragment, iOnIOTIpAddressListener
 
             Activity.RunOnUiThread(() =>
             {
-                string Msg = Resources.GetString(Resource.String.NUOVOIMPIANTO_TIPO_4).Replace("%1$s", codice_impianto).Replace("%2$s", nome_impianto);
-                txtTipo.Text = Msg;
+                txtTipo.Text = Resources.GetString(Resource.String.NUOVOIMPIANTO_TIPO_4).Replace("%1$s", codice_impianto).Replace("%2$s", nome_impianto);
                 btnSave.Visibility = Android.Views.ViewStates.Visible;
                 btnIOTConfigura.Visibility = Android.Views.ViewStates.Gone;
             });
