@@ -124,19 +124,19 @@ namespace LantaTec.Fragments
             try
             {
                 // 1000 millisecond : 1 second :: 5000 : 5 seconds
-                var response = await System.Threading.Tasks.Task.Run(() => GlobalValues.sendGetMessageToServer(content, null, (String)GlobalValues.remoteImpiantiAddUrl, 10000));
+                var response = await System.Threading.Tasks.Task.Run(() => GlobalValues.sendGetMessageToServer(content, null, GlobalValues.remoteImpiantiAddUrl, 10000));
 
                 if (response != null)
                 {
 
-                    String[] vi_arr = response.Split(",");
-                    if (vi_arr[0] == "OK" && vi_arr.Length == 2)
+                    String[] responseParts = response.Split(",");
+                    if (responseParts[0] == "OK" && responseParts.Length == 2)
                     {
-                        PaginaConfermaImpianto(vi_arr[1], password);
+                        PaginaConfermaImpianto(responseParts[1], password);
                     }
-                    else if (vi_arr[0] == "KO" && vi_arr.Length > 1)
+                    else if (responseParts[0] == "KO" && responseParts.Length > 1)
                     {
-                        ConnectionSupport.MakeToast(vi_arr[1]);
+                        ConnectionSupport.MakeToast(responseParts[1]);
                     }
 					else
 					{
