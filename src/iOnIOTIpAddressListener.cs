@@ -3,8 +3,8 @@ namespace LantaTec
     public interface iOnIOTIpAddressListener
     {
         /// <summary>
-        /// The MAC address identifies the device; isCloud tells whether it is reached remotely.
+        /// The IP address is where the device was found; isCloud tells whether it is reached remotely.
         /// </summary>
-        void onIdentifyIPAddress(string macAddress, bool isCloud);
+        void onIdentifyIPAddress(string ipAddress, bool isCloud);
     }
 }
