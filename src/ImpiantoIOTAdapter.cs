@@ -33,19 +33,18 @@ namespace LantaTec
 			//inflamos la vista con nuestro Layout.xml y se creael viewHolder y se retorna
 			//el viewHolder se completa con el metodo OnBindViewHolder
 			View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.cell_wizzard_rnvap, parent, false);
-			RecyclerView.ViewHolder vh = new WizardImpiantoDialogHolder(itemView);
-			return vh;
+			return new WizardImpiantoDialogHolder(itemView);
 		}
 
 		public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
 		{
-			UDPReponse ip = this.impianti[position];
+			UDPReponse impianto = this.impianti[position];
 
 			//casteamos el viewHolder
 			var vh = holder as WizardImpiantoDialogHolder;
-			vh.Nome.Text = ip.nome;
+			vh.Nome.Text = impianto.nome;
 
-			vh.Info.Text = "IP: " + ip.ip_address + " Mac:" + ip.mac;
+			vh.Info.Text = "IP: " + impianto.ip_address + " Mac:" + impianto.mac;
 
 			//Esto permite hacer click en la fila
 			vh.ItemView.SetOnClickListener(this);
