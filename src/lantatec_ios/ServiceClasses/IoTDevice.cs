@@ -35,7 +35,7 @@ namespace lantatec_ios.ServiceClasses
             Uid = uid;
             Alive = alive;
             FwVer = Convert.ToInt32(fwVer, 16);
-            Selected = Mesh != "N" ? true : false;
+            Selected = Mesh != "N";
             ConfigureStatus = 2;
         }
     }
