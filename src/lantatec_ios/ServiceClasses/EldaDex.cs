@@ -119,7 +119,7 @@ namespace lantatec_ios.ServiceClasses
         //************************************************************************************
         private int ListenForTCPPackets()
         {
-            int bytesLeftToRead = 0;
+            int bytesRead = 0;
 
             if (client == null)
             {
@@ -134,10 +134,10 @@ namespace lantatec_ios.ServiceClasses
                     {
                         Byte[] abData = new Byte[client.Available];
 
-                        bytesLeftToRead = client.GetStream().Read(abData, 0, abData.Length);
+                        bytesRead = client.GetStream().Read(abData, 0, abData.Length);
 
                         // enqueue message
-                        enqueueNewBytesOnPendingBuffer(abData, bytesLeftToRead);
+                        enqueueNewBytesOnPendingBuffer(abData, bytesRead);
                         byte[] message = null;
                         do
                         {
@@ -169,7 +169,7 @@ namespace lantatec_ios.ServiceClasses
                         while (message != null);
                     }
 
-                    if (bytesLeftToRead > 0)
+                    if (bytesRead > 0)
                     {
                         currCheckMuto = 0;
                     }
@@ -195,7 +195,7 @@ namespace lantatec_ios.ServiceClasses
                 }
             }
 
-            return bytesLeftToRead;
+            return bytesRead;
         }
 
 
@@ -315,13 +315,11 @@ namespace lantatec_ios.ServiceClasses
         {
             AVEDominaPlus dominaPlus = new AVEDominaPlus();
 
-            UdpClient u = new UdpClient();
-            u.Client.ReceiveTimeout = 2000; //2 seconds
-
-            int port = remotePort;
+            UdpClient udpClient = new UdpClient();
+            udpClient.Client.ReceiveTimeout = 2000; //2 seconds
 
             System.Net.IPEndPoint remote = new
-            System.Net.IPEndPoint(System.Net.IPAddress.Parse(multicastaddress), port);
+            System.Net.IPEndPoint(System.Net.IPAddress.Parse(multicastaddress), remotePort);
 
             System.Text.UTF8Encoding encoder = new
             System.Text.UTF8Encoding();
@@ -330,9 +328,9 @@ namespace lantatec_ios.ServiceClasses
 
             try
             {
-                u.Send(send_buffer, send_buffer.Length, remote);
+                udpClient.Send(send_buffer, send_buffer.Length, remote);
 
-                Console.WriteLine("SENT " + textToSend + "USING OUTGOING UDP PORT " + ((System.Net.IPEndPoint)u.Client.LocalEndPoint).Port);
+                Console.WriteLine("SENT " + textToSend + "USING OUTGOING UDP PORT " + ((System.Net.IPEndPoint)udpClient.Client.LocalEndPoint).Port);
 
                 bool Timeout_Uscito = false;
                 bool response_arrivata = false;
@@ -344,7 +342,7 @@ namespace lantatec_ios.ServiceClasses
 
                         System.Net.IPEndPoint endPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
 
-                        byte[] recv_buffer = u.Receive(ref endPoint);
+                        byte[] recv_buffer = udpClient.Receive(ref endPoint);
 
                         string received_MESSAGGE = encoder.GetString(recv_buffer);
 
@@ -369,7 +367,7 @@ namespace lantatec_ios.ServiceClasses
                         response.nome = dominaPlus.UDPListener_getPlantNameFromUdpReply(received_MESSAGGE);
                         response.isRouter = isRouter;
 
-                        u.Close();
+                        udpClient.Close();
                         return response;
                     }
                     catch (SocketException socketExc)
@@ -398,7 +396,7 @@ namespace lantatec_ios.ServiceClasses
             {
 
             }
-            u.Close();
+            udpClient.Close();
             return null;
         }
 
@@ -596,19 +594,19 @@ namespace lantatec_ios.ServiceClasses
             bool REMOTE = false;
             if (Impianto_Check == null)
             {
-                bool b = (IPAddress_Check == EldaDexAPIPAddress);
+                bool isAccessPoint = (IPAddress_Check == EldaDexAPIPAddress);
 
-                if (b == true)
+                if (isAccessPoint == true)
                 {
                     List<deviceInfoIOT> list = AddressBookManager.GetIOTBook();
 
                     if (list.Any(x => x.RNMac == MACAddress_Check))
                     {
-                        b = !list.First(x => x.RNMac == MACAddress_Check).HasRouter;
+                        isAccessPoint = !list.First(x => x.RNMac == MACAddress_Check).HasRouter;
                     }
                 }
 
-                if (b == true)
+                if (isAccessPoint == true)
                 {
                     Console.WriteLine("AP");
                 }
@@ -672,7 +670,7 @@ namespace lantatec_ios.ServiceClasses
         {
             GlobalValues.mainVC.RunOnUiThread(() =>
             {
-                bool b = false;
+                bool found = false;
 
                 List<deviceInfoIOT> list = AddressBookManager.GetIOTBook();
 
@@ -681,12 +679,12 @@ namespace lantatec_ios.ServiceClasses
                     if (device.RNMac == RNMacAddress)
                     {
                         device.IpAddress = IPAddress;
-                        b = true;
+                        found = true;
                     }
                 }
 
 
-                if (b == true)
+                if (found == true)
                 {
                     AddressBookManager.SaveIOTBook(list);
                 }
@@ -750,20 +748,20 @@ namespace lantatec_ios.ServiceClasses
         }
 
         //*************************************************************************
-        private void ErroreDisplay(string resource)
+        private void ErroreDisplay(string message)
         {
             GlobalValues.mainVC.RunOnUiThread(() =>
             {
-                Android.App.AlertDialog.Builder d = new Android.App.AlertDialog.Builder(GlobalValues.mainVC, Resource.Style.AlertDialogTheme);
+                Android.App.AlertDialog.Builder builder = new Android.App.AlertDialog.Builder(GlobalValues.mainVC, Resource.Style.AlertDialogTheme);
 
-                d.SetTitle("Attenzione");
-                d.SetMessage(resource);
+                builder.SetTitle("Attenzione");
+                builder.SetMessage(message);
 
-                d.SetPositiveButton("OK", (senderAlert, args) =>
+                builder.SetPositiveButton("OK", (senderAlert, args) =>
                 {
                     return;
                 });
-                d.Show();
+                builder.Show();
             });
         }
 
