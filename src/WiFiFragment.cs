@@ -98,33 +98,33 @@ namespace LantaTec
         //---------------------------------------------------------------------------------------
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            View v = inflater.Inflate(Resource.Layout.iot_settings, container, false);
+            View view = inflater.Inflate(Resource.Layout.iot_settings, container, false);
 
 
-            button_domotica = v.FindViewById<RelativeLayout>(Resource.Id.button_reset_webview);
-            button_antifurto = v.FindViewById<RelativeLayout>(Resource.Id.button_reset_applicazione);
-            button_locale = v.FindViewById<RelativeLayout>(Resource.Id.button_locale);
+            button_domotica = view.FindViewById<RelativeLayout>(Resource.Id.button_reset_webview);
+            button_antifurto = view.FindViewById<RelativeLayout>(Resource.Id.button_reset_applicazione);
+            button_locale = view.FindViewById<RelativeLayout>(Resource.Id.button_locale);
             // The three rows share one item layout, so txt and img are looked up inside each row.
-            txt_domotica = ((RelativeLayout)button_domotica).FindViewById<TextView>(Resource.Id.txt);
+            txt_domotica = button_domotica.FindViewById<TextView>(Resource.Id.txt);
             txt_domotica.Text = base.Resources.GetString(Resource.String.domotica_desc);
-            txt_antifurto = ((RelativeLayout)button_antifurto).FindViewById<TextView>(Resource.Id.txt);
+            txt_antifurto = button_antifurto.FindViewById<TextView>(Resource.Id.txt);
             txt_antifurto.Text = base.Resources.GetString(Resource.String.antifurto_desc);
-            txt_locale = ((RelativeLayout)button_locale).FindViewById<TextView>(Resource.Id.txt);
+            txt_locale = button_locale.FindViewById<TextView>(Resource.Id.txt);
             txt_locale.Text = base.Resources.GetString(Resource.String.locale_desc);
 
-            img_domotica = ((RelativeLayout)button_domotica).FindViewById<ImageView>(Resource.Id.img);
+            img_domotica = button_domotica.FindViewById<ImageView>(Resource.Id.img);
             // The drawable id is read by reflection from the Resource.Drawable field named by
             // ImageThemed. GetField returns null for an unknown name, and the unboxing cast then
             // throws.
             var id = (int)typeof(Resource.Drawable).GetField(APPTheme.ImageThemed("impianto_tipo_0")).GetValue(null);
             img_domotica.SetImageResource(id);
-            img_antifurto = ((RelativeLayout)button_antifurto).FindViewById<ImageView>(Resource.Id.img);
+            img_antifurto = button_antifurto.FindViewById<ImageView>(Resource.Id.img);
             id = (int)typeof(Resource.Drawable).GetField(APPTheme.ImageThemed("impianto_tipo_2")).GetValue(null);
             img_antifurto.SetImageResource(id);
-            img_locale = ((RelativeLayout)button_locale).FindViewById<ImageView>(Resource.Id.img);
+            img_locale = button_locale.FindViewById<ImageView>(Resource.Id.img);
             id = (int)typeof(Resource.Drawable).GetField(APPTheme.ImageThemed("impianto_tipo_3")).GetValue(null);
             img_locale.SetImageResource(id);
-            Loading = v.FindViewById<View>(Resource.Id.pleaseWaitView);
+            Loading = view.FindViewById<View>(Resource.Id.pleaseWaitView);
 
             button_domotica.Click += (a, b) =>
                 {
@@ -153,7 +153,7 @@ namespace LantaTec
             timerEldaDex.Interval = 2000; //in mS
             timerEldaDex.Elapsed += new System.Timers.ElapsedEventHandler(timer_VerifyPresenceOf);
 
-            return v;
+            return view;
         }
         //---------------------------------------------------------------------------------------
         private void ErroreWifiNonTrovate()
@@ -231,8 +231,7 @@ namespace LantaTec
                     // The timer starts before ConnectEvent, so a connect that fails and returns
                     // early still ends in a timer tick.
                     timerEldaDex.Start();
-                    bool res = eldadex.ConnectEvent(ip_address, 2000);
-                    if (res == false) return;
+                    if (eldadex.ConnectEvent(ip_address, 2000) == false) return;
                     // Stop then Start restarts the countdown, so the probe gets a full 2000 ms
                     // from a successful connect.
                     timerEldaDex.Stop();
@@ -262,7 +261,6 @@ namespace LantaTec
         public string getIPAddressByType(int type)
         {
             ISharedPreferences prefs = PreferenceManager.GetDefaultSharedPreferences(Activity);
-            ISharedPreferencesEditor editor = prefs.Edit();
             if (type == 1)
             {
                 return prefs.GetString("directConnectionDomoticaIp", GlobalValues.directConnectionDomoticaIp);
@@ -315,12 +313,12 @@ namespace LantaTec
             Activity.RunOnUiThread(() =>
             {
                 GlobalValues.ShowWait(Resources.GetString(Resource.String.attendere));
-                Button a=GlobalValues.mainVC.GetCancelButton();
-                if (a != null)
+                Button cancelButton=GlobalValues.mainVC.GetCancelButton();
+                if (cancelButton != null)
                 {
-                    a.Visibility = ViewStates.Visible;
-                    a.Click -= cancelSearch;
-                    a.Click += cancelSearch = (a, b) =>
+                    cancelButton.Visibility = ViewStates.Visible;
+                    cancelButton.Click -= cancelSearch;
+                    cancelButton.Click += cancelSearch = (a, b) =>
                     {
                         threadRunning = false;
                         threadSearch.Interrupt();
@@ -381,31 +379,30 @@ namespace LantaTec
             // The timeout applies to each Receive call, so listening ends 5 s after the last
             // reply, not after the send. For example, replies at 1 s and 3 s end the wait at 8 s.
             const int UDP_RECEIVE_TIMEOUT_MS = 5000; // this should be more than plenty
-            UdpClient UdpClientData = new UdpClient();
+            UdpClient udpClient = new UdpClient();
 
-            UdpClientData.Client.ReceiveTimeout = UDP_RECEIVE_TIMEOUT_MS;
+            udpClient.Client.ReceiveTimeout = UDP_RECEIVE_TIMEOUT_MS;
 
             // The client is unbound until Send, which gives it an ephemeral local port. Replies
             // must come back to that port, not to 6000.
-            int myUdpRXPort = remotePort;
 
             // These two parameters work, all dependent on server-side software
-            IPEndPoint ep = new IPEndPoint(IPAddress.Parse(multicastaddress), myUdpRXPort);
+            IPEndPoint ep = new IPEndPoint(IPAddress.Parse(multicastaddress), remotePort);
 
             List<UDPReponse> listaImpianti = new List<UDPReponse>();
 
             // Sending data to server 
             System.Text.UTF8Encoding ByteConverter = new System.Text.UTF8Encoding();
-            byte[] ByteArray = ByteConverter.GetBytes(textToSend);
+            byte[] sendBytes = ByteConverter.GetBytes(textToSend);
 
             try
             {
-                UdpClientData.Send(ByteArray, ByteArray.Length, ep);
-                Console.WriteLine("SENT " + textToSend + "USING OUTGOING UDP PORT " + ((IPEndPoint)UdpClientData.Client.LocalEndPoint).Port.ToString());
+                udpClient.Send(sendBytes, sendBytes.Length, ep);
+                Console.WriteLine("SENT " + textToSend + "USING OUTGOING UDP PORT " + ((IPEndPoint)udpClient.Client.LocalEndPoint).Port.ToString());
 
                 //  Blocks until a message returns on the socket.
                 bool udpRXTimeoutStatus = false;
-                bool listening = false;
+                bool replyReceived = false;
                 do
                 {
                     try
@@ -413,10 +410,10 @@ namespace LantaTec
                         // Any:0 is a placeholder that Receive overwrites with the sender's
                         // endpoint.
                         IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                        Byte[] receiveBytes = UdpClientData.Receive(ref RemoteIpEndPoint);
+                        Byte[] receiveBytes = udpClient.Receive(ref RemoteIpEndPoint);
                         string returnData = ByteConverter.GetString(receiveBytes);
                         Console.WriteLine("\nReceived: " + returnData + " from " + RemoteIpEndPoint.Address.ToString());
-                        listening = true;
+                        replyReceived = true;
 
                         bool isrouter = false;
                         // isRouter is true only when the reply parses as IotPlant.ROUTER.
@@ -428,14 +425,14 @@ namespace LantaTec
                         {
                             isrouter =false;
                         }
-                        UDPReponse uDPReponse = new UDPReponse();
-                        uDPReponse.ip_address = RemoteIpEndPoint.Address.ToString();
-                        uDPReponse.mac = aveDominaPlus.UDPListener_getMacAddressFromUdpReply(returnData);
-                        uDPReponse.nome = aveDominaPlus.UDPListener_getPlantNameFromUdpReply(returnData);
-                        uDPReponse.isRouter = isrouter;
+                        UDPReponse response = new UDPReponse();
+                        response.ip_address = RemoteIpEndPoint.Address.ToString();
+                        response.mac = aveDominaPlus.UDPListener_getMacAddressFromUdpReply(returnData);
+                        response.nome = aveDominaPlus.UDPListener_getPlantNameFromUdpReply(returnData);
+                        response.isRouter = isrouter;
                         // Every reply is appended, so a device that answers twice appears twice in
                         // the list.
-                        listaImpianti.Add(uDPReponse);
+                        listaImpianti.Add(response);
                     }
                     catch (SocketException e)
                     {
@@ -443,7 +440,7 @@ namespace LantaTec
                         udpRXTimeoutStatus = true;
                         if (e.SocketErrorCode == SocketError.TimedOut)
                         {
-                            if (listening == false)
+                            if (replyReceived == false)
                             {
                                 Console.WriteLine("UDP RX Timeout Exceed with no answer.");
                             }
@@ -461,7 +458,7 @@ namespace LantaTec
             // Errors outside the receive loop are swallowed. The socket is closed either way, and
             // whatever replies arrived are returned. A failed send therefore yields an empty list
             // and the "no system found" message.
-            UdpClientData.Close();
+            udpClient.Close();
 
             return listaImpianti;
         }
@@ -479,7 +476,7 @@ namespace LantaTec
         {
             TaskCompletionSource<bool> promise = new TaskCompletionSource<bool>();
             View dialogLayout = LayoutInflater.Inflate(Resource.Layout.iot_list_impianti, null);
-            LinearLayoutManager lineLayoutButton = new LinearLayoutManager(Activity);
+            LinearLayoutManager layoutManager = new LinearLayoutManager(Activity);
             ImpiantoIOTAdapter impiantoAdapter = new ImpiantoIOTAdapter(impianti, this, null);
 
             using (AndroidX.AppCompat.App.AlertDialog.Builder builder = new AndroidX.AppCompat.App.AlertDialog.Builder(GlobalValues.mainVC, Resource.Style.DialogStyle))
@@ -493,30 +490,30 @@ namespace LantaTec
                 dialogListIOTImpianti = builder.Create();
             }
             dialogLayout.FindViewById<RecyclerView>(Resource.Id.RecyclerViewImpianti).SetAdapter(impiantoAdapter);
-            dialogLayout.FindViewById<RecyclerView>(Resource.Id.RecyclerViewImpianti).SetLayoutManager(lineLayoutButton);
+            dialogLayout.FindViewById<RecyclerView>(Resource.Id.RecyclerViewImpianti).SetLayoutManager(layoutManager);
             dialogListIOTImpianti.Show();
             impiantoAdapter.NotifyDataSetChanged();
             return promise.Task;
         }
         //---------------------------------------------------------------------------------------
-        public void OnClickItem(int Tag)
+        public void OnClickItem(int tag)
         {
-            // Tag is the adapter position in impianti, the same list handed to ImpiantoIOTAdapter.
+            // tag is the adapter position in impianti, the same list handed to ImpiantoIOTAdapter.
             // The list must not be replaced while the dialog is open.
-            UDPReponse o = impianti[Tag];
+            UDPReponse impianto = impianti[tag];
             if (dialogListIOTImpianti != null) dialogListIOTImpianti.Dismiss();
             // The save prompt appears only when no device in GlobalValues.ramDevices has the
             // reply's MAC.
-            if (CheckSeSalvareImpianto(o))
+            if (CheckSeSalvareImpianto(impianto))
             {
-                RichiestaSalvaLocale(o);
+                RichiestaSalvaLocale(impianto);
                 return;
             }
-            ApriImpianto(o.ip_address);
+            ApriImpianto(impianto.ip_address);
         }
 
         //---------------------------------------------------------------------------------------
-        public void OnLongClickItem(int Tag)
+        public void OnLongClickItem(int tag)
         {
         }
         //---------------------------------------------------------------------------------------
@@ -550,7 +547,7 @@ namespace LantaTec
         {
             Activity.RunOnUiThread(() =>
             {
-                var d = new AndroidX.AppCompat.App.AlertDialog.Builder(GlobalValues.mainVC, Resource.Style.DialogStyle)
+                var dialog = new AndroidX.AppCompat.App.AlertDialog.Builder(GlobalValues.mainVC, Resource.Style.DialogStyle)
                 .SetTitle(Resources.GetString(Resource.String.new_system_found))
                 .SetMessage(Resources.GetString(Resource.String.save_new_system))
                 .SetPositiveButton(Resources.GetString(Resource.String.ok), (senderAlert, args) =>
@@ -563,27 +560,27 @@ namespace LantaTec
                     ApriImpianto(impianto.ip_address);
                 })
                 .Create();
-                d.Show();
+                dialog.Show();
             });
         }
         //---------------------------------------------------------------------------------------
         void SaveLocale(UDPReponse impianto)
         {
             var AddressBook = AddressBookManager.GetIOTBook();
-            deviceInfoIOT o = new deviceInfoIOT();
+            deviceInfoIOT device = new deviceInfoIOT();
             // Only what a discovery reply carries is filled in: MAC, address, name and router
             // flag. Wi-Fi and mesh fields stay null.
-            o.Ssid = null;
-            o.Pwd = null;
-            o.MeshID = null;
-            o.RNMac = impianto.mac;
-            o.IpAddress = impianto.ip_address;
-            o.HasRouter = impianto.isRouter;
-            o.mustSendToCloud = true;
-            o.NomeImpianto = impianto.nome;
+            device.Ssid = null;
+            device.Pwd = null;
+            device.MeshID = null;
+            device.RNMac = impianto.mac;
+            device.IpAddress = impianto.ip_address;
+            device.HasRouter = impianto.isRouter;
+            device.mustSendToCloud = true;
+            device.NomeImpianto = impianto.nome;
             // This method does no duplicate check. Callers check ramDevices or the IoT book before
             // offering a save.
-            AddressBook.Add(o);
+            AddressBook.Add(device);
             AddressBookManager.SaveIOTBook(AddressBook);
         }
 
@@ -618,22 +615,22 @@ namespace LantaTec
             {
                 case AVEDominaPlus.MeshDevice.DOMINA_PLUS_ROUTER:
                 case AVEDominaPlus.MeshDevice.ESPRESSIF_SOFTAP:
-                    UDPReponse o = new UDPReponse();
-                    o.mac = e.macAddr;
+                    UDPReponse impianto = new UDPReponse();
+                    impianto.mac = e.macAddr;
                     // An empty address in the reply falls back to the default local address.
-                    o.ip_address = e.ipAddr.Length>0 ? e.ipAddr: GlobalValues.directConnectionLocaleIp;
-                    o.isRouter = (e.dest == AVEDominaPlus.MeshDevice.DOMINA_PLUS_ROUTER);
-                    o.nome = "EldaDex Plant";
+                    impianto.ip_address = e.ipAddr.Length>0 ? e.ipAddr: GlobalValues.directConnectionLocaleIp;
+                    impianto.isRouter = (e.dest == AVEDominaPlus.MeshDevice.DOMINA_PLUS_ROUTER);
+                    impianto.nome = "EldaDex Plant";
                     var AddressBook = AddressBookManager.GetIOTBook();
                     // The saved IoT book is matched by MAC. Only unknown MACs get the save prompt.
                     deviceInfoIOT found = AddressBook.Find(x => x.RNMac == e.macAddr);
                     if (found == null)
                     {
-                        RichiestaSalvaLocale(o);
+                        RichiestaSalvaLocale(impianto);
                     }
                     else
                     {
-                        ApriImpianto(o.ip_address);
+                        ApriImpianto(impianto.ip_address);
                     }
                     break;
 
