@@ -5,20 +5,14 @@ using System.Collections.Generic;
 using System.Linq;
 using Android.Views;
 using Android.Content;
-using AVEbusSharp;
 using Android.Widget;
 using Android.App;
 using LantaTec.ServiceClasses;
-using Plugin.Firebase.CloudMessaging;
-using Android.Gms.Tasks;
 using Android.Util;
 using AndroidX.AppCompat.Widget;
-using Android.Content.Res;
 
 
-using Android.Graphics;
 using Android.Text;
-using Plugin.CurrentActivity;
 
 
 namespace LantaTec

@@ -16,25 +16,17 @@ using Android.Views;
 using AVEbusSharp;
 using AndroidX.Fragment.App;
 
-using Java.Security;
-
-using System.ComponentModel;
-using System.Reflection;
-using Android.Telephony;
 using Android.Util;
 
-using Android.Content.PM;
 using System.Threading.Tasks;
 
 using lantatec_ios.ServiceClasses;
 
 
-using Android.Net.Wifi;
 using AndroidX.RecyclerView.Widget;
 using Android.Graphics;
 using System.Linq;
 using LantaTec.ServiceClasses;
-using Plugin.CurrentActivity;
 
 
 namespace LantaTec
