@@ -51,17 +51,17 @@ namespace LantaTec
         //-----------------------------------------------
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            View v = inflater.Inflate(Resource.Layout.setting_options, container, false);
+            View view = inflater.Inflate(Resource.Layout.setting_options, container, false);
 
             #region Button
-            AndroidX.AppCompat.Widget.SwitchCompat expert = v.FindViewById<AndroidX.AppCompat.Widget.SwitchCompat>(Resource.Id.expert);
-            AndroidX.AppCompat.Widget.SwitchCompat discard_webview = v.FindViewById<AndroidX.AppCompat.Widget.SwitchCompat>(Resource.Id.discard_webview);
-            SwitchCompat debug = v.FindViewById<SwitchCompat>(Resource.Id.debug);
-            SwitchCompat group_mode = v.FindViewById<SwitchCompat>(Resource.Id.group_mode);
-            var GroupModeChoose = v.FindViewById<RelativeLayout>(Resource.Id.GroupModeChoose);
-            txt_group_mode = v.FindViewById<TextView>(Resource.Id.txt_group_mode);
+            AndroidX.AppCompat.Widget.SwitchCompat expert = view.FindViewById<AndroidX.AppCompat.Widget.SwitchCompat>(Resource.Id.expert);
+            AndroidX.AppCompat.Widget.SwitchCompat discard_webview = view.FindViewById<AndroidX.AppCompat.Widget.SwitchCompat>(Resource.Id.discard_webview);
+            SwitchCompat debug = view.FindViewById<SwitchCompat>(Resource.Id.debug);
+            SwitchCompat group_mode = view.FindViewById<SwitchCompat>(Resource.Id.group_mode);
+            var GroupModeChoose = view.FindViewById<RelativeLayout>(Resource.Id.GroupModeChoose);
+            txt_group_mode = view.FindViewById<TextView>(Resource.Id.txt_group_mode);
             setGroupModeTitle();
-            var lbldebug = v.FindViewById<TextView>(Resource.Id.lbldebug);
+            var lbldebug = view.FindViewById<TextView>(Resource.Id.lbldebug);
             setDebugWebviewTitle(lbldebug, GlobalValues.setWebviewVersion);
             #endregion
 
@@ -88,9 +88,9 @@ namespace LantaTec
             };
             GroupModeChoose.Click += (sender, e) =>
             {
-                Intent i = new Intent(this.Activity, typeof(KeyValueSelectActivity));
-                i.PutExtra("type", 1);
-                Activity.StartActivity(i);
+                Intent intent = new Intent(this.Activity, typeof(KeyValueSelectActivity));
+                intent.PutExtra("type", 1);
+                Activity.StartActivity(intent);
             };
             debug.CheckedChange += (sender, e) =>
             {
@@ -121,42 +121,40 @@ namespace LantaTec
                     EditText input = new EditText(GlobalValues.mainVC);
 
                     input.InputType = InputTypes.ClassText | InputTypes.TextVariationPassword;
-                    EditText input2 = new EditText(GlobalValues.mainVC);
+                    EditText versionInput = new EditText(GlobalValues.mainVC);
 
-                    input2.InputType = InputTypes.ClassPhone;
+                    versionInput.InputType = InputTypes.ClassPhone;
                     input.SetHint(Resource.String.password);
-                    input2.SetHint(Resource.String.debug_version);
+                    versionInput.SetHint(Resource.String.debug_version);
 
                     // The theme attribute is read as a string, and ParseColor accepts only #RRGGBB
                     // or #AARRGGBB forms.
                     input.SetTextColor(Android.Graphics.Color.ParseColor(paletteEntry.String.ToString()));
-                    input2.SetTextColor(Android.Graphics.Color.ParseColor(paletteEntry.String.ToString()));
+                    versionInput.SetTextColor(Android.Graphics.Color.ParseColor(paletteEntry.String.ToString()));
                     input.SetHintTextColor(Android.Graphics.Color.ParseColor(paletteEntry.String.ToString()));
-                    input2.SetHintTextColor(Android.Graphics.Color.ParseColor(paletteEntry.String.ToString()));
+                    versionInput.SetHintTextColor(Android.Graphics.Color.ParseColor(paletteEntry.String.ToString()));
 
                     layout.AddView(input);
-                    layout.AddView(input2);
-                    EditText editText_username = input;
+                    layout.AddView(versionInput);
                     // This copies the LayoutParams that AddView just gave the input, so AddView
                     // must run before this line. Both fields copy the first input's params and
                     // then get 10 px side margins.
-                    var layoutEdit_username = new LinearLayout.LayoutParams(input.LayoutParameters);
-                    layoutEdit_username.LeftMargin = 10;
-                    layoutEdit_username.RightMargin = 10;
-                    editText_username.LayoutParameters = layoutEdit_username;
-                    EditText editText_password = input2;
+                    var inputLayoutParams = new LinearLayout.LayoutParams(input.LayoutParameters);
+                    inputLayoutParams.LeftMargin = 10;
+                    inputLayoutParams.RightMargin = 10;
+                    input.LayoutParameters = inputLayoutParams;
 
-                    var layoutEdit_password = new LinearLayout.LayoutParams(input.LayoutParameters);
-                    layoutEdit_password.LeftMargin = 10;
-                    layoutEdit_password.RightMargin = 10;
-                    editText_password.LayoutParameters = layoutEdit_password;
+                    var versionLayoutParams = new LinearLayout.LayoutParams(input.LayoutParameters);
+                    versionLayoutParams.LeftMargin = 10;
+                    versionLayoutParams.RightMargin = 10;
+                    versionInput.LayoutParameters = versionLayoutParams;
 
                     dialog.SetView(layout);
                     dialog.SetButton(Activity.GetString(Resource.String.ok), (se, ev) =>
                     {
                         // A wrong password, or a version that is not a number, resets both the
                         // switch and the stored version to 0.
-                        if ((input.Text != "DEBUG_PASSWORD_PLACEHOLDER") || (!int.TryParse(input2.Text, out int version)))
+                        if ((input.Text != "DEBUG_PASSWORD_PLACEHOLDER") || (!int.TryParse(versionInput.Text, out int version)))
                         {
                             debug.Checked = false;
                             setDebugWebviewTitle(lbldebug, 0);
@@ -195,20 +193,20 @@ namespace LantaTec
                 GlobalValues.discardWebview = discard_webview.Checked;
                 GlobalValues.saveOptions();
             };
-            return v;
+            return view;
         }
         //---------------------------------------------------------------------------------------
-        public void setDebugWebviewTitle(TextView txt, int version)
+        public void setDebugWebviewTitle(TextView label, int version)
         {
             // This is the only place here that writes setWebviewVersion, and it persists the value
             // immediately. The label gets a zero-padded suffix, e.g. 7 -> "v.007", 42 -> "v.042",
             // 1234 -> "v.1234". A version of 0 or less shows the bare label.
             GlobalValues.setWebviewVersion = version;
             GlobalValues.saveOptions();
-            txt.Text = Activity.GetString(Resource.String.debug);
+            label.Text = Activity.GetString(Resource.String.debug);
             if (GlobalValues.setWebviewVersion > 0)
             {
-                txt.Text += " v." + GlobalValues.setWebviewVersion.ToString().PadLeft(3, '0');
+                label.Text += " v." + GlobalValues.setWebviewVersion.ToString().PadLeft(3, '0');
             }
         }
         //---------------------------------------------------------------------------------------
@@ -224,8 +222,8 @@ namespace LantaTec
             // First() throws unless supportedGroupModeIOT has an entry whose Key equals the stored
             // groupMode as text. Its Value must be a string resource id written as a decimal
             // number.
-            KeyValuePair<string, string> text = GlobalValues.supportedGroupModeIOT.First(x => x.Key == GlobalValues.groupMode.ToString());
-            txt_group_mode.Text = GlobalValues.mainVC.Resources.GetString(int.Parse(text.Value));
+            KeyValuePair<string, string> entry = GlobalValues.supportedGroupModeIOT.First(x => x.Key == GlobalValues.groupMode.ToString());
+            txt_group_mode.Text = GlobalValues.mainVC.Resources.GetString(int.Parse(entry.Value));
         }
 
         //---------------------------------------------------------------------------------------
