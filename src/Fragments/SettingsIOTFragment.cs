@@ -168,28 +168,28 @@ namespace LantaTec.Fragments
         {
             //Controllo su: loggedIn, deviceAppartieneUtente
             bool canCreateCode = true;
-            int markCode = Resource.String.noLoginActivated;
+            int messageId = Resource.String.noLoginActivated;
             if (!(GlobalValues.loggedIn))
             {
                 canCreateCode = false;
-                markCode = Resource.String.noLoginActivated;
+                messageId = Resource.String.noLoginActivated;
 
             }
             else if (deviceIOT == null)
             {
                 canCreateCode = false;
-                markCode = Resource.String.noDevicesAssociateUser;
+                messageId = Resource.String.noDevicesAssociateUser;
             }
             else if (!(deviceIOT.HasRouter))
             {
                 canCreateCode = false;
-                markCode = Resource.String.error_required_settings;
+                messageId = Resource.String.error_required_settings;
 
             }
             else if (this.deviceInfo.Impianto != null)
             {
                 canCreateCode = false;
-                markCode = Resource.String.noDevicesAssociateUser;
+                messageId = Resource.String.noDevicesAssociateUser;
 
             }
             else
@@ -198,7 +198,7 @@ namespace LantaTec.Fragments
             }
             if (!(canCreateCode))
             {
-                ConnectionSupport.MakeToast(markCode);
+                ConnectionSupport.MakeToast(messageId);
                 return;
             }
 
@@ -251,23 +251,23 @@ namespace LantaTec.Fragments
             }
 
 
-            EditText et = new EditText(Activity);
-            et.SetText(this.deviceInfo.friendlyDesc, TextView.BufferType.Editable);
+            EditText nameInput = new EditText(Activity);
+            nameInput.SetText(this.deviceInfo.friendlyDesc, TextView.BufferType.Editable);
             TypedValue propertyColorAccent = LantaTec.ServiceClasses.APPTheme.GetProperty(Activity, Resource.Attribute.colorAccent);
-            et.SetTextColor(Android.Graphics.Color.ParseColor(propertyColorAccent.String.ToString()));
+            nameInput.SetTextColor(Android.Graphics.Color.ParseColor(propertyColorAccent.String.ToString()));
 
             var builder = new AlertDialog.Builder(Activity, Resource.Style.LantaTec_AlertDialog_Theme);
             builder.SetTitle(Resource.String.renamePlant);
-            builder.SetView(et);
+            builder.SetView(nameInput);
 
             builder.SetPositiveButton(Activity.Resources.GetString(Resource.String.modifica), (senderAlert, args) =>
             {
-                string NomeImpianto = et.Text.Trim();
+                string NomeImpianto = nameInput.Text.Trim();
                 // Allowed characters are letters, digits, space, underscore and hyphen. The
                 // trimmed text is limited to 1–14 characters.
-                bool OK = NomeImpianto.All(c => char.IsLetterOrDigit(c) || c == ' ' || c == '_' || c == '-');
+                bool valid = NomeImpianto.All(c => char.IsLetterOrDigit(c) || c == ' ' || c == '_' || c == '-');
 
-                if ((NomeImpianto.Length <= 0) || (!(OK)) || (NomeImpianto.Length > 14))
+                if ((NomeImpianto.Length <= 0) || (!(valid)) || (NomeImpianto.Length > 14))
                 {
                     ConnectionSupport.MakeToast(Resource.String.iot_error_plant_name);
                 }
@@ -283,7 +283,7 @@ namespace LantaTec.Fragments
 
             builder.Show();
 
-            et.RequestFocus();
+            nameInput.RequestFocus();
 
         }
         /// <summary>
@@ -504,18 +504,18 @@ namespace LantaTec.Fragments
         private void doImpostaRete()
         {
 
-            bool doReq = true;
-            int markCode = Resource.String.noNetworkAssociate;
+            bool showIpEditor = true;
+            int messageId = Resource.String.noNetworkAssociate;
 
 
             // A plant is linked but there is no IOT record, so there is nothing to show or edit.
             if ((this.deviceInfo.Impianto != null) && (deviceIOT == null))
             {
-                markCode = Resource.String.noIOTDeviceAssociateUser;
+                messageId = Resource.String.noIOTDeviceAssociateUser;
 
                 var alertDiag = new AlertDialog.Builder(GlobalValues.mainVC, Resource.Style.LantaTec_AlertDialog_Theme).Create();
                 alertDiag.SetTitle(GetString(Resource.String.menu_impianti));
-                alertDiag.SetMessage(GetString(markCode));
+                alertDiag.SetMessage(GetString(messageId));
                 alertDiag.SetButton(((int)DialogButtonType.Positive), "OK", delegate { });
                 alertDiag.Show();
                 return;
@@ -524,14 +524,14 @@ namespace LantaTec.Fragments
 
             // A device linked to a plant, or one with no IOT record or no router yet, gets a
             // read-only info dialog instead of the IP editor.
-            if (this.deviceInfo.Impianto != null) { doReq = false; }
+            if (this.deviceInfo.Impianto != null) { showIpEditor = false; }
             else
             if ((deviceIOT == null) || (!(deviceIOT.HasRouter)))
             {
-                doReq = false;
+                showIpEditor = false;
             }
 
-            string PIN = "";
+            string pinLine = "";
 
             // A PIN is shown only for an unlinked, fully saved device whose MeshID has six
             // colon-separated parts. The PIN is parts 0, 2 and 4 joined together, so "a:b:c:d:e:f"
@@ -541,17 +541,17 @@ namespace LantaTec.Fragments
                 var splitArray = MeshIDIOT.Split(":");
                 if(splitArray.Length == 6)
                 {
-                    PIN = "\nPIN: " + splitArray[0] + splitArray[2] +splitArray[4];
+                    pinLine = "\nPIN: " + splitArray[0] + splitArray[2] +splitArray[4];
                 }
                 
             }
             string fullDesc = "SSID: " + (deviceIOT?.Ssid != null  ? deviceIOT.Ssid : "-") + "\nMeshID: " + (deviceIOT?.MeshID != null ? deviceIOT.MeshID : "-");
-            if (!(doReq))
+            if (!(showIpEditor))
             {
                 var alert = new AlertDialog.Builder(GlobalValues.mainVC, Resource.Style.LantaTec_AlertDialog_Theme);
                 AlertDialog alertDiag = alert.Create();
                 alertDiag.SetTitle(GetString(Resource.String.iot_info));
-                alertDiag.SetMessage(fullDesc + "\nMACAddress: " + this.deviceInfo.MACAddress + "\nIPAddress: " + this.deviceInfo.LocalIpAddress + PIN + "\n\n" + GetString(markCode));
+                alertDiag.SetMessage(fullDesc + "\nMACAddress: " + this.deviceInfo.MACAddress + "\nIPAddress: " + this.deviceInfo.LocalIpAddress + pinLine + "\n\n" + GetString(messageId));
                 alertDiag.SetButton(((int)DialogButtonType.Positive), "OK", delegate { });
                 alertDiag.Show();
                 return;
@@ -559,25 +559,25 @@ namespace LantaTec.Fragments
 
 
 
-            EditText et = new EditText(Activity);
-            et.SetText(this.deviceInfo.LocalIpAddress, TextView.BufferType.Editable);
+            EditText ipInput = new EditText(Activity);
+            ipInput.SetText(this.deviceInfo.LocalIpAddress, TextView.BufferType.Editable);
             TypedValue propertyColorAccent = LantaTec.ServiceClasses.APPTheme.GetProperty(Activity, Resource.Attribute.colorAccent);
-            et.SetTextColor(Android.Graphics.Color.ParseColor(propertyColorAccent.String.ToString()));
+            ipInput.SetTextColor(Android.Graphics.Color.ParseColor(propertyColorAccent.String.ToString()));
 
             var builder = new AlertDialog.Builder(Activity, Resource.Style.LantaTec_AlertDialog_Theme);
             builder.SetTitle(Activity.Resources.GetString(Resource.String.iot_ssid_old));
-            builder.SetView(et);
-            builder.SetMessage(fullDesc + "\nMACAddress: " + this.deviceInfo.MACAddress +PIN+"\n" + Activity.Resources.GetString(Resource.String.iot_new_ip) + ":");
+            builder.SetView(ipInput);
+            builder.SetMessage(fullDesc + "\nMACAddress: " + this.deviceInfo.MACAddress +pinLine+"\n" + Activity.Resources.GetString(Resource.String.iot_new_ip) + ":");
 
             builder.SetPositiveButton(Activity.Resources.GetString(Resource.String.modifica), (senderAlert, args) =>
             {
 
-                string ipAddress = et.Text.Trim();
+                string ipAddress = ipInput.Text.Trim();
 
                 // Any text that IPAddress.TryParse accepts passes, including IPv6 forms.
-                bool OK = IPAddress.TryParse(ipAddress, out _);
+                bool valid = IPAddress.TryParse(ipAddress, out _);
 
-                if ((OK))
+                if ((valid))
                 {
                     ConfermaImpostazioniRete(ipAddress);
                 }
@@ -594,7 +594,7 @@ namespace LantaTec.Fragments
 
             builder.Show();
 
-            et.RequestFocus();
+            ipInput.RequestFocus();
 
 
         }
@@ -687,26 +687,26 @@ namespace LantaTec.Fragments
             {
 
 
-                EditText et = new EditText(Activity);
-                et.SetText("", TextView.BufferType.Editable);
+                EditText pinInput = new EditText(Activity);
+                pinInput.SetText("", TextView.BufferType.Editable);
                 TypedValue propertyColorAccent = LantaTec.ServiceClasses.APPTheme.GetProperty(Activity, Resource.Attribute.colorAccent);
-                et.SetTextColor(Android.Graphics.Color.ParseColor(propertyColorAccent.String.ToString()));
+                pinInput.SetTextColor(Android.Graphics.Color.ParseColor(propertyColorAccent.String.ToString()));
 
                 var builder = new AlertDialog.Builder(Activity, Resource.Style.LantaTec_AlertDialog_Theme);
                 builder.SetTitle(Resource.String.iot_new_owner_title);
-                builder.SetView(et);
+                builder.SetView(pinInput);
                 builder.SetMessage(Resources.GetString(Resource.String.iot_new_owner));
 
                 builder.SetPositiveButton(Activity.Resources.GetString(Resource.String.modifica), (senderAlert, args) =>
                 {
-                    string pin = et.Text.Trim();
+                    string pin = pinInput.Text.Trim();
 
                     // Any non-empty trimmed text is sent as the PIN. The gateway decides whether
                     // it is valid.
-                    bool OK = (pin.Length>0);
+                    bool valid = (pin.Length>0);
 
 
-                    if (!(OK))
+                    if (!(valid))
                     {
                         ConnectionSupport.MakeToast(Resource.String.iot_new_owner_error);
                     }
@@ -724,7 +724,7 @@ namespace LantaTec.Fragments
 
                 builder.Show();
 
-                et.RequestFocus();
+                pinInput.RequestFocus();
             });
 
         }
