@@ -99,13 +99,14 @@ public class WebViewTests
     public void ControllerLogin_FieldsByType_WrongPasswordStays_RightOneSavesAndOpens()
     {
         using var r = new Rig(new[] { Wbs, "mac=" + B + ",type=AF927,fw=1.0[v210.1]" }, new[] { ("Home", 1, A, 0), ("Alarm", 2, B, 1) }, saved: false);
-        var s = r.Tap("Alarm");
+        r.Tap("Alarm");
+        var s = r.P.WaitFor("activity LoginActivity");
         Assert.StartsWith("activity LoginActivity", s);
         Assert.DoesNotContain("edUser", s);
         Assert.DoesNotContain("edPassword", s);
         r.P.Do("back");
-        s = r.Tap("Home");
-        Assert.Contains("edUser EditText", s);
+        r.Tap("Home");
+        s = r.P.WaitFor("edUser EditText");
         Assert.Contains("swSave Switch \"Save in address book\" [checked]\n  edName EditText \"Home\"", s);
         Assert.DoesNotContain("edName", r.P.Do("check swSave"));
         r.P.Do("check swSave");

@@ -101,6 +101,7 @@ public class WifiTests
         using (var p = Start(data))
         {
             p.Do("tab navigation_logout");
+            p.WaitFor("nameText TextView \"B Casa - ROUTER\"");
             p.Do("row recyclerView 0");
             Opened(p, "127.0.0.3");                     // access point: opened at its IP, no probe
             p.Do("back");
