@@ -5,7 +5,7 @@ using Android.Widget;
 namespace LantaTec
 {
 	/// <summary>
-	/// Holder for a log row. The layout must contain logtext.
+	/// Holder for a log row. The layout must contain txtbody.
 	/// </summary>
 	public partial class LogViewHolder : RecyclerView.ViewHolder
 	{

@@ -10,7 +10,7 @@ namespace LantaTec
 	public partial class NotificationsViewHolder : RecyclerView.ViewHolder
 	{
         /// <summary>
-        /// Assigned by the adapter when it binds the row; the constructor leaves it null.
+        /// The adapter does not assign it when it binds the row, and the constructor leaves it null.
         /// </summary>
         public remoteNotification notification;
 	}
