@@ -86,7 +86,7 @@ namespace LantaTec
             }
             // Only devices whose Mesh is "N" can be selected; for the others the box is hidden but
             // keeps its space.
-            viewHolder.ChkSelected.Enabled = item.Mesh == "N" ? true : false;
+            viewHolder.ChkSelected.Enabled = item.Mesh == "N";
             viewHolder.ChkSelected.Visibility = item.Mesh == "N" ? ViewStates.Visible : ViewStates.Invisible;
         }
 

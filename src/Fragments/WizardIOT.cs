@@ -143,7 +143,7 @@ namespace LantaTec.Fragments
         public WizardIOT(deviceInfoIOT device, string NomeImpianto = "")
         {
             deviceEsistente = device;
-            ParNuovoImpianto = deviceEsistente == null ? true : false;
+            ParNuovoImpianto = deviceEsistente == null;
             ParNomeImpianto = deviceEsistente == null ? NomeImpianto : deviceEsistente.NomeImpianto;
         }
 
@@ -1940,7 +1940,7 @@ namespace LantaTec.Fragments
             newImpianto.IpAddress = ParHasRouter ? ParIPAddress : eldadex.EldaDexAPIPAddress.TrimEnd();
             newImpianto.HasRouter = ParHasRouter;
             // Only a new installation behind a router is flagged for sending to the cloud.
-            newImpianto.mustSendToCloud = ParNuovoImpianto && newImpianto.HasRouter ? true : false;
+            newImpianto.mustSendToCloud = ParNuovoImpianto && newImpianto.HasRouter;
 
             newImpianto.NomeImpianto = ParNomeImpianto;
 

@@ -110,7 +110,7 @@ namespace LantaTec.Fragments
         {
             deviceEsistente = device;
             // Selects which warning texts the views show.
-            ParCambioRouter = deviceEsistente.HasRouter ? true : false;
+            ParCambioRouter = deviceEsistente.HasRouter;
         }
 
         public override void OnCreate(Bundle? savedInstanceState)
@@ -1274,7 +1274,7 @@ namespace LantaTec.Fragments
 		}
 		#endregion
 
-		#region wiamo dove b
+		#region salvataggio impianto
 
 		/// utilizzata per eventuali backups
 		/// 
